@@ -1,0 +1,44 @@
+using System;
+
+namespace MigrationLegacyService.LegacyClasses
+{
+    /// <summary>
+    /// A status type with names in several languages and flags for its behaviour.
+    /// </summary>
+    [Serializable]
+    public class StatusType
+    {
+        public int Id { get; set; }
+        public string CommonNameEn { get; set; }
+        public string CommonNameEs { get; set; }
+        public string CommonNameFr { get; set; }
+        public string CommonNameIt { get; set; }
+        public string CommonNamePt { get; set; }
+        public string CommonNameDe { get; set; }
+        public string CommonNameKo { get; set; }
+        public string CommonNameJa { get; set; }
+        public string CommonNameZh { get; set; }
+        public string AbbrvNameEn { get; set; }
+        public string AbbrvNameEs { get; set; }
+        public string AbbrvNameFr { get; set; }
+        public string AbbrvNameIt { get; set; }
+        public string AbbrvNamePt { get; set; }
+        public string AbbrvNameDe { get; set; }
+        public string AbbrvNameKo { get; set; }
+        public string AbbrvNameJa { get; set; }
+        public string AbbrvNameZh { get; set; }
+        /// <summary>
+        /// BackgroundColor is kept as text, exactly as stored.
+        /// </summary>
+        public string BackgroundColor { get; set; }
+        public bool ToolboxEnabled { get; set; }
+        public bool RfidToolboxEnabled { get; set; }
+        public bool ToolCribEnabled { get; set; }
+        public bool IssuedWarning { get; set; }
+        public bool GenerateAlert { get; set; }
+        public bool HideIssuedToolState { get; set; }
+        public bool ReturnClearPrompt { get; set; }
+        public bool BlockSetWhenPresent { get; set; }
+        public bool ReturnWarning { get; set; }
+    }
+}

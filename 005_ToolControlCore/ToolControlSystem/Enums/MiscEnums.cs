@@ -92,6 +92,10 @@ namespace ToolControlSystem.Enums
         IdCardConflict = 3,
         ValidLoginRequired = 4,
         kMaxSize = 5,
+        Required = 6,
+        OutOfRange = 7,
+        Conflict = 8,
+        InvalidFormat = 9,
     }
 
     /// <summary>
@@ -104,6 +108,20 @@ namespace ToolControlSystem.Enums
         ToolID = 2,
         ToolParentIdentifier = 3,
         kImageData = 4,
+        DatabaseServer = 5,
+        DatabaseName = 6,
+        DatabaseUser = 7,
+        ServicePort = 8,
+        ServiceStreamingPort = 9,
+        ServiceHttpsHostName = 10,
+        ServiceHttpsPort = 11,
+        ApiHttpPort = 12,
+        ApiHttpsPort = 13,
+        SmtpHostName = 14,
+        SmtpHostPort = 15,
+        SmtpFromAddress = 16,
+        SmtpUserName = 17,
+        SmtpPassword = 18,
     }
 
     public enum ReportAttachmentTypes

@@ -100,6 +100,11 @@ namespace Common
             WriteLine(logType, text);
         }
 
+        public static void Write(Type logType, StringBuilder text)
+        {
+            WriteLine(logType, text?.ToString());
+        }
+
         public static void Write(Type logType, string format, params object[] args)
         {
             WriteLine(logType, Format(format, args));

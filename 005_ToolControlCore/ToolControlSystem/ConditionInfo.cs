@@ -13,7 +13,7 @@ namespace ToolControlSystem
         {
             Condition = condition;
             Location = location;
-            DeveloperInfo = devInfo;
+            Details = devInfo;
         }
 
         [DataMember]
@@ -22,13 +22,17 @@ namespace ToolControlSystem
         [DataMember]
         public ConditionLocations Location { get; set; }
 
+        /// <summary>Details for developers, such as an exception message.</summary>
         [DataMember]
-        public string DeveloperInfo { get; set; }
+        public string Details { get; set; }
+
+        /// <summary>The condition's name and number, as shown to users.</summary>
+        public string ShortDisplay => $"{Condition} ({(int)Condition})";
 
         public string DevInfo()
         {
-            string text = $"{Condition} ({(int)Condition}) at {Location}";
-            return string.IsNullOrEmpty(DeveloperInfo) ? text : text + ": " + DeveloperInfo;
+            string text = $"{ShortDisplay} at {Location}";
+            return string.IsNullOrEmpty(Details) ? text : text + ": " + Details;
         }
 
         public override string ToString()

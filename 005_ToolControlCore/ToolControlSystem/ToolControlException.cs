@@ -16,6 +16,11 @@ namespace ToolControlSystem
             Condition = condition;
         }
 
+        public ToolControlException(ConditionLocations location, ConditionCodes condition, string devInfo = null)
+            : this(new ConditionInfo(condition, location, devInfo))
+        {
+        }
+
         public ConditionInfo Condition { get; }
     }
 

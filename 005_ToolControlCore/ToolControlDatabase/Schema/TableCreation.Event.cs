@@ -1,0 +1,13 @@
+namespace ToolControlDatabase
+{
+    public partial class TableCreation
+    {
+        private static readonly Table[] EventTables =
+        {
+        };
+
+        private static readonly string[] EventDefaults =
+        {
+        };
+    }
+}

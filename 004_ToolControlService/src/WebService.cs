@@ -29,6 +29,7 @@ namespace ToolControlService
             // Any origin, header and method is allowed.
             System.Web.Http.CorsHttpConfigurationExtensions.EnableCors(config, corsconfig);
 
+            config.MapHttpAttributeRoutes();
             config.Routes.MapHttpRoute(
                 name: "DefaultApiWithId",
                 routeTemplate: "api/{controller}/{id}/{id2}", // {id} isn't in ANY of the route templates in ToolControlWebApi.DataController so should only work with

@@ -3,7 +3,7 @@ using System;
 using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.UpdateManagers;
 using ToolControlService.CallbackUpdates;
-using ToolControlService.ServiceEvents;
+using static ToolControlService.ServiceEvents;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlService.UpdateManagers

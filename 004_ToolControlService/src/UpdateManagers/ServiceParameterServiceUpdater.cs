@@ -2,7 +2,7 @@ using System;
 using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.UpdateManagers;
 using ToolControlService.CallbackUpdates;
-using ToolControlService.ServiceEvents;
+using static ToolControlService.ServiceEvents;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using Microsoft.Practices.Composite.Events;

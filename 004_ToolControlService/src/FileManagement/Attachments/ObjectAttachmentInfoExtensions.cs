@@ -58,7 +58,7 @@ public static class ObjectAttachmentInfoExtensions
     /// exists but the root directory does.
     /// </summary>
     public static ObjectAttachmentInfo LoadFromFile(
-        WcfAttachmentInfoTransferRequest.ObjectTypes objectType,
+        this WcfAttachmentInfoTransferRequest.ObjectTypes objectType,
         int objectId,
         bool recycleBin = false,
         bool createIfNull = false)
@@ -149,7 +149,7 @@ public static class ObjectAttachmentInfoExtensions
     /// <summary>
     /// Adds an entry and saves the index, creating the index when it does not exist.
     /// </summary>
-    public static WcfAttachmentFileInfo AddAttachment(WcfAttachmentInfoTransferRequest.ObjectTypes objectType, int objectId, WcfAttachmentFileInfo attachmentFileInfo)
+    public static WcfAttachmentFileInfo AddAttachment(this WcfAttachmentInfoTransferRequest.ObjectTypes objectType, int objectId, WcfAttachmentFileInfo attachmentFileInfo)
     {
         var attachmentInfo = LoadFromFile(objectType: objectType, objectId: objectId, recycleBin: false, createIfNull: true);
 
@@ -167,7 +167,7 @@ public static class ObjectAttachmentInfoExtensions
     /// and adds the entry to the recycle-bin index. Links are matched by URL and files by name,
     /// each together with the id.
     /// </summary>
-    public static void DeleteAttachment(WcfAttachmentInfoTransferRequest.ObjectTypes objectType, int objectId, WcfAttachmentFileInfo attachmentInfo, int requesterId, IReportEventLog eventLogInterface)
+    public static void DeleteAttachment(this WcfAttachmentInfoTransferRequest.ObjectTypes objectType, int objectId, WcfAttachmentFileInfo attachmentInfo, int requesterId, IReportEventLog eventLogInterface)
     {
         var attachmentInfoFile = LoadFromFile(
                 objectType: objectType,

@@ -146,7 +146,7 @@ namespace ToolControlService.Web_Service.Models
 
         protected ExpandoObject mRelationships;
         [JsonProperty("relationships", NullValueHandling = NullValueHandling.Ignore)]
-        public object Relationships
+        public dynamic Relationships
         {
             get
             {
@@ -182,7 +182,7 @@ namespace ToolControlService.Web_Service.Models
         public class DynamicPropertyDefinition : IDynamicPropertyDefinition_Name, IApiVariableDocumentation
         {
             public Func<T, object> ValueGetter;
-            public Action<(T Obj, object Value)> ValueSetter;
+            public Action<(T item, dynamic value)> ValueSetter;
             public string Name { get; set; }
             public Permissions? PatchPermission { get; set; }
             public string TypeName

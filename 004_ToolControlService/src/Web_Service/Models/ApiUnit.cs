@@ -47,7 +47,7 @@ namespace ToolControlService.Web_Service.Models
                     Optional = false,
                     Description = "TRUE if decimal values are allowed in the quantity fields of tool instances associated with this Unit type"
                 }
-        }).Concat(ApiCustomText.CreateAttributeDefinitions(item =>
+        }).Concat(ApiCustomText.CreateAttributeDefinitions<WcfUnit>(item =>
             item.CustomText, true)).ToList();
 
         /// <summary>
@@ -55,6 +55,6 @@ namespace ToolControlService.Web_Service.Models
         /// localized text.
         /// </summary>
         public static List<DynamicPropertyDefinition> RelationshipDefinitions = ApiCustomText.
-            CreateRelationshipDefinitions(item => item.CustomText).ToList();
+            CreateRelationshipDefinitions<WcfUnit>(item => item.CustomText).ToList();
     }
 }

@@ -1,0 +1,26 @@
+using System;
+
+namespace ToolControlGUI.Shared
+{
+    /// <summary>
+    /// Shows a message until the user closes it, then runs the callback.
+    /// </summary>
+    public class MessageOverlayVM : AbstractOverlayVM
+    {
+        private readonly Action mCallback;
+
+        public MessageOverlayVM(string message, IDisplayManagerInfo info, Action callback = null) : base(info)
+        {
+            Message = message;
+            mCallback = callback;
+        }
+
+        public string Message { get; }
+
+        public void Close()
+        {
+            OnFinished();
+            mCallback?.Invoke();
+        }
+    }
+}

@@ -105,7 +105,7 @@ namespace BackEnd.Tests.ServiceConfig
 
             screen.ErrorHandlerFactory.Create(ConditionLocations.DatabaseVM_TestDatabaseCommand)(error);
             var message = Assert.IsType<MessageOverlayVM>(screen.Overlay.CurrentOverlay);
-            Assert.Equal(error.Condition.ShortDisplay, message.Message);
+            Assert.Equal(error.Condition.DevInfo(), message.Message);
         }
 
         [Fact]
@@ -121,7 +121,7 @@ namespace BackEnd.Tests.ServiceConfig
             messages.ModifyCollection(items => items[0] = "Importing 20/20", true, false);
 
             Assert.Equal(new[] { "Importing 20/20", "older" }, messages);
-            Assert.Equal(new[] { NotifyCollectionChangedAction.Reset }, events);
+            Assert.Equal(NotifyCollectionChangedAction.Reset, Assert.Single(events));
             Assert.DoesNotContain("Count", properties);
         }
     }

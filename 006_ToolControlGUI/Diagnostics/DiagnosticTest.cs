@@ -70,7 +70,7 @@ namespace ToolControlGUI.Diagnostics
             try
             {
                 var condition = await Task.Run(mTest);
-                Result = condition.DevInfo();
+                Result = condition.ShortDisplay;
                 CurrentState = condition.Condition == ConditionCodes.NoError ? DiagnosticsTestStateValues.TestPassed : DiagnosticsTestStateValues.TestFailed;
             }
             catch (Exception e)

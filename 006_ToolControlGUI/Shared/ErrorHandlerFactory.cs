@@ -52,9 +52,9 @@ namespace ToolControlGUI.Shared
                 case ToolControlValidationException validation:
                     return string.Join("\n", validation.ValidationErrors.Select(v => v.ToDisplayString()));
                 case ToolControlException condition:
-                    return condition.Condition.DevInfo();
+                    return condition.Condition.ShortDisplay;
                 default:
-                    return new ConditionInfo(ConditionCodes.UncaughtError, location, e.Message).DevInfo();
+                    return $"{new ConditionInfo(ConditionCodes.UncaughtError, location).ShortDisplay}: {e.Message}";
             }
         }
     }

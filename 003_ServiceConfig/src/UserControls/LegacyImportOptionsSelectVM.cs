@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Input;
-using LegacyImporter;
+using static Service_Config.UserControls.LegacyImporter;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlSystem.Enums;

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using Common;
-using LegacyImporter;
+using static Service_Config.UserControls.LegacyImporter;
 using Microsoft.Practices.Composite.Events;
 using ToolControlDatabase;
 using ToolControlDatabase.Validators;

@@ -105,7 +105,7 @@ namespace BackEnd.Tests.ServiceConfig
 
             screen.ErrorHandlerFactory.Create(ConditionLocations.DatabaseVM_TestDatabaseCommand)(error);
             var message = Assert.IsType<MessageOverlayVM>(screen.Overlay.CurrentOverlay);
-            Assert.Equal(error.Condition.DevInfo(), message.Message);
+            Assert.Equal(error.Condition.ShortDisplay, message.Message);
         }
 
         [Fact]

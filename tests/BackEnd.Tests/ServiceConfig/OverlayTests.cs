@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Security;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
@@ -116,7 +117,7 @@ namespace BackEnd.Tests.ServiceConfig
             var events = new List<NotifyCollectionChangedAction>();
             var properties = new List<string>();
             messages.CollectionChanged += (s, e) => events.Add(e.Action);
-            ((System.ComponentModel.INotifyPropertyChanged)messages).PropertyChanged += (s, e) => properties.Add(e.PropertyName);
+            ((INotifyPropertyChanged)messages).PropertyChanged += (s, e) => properties.Add(e.PropertyName);
 
             messages.ModifyCollection(items => items[0] = "Importing 20/20", true, false);
 

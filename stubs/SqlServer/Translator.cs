@@ -250,6 +250,18 @@ namespace SqlServerStandIn
                     {
                         s[i] = new Tok(T.Word, "COALESCE");
                     }
+                    else if (s[i].Is("COUNT_BIG") && s[i + 1].IsOp("("))
+                    {
+                        s[i] = new Tok(T.Word, "count");
+                    }
+                    else if (s[i].Is("COUNT") && s[i + 1].IsOp("("))
+                    {
+                        // COUNT is an int in SQL Server, a bigint in PostgreSQL.
+                        int end = Close(s, i + 1);
+                        end = end + 2 < s.Count && s[end + 1].Is("OVER") && s[end + 2].IsOp("(") ? Close(s, end + 2) : end;
+                        s.Insert(end + 1, new Tok(T.Word, "AS integer)"));
+                        s.Insert(i, new Tok(T.Word, "CAST("));
+                    }
                 }
                 for (int i = 0; i < s.Count; i++)
                 {

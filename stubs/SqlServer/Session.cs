@@ -62,8 +62,12 @@ namespace SqlServerStandIn
                     mTds.Send(4, reply.ToArray());
                 }
             }
-            catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
+            catch (Exception e)
             {
+                if (!(e is IOException || e is SocketException || e is ObjectDisposedException))
+                {
+                    Console.Error.WriteLine(e);
+                }
             }
             finally
             {
@@ -123,9 +127,9 @@ namespace SqlServerStandIn
                 Catalog.Prepare(mLoginDatabase, IsAdministrator);
                 Connect(mLoginDatabase);
             }
-            catch (TdsError e)
+            catch (Exception e)
             {
-                reply.Message(true, e.Number, e.Severity, e.Message);
+                Error(reply, e);
                 reply.Done(Done, TdsWriter.DoneError, 0, 0);
                 mTds.Send(4, reply.ToArray());
                 return false;

@@ -240,10 +240,12 @@ namespace SqlServerStandIn
                         Execute(reply, s.Then, rpc);
                         continue;
                     case Kind.If:
-                        using (var command = Command(s))
+                        bool condition = Guard(() =>
                         {
-                            Execute(reply, Convert.ToInt32(command.ExecuteScalar()) == 1 ? s.Then : s.Else ?? new List<Statement>(), rpc);
-                        }
+                            using var command = Command(s);
+                            return Convert.ToInt32(command.ExecuteScalar()) == 1;
+                        });
+                        Execute(reply, condition ? s.Then : s.Else ?? new List<Statement>(), rpc);
                         continue;
                     case Kind.Use:
                         if (mInTransaction)
@@ -287,14 +289,13 @@ namespace SqlServerStandIn
                         {
                             throw new TdsError(15007, $"'{s.Value}' is not a valid login or you do not have permission.");
                         }
-                        if (Catalog.Execute(mPg, "SELECT 1 FROM standin.users WHERE name = $1::citext", s.Name) != null)
+                        if (Guard(() => Catalog.Execute(mPg, "INSERT INTO standin.users (name, login) VALUES ($1, $2) ON CONFLICT DO NOTHING RETURNING 1", s.Name, s.Value)) == null)
                         {
                             throw new TdsError(15023, $"User, group, or role '{s.Name}' already exists in the current database.");
                         }
-                        Catalog.Execute(mPg, "INSERT INTO standin.users (name, login) VALUES ($1, $2)", s.Name, s.Value);
                         break;
                     case Kind.AddRoleMember:
-                        if (Catalog.Execute(mPg, "UPDATE standin.users SET roles = array_append(array_remove(roles, $2), $2) WHERE name = $1::citext RETURNING 1", s.Value, s.Name) == null)
+                        if (Guard(() => Catalog.Execute(mPg, "UPDATE standin.users SET roles = array_append(array_remove(roles, $2), $2) WHERE name = $1::citext RETURNING 1", s.Value, s.Name)) == null)
                         {
                             throw new TdsError(15151, $"Cannot add the principal '{s.Value}', because it does not exist or you do not have permission.");
                         }
@@ -312,57 +313,64 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>Runs a statement; inside a transaction a failed statement is undone alone, as SQL Server does.</summary>
-        private void Query(TdsWriter reply, Statement s, byte done)
+        /// <summary>Inside a transaction a failed statement is undone alone, as SQL Server does.</summary>
+        private T Guard<T>(Func<T> work)
         {
-            bool savepoint = mInTransaction;
-            if (savepoint)
+            if (!mInTransaction)
             {
-                Catalog.Execute(mPg, "SAVEPOINT standin_statement");
+                return work();
             }
+            Catalog.Execute(mPg, "SAVEPOINT standin_statement");
             try
             {
-                long count;
-                using (var command = Command(s))
-                using (var reader = command.ExecuteReader())
-                {
-                    count = reader.RecordsAffected;
-                    if (reader.FieldCount > 0)
-                    {
-                        var rows = new List<object[]>();
-                        while (reader.Read())
-                        {
-                            var row = new object[reader.FieldCount];
-                            reader.GetValues(row);
-                            rows.Add(row);
-                        }
-                        var names = Catalog.Names(mDatabase);
-                        var columns = Enumerable.Range(0, reader.FieldCount).Select(i =>
-                        {
-                            string name = reader.GetName(i);
-                            name = name == "?column?" ? "" : s.Names.TryGetValue(name, out var written) || names.TryGetValue(name, out written) ? written : name;
-                            return Column.For(name, reader.GetFieldType(i), reader.GetDataTypeName(i), rows.Select(row => row[i]));
-                        }).ToList();
-                        reply.Rows(columns, rows);
-                        count = s.Command == 0xC1 ? rows.Count : count;
-                    }
-                }
-                foreach (var name in s.Declared)
-                {
-                    Catalog.Record(mPg, mDatabase, name);
-                }
-                if (savepoint)
-                {
-                    Catalog.Execute(mPg, "RELEASE SAVEPOINT standin_statement");
-                }
-                bool counted = !mNoCount && s.Command != 0;
-                reply.Done(done, TdsWriter.DoneMore | (counted ? TdsWriter.DoneCount : 0), s.Command, counted ? count : 0);
+                var result = work();
+                Catalog.Execute(mPg, "RELEASE SAVEPOINT standin_statement");
+                return result;
             }
-            catch (PostgresException e) when (savepoint && e.SqlState != "40001" && e.SqlState != "40P01")
+            catch (PostgresException e) when (e.SqlState != "40001" && e.SqlState != "40P01")
             {
                 Catalog.Execute(mPg, "ROLLBACK TO SAVEPOINT standin_statement");
                 throw;
             }
+        }
+
+        private void Query(TdsWriter reply, Statement s, byte done)
+        {
+            long count = Guard(() =>
+            {
+                using var command = Command(s);
+                using var reader = command.ExecuteReader();
+                int rows = reader.FieldCount > 0 ? Send(reply, reader, s) : 0;
+                reader.Close();
+                foreach (var name in s.Declared)
+                {
+                    Catalog.Record(mPg, mDatabase, name);
+                }
+                return s.Command == 0xC1 ? rows : reader.RecordsAffected;
+            });
+            bool counted = !mNoCount && s.Command != 0;
+            reply.Done(done, TdsWriter.DoneMore | (counted ? TdsWriter.DoneCount : 0), s.Command, counted ? count : 0);
+        }
+
+        /// <summary>Sends a result set, its columns named as the statement or the DDL wrote them.</summary>
+        private int Send(TdsWriter reply, NpgsqlDataReader reader, Statement s)
+        {
+            var rows = new List<object[]>();
+            while (reader.Read())
+            {
+                var row = new object[reader.FieldCount];
+                reader.GetValues(row);
+                rows.Add(row);
+            }
+            var names = Catalog.Names(mDatabase);
+            var columns = Enumerable.Range(0, reader.FieldCount).Select(i =>
+            {
+                string name = reader.GetName(i);
+                name = name == "?column?" ? "" : s.Names.TryGetValue(name, out var written) || names.TryGetValue(name, out written) ? written : name;
+                return Column.For(name, reader.GetFieldType(i), reader.GetDataTypeName(i), rows.Select(row => row[i]));
+            }).ToList();
+            reply.Rows(columns, rows);
+            return rows.Count;
         }
 
         private NpgsqlCommand Command(Statement s)

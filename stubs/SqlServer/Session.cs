@@ -82,6 +82,7 @@ namespace SqlServerStandIn
             {
                 return false;
             }
+            // PRELOGIN reply: VERSION 15.0.2000, ENCRYPTION 2 (not supported), INSTOPT 0, THREADID, MARS 0.
             mTds.Send(4, new byte[]
             {
                 0, 0, 26, 0, 6, 1, 0, 32, 0, 1, 2, 0, 33, 0, 1, 3, 0, 34, 0, 0, 4, 0, 34, 0, 1, 0xFF,
@@ -91,6 +92,8 @@ namespace SqlServerStandIn
             {
                 return false;
             }
+            // LOGIN7: packet size at 8, OptionFlags2 at 25 (0x80: integrated security), then offset and
+            // length of the user name at 40, the password at 44, the database at 68.
             var r = new TdsReader(login.Data, 8);
             int packetSize = r.I32();
             r.Position = 25;

@@ -1,3 +1,4 @@
+// SQL Server stand-in (see Program.cs): one client session, carried out on one PostgreSQL session.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,4 @@
+// SQL Server stand-in (see Program.cs): TDS framing, the values RPC calls carry and the tokens of replies.
 using System;
 using System.Collections.Generic;
 using System.IO;

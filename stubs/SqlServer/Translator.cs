@@ -1,3 +1,4 @@
+// SQL Server stand-in (see Program.cs): the T-SQL the project sends, turned into PostgreSQL.
 using System;
 using System.Collections.Generic;
 using System.Linq;

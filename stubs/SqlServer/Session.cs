@@ -410,23 +410,15 @@ namespace SqlServerStandIn
                         break;
                     case 7:
                     case 8:
-                        string name = r.BVarChar();
-                        if (request == 8 && name.Length > 0)
-                        {
-                            Catalog.Execute(mPg, $"ROLLBACK TO SAVEPOINT {Catalog.Quote(name)}");
-                            break;
-                        }
+                        r.BVarChar();
                         End(reply, request == 7);
                         if (!r.End && (r.B() & 1) != 0)
                         {
                             Begin(reply, r.End ? 0 : r.B());
                         }
                         break;
-                    case 9:
-                        Catalog.Execute(mPg, $"SAVEPOINT {Catalog.Quote(r.BVarChar())}");
-                        break;
                     default:
-                        throw new TdsError(8501, "The stand-in does not take part in distributed transactions.");
+                        throw new TdsError(8501, "The stand-in takes part in neither savepoints nor distributed transactions.");
                 }
                 reply.Done(Done, 0, 0, 0);
             }

@@ -11,26 +11,23 @@ namespace MigrationLegacyService
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 3)
+            if (args.Length < 4)
             {
-                Console.Error.WriteLine("usage: MigrationLegacyService.exe <legacy connection string> <identifier> <output folder> [legacy image folder]");
+                Console.Error.WriteLine("usage: MigrationLegacyService.exe <legacy connection string> <identifier> <output folder> <legacy image folder>");
                 return 1;
             }
 
             var importer = new Importer();
             importer.ImportLegacyDbData(args[0]);
 
-            if (args.Length > 3)
+            foreach (var folder in new[] { Importer.IMPORTED_EMPLOYEE_IMAGES_FOLDER, Importer.IMPORTED_TOOL_IMAGES_FOLDER, Importer.IMPORTED_ALIAS_IMAGES_FOLDER })
             {
-                foreach (var folder in new[] { Importer.IMPORTED_EMPLOYEE_IMAGES_FOLDER, Importer.IMPORTED_TOOL_IMAGES_FOLDER, Importer.IMPORTED_ALIAS_IMAGES_FOLDER })
-                {
-                    var source = Path.Combine(args[3], folder);
-                    if (Directory.Exists(source))
-                    {
-                        var count = importer.ImportNumberedImageFiles(source, Path.Combine(args[2], folder));
-                        Console.WriteLine($"{folder}: {count} files copied");
-                    }
-                }
+                var source = Path.Combine(args[3], folder);
+                var target = Path.Combine(args[2], folder);
+                // Service_Config's import lists EmployeeImages here, so every folder exists even without legacy images.
+                var count = Directory.Exists(source) ? importer.ImportNumberedImageFiles(source, target) : 0;
+                Directory.CreateDirectory(target);
+                Console.WriteLine($"{folder}: {count} files copied");
             }
 
             importer.WriteLegacyDbDataToFile(args[1], args[2]);

@@ -110,8 +110,11 @@ namespace SqlServerStandIn
                     {
                         depth += t[i].IsOp("(") ? 1 : t[i].IsOp(")") ? -1 : 0;
                     }
-                    var statement = new Statement { Kind = Kind.If };
-                    statement.Sql = "SELECT CASE WHEN " + Render(t.GetRange(start, i - start), statement) + " THEN 1 ELSE 0 END";
+                    var condition = t.GetRange(start, i - start);
+                    condition.InsertRange(0, new[] { new Tok(T.Word, "SELECT"), new Tok(T.Word, "CASE"), new Tok(T.Word, "WHEN") });
+                    condition.AddRange(new[] { new Tok(T.Word, "THEN"), new Tok(T.Num, "1"), new Tok(T.Word, "ELSE"), new Tok(T.Num, "0"), new Tok(T.Word, "END") });
+                    var statement = Rewrite(condition);
+                    statement.Kind = Kind.If;
                     if (i >= t.Count)
                     {
                         throw new TdsError(102, "Incorrect syntax near the end of IF.");

@@ -1,0 +1,50 @@
+using System;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlDatabase.ChangeLogging
+{
+    /// <summary>
+    /// The event-log actions of changes made to the stored data. LogActions names only the tool
+    /// status and display events so far; these take the numbers after its last member.
+    /// </summary>
+    public static class ChangeActions
+    {
+        public const LogActions Added = (LogActions)6;
+        public const LogActions Changed = (LogActions)7;
+        public const LogActions Deleted = (LogActions)8;
+    }
+
+    /// <summary>
+    /// Event-log entries for one stored object added, changed or deleted by an employee: the
+    /// object's id is DataIDIs once added, DataIDWas once deleted, both when changed.
+    /// </summary>
+    public static class ChangeLogBuilder
+    {
+        public static WcfEventLog Added(LogInfo logInfo, EventLogDataTypes dataType, int id, string data) =>
+            Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Added, dataType, null, id, data);
+
+        public static WcfEventLog Changed(LogInfo logInfo, EventLogDataTypes dataType, int id, string data) =>
+            Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Changed, dataType, id, id, data);
+
+        public static WcfEventLog Deleted(LogInfo logInfo, EventLogDataTypes dataType, int id, string data) =>
+            Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Deleted, dataType, id, null, data);
+
+        /// <summary>
+        /// An employee id below 1 (the service itself, StdId.NewId) is logged as no employee.
+        /// </summary>
+        public static WcfEventLog Build(DateTime eventTime, int? employeeId, LogActions action, EventLogDataTypes dataType, int? idWas, int? idIs, string data)
+        {
+            return new WcfEventLog
+            {
+                EventTime = eventTime,
+                EmployeeId = employeeId > 0 ? employeeId : null,
+                Action = action,
+                DataType = dataType,
+                DataIDWas = idWas,
+                DataIDIs = idIs,
+                Data = data,
+            };
+        }
+    }
+}

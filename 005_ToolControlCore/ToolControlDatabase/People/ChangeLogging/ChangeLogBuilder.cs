@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 
@@ -29,6 +31,17 @@ namespace ToolControlDatabase.ChangeLogging
 
         public static WcfEventLog Deleted(LogInfo logInfo, EventLogDataTypes dataType, int id, string data) =>
             Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Deleted, dataType, id, null, data);
+
+        /// <summary>
+        /// A log for each item in now but not in was (added) and in was but not in now (removed).
+        /// </summary>
+        public static IEnumerable<WcfEventLog> Differences<T>(IEnumerable<T> was, IEnumerable<T> now, Func<T, bool, WcfEventLog> log)
+        {
+            var before = new HashSet<T>(was ?? Enumerable.Empty<T>());
+            var after = new HashSet<T>(now ?? Enumerable.Empty<T>());
+            return after.Where(i => !before.Contains(i)).Select(i => log(i, true))
+                .Concat(before.Where(i => !after.Contains(i)).Select(i => log(i, false))).ToList();
+        }
 
         /// <summary>
         /// An employee id below 1 (the service itself, StdId.NewId) is logged as no employee.

@@ -1,0 +1,209 @@
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using ToolControlDatabase.ChangeLogging;
+using ToolControlDatabase.Getters;
+using ToolControlSystem;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlDatabase.UpdateManagers
+{
+    /// <summary>
+    /// Adds or changes an employee with its badges and, where the update has them, its access,
+    /// groups and location profiles (a null part stays as stored). The access's PwHash is the
+    /// password's hash with SaltedHasher.PasswordSalt, or (from the service's own password change)
+    /// the new password itself; either is stored salted again with a salt of the employee's own,
+    /// and taken out of the update once stored. A null PwHash keeps the stored password, an empty
+    /// one removes it. A deactivated employee loses its API token.
+    /// </summary>
+    public class EmployeeUpdater : AbstractDbUpdater<WcfEmployeeUpdate>
+    {
+        private readonly bool mIsNew;
+        private bool mPasswordChanged;
+
+        public EmployeeUpdater(WcfEmployeeUpdate update, bool checkDatabase) : base(update, checkDatabase)
+        {
+            mIsNew = update?.Employee != null && update.Employee.Id <= 0;
+        }
+
+        protected override EventLogDataTypes DataType => EventLogDataTypes.Employee;
+
+        protected override int Id => mUpdate.Employee.Id;
+
+        protected override IEnumerable<ValidationError> ValidateUpdate(LogInfo logInfo)
+        {
+            var employee = mUpdate.Employee;
+            if (employee == null)
+            {
+                yield return UpdateErrors.Error(-1, ValidationErrorTypes.Required, null, "no employee");
+                yield break;
+            }
+            if (string.IsNullOrWhiteSpace(employee.FirstName) && string.IsNullOrWhiteSpace(employee.LastName))
+            {
+                yield return UpdateErrors.Error(employee.Id, ValidationErrorTypes.Required, null, "an employee needs a name");
+            }
+            if (employee.TemporaryBadge != null && string.IsNullOrWhiteSpace(employee.TemporaryBadge.Badge))
+            {
+                yield return UpdateErrors.Error(employee.Id, ValidationErrorTypes.Required, null, "a temporary badge needs a badge number");
+            }
+            if (!mCheckDatabase)
+            {
+                yield break;
+            }
+            var connection = logInfo.DbConnection;
+            foreach (var error in UpdateErrors.Missing(connection, employee.Id, "Employees", mIsNew ? new int[0] : new[] { employee.Id }, "employee")
+                .Concat(UpdateErrors.Missing(connection, employee.Id, "Locations", new[] { employee.HomeLocationId }, "home location"))
+                .Concat(UpdateErrors.Missing(connection, employee.Id, "Groups", mUpdate.Groups, "group"))
+                .Concat(UpdateErrors.Missing(connection, employee.Id, "Locations", mUpdate.LocationProfiles?.Select(p => p.TargetID), "location"))
+                .Concat(UpdateErrors.Missing(connection, employee.Id, "Profiles", mUpdate.LocationProfiles?.Select(p => p.ProfileID), "profile", "Deactivated = 0")))
+            {
+                yield return error;
+            }
+            if (!string.IsNullOrWhiteSpace(employee.CustomerId) && UpdateErrors.Any(connection,
+                    "SELECT COUNT(*) FROM Employees WHERE CustomerID = @customerId AND ID <> @id", "@customerId", employee.CustomerId, "@id", employee.Id))
+            {
+                yield return UpdateErrors.Error(employee.Id, ValidationErrorTypes.IdCardConflict, employee.CustomerId, "customer id already in use");
+            }
+        }
+
+        protected override WcfEmployeeUpdate ReadStored(DbConnection dbConnection)
+        {
+            var stored = mIsNew ? null : new WcfEmployeeUpdateGetter(dbConnection).GetByPrimaryKey(Id);
+            if (stored != null)
+            {
+                stored.EmployeeAccess = mUpdate.EmployeeAccess == null ? null : stored.EmployeeAccess ?? new WcfEmployeeAccess { EmployeeId = Id };
+                stored.Groups = mUpdate.Groups == null ? null : stored.Groups;
+                stored.LocationProfiles = mUpdate.LocationProfiles == null ? null : stored.LocationProfiles;
+            }
+            return stored;
+        }
+
+        protected override void Write(LogInfo logInfo)
+        {
+            var connection = logInfo.DbConnection;
+            var employee = mUpdate.Employee;
+            if (mIsNew)
+            {
+                employee.Id = DbRows.Insert(connection, "Employees", employee, nameof(WcfEmployee.Id), nameof(WcfEmployee.Badge));
+            }
+            else
+            {
+                DbRows.Update(connection, "Employees", employee, nameof(WcfEmployee.Id), nameof(WcfEmployee.Badge));
+            }
+            int id = employee.Id;
+
+            DbRows.Execute(connection, "DELETE FROM Badges WHERE EmployeeID = @id", "@id", id);
+            if (!string.IsNullOrWhiteSpace(employee.Badge))
+            {
+                DbRows.Execute(connection, "INSERT INTO Badges (EmployeeID, Badge, Temporary, EndTime) VALUES (@id, @badge, 0, NULL)", "@id", id, "@badge", employee.Badge);
+            }
+            if (employee.TemporaryBadge != null)
+            {
+                employee.TemporaryBadge.EmployeeId = id;
+                DbRows.Execute(connection, "INSERT INTO Badges (EmployeeID, Badge, Temporary, EndTime) VALUES (@id, @badge, 1, @end)",
+                    "@id", id, "@badge", employee.TemporaryBadge.Badge, "@end", employee.TemporaryBadge.EndTime);
+            }
+
+            if (mUpdate.EmployeeAccess != null)
+            {
+                WriteAccess(connection, id, mUpdate.EmployeeAccess);
+            }
+            if (mUpdate.Groups != null)
+            {
+                DbRows.Execute(connection, "DELETE FROM EmployeesGroups WHERE EmployeeID = @id", "@id", id);
+                foreach (var group in mUpdate.Groups.Distinct())
+                {
+                    DbRows.Execute(connection, "INSERT INTO EmployeesGroups (EmployeeID, GroupID) VALUES (@id, @group)", "@id", id, "@group", group);
+                }
+            }
+            if (mUpdate.LocationProfiles != null)
+            {
+                DbRows.Execute(connection, "DELETE FROM EmployeeLocationProfiles WHERE EmployeeID = @id", "@id", id);
+                foreach (var relation in mUpdate.LocationProfiles.Select(r => (r.TargetID, r.ProfileID)).Distinct())
+                {
+                    DbRows.Execute(connection, "INSERT INTO EmployeeLocationProfiles (EmployeeID, LocationID, ProfileID) VALUES (@id, @location, @profile)",
+                        "@id", id, "@location", relation.TargetID, "@profile", relation.ProfileID);
+                }
+            }
+            if (employee.Deactivated)
+            {
+                DbRows.Execute(connection, "DELETE FROM EmployeeTokens WHERE EmployeeID = @id", "@id", id);
+            }
+        }
+
+        private void WriteAccess(DbConnection connection, int id, WcfEmployeeAccess access)
+        {
+            access.EmployeeId = id;
+            string hash = null, salt = null;
+            if (access.PwHash == null)
+            {
+                var stored = DbRows.Query(connection, "SELECT PwHash, PwSalt FROM EmployeeAccess WHERE EmployeeID = @id",
+                    r => (r["PwHash"] as string, r["PwSalt"] as string), "@id", id).FirstOrDefault();
+                (hash, salt) = stored;
+            }
+            else if (access.PwHash.Length > 0)
+            {
+                var clientHash = SaltedHasher.IsHash(access.PwHash) ? access.PwHash : SaltedHasher.GetHash(access.PwHash, SaltedHasher.PasswordSalt);
+                salt = SaltedHasher.NewSalt();
+                hash = SaltedHasher.GetHash(clientHash, salt);
+            }
+            mPasswordChanged = access.PwHash != null;
+            access.PwHash = null;
+            var values = new object[] { "@id", id, "@hash", hash, "@salt", salt, "@force", access.ForcePwChange };
+            if (DbRows.Execute(connection, "UPDATE EmployeeAccess SET PwHash = @hash, PwSalt = @salt, ForcePwChange = @force WHERE EmployeeID = @id", values) == 0)
+            {
+                DbRows.Execute(connection, "INSERT INTO EmployeeAccess (EmployeeID, PwHash, PwSalt, ForcePwChange) VALUES (@id, @hash, @salt, @force)", values);
+            }
+        }
+
+        public override List<WcfEventLog> LogChanges(LogInfo logInfo)
+        {
+            var logs = base.LogChanges(logInfo);
+            logs.ForEach(l => l.AffectedEmployeeId = Id);
+            return logs;
+        }
+
+        protected override IEnumerable<WcfEventLog> FurtherChangeLogs(LogInfo logInfo)
+        {
+            var groups = mUpdate.Groups == null ? Enumerable.Empty<WcfEventLog>() : ChangeLogBuilder.Differences(Previous?.Groups, mUpdate.Groups, (group, added) =>
+            {
+                var log = added ? ChangeLogBuilder.Added(logInfo, EventLogDataTypes.Personnel, group, $"Employee {Id} joined group {group}")
+                    : ChangeLogBuilder.Deleted(logInfo, EventLogDataTypes.Personnel, group, $"Employee {Id} left group {group}");
+                log.GroupID = group;
+                return log;
+            });
+            return groups.Concat(ProfileLogs.Differences(logInfo, $"employee {Id}", Previous?.LocationProfiles, mUpdate.LocationProfiles));
+        }
+
+        protected override string Describe(WcfEmployeeUpdate state)
+        {
+            var e = state.Employee;
+            if (e == null)
+            {
+                return "(no employee)";
+            }
+            var text = $"Employee {e.Id} '{e.DisplayName}' customerId={e.CustomerId} userName={e.UserName} badge={e.Badge}"
+                + (e.TemporaryBadge == null ? "" : $" temporaryBadge={e.TemporaryBadge.Badge} until {e.TemporaryBadge.EndTime:u}")
+                + $" email={e.Email} cellPhone={e.CellPhone} carrier={e.Carrier} home={e.HomeLocationId} language={e.Language}"
+                + $" imageUpdated={e.ImageUpdated:u} deactivated={e.Deactivated}";
+            if (state.EmployeeAccess != null)
+            {
+                text += $" forcePwChange={state.EmployeeAccess.ForcePwChange}";
+                if (ReferenceEquals(state, mUpdate) && (mPasswordChanged || state.EmployeeAccess.PwHash != null))
+                {
+                    text += " password changed";
+                }
+            }
+            if (state.Groups != null)
+            {
+                text += $" groups=[{string.Join(",", state.Groups.Distinct().OrderBy(g => g))}]";
+            }
+            if (state.LocationProfiles != null)
+            {
+                text += $" profiles=[{ProfileLogs.Text(state.LocationProfiles)}]";
+            }
+            return text;
+        }
+    }
+}

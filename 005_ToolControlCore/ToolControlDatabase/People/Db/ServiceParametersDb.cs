@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Data.SqlTypes;
 using System.Linq;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -54,13 +55,19 @@ namespace ToolControlDatabase.Update
                 .FirstOrDefault() ?? new ServiceParameter { Name = name };
 
         /// <summary>
-        /// Writes the row's values, adding the row when it is missing.
+        /// Writes the row's values, adding the row when it is missing; null values travel as typed
+        /// nulls (SqlTypes).
         /// </summary>
         public void Set(ServiceParameter parameter)
         {
-            if (DbRows.Update(mDbConnection, "Parameters", parameter, "Name") == 0)
+            var values = new object[]
             {
-                DbRows.InsertAll(mDbConnection, "Parameters", parameter);
+                "@name", parameter.Name, "@text", parameter.ValueText, "@long", (object)parameter.ValueLong ?? SqlInt32.Null,
+                "@boolean", (object)parameter.ValueBoolean ?? SqlBoolean.Null,
+            };
+            if (DbRows.Execute(mDbConnection, "UPDATE Parameters SET ValueText = @text, ValueLong = @long, ValueBoolean = @boolean WHERE Name = @name", values) == 0)
+            {
+                DbRows.Execute(mDbConnection, "INSERT INTO Parameters (Name, ValueText, ValueLong, ValueBoolean) VALUES (@name, @text, @long, @boolean)", values);
             }
         }
 

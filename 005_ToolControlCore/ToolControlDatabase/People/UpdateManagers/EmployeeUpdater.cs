@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Data.SqlTypes;
 using System.Data.Common;
 using System.Linq;
 using ToolControlDatabase.ChangeLogging;
@@ -15,7 +17,8 @@ namespace ToolControlDatabase.UpdateManagers
     /// password's hash with SaltedHasher.PasswordSalt, or (from the service's own password change)
     /// the new password itself; either is stored salted again with a salt of the employee's own,
     /// and taken out of the update once stored. A null PwHash keeps the stored password, an empty
-    /// one removes it. A deactivated employee loses its API token.
+    /// one removes it. A deactivated employee loses its API token. Null numbers and times travel
+    /// as typed nulls (SqlTypes).
     /// </summary>
     public class EmployeeUpdater : AbstractDbUpdater<WcfEmployeeUpdate>
     {
@@ -83,13 +86,24 @@ namespace ToolControlDatabase.UpdateManagers
         {
             var connection = logInfo.DbConnection;
             var employee = mUpdate.Employee;
+            var values = new object[]
+            {
+                "@id", employee.Id, "@customerId", employee.CustomerId, "@userName", employee.UserName, "@title", employee.Title,
+                "@firstName", employee.FirstName, "@middleInitial", employee.MiddleInitial, "@lastName", employee.LastName, "@email", employee.Email,
+                "@cellPhone", employee.CellPhone, "@carrier", (object)employee.Carrier ?? SqlInt32.Null, "@deactivated", employee.Deactivated,
+                "@home", employee.HomeLocationId, "@language", employee.Language, "@imageUpdated", (object)employee.ImageUpdated ?? SqlDateTime.Null,
+            };
             if (mIsNew)
             {
-                employee.Id = DbRows.Insert(connection, "Employees", employee, nameof(WcfEmployee.Id), nameof(WcfEmployee.Badge));
+                employee.Id = Convert.ToInt32(DbRows.Scalar(connection, "INSERT INTO Employees (CustomerID, UserName, Title, FirstName, MiddleInitial, LastName, Email,"
+                    + " CellPhone, Carrier, Deactivated, HomeLocationID, Language, ImageUpdated) VALUES (@customerId, @userName, @title, @firstName, @middleInitial,"
+                    + " @lastName, @email, @cellPhone, @carrier, @deactivated, @home, @language, @imageUpdated); SELECT CAST(SCOPE_IDENTITY() AS INT)", values));
             }
             else
             {
-                DbRows.Update(connection, "Employees", employee, nameof(WcfEmployee.Id), nameof(WcfEmployee.Badge));
+                DbRows.Execute(connection, "UPDATE Employees SET CustomerID = @customerId, UserName = @userName, Title = @title, FirstName = @firstName,"
+                    + " MiddleInitial = @middleInitial, LastName = @lastName, Email = @email, CellPhone = @cellPhone, Carrier = @carrier, Deactivated = @deactivated,"
+                    + " HomeLocationID = @home, Language = @language, ImageUpdated = @imageUpdated WHERE ID = @id", values);
             }
             int id = employee.Id;
 

@@ -1,4 +1,5 @@
 using System;
+using ToolControlDatabase.ChangeLogging;
 using ToolControlOperations.EventLog.EventLogData;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
@@ -64,9 +65,11 @@ namespace ToolControlOperations.EventLog.DbChange
             return new WcfEventLog
             {
                 EventTime = eventTime,
-                Action = LogActions.StatusChanged,
+                Action = ChangeActions.Changed,
                 DataType = EventLogDataTypes.Tool,
                 DataIDWas = toolId,
+                DataIDIs = toolId,
+                Data = "Deactivated",
                 EmployeeId = employeeId,
                 ToolId = toolId,
                 LocationSourceID = homeLocationId,
@@ -96,6 +99,8 @@ namespace ToolControlOperations.EventLog.DbChange
 
 namespace ToolControlOperations.EventLog.Events
 {
+    using ToolControlDatabase.ChangeLogging;
+
     public static class SystemLogBuilder
     {
         /// <summary>
@@ -106,7 +111,7 @@ namespace ToolControlOperations.EventLog.Events
             return new WcfEventLog
             {
                 EventTime = eventTime,
-                Action = LogActions.StatusChanged,
+                Action = ChangeActions.Added,
                 DataType = EventLogDataTypes.Data,
                 DataIDIs = soundIndex,
                 Data = System.IO.Path.GetFileName(fileName),
@@ -119,6 +124,8 @@ namespace ToolControlOperations.EventLog.Events
 
 namespace ToolControlOperations.EventLog.FileChange
 {
+    using ToolControlDatabase.ChangeLogging;
+
     public static class AttachmentLogBuilder
     {
         /// <summary>
@@ -133,7 +140,7 @@ namespace ToolControlOperations.EventLog.FileChange
             return new WcfEventLog
             {
                 EventTime = DateTime.UtcNow,
-                Action = LogActions.StatusChanged,
+                Action = isDeleting ? ChangeActions.Deleted : ChangeActions.Added,
                 DataType = objectType,
                 DataIDWas = isDeleting ? objectId : null,
                 DataIDIs = isDeleting ? null : objectId,

@@ -38,7 +38,7 @@ namespace ToolControlDatabase
                 "DeviceLocationID INT NOT NULL", "PocketID INT NULL", "ParentToolID INT NULL", "CustomerID NVARCHAR(100) NULL",
                 "SerialNumber NVARCHAR(100) NULL", "Quantity DECIMAL(18,4) NOT NULL DEFAULT 0", "ColorTag INT NULL", "User01 " + cToolText,
                 "User02 " + cToolText, "Deactivated BIT NOT NULL DEFAULT 0"),
-            new Table("Tags", cToolIdentity, "Tag NVARCHAR(100) NOT NULL", "ToolID INT NULL", "LocationID INT NULL", "MasterToolID INT NULL"),
+            new Table("Tags", cToolIdentity, "Tag NVARCHAR(100) NOT NULL", "ToolID INT NULL", "MasterToolID INT NULL"),
             new Table("LegacyTools", "ToolID INT NOT NULL", "LegacyID INT NOT NULL", "SerialNumber NVARCHAR(100) NULL"),
             new Table("ToolsParentChild", "ParentID INT NOT NULL", "ChildID INT NOT NULL", "LocationGenericsID INT NULL"),
             new Table("IssuedTools", "ToolID INT PRIMARY KEY", "LoggingToolID INT NOT NULL", "EmployeeID INT NULL", "LocationID INT NULL",

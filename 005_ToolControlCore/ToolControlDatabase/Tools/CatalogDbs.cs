@@ -174,6 +174,11 @@ namespace ToolControlDatabase.Update
             DbRows.Values<int>(mDbConnection, $"SELECT {mItemColumn} FROM {mTable} WHERE AuditTypeID = @id ORDER BY {mItemColumn}", "@id", auditTypeId);
 
         /// <summary>
+        /// Takes a deleted item out of every audit type.
+        /// </summary>
+        public void RemoveItem(int itemId) => DbRows.Delete(mDbConnection, mTable, mItemColumn, itemId);
+
+        /// <summary>
         /// Makes the items the audit type's whole set.
         /// </summary>
         public void Set(int auditTypeId, IEnumerable<int> itemIds)

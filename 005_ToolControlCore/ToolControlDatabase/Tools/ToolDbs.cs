@@ -122,7 +122,8 @@ namespace ToolControlDatabase.Update
     }
 
     /// <summary>
-    /// The tags (barcodes, RFID) of tools, locations and master tools; a tag names one of them.
+    /// The tags (barcodes, RFID) of tools and master tools (table Tags) and of locations (their
+    /// Tag column); a tag names one of them.
     /// </summary>
     public class TagDb
     {
@@ -135,26 +136,19 @@ namespace ToolControlDatabase.Update
 
         public class TagEntry
         {
-            public int ID { get; set; }
             public string Tag { get; set; }
             public int? ToolID { get; set; }
-            public int? LocationID { get; set; }
             public int? MasterToolID { get; set; }
+            public int? LocationID { get; set; }
         }
 
-        public TagEntry GetByTag(string tag) => DbRows.Query<TagEntry>(mDbConnection, "SELECT * FROM Tags WHERE Tag = @tag", "@tag", tag).FirstOrDefault();
+        public TagEntry GetByTag(string tag) => DbRows.Query<TagEntry>(mDbConnection,
+            "SELECT Tag, ToolID, MasterToolID, NULL AS LocationID FROM Tags WHERE Tag = @tag "
+            + "UNION ALL SELECT Tag, NULL, NULL, ID FROM Locations WHERE Tag = @tag", "@tag", tag).FirstOrDefault();
 
         public void SetForTool(int toolId, string tag) => Set("ToolID", toolId, tag);
 
-        public void SetForLocation(int locationId, string tag) => Set("LocationID", locationId, tag);
-
         public void SetForMasterTool(int masterToolId, string tag) => Set("MasterToolID", masterToolId, tag);
-
-        /// <summary>
-        /// The tag of a location, as WcfLocation.Tag reads.
-        /// </summary>
-        public string GetForLocation(int locationId) =>
-            DbRows.Values<string>(mDbConnection, "SELECT Tag FROM Tags WHERE LocationID = @id ORDER BY ID", "@id", locationId).FirstOrDefault();
 
         private void Set(string ownerColumn, int ownerId, string tag)
         {

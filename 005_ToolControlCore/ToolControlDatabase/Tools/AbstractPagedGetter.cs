@@ -53,8 +53,17 @@ namespace ToolControlDatabase.Getters
             string filtered = SelectSql + (where == null ? "" : " WHERE " + where);
             count = Convert.ToInt32(DbRows.Scalar(mDbConnection, $"SELECT COUNT(*) FROM ({filtered}) AS counted", parameters));
             var paged = parameters.Concat(new object[] { "@pageOffset", Math.Max(offset, 0), "@pageLimit", Math.Max(limit, 0) }).ToArray();
-            return DbRows.Query(mDbConnection, filtered + $" ORDER BY {OrderBy} OFFSET @pageOffset ROWS FETCH NEXT @pageLimit ROWS ONLY", Read, paged);
+            return Complete(DbRows.Query(mDbConnection, filtered + $" ORDER BY {OrderBy} OFFSET @pageOffset ROWS FETCH NEXT @pageLimit ROWS ONLY", Read, paged));
         }
+
+        /// <summary>
+        /// Adds to items read what needs queries of its own (run once the reader is closed).
+        /// </summary>
+        protected virtual List<T> Complete(List<T> items) => items;
+
+        public override List<T> GetAll() => Complete(base.GetAll());
+
+        public override T GetByPrimaryKey(int id) => Complete(Filter(PrimaryKeyColumn + " = @pk", "@pk", id)).FirstOrDefault();
 
         /// <summary>
         /// Sets the item's stored properties from the columns of the current row named prefix +

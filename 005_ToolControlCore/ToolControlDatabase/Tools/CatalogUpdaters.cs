@@ -500,6 +500,27 @@ namespace ToolControlDatabase.UpdateManagers
             {
                 DbRows.Update(connection, "UserDefinedFields", mUpdate, "ID", nameof(WcfUserDefinedField.Delete));
             }
+            if (mUpdate.TargetTable == UserDefinedFieldTargets.Tool || Previous?.TargetTable == UserDefinedFieldTargets.Tool)
+            {
+                StoreToolFieldTitles(connection);
+            }
+        }
+
+        /// <summary>
+        /// The titles of the tool fields (by id) are also the service parameters that label User01
+        /// and User02, as the legacy web service and the REST API read them.
+        /// </summary>
+        private static void StoreToolFieldTitles(DbConnection connection)
+        {
+            var titles = DbRows.Values<string>(connection, "SELECT Title FROM UserDefinedFields WHERE TargetTable = @target ORDER BY ID", "@target", UserDefinedFieldTargets.Tool);
+            var parameters = new ServiceParametersDb(connection);
+            var names = new[] { ParameterNamesService.ToolUserDefined1LabelService, ParameterNamesService.ToolUserDefined2LabelService };
+            for (int i = 0; i < names.Length; i++)
+            {
+                var parameter = parameters.Get(names[i]);
+                parameter.ValueText = i < titles.Count ? titles[i] : null;
+                parameters.Set(parameter);
+            }
         }
     }
 }

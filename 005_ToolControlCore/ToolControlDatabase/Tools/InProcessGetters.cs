@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using ToolControlDatabase.Update;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
@@ -140,6 +141,23 @@ namespace ToolControlDatabase.Getters
         /// already.
         /// </summary>
         public List<WcfToolDisplay> FilterByIssuedToEmployeeAndDropOffCandidate(int employeeId) => Filter(DropOffCandidate, "@employee", employeeId);
+
+        /// <summary>
+        /// The drop-off candidates of the employee that the requester may drop off, by the
+        /// permissions at each tool's home location: with PermissiveToolListRequester among the
+        /// permissions the requester needs it, with PermissiveToolListMemberMustBePublic the
+        /// employee needs that one.
+        /// </summary>
+        public List<WcfToolDisplay> FilterByIssuedToEmployeeAndDropOffCandidateAndPermission(int employeeId, int requesterId, Permissions permissions)
+        {
+            var profileDb = new ProfileDb(mDbConnection);
+            bool Requires(Permissions permission) => (permissions & permission) == permission;
+            bool Holds(int employee, int location, Permissions permission) => profileDb.GetEmployeeCombinedPermissions(employee, location)[(int)permission];
+            return FilterByIssuedToEmployeeAndDropOffCandidate(employeeId).Where(t =>
+                (!Requires(Permissions.PermissiveToolListRequester) || Holds(requesterId, t.Tool.HomeLocationID, Permissions.PermissiveToolListRequester))
+                && (!Requires(Permissions.PermissiveToolListMemberMustBePublic) || Holds(employeeId, t.Tool.HomeLocationID, Permissions.PermissiveToolListMemberMustBePublic)))
+                .ToList();
+        }
 
         /// <summary>
         /// The tools in a tracking bag.

@@ -45,7 +45,7 @@ namespace ToolControlService.Constants
                     outputMessage.AppendLine(profile.LogInfo());
 
                     // make the update
-                    new ProfileServiceUpdater(wcfAdminProfile: profile, wcfDevice: null).ManageUpdate(loginfo: loginfo, eventAggregator: null);
+                    new ProfileServiceUpdater(update: profile, idUpdateCallback: null).ManageUpdate(logInfo: loginfo, eventAggregator: null);
                 }
 
                 outputMessage.AppendLine("Validating granting profiles for protected profiles in db");
@@ -61,7 +61,7 @@ namespace ToolControlService.Constants
                     outputMessage.AppendLine(update.LogInfo());
 
                     // make the update
-                    new ProfilesGrantingServiceUpdater(profilesGrantingUpdate: update).ManageUpdate(loginfo: loginfo, eventAggregator: null);
+                    new ProfilesGrantingServiceUpdater(update: update).ManageUpdate(logInfo: loginfo, eventAggregator: null);
                 }
 
                 outputMessage.AppendLine("Finished validating protected profiles and granting");

@@ -10,6 +10,8 @@ using ToolControlDatabase.Getters;
 using ToolControlDatabase.TableFillers;
 using ToolControlDatabase.Update;
 using ToolControlDatabase.UpdateManagers;
+using ToolControlService.CallbackUpdates;
+using ToolControlService.UpdateManagers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -109,12 +111,17 @@ namespace BackEnd.Tests.People
                     Groups = new List<int> { group.Group.Id },
                     LocationProfiles = new List<WcfProfileRelation> { new WcfProfileRelation { TargetID = 1, ProfileID = profileId } },
                 };
-                var updater = new EmployeeUpdater(update, true);
-                var logs = Apply(updater, logInfo);
+                var updater = new EmployeeServiceUpdater(update);
+                Assert.Empty(updater.Validate(logInfo));
+                updater.ManageUpdate(logInfo);
                 int id = update.Employee.Id;
                 Assert.True(id > 0);
                 Assert.Null(update.EmployeeAccess.PwHash);
                 Assert.Equal("(Empty)", updater.GetPreviousInfo());
+                Assert.Contains(updater.Callbacks, c => c is EmployeeUpdateCallback);
+                Assert.Contains(updater.Callbacks, c => c is EventLogsUpdateCallback);
+                var logs = DbRows.Query<WcfEventLog>(connection, "SELECT EventTime, ActionID AS Action, DataType, DataIDWas, DataIDIs, Data, EmployeeID,"
+                    + " AffectedEmployeeID, GroupID, LocationDestID FROM EventLog");
 
                 var added = logs.Single(l => l.DataType == EventLogDataTypes.Employee);
                 Assert.Equal((ChangeActions.Added, (int?)null, (int?)id, (int?)id, (int?)5, logInfo.LogTime),
@@ -242,7 +249,8 @@ namespace BackEnd.Tests.People
                 var administrator = new WcfProfileGetter(connection).FilterByActive().Single(p => p.Name == ProfilesTableFiller.AdministratorName);
                 var fixes = ProfilesTableFiller.GetUpdatesToProtectedProfilesGranting(new WcfProfileGetter(connection).FilterByActive(), new ProfilesGrantingDb(connection), new StringBuilder()).ToList();
                 Assert.Equal(administrator.Id, fixes.Single().ProfileId);
-                Apply(new ProfilesGrantingUpdater(fixes.Single(), false), logInfo);
+                ToolControlService.Constants.ProfileDefaultChecker.VerifyAndFixDefaultProfiles(connection);
+                Assert.Contains(administrator.Id, new ProfilesGrantingDb(connection).GetProfilesGrantingForId(administrator.Id).Select(g => g.TargetProfileId));
                 Assert.Empty(ProfilesTableFiller.GetUpdatesToProtectedProfilesGranting(new WcfProfileGetter(connection).FilterByActive(), new ProfilesGrantingDb(connection), new StringBuilder()));
 
                 Assert.NotEmpty(new ProfileUpdater(new WcfProfile { Id = administrator.Id, Name = "Renamed" }, true).Validate(logInfo));

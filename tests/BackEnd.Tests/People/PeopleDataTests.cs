@@ -260,5 +260,31 @@ namespace BackEnd.Tests.People
                 Assert.Empty(new ProfilesGrantingDb(connection).GetProfilesGrantingForId(profile.Id));
             }
         }
+
+        /// <summary>
+        /// The legacy web service's own SQL reads the employees, access, badges and parameters the
+        /// way this layer stores them.
+        /// </summary>
+        [Fact]
+        public void LegacyWebServiceSqlReadsTheStoredEmployeesAndParameters()
+        {
+            using (var connection = NewDatabase("PeopleLegacySql"))
+            {
+                var update = new WcfEmployeeUpdate
+                {
+                    Employee = new WcfEmployee { Id = -1, CustomerId = "E-5", LastName = "Stone", Badge = "B-5", HomeLocationId = 1,
+                        TemporaryBadge = new WcfTemporaryBadge { Badge = "T-5", EndTime = DateTime.UtcNow.AddDays(1) } },
+                    EmployeeAccess = new WcfEmployeeAccess { ForcePwChange = true },
+                };
+                Apply(new EmployeeUpdater(update, true), new LogInfo(connection, -1, DateTime.UtcNow));
+                var webServiceDb = new ToolControlService.LegacyWebService.WebServiceDb(connection);
+                Assert.NotNull(webServiceDb.GetEmployeeByEmployeeNumber("WebService"));
+                var employee = webServiceDb.GetEmployeeByEmployeeId(update.Employee.Id);
+                Assert.Equal(("E-5", "B-5", true), (employee.EmployeeNumber, employee.BadgeNumber, employee.ForcePasswordChange));
+                webServiceDb.GetMaintenaceTypes(out int calibration, out int inspection);
+                Assert.Equal(new[] { 1, 2 }, new[] { calibration, inspection }.OrderBy(i => i));
+                Assert.Equal(new ServiceParametersDb(connection).GetUserDefinedFieldTitles().OrderBy(t => t), webServiceDb.GetUserDefinedFieldTitles().OrderBy(t => t));
+            }
+        }
     }
 }

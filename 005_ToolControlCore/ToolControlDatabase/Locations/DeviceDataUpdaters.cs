@@ -237,12 +237,17 @@ namespace ToolControlDatabase.UpdateManagers
             DbRows.Execute(connection, "UPDATE Devices SET LastConnect = @time WHERE SerialNumber = @serial", "@time", logInfo.LogTime, "@serial", mUpdate.SerialNumber);
             if (Previous?.ToolId == null)
                 return;
-            const string offline = "ToolID = @tool AND StatusID = @status";
-            DbRows.Execute(connection, "DELETE FROM ToolStatus WHERE " + offline, "@tool", Previous.ToolId, "@status", (int)WcfEventLog.EventType.RetrievedAtEdge);
+            var status = new WcfToolStatus
+            {
+                ToolID = Previous.ToolId.Value,
+                StatusID = (int)WcfEventLog.EventType.RetrievedAtEdge,
+                EmployeeID = logInfo.EmployeeId,
+                DateApplied = logInfo.LogTime,
+            };
+            var statusDb = new ToolStatusDb(connection);
+            statusDb.Delete(status);
             if (!mIsOnline)
-                DbRows.Execute(connection, "INSERT INTO ToolStatus (ToolID, StatusID, EmployeeID, DateApplied) VALUES (@tool, @status, @employee, @time)",
-                    "@tool", Previous.ToolId, "@status", (int)WcfEventLog.EventType.RetrievedAtEdge,
-                    "@employee", logInfo.EmployeeId > 0 ? logInfo.EmployeeId : (int?)null, "@time", logInfo.LogTime);
+                statusDb.Add(status);
         }
     }
 

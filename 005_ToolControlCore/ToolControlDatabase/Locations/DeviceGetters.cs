@@ -10,7 +10,7 @@ namespace ToolControlDatabase.Getters
     /// Devices. A device is keyed by its serial number and also identified by its inventory
     /// location (the int primary key here, as the REST API names devices).
     /// </summary>
-    public class WcfDeviceGetter : AbstractGetter<WcfDevice>
+    public class WcfDeviceGetter : AbstractPagedGetter<WcfDevice>
     {
         public WcfDeviceGetter(DbConnection dbConnection) : base(dbConnection)
         {
@@ -21,7 +21,7 @@ namespace ToolControlDatabase.Getters
 
         protected override string PrimaryKeyColumn => "d.InventoryLocationID";
 
-        protected override string OrderBy => "d.SerialNumber";
+        protected override string DefaultOrderBy => "d.SerialNumber";
 
         public WcfDevice GetByPrimaryKey(string serialNumber) => Filter("d.SerialNumber = @serialNumber", "@serialNumber", serialNumber).FirstOrDefault();
 
@@ -40,7 +40,7 @@ namespace ToolControlDatabase.Getters
         /// One page of the devices at the location or below it.
         /// </summary>
         public List<WcfDevice> FilterBy(int offset, int limit, out int count, int locationId) =>
-            Filter("d.InventoryLocationID IN (SELECT Descendant FROM LocationsClosure WHERE Ancestor = @id)", "@id", locationId).Page(offset, limit, out count);
+            Page(offset, limit, out count, "d.InventoryLocationID IN (SELECT Descendant FROM LocationsClosure WHERE Ancestor = @id)", "@id", locationId);
     }
 
     public class WcfPocketGetter : AbstractGetter<WcfPocket>
@@ -59,7 +59,7 @@ namespace ToolControlDatabase.Getters
             Filter("DeviceLocationID = @id AND Drawer = @drawer", "@id", deviceLocationId, "@drawer", drawer);
     }
 
-    public class WcfRoiGetter : AbstractGetter<WcfRoi>
+    public class WcfRoiGetter : AbstractPagedGetter<WcfRoi>
     {
         public WcfRoiGetter(DbConnection dbConnection) : base(dbConnection)
         {
@@ -67,9 +67,7 @@ namespace ToolControlDatabase.Getters
 
         protected override string SelectSql => "SELECT ID, X, Y, Width, Height FROM Rois";
 
-        protected override string OrderBy => "ID";
-
-        public List<WcfRoi> GetAll(int offset, int limit, out int count) => GetAll().Page(offset, limit, out count);
+        protected override string DefaultOrderBy => "ID";
 
         /// <summary>
         /// The regions of the pockets of a device.

@@ -13,7 +13,7 @@ namespace ToolControlDatabase.Getters
     /// Locations with their contact. The (connection, deactivated, locationType) form restricts
     /// every read to locations with that deactivated flag and type; null leaves either open.
     /// </summary>
-    public class WcfLocationGetter : AbstractGetter<WcfLocation>
+    public class WcfLocationGetter : AbstractPagedGetter<WcfLocation>
     {
         private readonly bool? mDeactivated;
         private readonly LocationTypes? mLocationType;
@@ -32,7 +32,7 @@ namespace ToolControlDatabase.Getters
             "SELECT l.ID, l.LocationType, l.Name, l.CustomerID, l.Tag, l.Notes, l.Deactivated, l.TemplateID, c.EmployeeID AS ContactId " +
             "FROM Locations l LEFT JOIN LocationsContacts c ON c.LocationID = l.ID";
 
-        protected override string OrderBy => "l.ID";
+        protected override string DefaultOrderBy => "l.ID";
 
         protected override WcfLocation Read(DbDataReader r) => ReadLocation(r);
 
@@ -82,13 +82,10 @@ namespace ToolControlDatabase.Getters
             Where("l.ID NOT IN (SELECT Descendant FROM LocationsClosure WHERE Ancestor = @id AND Depth > 0)" +
                   (includeDeactivated ? "" : " AND l.Deactivated = @no"), "@id", locationId, "@no", false);
 
-        /// <summary>
-        /// The location and everything below it.
-        /// </summary>
-        public List<WcfLocation> FilterBySubtreeOfLocationId(int locationId) =>
-            Where("l.ID IN (SELECT Descendant FROM LocationsClosure WHERE Ancestor = @id)", "@id", locationId);
-
         internal List<WcfLocation> Where(string condition, params object[] parameters) => Filter(Restrict(condition), Parameters(parameters));
+
+        internal List<WcfLocation> PageWhere(int offset, int limit, out int count, string condition, params object[] parameters) =>
+            Page(offset, limit, out count, Restrict(condition), Parameters(parameters));
 
         private string Restrict(string condition)
         {
@@ -156,9 +153,9 @@ namespace ToolControlDatabase.Getters
             if (templateId.HasValue) conditions.Add("l.TemplateID = @templateId");
             if (locationType.HasValue) conditions.Add("l.LocationType = @locationType");
             if (locationId.HasValue) conditions.Add("l.ID IN (SELECT Descendant FROM LocationsClosure WHERE Ancestor = @locationId)");
-            var locations = new WcfLocationGetter(mDbConnection).Where(conditions.Count == 0 ? null : string.Join(" AND ", conditions),
-                "@deactivated", deactivated, "@customerId", customerId, "@templateId", templateId, "@locationType", locationType, "@locationId", locationId);
-            return locations.Page(offset, limit, out count).Select(WithRelationships).ToList();
+            return new WcfLocationGetter(mDbConnection).PageWhere(offset, limit, out count, conditions.Count == 0 ? null : string.Join(" AND ", conditions),
+                    "@deactivated", deactivated, "@customerId", customerId, "@templateId", templateId, "@locationType", locationType, "@locationId", locationId)
+                .Select(WithRelationships).ToList();
         }
 
         private LocationWithRelationshipInfo WithRelationships(WcfLocation location)
@@ -173,7 +170,7 @@ namespace ToolControlDatabase.Getters
         }
     }
 
-    public class WcfLocationGenericGetter : AbstractGetter<WcfLocationGeneric>
+    public class WcfLocationGenericGetter : AbstractPagedGetter<WcfLocationGeneric>
     {
         public WcfLocationGenericGetter(DbConnection dbConnection) : base(dbConnection)
         {
@@ -181,15 +178,13 @@ namespace ToolControlDatabase.Getters
 
         protected override string SelectSql => "SELECT ID, Name, Types, Deactivated FROM LocationsGeneric";
 
-        protected override string OrderBy => "ID";
+        protected override string DefaultOrderBy => "ID";
 
         protected override WcfLocationGeneric Read(DbDataReader r) =>
             new WcfLocationGeneric(Convert.ToInt32(r["ID"]), r["Name"] as string, (LocationGenericTypes)Convert.ToInt32(r["Types"]))
             {
                 Deactivated = Convert.ToBoolean(r["Deactivated"])
             };
-
-        public List<WcfLocationGeneric> GetAll(int offset, int limit, out int count) => GetAll().Page(offset, limit, out count);
     }
 
     public class WcfLocationTemplateItemGetter : AbstractGetter<LocationTemplateItem>
@@ -268,14 +263,5 @@ namespace ToolControlDatabase.Getters
         public WcfConfig GetAppliedConfigForLocationId(int locationId) =>
             DbRows.Query(mDbConnection, "SELECT TOP 1 cfg.* FROM LocationsClosure lc INNER JOIN Configs cfg ON cfg.LocationID = lc.Ancestor " +
                                         "WHERE lc.Descendant = @id ORDER BY lc.Depth", Read, "@id", locationId).FirstOrDefault();
-    }
-
-    internal static class Paging
-    {
-        public static List<T> Page<T>(this List<T> items, int offset, int limit, out int count)
-        {
-            count = items.Count;
-            return items.Skip(Math.Max(offset, 0)).Take(Math.Max(limit, 0)).ToList();
-        }
     }
 }

@@ -7,6 +7,7 @@ using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlDatabase.UpdateManagers;
+using ToolControlService.UpdateManagers;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
@@ -33,10 +34,16 @@ namespace BackEnd.Tests.Locations
             updater.ManageUpdate(logInfo);
         }
 
+        /// <summary>
+        /// Through the service's own updater, with its event logs and pending updates.
+        /// </summary>
         public static WcfLocationUpdate Save(DbConnection connection, LocationTypes type, string name, int? parentId)
         {
             var update = new WcfLocationUpdate { Location = new WcfLocation(type) { Name = name }, ParentId = parentId };
-            Run(connection, new LocationUpdater(update, true, null));
+            var updater = new LocationServiceUpdater(update, null);
+            var logInfo = new LogInfo(connection, 1, DateTime.UtcNow);
+            Assert.Empty(updater.Validate(logInfo));
+            updater.ManageUpdate(logInfo);
             return update;
         }
     }
@@ -57,6 +64,7 @@ namespace BackEnd.Tests.Locations
                 Assert.Equal(new[] { bay }, getter.FilterByAncestorLocationIdOrderedByDescDepth(hangar, false).Select(l => l.Id));
                 Assert.Equal(hangar, getter.GetByChildLocationId(bay).Id);
                 Assert.Equal(1, new WcfConfigGetter(c).GetAppliedConfigForLocationId(bay).LocationId);
+                Assert.Equal((int)EventLogDataTypes.Location, Convert.ToInt32(DbRows.Scalar(c, "SELECT DataType FROM EventLog WHERE LocationSourceID = @bay AND DataIDIs = @bay", "@bay", bay)));
 
                 var office = LocationDatabase.Save(c, LocationTypes.Department, "Office", 1).Location.Id;
                 var move = new WcfLocationUpdateGetter(c).GetByPrimaryKey(hangar);

@@ -1,5 +1,4 @@
 using System;
-using System.Data.Common;
 using System.Linq;
 using ToolControlDatabase;
 using ToolControlDatabase.ChangeLogging;
@@ -20,11 +19,6 @@ namespace BackEnd.Tests.Events
             {
                 // Location 1 is the root, 5 a device below it; employee 7 has e-mail and a phone,
                 // employee 8 only e-mail and is in group 2, employee 9 is deactivated.
-                EnsureTable(c, "LocationsClosure", "Ancestor INT NOT NULL, Descendant INT NOT NULL, Depth INT NOT NULL");
-                EnsureTable(c, "Employees", "ID INT IDENTITY(1,1) PRIMARY KEY, FirstName NVARCHAR(50) NULL, Email NVARCHAR(256) NULL, CellPhone NVARCHAR(50) NULL, " +
-                                            "Carrier INT NULL, Deactivated BIT NOT NULL, HomeLocationID INT NOT NULL");
-                EnsureTable(c, "Groups", "ID INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(100) NOT NULL, Deactivated BIT NOT NULL, HomeLocationID INT NOT NULL");
-                EnsureTable(c, "EmployeesGroups", "EmployeeID INT NOT NULL, GroupID INT NOT NULL");
                 DbRows.Execute(c, "DELETE FROM LocationsClosure");
                 DbRows.Execute(c, "INSERT INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (1, 1, 0), (1, 5, 1), (5, 5, 0)");
                 DbRows.Execute(c, "SET IDENTITY_INSERT Employees ON; INSERT INTO Employees (ID, FirstName, Email, CellPhone, Carrier, Deactivated, HomeLocationID) VALUES " +
@@ -54,18 +48,6 @@ namespace BackEnd.Tests.Events
 
                 Assert.Equal(2, db.GetRecipientsForEvent(ToolStatuses.Missing, 1).Count);
                 Assert.Empty(db.GetRecipientsForEvent(ToolStatuses.Failed, 5));
-            }
-        }
-
-        /// <summary>
-        /// The people and location tables come from their areas' schema; made here where this
-        /// build lacks them.
-        /// </summary>
-        private static void EnsureTable(DbConnection c, string name, string columns)
-        {
-            if (DbRows.Values<string>(c, "SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @name", "@name", name).Count == 0)
-            {
-                DbRows.Execute(c, $"CREATE TABLE {name} ({columns})");
             }
         }
     }

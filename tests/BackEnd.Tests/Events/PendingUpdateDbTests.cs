@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ToolControlDatabase;
+using ToolControlDatabase.ChangeLogging;
+using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
+using ToolControlService.UpdateManagers;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using Xunit;
@@ -56,6 +60,33 @@ namespace BackEnd.Tests.Events
                 Assert.Equal((1001, 3, 2), (status.ToolId, status.UpdateId, status.SecondaryId));
                 Assert.Single(db.GetByTypeForLocationWithLimit(PendingUpdateTypes.StatusClear, 30, 10));
                 Assert.Throws<ArgumentException>(() => db.Add(new List<WcfPendingUpdate>(), "Employees; DROP TABLE X"));
+            }
+        }
+
+        [Fact]
+        public void ASavedShiftIsQueuedForEveryActiveDevice()
+        {
+            using (var c = EventsDatabase.Create("EventsPendingShift"))
+            {
+                DbRows.Execute(c, "SET IDENTITY_INSERT Locations ON; INSERT INTO Locations (ID, LocationType, Name, Deactivated) VALUES " +
+                                  "(40, @type, 'Crib A', 0), (41, @type, 'Crib B', 0), (42, @type, 'Old crib', 1); SET IDENTITY_INSERT Locations OFF",
+                                  "@type", LocationTypes.ToolCrib);
+                DbRows.Execute(c, "INSERT INTO Devices (SerialNumber, InventoryLocationID) VALUES ('A1', 40), ('B1', 41), ('C1', 42)");
+
+                var shift = new WcfShift { Name = "Night" };
+                var log = new LogInfo(c, 1, new DateTime(2024, 5, 1, 22, 0, 0));
+                new ShiftServiceUpdater(shift).ManageUpdate(log);
+                shift.Name = "Late";
+                new ShiftServiceUpdater(shift).ManageUpdate(new LogInfo(c, 1, log.LogTime.AddHours(1)));
+
+                Assert.Equal("Late", new WcfShiftGetter(c).GetByPrimaryKey(shift.Id).Name);
+                var db = new PendingUpdateDb(c);
+                foreach (var location in new[] { 40, 41 })
+                {
+                    var queued = db.GetByTypeForLocationWithLimit(PendingUpdateTypes.Shift, location, 10).Single();
+                    Assert.Equal((shift.Id, log.LogTime.AddHours(1)), (queued.UpdateId, queued.TimeUpdated));
+                }
+                Assert.Null(db.GetTopPriorityByLocationId(42));
             }
         }
     }

@@ -21,6 +21,7 @@ namespace ToolControlDatabase.UpdateManagers
     public class LocationUpdater : AbstractDbUpdater<WcfLocationUpdate>
     {
         private readonly IUserDefinedFieldCacheProvider mUdfCache;
+        private ToolUpdater mToolUpdater;
 
         public LocationUpdater(WcfLocationUpdate update, bool checkDatabase, IUserDefinedFieldCacheProvider udfCache) : base(update, checkDatabase)
         {
@@ -95,11 +96,18 @@ namespace ToolControlDatabase.UpdateManagers
 
         private void DeactivateDeviceTools(LogInfo logInfo, int deviceLocationId)
         {
-            DbRows.Execute(logInfo.DbConnection, "UPDATE Tools SET Deactivated = @yes WHERE ID IN (SELECT ToolID FROM Devices WHERE InventoryLocationID = @id)",
-                "@yes", true, "@id", deviceLocationId);
-            if (mUpdate.DeactivateToolsOfDeactivatedDevice)
-                DbRows.Execute(logInfo.DbConnection, "UPDATE Tools SET Deactivated = @yes WHERE DeviceLocationID = @id", "@yes", true, "@id", deviceLocationId);
+            var toolGetter = new WcfToolGetter(logInfo.DbConnection);
+            var tools = mUpdate.DeactivateToolsOfDeactivatedDevice ? toolGetter.FilterByDeviceLocationId(deviceLocationId, false) : new List<WcfTool>();
+            var ownToolId = new WcfDeviceGetter(logInfo.DbConnection).GetByInventoryLocationId(deviceLocationId)?.ToolId;
+            var ownTool = ownToolId.HasValue && tools.All(t => t.ID != ownToolId) ? toolGetter.GetByPrimaryKey(ownToolId.Value) : null;
+            if (ownTool != null && !ownTool.Deactivated)
+                tools.Add(ownTool);
+            mToolUpdater = new ToolUpdater(tools.Select(t => new ToolUpdater.UpdateAndPrevious(
+                new WcfToolUpdate { ToolID = t.ID, Tool = new WcfTool(t) { Deactivated = true } }, t)).ToList(), mUdfCache, false);
+            mToolUpdater.ManageUpdate(logInfo);
         }
+
+        protected override IEnumerable<WcfEventLog> FurtherChangeLogs(LogInfo logInfo) => mToolUpdater?.LogChanges(logInfo) ?? Enumerable.Empty<WcfEventLog>();
 
         /// <summary>
         /// The location's events name it as their source, under its administrative location.
@@ -108,11 +116,11 @@ namespace ToolControlDatabase.UpdateManagers
         {
             var logs = base.LogChanges(logInfo);
             var parent = new LocationTreeDb(logInfo.DbConnection).GetParentLocationLoggingForLocationId(Id);
-            logs.ForEach(l =>
+            foreach (var log in logs.Where(l => l.DataType == DataType))
             {
-                l.LocationSourceID = Id;
-                l.ParentSourceID = parent;
-            });
+                log.LocationSourceID = Id;
+                log.ParentSourceID = parent;
+            }
             return logs;
         }
     }

@@ -49,36 +49,3 @@ namespace ToolControlDatabase.DataObjects
         public string Name { get; set; }
     }
 }
-
-namespace ToolControlDatabase
-{
-    using System.Data.Common;
-    using System.Linq;
-
-    /// <summary>
-    /// DbRows.Insert and Update for rows whose number or date columns may be null. SqlClient sends
-    /// a null without a type as text, which the server may refuse for such a column: inserts leave
-    /// those columns out (they default to NULL) and updates set them to NULL in the statement.
-    /// </summary>
-    internal static class NullSafeRows
-    {
-        public static int Insert(DbConnection connection, string table, object row, string identityColumn, params string[] skipColumns) =>
-            DbRows.Insert(connection, table, row, identityColumn, skipColumns.Concat(NullColumns(row)).ToArray());
-
-        public static void InsertAll(DbConnection connection, string table, object row) => DbRows.InsertAll(connection, table, row, NullColumns(row));
-
-        public static void Update(DbConnection connection, string table, object row, string keyColumn, params string[] skipColumns)
-        {
-            var nulls = NullColumns(row).Except(skipColumns, StringComparer.OrdinalIgnoreCase).ToArray();
-            DbRows.Update(connection, table, row, keyColumn, skipColumns.Concat(nulls).ToArray());
-            if (nulls.Length > 0)
-            {
-                var key = DbRows.Columns(row.GetType()).First(p => p.Name.Equals(keyColumn, StringComparison.OrdinalIgnoreCase)).GetValue(row);
-                DbRows.Execute(connection, $"UPDATE {table} SET {string.Join(", ", nulls.Select(n => n + " = NULL"))} WHERE {keyColumn} = @key", "@key", key);
-            }
-        }
-
-        private static string[] NullColumns(object row) =>
-            DbRows.Columns(row.GetType()).Where(p => p.PropertyType != typeof(string) && p.GetValue(row) == null).Select(p => p.Name).ToArray();
-    }
-}

@@ -80,14 +80,14 @@ namespace ToolControlDatabase.UpdateManagers
                 new LocationTreeDb(connection).AddLocation(location.Id, mUpdate.ParentLocationId);
                 device.InventoryLocationId = location.Id;
                 device.ToolId = AddTool(logInfo, type, location.Id);
-                NullSafeRows.InsertAll(connection, "Devices", device);
+                DbRows.InsertAll(connection, "Devices", device);
             }
             else
             {
                 var stored = Previous.Device;
                 device.InventoryLocationId = device.InventoryLocationId > 0 ? device.InventoryLocationId : stored.InventoryLocationId;
                 device.ToolId = device.ToolId ?? stored.ToolId;
-                NullSafeRows.Update(connection, "Devices", device, nameof(WcfDevice.SerialNumber));
+                DbRows.Update(connection, "Devices", device, nameof(WcfDevice.SerialNumber));
                 if (mUpdate.ParentLocationId.HasValue && mUpdate.ParentLocationId != Previous.ParentLocationId)
                     new LocationTreeDb(connection).MoveLocation(device.InventoryLocationId, mUpdate.ParentLocationId.Value);
                 if (mUpdate.MasterTool != null)

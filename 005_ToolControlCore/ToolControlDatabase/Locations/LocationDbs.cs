@@ -21,9 +21,9 @@ namespace ToolControlDatabase.Update
             mDbConnection = dbConnection;
         }
 
-        public int Add(WcfLocation location) => NullSafeRows.Insert(mDbConnection, "Locations", location, "ID", nameof(WcfLocation.ContactId));
+        public int Add(WcfLocation location) => DbRows.Insert(mDbConnection, "Locations", location, "ID", nameof(WcfLocation.ContactId));
 
-        public void Update(WcfLocation location) => NullSafeRows.Update(mDbConnection, "Locations", location, "ID", nameof(WcfLocation.ContactId));
+        public void Update(WcfLocation location) => DbRows.Update(mDbConnection, "Locations", location, "ID", nameof(WcfLocation.ContactId));
     }
 
     /// <summary>

@@ -144,6 +144,10 @@ namespace BackEnd.Tests.Tools
         {
             using (var db = new ToolDatabase("DlToolsStatus"))
             {
+                var missing = new WcfStatusTypeGetter(db.Connection).GetByPrimaryKey((int)ToolStatuses.Missing);
+                Assert.Equal(("Missing", "MS"), (missing.NameText.en, missing.AbbrevText.en));
+                var locked = new WcfStatusTypeGetter(db.Connection).GetByPrimaryKey((int)ToolStatuses.LockedInPocket);
+                Assert.NotEmpty(new StatusTypeUpdater(locked, true).Validate(db.LogInfo));
                 int tool = db.SaveTool(db.PartMaster, null);
                 db.SetStatus(tool, ToolStatuses.Missing, false);
                 db.SetStatus(tool, ToolStatuses.Missing, false);

@@ -15,9 +15,14 @@ namespace ToolControlDatabase.Update
     {
         private const int DELETE_BATCH_SIZE = 5000;
 
-        private const string SELECT_SQL = "SELECT ID, EventTime, ActionID AS Action, DataType, DataIDWas, DataIDIs, Data, EmployeeID, AffectedEmployeeID, GroupID, ToolID, " +
-                                          "DeviceID, Drawer, RoiID, LocationSourceID, LocationDestID, LocationGenericID, ParentSourceID, ParentDestID, ParentAffEmpID, " +
-                                          "ParentGroupID, Quantity, WorkOrder FROM EventLog";
+        /// <summary>
+        /// The columns of an event, named as WcfEventLog's properties.
+        /// </summary>
+        internal const string COLUMNS = "ID, EventTime, ActionID AS Action, DataType, DataIDWas, DataIDIs, Data, EmployeeID, AffectedEmployeeID, GroupID, ToolID, " +
+                                        "DeviceID, Drawer, RoiID, LocationSourceID, LocationDestID, LocationGenericID, ParentSourceID, ParentDestID, ParentAffEmpID, " +
+                                        "ParentGroupID, Quantity, WorkOrder";
+
+        private const string SELECT_SQL = "SELECT " + COLUMNS + " FROM EventLog";
 
         private readonly DbConnection mDbConnection;
 

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using ToolControlDatabase;
+using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -43,6 +46,34 @@ namespace BackEnd.Tests.Events
                 Assert.Equal(1, db.DeleteByMaxDate(new DateTime(2024, 1, 1), n => reported = n));
                 Assert.Equal(1, reported);
                 Assert.Equal(2, db.GetDisplayByEventStreamRequest(null).Count);
+            }
+        }
+
+        [Fact]
+        public void EventsArePagedByActionAndLocationSubtree()
+        {
+            using (var c = EventsDatabase.Create("EventsEventLogPaged"))
+            {
+                DbRows.Execute(c, "INSERT INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (1, 5, 1), (5, 5, 0), (1, 6, 1), (6, 6, 0)");
+                var db = new EventLogDb(c);
+                var t0 = new DateTime(2024, 1, 1);
+                for (int i = 0; i < 6; i++)
+                {
+                    db.AddEventLog(new WcfEventLog { EventTime = t0.AddHours(i), Action = i % 2 == 0 ? LogActions.DisplayConnected : LogActions.DisplayDisconnected,
+                                                     LocationSourceID = i < 4 ? 5 : 6 });
+                }
+                db.AddEventLog(new WcfEventLog { EventTime = t0, Action = LogActions.ShutDown });
+
+                var getter = new WcfEventLogGetter_LoggingToolId(c);
+                var page = getter.FilterBy(1, 2, out int count, new List<int> { (int)LogActions.DisplayConnected }, locationId: 1);
+                Assert.Equal(3, count);
+                Assert.Equal(new[] { t0.AddHours(2), t0.AddHours(4) }, page.Select(e => e.EventTime));
+
+                getter.FilterBy(0, 50, out count, null, locationId: 5);
+                Assert.Equal(4, count);
+                Assert.Equal(7, getter.FilterBy(0, 50, out count, null, locationId: 1).Count);
+                var late = getter.FilterBy(0, 50, out count, null, startDate: t0.AddHours(3), endDate: t0.AddHours(4), locationId: 6);
+                Assert.Equal(t0.AddHours(4), late.Single().EventTime);
             }
         }
     }

@@ -4,6 +4,8 @@ using System.Linq;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
+using ToolControlService.CallbackUpdates;
+using ToolControlService.UpdateManagers;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using ToolControlSystem.Wcf.DbStreaming;
@@ -24,9 +26,9 @@ namespace BackEnd.Tests.Events
                 var recent = new WcfEventLog { EventTime = new DateTime(2024, 6, 1, 9, 30, 0), Action = LogActions.DisplayConnected, DataType = EventLogDataTypes.Tool,
                                                EmployeeId = 4, LocationDestID = 11 };
                 var elsewhere = new WcfEventLog { EventTime = new DateTime(2024, 6, 2), Action = LogActions.ShutDown, DataType = EventLogDataTypes.None, LocationSourceID = 12 };
-                db.AddEventLog(old);
-                db.AddEventLog(recent);
-                db.AddEventLog(elsewhere);
+                var manager = new DeviceEventLogManager(new List<WcfEventLog> { old, recent, elsewhere });
+                manager.ManageUpdate(c);
+                Assert.IsType<EventLogsUpdateCallback>(manager.Callbacks.Single());
                 Assert.True(old.ID > 0 && recent.ID > old.ID);
 
                 var atLocation = db.GetDisplayByEventStreamRequest(new WcfEventLogStreamFilter { LocationId = 11 });

@@ -10,6 +10,8 @@ using ToolControlDatabase.Getters;
 using ToolControlDatabase.TableFillers;
 using ToolControlDatabase.Update;
 using ToolControlDatabase.UpdateManagers;
+using ToolControlService.CallbackUpdates;
+using ToolControlService.UpdateManagers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -109,12 +111,17 @@ namespace BackEnd.Tests.People
                     Groups = new List<int> { group.Group.Id },
                     LocationProfiles = new List<WcfProfileRelation> { new WcfProfileRelation { TargetID = 1, ProfileID = profileId } },
                 };
-                var updater = new EmployeeUpdater(update, true);
-                var logs = Apply(updater, logInfo);
+                var updater = new EmployeeServiceUpdater(update);
+                Assert.Empty(updater.Validate(logInfo));
+                updater.ManageUpdate(logInfo);
                 int id = update.Employee.Id;
                 Assert.True(id > 0);
                 Assert.Null(update.EmployeeAccess.PwHash);
                 Assert.Equal("(Empty)", updater.GetPreviousInfo());
+                Assert.Contains(updater.Callbacks, c => c is EmployeeUpdateCallback);
+                Assert.Contains(updater.Callbacks, c => c is EventLogsUpdateCallback);
+                var logs = DbRows.Query<WcfEventLog>(connection, "SELECT EventTime, ActionID AS Action, DataType, DataIDWas, DataIDIs, Data, EmployeeID,"
+                    + " AffectedEmployeeID, GroupID, LocationDestID FROM EventLog");
 
                 var added = logs.Single(l => l.DataType == EventLogDataTypes.Employee);
                 Assert.Equal((ChangeActions.Added, (int?)null, (int?)id, (int?)id, (int?)5, logInfo.LogTime),
@@ -242,7 +249,8 @@ namespace BackEnd.Tests.People
                 var administrator = new WcfProfileGetter(connection).FilterByActive().Single(p => p.Name == ProfilesTableFiller.AdministratorName);
                 var fixes = ProfilesTableFiller.GetUpdatesToProtectedProfilesGranting(new WcfProfileGetter(connection).FilterByActive(), new ProfilesGrantingDb(connection), new StringBuilder()).ToList();
                 Assert.Equal(administrator.Id, fixes.Single().ProfileId);
-                Apply(new ProfilesGrantingUpdater(fixes.Single(), false), logInfo);
+                ToolControlService.Constants.ProfileDefaultChecker.VerifyAndFixDefaultProfiles(connection);
+                Assert.Contains(administrator.Id, new ProfilesGrantingDb(connection).GetProfilesGrantingForId(administrator.Id).Select(g => g.TargetProfileId));
                 Assert.Empty(ProfilesTableFiller.GetUpdatesToProtectedProfilesGranting(new WcfProfileGetter(connection).FilterByActive(), new ProfilesGrantingDb(connection), new StringBuilder()));
 
                 Assert.NotEmpty(new ProfileUpdater(new WcfProfile { Id = administrator.Id, Name = "Renamed" }, true).Validate(logInfo));
@@ -250,6 +258,32 @@ namespace BackEnd.Tests.People
                 Assert.Equal((ChangeActions.Deleted, (int?)profile.Id, (int?)null), (deleted.Action, deleted.DataIDWas, deleted.DataIDIs));
                 Assert.True(new WcfProfileGetter(connection).GetByPrimaryKey(profile.Id).Delete);
                 Assert.Empty(new ProfilesGrantingDb(connection).GetProfilesGrantingForId(profile.Id));
+            }
+        }
+
+        /// <summary>
+        /// The legacy web service's own SQL reads the employees, access, badges and parameters the
+        /// way this layer stores them.
+        /// </summary>
+        [Fact]
+        public void LegacyWebServiceSqlReadsTheStoredEmployeesAndParameters()
+        {
+            using (var connection = NewDatabase("PeopleLegacySql"))
+            {
+                var update = new WcfEmployeeUpdate
+                {
+                    Employee = new WcfEmployee { Id = -1, CustomerId = "E-5", LastName = "Stone", Badge = "B-5", HomeLocationId = 1,
+                        TemporaryBadge = new WcfTemporaryBadge { Badge = "T-5", EndTime = DateTime.UtcNow.AddDays(1) } },
+                    EmployeeAccess = new WcfEmployeeAccess { ForcePwChange = true },
+                };
+                Apply(new EmployeeUpdater(update, true), new LogInfo(connection, -1, DateTime.UtcNow));
+                var webServiceDb = new ToolControlService.LegacyWebService.WebServiceDb(connection);
+                Assert.NotNull(webServiceDb.GetEmployeeByEmployeeNumber("WebService"));
+                var employee = webServiceDb.GetEmployeeByEmployeeId(update.Employee.Id);
+                Assert.Equal(("E-5", "B-5", true), (employee.EmployeeNumber, employee.BadgeNumber, employee.ForcePasswordChange));
+                webServiceDb.GetMaintenaceTypes(out int calibration, out int inspection);
+                Assert.Equal(new[] { 1, 2 }, new[] { calibration, inspection }.OrderBy(i => i));
+                Assert.Equal(new ServiceParametersDb(connection).GetUserDefinedFieldTitles().OrderBy(t => t), webServiceDb.GetUserDefinedFieldTitles().OrderBy(t => t));
             }
         }
     }

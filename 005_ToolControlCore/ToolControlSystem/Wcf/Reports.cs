@@ -7,13 +7,6 @@ using ToolControlSystem.Wcf.Reports;
 namespace ToolControlSystem.Wcf
 {
     /// <summary>
-    /// The kind of a report; the value is the report type id stored with reports and schedules.
-    /// </summary>
-    public enum ReportTypes
-    {
-    }
-
-    /// <summary>
     /// A customer-defined report: its kind and its XML definition.
     /// </summary>
     [Serializable]

@@ -1,4 +1,4 @@
-namespace ToolControlSystem.Enums
+namespace ToolControlSystem.Wcf
 {
     /// <summary>
     /// The standard reports; a customer-defined report names one of them as the data it selects

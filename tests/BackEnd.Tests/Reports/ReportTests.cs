@@ -41,7 +41,7 @@ namespace BackEnd.Tests.Reports
                     DbRows.Execute(c, "INSERT INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (@a, @d, @depth)", "@a", ancestor, "@d", descendant, "@depth", depth);
                 int Tool(int master, int home, bool deactivated, string tag)
                 {
-                    var id = Add("INSERT INTO Tools (MasterToolID, HomeLocationID, Deactivated, User01) VALUES (@m, @h, @d, N'u1')", "@m", master, "@h", home, "@d", deactivated);
+                    var id = Add("INSERT INTO Tools (MasterToolID, HomeLocationID, DeviceLocationID, Deactivated) VALUES (@m, @h, @h, @d)", "@m", master, "@h", home, "@d", deactivated);
                     DbRows.Execute(c, "INSERT INTO Tags (ToolID, Tag) VALUES (@t, @tag)", "@t", id, "@tag", tag);
                     return id;
                 }
@@ -65,7 +65,7 @@ namespace BackEnd.Tests.Reports
                 Employee("E-002", "Old", "Timer", true);
                 foreach (var tool in new[] { atB, atOther })
                 {
-                    DbRows.Execute(c, "INSERT INTO IssuedTools (ToolID, EmployeeID, IssuedTime, LocationID, WorkOrder) VALUES (@t, @e, @time, @l, N'WO-7')",
+                    DbRows.Execute(c, "INSERT INTO IssuedTools (ToolID, LoggingToolID, EmployeeID, IssuedTime, LocationID, WorkOrder) VALUES (@t, @t, @e, @time, @l, N'WO-7')",
                         "@t", tool, "@e", ada, "@time", new DateTime(2024, 3, 1, 12, 0, 0), "@l", tool == atB ? b : other);
                 }
                 DbRows.Execute(c, "INSERT INTO EventLog (EventTime, ActionID, DataType, ToolID, EmployeeID, LocationSourceID, Data) VALUES (@time, @a, 0, @t, @e, @s, N'checked')",

@@ -644,6 +644,7 @@ namespace ToolControlService
 				case FileTypes.None:
 				case FileTypes.DesktopPull:
 				case FileTypes.DesktopPush:
+				case FileTypes.EmployeeImage:
 				case FileTypes.ToolImageLow:
 				case FileTypes.ToolImageMed:
 				case FileTypes.ToolImageHigh:

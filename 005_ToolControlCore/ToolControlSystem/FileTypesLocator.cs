@@ -154,6 +154,11 @@ namespace ToolControlSystem
             {
                 folder = Path.Combine(ProgramDataFolder, "Logs", (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Name);
             }
+            else if (request is WcfAttachmentInfoTransferRequest attachmentRequest)
+            {
+                folder = GetAttachmentFolder(attachmentRequest);
+                FileName = attachmentRequest.FileName ?? AttachmentIndexFileName;
+            }
             else if (sFixedFiles.TryGetValue(type, out string[] fixedFile))
             {
                 folder = Path.Combine(ProgramDataFolder, fixedFile[0]);
@@ -178,14 +183,21 @@ namespace ToolControlSystem
         /// </summary>
         public FileTypesLocator(WcfAttachmentInfoTransferRequest request, string extension, bool constructingFileTransferrables)
         {
-            string folder = Path.Combine(GetRoot(FileTypes.kAttachmentZip, false), "Attachments", request.ObjectType.ToString(),
-                request.TypeIndex.ToString());
-            Directory = request.RecycleBin ? Path.Combine(folder, "RecycleBin") : folder;
-            FileName = (request.FileName ?? "AttachmentInfo.json") + extension;
+            Directory = GetAttachmentFolder(request);
+            FileName = (request.FileName ?? AttachmentIndexFileName) + extension;
             if (constructingFileTransferrables)
             {
                 CreateDirectoryIfDoesNotExist();
             }
+        }
+
+        private const string AttachmentIndexFileName = "AttachmentInfo.json";
+
+        private static string GetAttachmentFolder(WcfAttachmentInfoTransferRequest request)
+        {
+            string folder = Path.Combine(GetRoot(FileTypes.kAttachmentZip, false), "Attachments", request.ObjectType.ToString(),
+                request.TypeIndex.ToString());
+            return request.RecycleBin ? Path.Combine(folder, "RecycleBin") : folder;
         }
 
         public string Directory { get; }

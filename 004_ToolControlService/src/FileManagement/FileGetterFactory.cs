@@ -53,6 +53,7 @@ namespace ToolControlService.FileManagement
                 case FileTypes.kHelpDescriptionFile:
                 case FileTypes.kReportParameterFile:
                 case FileTypes.kEmployeeImage:
+                case FileTypes.EmployeeImage:
                     // FileShare.Read lets other readers open the file at the same time but blocks
                     // writers while it is open.
                     return File.Open(filePaths.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read);

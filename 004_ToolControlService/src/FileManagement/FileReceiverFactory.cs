@@ -7,20 +7,17 @@ using Common;
 using Newtonsoft.Json;
 using ToolControlOperations;
 using ToolControlOperations.FileTransfer;
-using ToolControlOperations.FileTransfer.AttachmentCustody;
 using ToolControlService.FileManagement.Attachments;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 
-using ToolControlDatabase.HelpDocs;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
-using ToolControlService.FileManagement.CustomFiles;
 
 namespace ToolControlService.FileManagement
 {
-    public static class FileReceiverFactory
+    public static partial class FileReceiverFactory
     {
         /// <summary>
         /// At most four image transfers run at once; each WaitOne must be paired with exactly one

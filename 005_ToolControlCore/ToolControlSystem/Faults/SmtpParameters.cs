@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.Serialization;
 
 namespace ToolControlSystem.Wcf
@@ -6,6 +7,7 @@ namespace ToolControlSystem.Wcf
     /// Settings of the mail server notifications are sent through; the password travels
     /// separately, encrypted. Mail is sent only when a host name is set.
     /// </summary>
+    [Serializable]
     [DataContract]
     public class SmtpParameters
     {

@@ -1,0 +1,37 @@
+namespace ToolControlSystem.Enums
+{
+    public static class DeviceDatabaseExtensions
+    {
+        /// <summary>
+        /// Devices that keep their own copy of the system's data. Drop-off kiosks and attendant
+        /// consoles work on the service's data through their calls, and other location types are
+        /// no devices.
+        /// </summary>
+        public static bool HasInternalDb(this LocationTypes type)
+        {
+            return type == LocationTypes.Device || type == LocationTypes.ToolCrib || type == LocationTypes.FixtureStation;
+        }
+
+        /// <summary>
+        /// Pending updates a device without its own database still needs: the settings of the
+        /// device itself, its location and the system.
+        /// </summary>
+        public static bool SendToDeviceWithoutLocalDb(this PendingUpdateTypes type)
+        {
+            switch (type)
+            {
+                case PendingUpdateTypes.Device:
+                case PendingUpdateTypes.Location:
+                case PendingUpdateTypes.ServiceParameters:
+                case PendingUpdateTypes.LocalFileServer:
+                case PendingUpdateTypes.Customization:
+                case PendingUpdateTypes.pupDeviceParams:
+                case PendingUpdateTypes.pupLocalFileServer:
+                case PendingUpdateTypes.pupLocationConfig:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+    }
+}

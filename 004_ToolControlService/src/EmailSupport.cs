@@ -15,7 +15,6 @@ using ToolControlDatabase.Update;
 using ToolControlOperations;
 using ToolControlOperations.EventLog.DbChange;
 using ToolControlReports;
-using ToolControlService.Interfaces;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;

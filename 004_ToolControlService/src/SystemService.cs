@@ -23,7 +23,6 @@ using ToolControlService.FileManagement.Attachments;
 using ToolControlService.ToolCribSeatManagement;
 using ToolControlService.UpdateManagers;
 using ToolControlSystem;
-using ToolControlSystem.Definitions;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using ToolControlSystem.Wcf.DbStreaming;

@@ -2,8 +2,6 @@ using System.Data.Common;
 using System.ServiceModel;
 using ToolControlService.CallbackUpdates;
 using ToolControlSystem.Interfaces;
-using ToolControlSystem.Users.Supervisor;
-using ToolControlSystem.Utilities;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlService.CallbackManagement

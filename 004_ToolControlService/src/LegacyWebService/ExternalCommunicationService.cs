@@ -5,7 +5,6 @@ using System.Linq;
 using System.Transactions;
 using Common;
 using ToolControlSystem;
-using ToolControlSystem.Logic;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using ToolControlDatabase.Update;

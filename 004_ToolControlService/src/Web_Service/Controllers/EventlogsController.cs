@@ -8,9 +8,7 @@ using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
-using ToolControlSystem.Cache;
 using ToolControlSystem.Enums;
-using ToolControlSystem.ObjectRelations;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlService.Web_Service.Controllers

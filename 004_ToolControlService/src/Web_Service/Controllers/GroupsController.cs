@@ -8,7 +8,6 @@ using ToolControlDatabase.Update;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.ObjectRelations;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlService.Web_Service.Controllers

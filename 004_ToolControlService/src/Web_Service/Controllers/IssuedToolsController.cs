@@ -5,12 +5,10 @@ using System.Web.Http;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlOperations.EventLog;
-using ToolControlSystem.Cache;
 using ToolControlSystem.Wcf;
 using ToolControlSystem.Enums;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
-using ToolControlSystem.ObjectRelations;
 
 namespace ToolControlService.Web_Service.Controllers
 {

@@ -6,7 +6,6 @@ using ToolControlDatabase.Getters;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem.Wcf;
 using ToolControlOperations.EventLog;
-using ToolControlSystem.Cache;
 using ToolControlSystem;
 
 namespace ToolControlService.Web_Service.Controllers

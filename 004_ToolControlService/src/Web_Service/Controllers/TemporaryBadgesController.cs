@@ -9,7 +9,6 @@ using ToolControlDatabase.Update;
 using ToolControlService.UpdateManagers;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
-using ToolControlSystem.Aspect;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using EventLog = ToolControlOperations.EventLog.EventLog;

@@ -5,7 +5,6 @@ using ToolControlDatabase.Update;
 using ToolControlDatabase.Getters;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
-using ToolControlSystem.Aspect;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 

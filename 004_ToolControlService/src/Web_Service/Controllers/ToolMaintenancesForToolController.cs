@@ -6,7 +6,6 @@ using ToolControlDatabase.Getters;
 using ToolControlService.CallbackUpdates;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
-using ToolControlSystem.Aspect;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using EventLog = ToolControlOperations.EventLog.EventLog;

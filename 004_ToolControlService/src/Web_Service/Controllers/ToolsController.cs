@@ -12,7 +12,6 @@ using ToolControlDatabase.Update;
 using ToolControlService.CallbackUpdates;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
-using ToolControlSystem.Aspect;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 

@@ -7,7 +7,6 @@ using System.Dynamic;
 using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Text;
-using ToolControlService.Web_Service.Models.Helpers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 

@@ -4,7 +4,6 @@ using System.Dynamic;
 using Newtonsoft.Json;
 using ToolControlSystem.Wcf;
 using ToolControlDatabase.Interface;
-using ToolControlSystem.Helpers;
 
 namespace ToolControlService.Web_Service.Models
 {

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using ToolControlSystem.Wcf;
 using ToolControlDatabase.Interface;
-using ToolControlSystem.Helpers;
 
 namespace ToolControlService.Web_Service.Models
 {

@@ -26,7 +26,6 @@ using ToolControlService.CallbackManagement;
 using ToolControlService.CallbackUpdates;
 using ToolControlService.Constants;
 using ToolControlService.FileManagement;
-using ToolControlService.Mediators;
 using ToolControlService.FileManagement.Attachments;
 using ToolControlService.ToolCribSeatManagement;
 using ToolControlService.UpdateManagers;

@@ -110,6 +110,18 @@ namespace ToolControlSystem.Wcf
         /// A built-in status that cannot be edited.
         /// </summary>
         [DataMember] public bool Protected { get; set; }
+
+        /// <summary>
+        /// The name in the current UI language, or the English one when it has none there.
+        /// </summary>
+        public string DisplayName
+        {
+            get
+            {
+                var text = NameText?.Localized == true ? NameText.GetText(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) : null;
+                return string.IsNullOrEmpty(text) ? NameText?.en : text;
+            }
+        }
     }
 
     [Serializable]

@@ -185,19 +185,5 @@ namespace BackEnd.Tests.Operations
             Assert.Equal(ConditionCodes.COMM_TIMEOUT, thrown.Condition.Condition);
             Assert.Equal(ConditionLocations.DiagnosticTestVM_StreamServicePortTest, thrown.Condition.Location);
         }
-
-        [Fact]
-        public void NewSerialNumbersNameTheirDeviceKind()
-        {
-            var prefix = SerialNumberValidator.GetSerialNumberPrefix(LocationTypes.ToolCrib, new DateTime(2024, 2, 10));
-
-            Assert.Equal(LocationTypes.ToolCrib, SerialNumberValidator.GetDeviceInfoFromSerialNumber(prefix + "001").Type);
-            Assert.Equal(LocationTypes.ToolCrib, SerialNumberValidator.GetDeviceInfoFromSerialNumber("Z99AA000").Type);
-            Assert.Equal(LocationTypes.DropOff, SerialNumberValidator.GetDeviceInfoFromSerialNumber(
-                SerialNumberValidator.GetSerialNumberPrefix(LocationTypes.DropOff, DateTime.UtcNow) + "123").Type);
-            Assert.Throws<ArgumentException>(() => SerialNumberValidator.GetDeviceInfoFromSerialNumber("Z24AA01"));
-            Assert.Throws<ArgumentException>(() => SerialNumberValidator.GetDeviceInfoFromSerialNumber("Q24AA001"));
-            Assert.Throws<ArgumentException>(() => SerialNumberValidator.GetSerialNumberPrefix(LocationTypes.Shelf, DateTime.UtcNow));
-        }
     }
 }

@@ -1,7 +1,17 @@
 namespace ToolControlSystem.Enums
 {
-    public static class DeviceDatabaseExtensions
+    public static class LocationAndUpdateTypeExtensions
     {
+        /// <summary>
+        /// The REST API creates, changes and deletes only the structural locations below the root
+        /// organization; devices join through the service and their sub-locations come from the
+        /// devices.
+        /// </summary>
+        public static bool ApiCanModify(this LocationTypes type)
+        {
+            return type >= LocationTypes.Company && type <= LocationTypes.Wip;
+        }
+
         /// <summary>
         /// Devices that keep their own copy of the system's data. Drop-off kiosks and attendant
         /// consoles work on the service's data through their calls, and other location types are

@@ -26,7 +26,6 @@ using ToolControlService.CallbackManagement;
 using ToolControlService.CallbackUpdates;
 using ToolControlService.Constants;
 using ToolControlService.FileManagement;
-using ToolControlService.Mediators;
 using ToolControlService.FileManagement.Attachments;
 using ToolControlService.ToolCribSeatManagement;
 using ToolControlService.UpdateManagers;
@@ -644,6 +643,7 @@ namespace ToolControlService
 				case FileTypes.None:
 				case FileTypes.DesktopPull:
 				case FileTypes.DesktopPush:
+				case FileTypes.EmployeeImage:
 				case FileTypes.ToolImageLow:
 				case FileTypes.ToolImageMed:
 				case FileTypes.ToolImageHigh:

@@ -139,6 +139,10 @@ namespace BackEnd.Tests.People
                 Assert.Equal(new[] { group.Group.Id }, read.Groups);
                 Assert.Equal((1, profileId), (read.LocationProfiles.Single().TargetID, read.LocationProfiles.Single().ProfileID));
                 Assert.Equal(id, new EmployeeDb(connection).GetByBadge("T-9").Id);
+                Assert.Equal(id, new WcfEmployeeUpdateGetter(connection).FilterBy(0, 10, out int found, "E-17", 1).Single().Employee.Id);
+                Assert.Equal(1, found);
+                Assert.Equal(2, new WcfEmployeeUpdateGetter(connection).FilterBy(1, 10, out int all, null, 1).Count);
+                Assert.Equal(3, all);
                 Assert.True(new ProfileDb(connection).GetEmployeeCombinedPermissions(id, 1)[(int)Permissions.CreateCompleteToolSessions]);
 
                 var change = new WcfEmployeeUpdate { Employee = read.Employee };

@@ -42,10 +42,6 @@ namespace ToolControlDatabase.UpdateManagers
                 yield return UpdateErrors.Error(-1, ValidationErrorTypes.Required, null, "no employee");
                 yield break;
             }
-            if (string.IsNullOrWhiteSpace(employee.FirstName) && string.IsNullOrWhiteSpace(employee.LastName))
-            {
-                yield return UpdateErrors.Error(employee.Id, ValidationErrorTypes.Required, null, "an employee needs a name");
-            }
             if (employee.TemporaryBadge != null && string.IsNullOrWhiteSpace(employee.TemporaryBadge.Badge))
             {
                 yield return UpdateErrors.Error(employee.Id, ValidationErrorTypes.Required, null, "a temporary badge needs a badge number");

@@ -23,11 +23,17 @@ namespace ToolControlDatabase.UpdateManagers
     public class EmployeeUpdater : AbstractDbUpdater<WcfEmployeeUpdate>
     {
         private readonly bool mIsNew;
-        private bool mPasswordChanged;
+
+        /// <summary>
+        /// The update's PwHash, kept here once it is taken out of the update (a retried
+        /// transaction writes it again).
+        /// </summary>
+        private readonly string mPassword;
 
         public EmployeeUpdater(WcfEmployeeUpdate update, bool checkDatabase) : base(update, checkDatabase)
         {
             mIsNew = update?.Employee != null && update.Employee.Id <= 0;
+            mPassword = update?.EmployeeAccess?.PwHash;
         }
 
         protected override EventLogDataTypes DataType => EventLogDataTypes.Employee;
@@ -146,19 +152,18 @@ namespace ToolControlDatabase.UpdateManagers
         {
             access.EmployeeId = id;
             string hash = null, salt = null;
-            if (access.PwHash == null)
+            if (mPassword == null)
             {
                 var stored = DbRows.Query(connection, "SELECT PwHash, PwSalt FROM EmployeeAccess WHERE EmployeeID = @id",
                     r => (r["PwHash"] as string, r["PwSalt"] as string), "@id", id).FirstOrDefault();
                 (hash, salt) = stored;
             }
-            else if (access.PwHash.Length > 0)
+            else if (mPassword.Length > 0)
             {
-                var clientHash = SaltedHasher.IsHash(access.PwHash) ? access.PwHash : SaltedHasher.GetHash(access.PwHash, SaltedHasher.PasswordSalt);
+                var clientHash = SaltedHasher.IsHash(mPassword) ? mPassword : SaltedHasher.GetHash(mPassword, SaltedHasher.PasswordSalt);
                 salt = SaltedHasher.NewSalt();
                 hash = SaltedHasher.GetHash(clientHash, salt);
             }
-            mPasswordChanged = access.PwHash != null;
             access.PwHash = null;
             var values = new object[] { "@id", id, "@hash", hash, "@salt", salt, "@force", access.ForcePwChange };
             if (DbRows.Execute(connection, "UPDATE EmployeeAccess SET PwHash = @hash, PwSalt = @salt, ForcePwChange = @force WHERE EmployeeID = @id", values) == 0)
@@ -200,7 +205,7 @@ namespace ToolControlDatabase.UpdateManagers
             if (state.EmployeeAccess != null)
             {
                 text += $" forcePwChange={state.EmployeeAccess.ForcePwChange}";
-                if (ReferenceEquals(state, mUpdate) && (mPasswordChanged || state.EmployeeAccess.PwHash != null))
+                if (ReferenceEquals(state, mUpdate) && mPassword != null)
                 {
                     text += " password changed";
                 }

@@ -139,6 +139,10 @@ namespace BackEnd.Tests.People
                 Assert.Equal(new[] { group.Group.Id }, read.Groups);
                 Assert.Equal((1, profileId), (read.LocationProfiles.Single().TargetID, read.LocationProfiles.Single().ProfileID));
                 Assert.Equal(id, new EmployeeDb(connection).GetByBadge("T-9").Id);
+                Assert.Equal(id, new WcfEmployeeUpdateGetter(connection).FilterBy(0, 10, out int found, "E-17", 1).Single().Employee.Id);
+                Assert.Equal(1, found);
+                Assert.Equal(2, new WcfEmployeeUpdateGetter(connection).FilterBy(1, 10, out int all, null, 1).Count);
+                Assert.Equal(3, all);
                 Assert.True(new ProfileDb(connection).GetEmployeeCombinedPermissions(id, 1)[(int)Permissions.CreateCompleteToolSessions]);
 
                 var change = new WcfEmployeeUpdate { Employee = read.Employee };
@@ -258,6 +262,32 @@ namespace BackEnd.Tests.People
                 Assert.Equal((ChangeActions.Deleted, (int?)profile.Id, (int?)null), (deleted.Action, deleted.DataIDWas, deleted.DataIDIs));
                 Assert.True(new WcfProfileGetter(connection).GetByPrimaryKey(profile.Id).Delete);
                 Assert.Empty(new ProfilesGrantingDb(connection).GetProfilesGrantingForId(profile.Id));
+            }
+        }
+
+        /// <summary>
+        /// The legacy web service's own SQL reads the employees, access, badges and parameters the
+        /// way this layer stores them.
+        /// </summary>
+        [Fact]
+        public void LegacyWebServiceSqlReadsTheStoredEmployeesAndParameters()
+        {
+            using (var connection = NewDatabase("PeopleLegacySql"))
+            {
+                var update = new WcfEmployeeUpdate
+                {
+                    Employee = new WcfEmployee { Id = -1, CustomerId = "E-5", LastName = "Stone", Badge = "B-5", HomeLocationId = 1,
+                        TemporaryBadge = new WcfTemporaryBadge { Badge = "T-5", EndTime = DateTime.UtcNow.AddDays(1) } },
+                    EmployeeAccess = new WcfEmployeeAccess { ForcePwChange = true },
+                };
+                Apply(new EmployeeUpdater(update, true), new LogInfo(connection, -1, DateTime.UtcNow));
+                var webServiceDb = new ToolControlService.LegacyWebService.WebServiceDb(connection);
+                Assert.NotNull(webServiceDb.GetEmployeeByEmployeeNumber("WebService"));
+                var employee = webServiceDb.GetEmployeeByEmployeeId(update.Employee.Id);
+                Assert.Equal(("E-5", "B-5", true), (employee.EmployeeNumber, employee.BadgeNumber, employee.ForcePasswordChange));
+                webServiceDb.GetMaintenaceTypes(out int calibration, out int inspection);
+                Assert.Equal(new[] { 1, 2 }, new[] { calibration, inspection }.OrderBy(i => i));
+                Assert.Equal(new ServiceParametersDb(connection).GetUserDefinedFieldTitles().OrderBy(t => t), webServiceDb.GetUserDefinedFieldTitles().OrderBy(t => t));
             }
         }
     }

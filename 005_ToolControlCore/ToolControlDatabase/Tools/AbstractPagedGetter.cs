@@ -57,6 +57,17 @@ namespace ToolControlDatabase.Getters
         }
 
         /// <summary>
+        /// The page of the items meeting the conditions whose value is given (not null), each
+        /// condition naming its value as @value.
+        /// </summary>
+        protected List<T> PageWhere(int offset, int limit, out int count, params (string Condition, object Value)[] filters)
+        {
+            var given = filters.Where(f => f.Value != null).Select((f, i) => (Condition: f.Condition.Replace("@value", "@value" + i), Name: "@value" + i, f.Value)).ToList();
+            return Page(offset, limit, out count, given.Count == 0 ? null : string.Join(" AND ", given.Select(f => f.Condition)),
+                given.SelectMany(f => new[] { f.Name, f.Value }).ToArray());
+        }
+
+        /// <summary>
         /// Adds to items read what needs queries of its own (run once the reader is closed).
         /// </summary>
         protected virtual List<T> Complete(List<T> items) => items;

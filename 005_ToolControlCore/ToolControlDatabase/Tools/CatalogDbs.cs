@@ -144,8 +144,8 @@ namespace ToolControlDatabase.Update
         }
 
         public List<WcfToolQuantityMonitor> GetListOfAllForLocation(int locationId, int? masterToolId) => DbRows.Query<WcfToolQuantityMonitor>(mDbConnection,
-            "SELECT * FROM ToolQuantityMonitors WHERE LocationID = @location AND (@master IS NULL OR MasterToolID = @master) ORDER BY MasterToolID",
-            "@location", locationId, "@master", masterToolId);
+            "SELECT * FROM ToolQuantityMonitors WHERE LocationID = @location" + (masterToolId == null ? "" : " AND MasterToolID = @master") + " ORDER BY MasterToolID",
+            masterToolId == null ? new object[] { "@location", locationId } : new object[] { "@location", locationId, "@master", masterToolId });
 
         public WcfToolQuantityMonitor GetByIds(int locationId, int masterToolId) => GetListOfAllForLocation(locationId, masterToolId).FirstOrDefault();
     }

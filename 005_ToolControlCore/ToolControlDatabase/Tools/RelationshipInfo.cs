@@ -108,11 +108,9 @@ namespace ToolControlDatabase.Getters
         /// </summary>
         public List<ToolWithRelationshipInfo> FilterBy(int offset, int limit, out int count, string customerId, string serialNumber, string user01,
             string user02, string tag, int? colorTag, int? homeLocationId) =>
-            Page(offset, limit, out count, "(@customer IS NULL OR t.CustomerID = @customer) AND (@serial IS NULL OR t.SerialNumber = @serial) "
-                + "AND (@user01 IS NULL OR t.User01 = @user01) AND (@user02 IS NULL OR t.User02 = @user02) "
-                + "AND (@tag IS NULL OR EXISTS (SELECT 1 FROM Tags WHERE Tags.ToolID = t.ID AND Tags.Tag = @tag)) AND (@color IS NULL OR t.ColorTag = @color) "
-                + "AND (@home IS NULL OR t.HomeLocationID IN (SELECT Descendant FROM LocationsClosure WHERE Ancestor = @home))",
-                "@customer", customerId, "@serial", serialNumber, "@user01", user01, "@user02", user02, "@tag", tag, "@color", colorTag, "@home", homeLocationId);
+            PageWhere(offset, limit, out count, ("t.CustomerID = @value", customerId), ("t.SerialNumber = @value", serialNumber), ("t.User01 = @value", user01),
+                ("t.User02 = @value", user02), ("EXISTS (SELECT 1 FROM Tags WHERE Tags.ToolID = t.ID AND Tags.Tag = @value)", tag), ("t.ColorTag = @value", colorTag),
+                ("t.HomeLocationID IN (SELECT Descendant FROM LocationsClosure WHERE Ancestor = @value)", homeLocationId));
     }
 
     public class MasterToolWithRelationshipInfoGetter : AbstractPagedGetter<MasterToolWithRelationshipInfo>
@@ -155,10 +153,9 @@ namespace ToolControlDatabase.Getters
         /// </summary>
         public List<MasterToolWithRelationshipInfo> FilterBy(int offset, int limit, out int count, bool deactivated, string partNumber, int? issueBehavior,
             int? returnVerify, int? issueVerify, string tag) =>
-            Page(offset, limit, out count, "mt.Deactivated = @deactivated AND (@part IS NULL OR mt.PartNumber = @part) "
-                + "AND (@behavior IS NULL OR mt.IssueBehavior = @behavior) AND (@return IS NULL OR mt.ReturnVerify = @return) "
-                + "AND (@issue IS NULL OR mt.IssueVerify = @issue) AND (@tag IS NULL OR EXISTS (SELECT 1 FROM Tags WHERE Tags.MasterToolID = mt.ID AND Tags.Tag = @tag))",
-                "@deactivated", deactivated, "@part", partNumber, "@behavior", issueBehavior, "@return", returnVerify, "@issue", issueVerify, "@tag", tag);
+            PageWhere(offset, limit, out count, ("mt.Deactivated = @value", deactivated), ("mt.PartNumber = @value", partNumber), ("mt.IssueBehavior = @value", issueBehavior),
+                ("mt.ReturnVerify = @value", returnVerify), ("mt.IssueVerify = @value", issueVerify),
+                ("EXISTS (SELECT 1 FROM Tags WHERE Tags.MasterToolID = mt.ID AND Tags.Tag = @value)", tag));
     }
 
     public class MasterMaintenanceWithRelationshipInfoGetter : AbstractPagedGetter<MasterMaintenanceWithRelationshipInfo>

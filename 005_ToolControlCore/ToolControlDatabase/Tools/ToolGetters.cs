@@ -91,8 +91,7 @@ namespace ToolControlDatabase.Getters
         /// A page of the default tools, optionally only those of a part number and issue behaviour.
         /// </summary>
         public List<WcfDefaultTool> GetAll(int offset, int limit, string partNumber, int? issueBehavior, out int count) =>
-            Page(offset, limit, out count, "(@part IS NULL OR PartNumber = @part) AND (@behavior IS NULL OR IssueBehavior = @behavior)",
-                "@part", partNumber, "@behavior", issueBehavior);
+            PageWhere(offset, limit, out count, ("PartNumber = @value", partNumber), ("IssueBehavior = @value", issueBehavior));
     }
 
     public class WcfMasterToolParentChildGetter : AbstractGetter<WcfMasterToolParentChild>

@@ -260,5 +260,32 @@ namespace BackEnd.Tests.Tools
                     }, db.UdfCache, true).Validate(db.LogInfo).Select(e => e.Value));
             }
         }
+        [Fact]
+        public void LegacyWebServiceReadsADevicesToolsFromTheToolTables()
+        {
+            using (var db = new ToolDatabase("DlToolsLegacy"))
+            {
+                var c = db.Connection;
+                DbRows.Execute(c, "INSERT INTO Devices (SerialNumber, InventoryLocationID) VALUES (N'A01AA001', 1)");
+                int calibration = DbRows.Insert(c, "MasterMaintenance", new WcfMasterMaintenance { MasterToolId = db.PartMaster, MaintenanceTypeId = 1 }, "Id");
+                int tool = db.SaveTool(db.PartMaster, "T-LEGACY");
+                var due = new DateTime(2030, 5, 6);
+                db.Run(new ToolServiceUpdater(new List<WcfToolUpdate> { new WcfToolUpdate { ToolID = tool, UpdateIssuedTool = true,
+                    IssuedTool = new WcfIssuedTool { EmployeeId = ToolDatabase.Employee, IssuedTime = DateTime.UtcNow, Quantity = 1, WorkOrder = "WO-1" },
+                    ToolMaintenances = new[] { new WcfToolMaintenance { MasterMaintenanceId = calibration, DueDate = due } } } }, 1, db.UdfCache));
+                var legacy = new ToolControlService.LegacyWebService.WebServiceDb(c);
+                legacy.AddStatusToTool(tool, (int)ToolStatuses.Failed, ToolDatabase.Employee);
+                DbRows.Execute(c, "INSERT INTO LegacyTools (ToolID, LegacyID, SerialNumber) VALUES (@tool, 42, N'OLD-1')", "@tool", tool);
+
+                var read = legacy.GetToolsInDeviceFromSerialNumber("A01AA001").Single();
+                Assert.Equal((42, "OLD-1", "TW-50", "T-LEGACY"), (read.ToolId, read.SerialNumber, read.PartNumber, read.Tag));
+                Assert.Equal(new[] { (int)ToolStatuses.Failed }, read.StatusIds);
+                Assert.Equal((ToolDatabase.Employee, "WO-1"), (read.IssuedToolData.EmployeeId, read.IssuedToolData.WorkOrder));
+                Assert.Equal((1, due), (calibration, read.CalibrationDueDate.Value));
+                Assert.Equal(tool, new WcfToolGetter(c).GetByLegacyId(42, "OLD-1").ID);
+                Assert.Equal(42, legacy.GetIssuedToolsInSystem(null).Single().ToolId);
+                Assert.Equal(new[] { (int)ToolStatuses.Failed }, new WcfToolStatusGetter(c).FilterByToolId(tool).Select(s => s.StatusID));
+            }
+        }
     }
 }

@@ -127,8 +127,6 @@ namespace ToolControlDatabase.Update
         public WcfMasterMaintenance GetById(int id) =>
             DbRows.Query<WcfMasterMaintenance>(mDbConnection, "SELECT * FROM MasterMaintenance WHERE ID = @id", "@id", id).FirstOrDefault();
 
-        public List<WcfMasterMaintenance> GetForMasterTool(int masterToolId) =>
-            DbRows.Query<WcfMasterMaintenance>(mDbConnection, "SELECT * FROM MasterMaintenance WHERE MasterToolID = @id ORDER BY ID", "@id", masterToolId);
     }
 
     /// <summary>

@@ -19,9 +19,6 @@ namespace ToolControlDatabase.UpdateManagers
         public static ValidationError Error(int id, ValidationErrorTypes type, string value, string description, FieldTypes field = FieldTypes.SerialNumber) =>
             new ValidationError(id, type, field, value, description);
 
-        public static bool Any(DbConnection connection, string countSql, params object[] parameters) =>
-            Convert.ToInt32(DbRows.Scalar(connection, countSql, parameters)) > 0;
-
         public static IEnumerable<ValidationError> TextRequired(int id, WcfCustomText text, string what)
         {
             if (string.IsNullOrWhiteSpace(text?.en))
@@ -35,15 +32,11 @@ namespace ToolControlDatabase.UpdateManagers
         /// </summary>
         public static IEnumerable<ValidationError> InUse(DbConnection connection, int id, string table, string column, string what)
         {
-            if (Any(connection, $"SELECT COUNT(*) FROM {table} WHERE {column} = @id", "@id", id))
+            if (UpdateErrors.Any(connection, $"SELECT COUNT(*) FROM {table} WHERE {column} = @id", "@id", id))
             {
                 yield return Error(id, ValidationErrorTypes.Conflict, id.ToString(), $"{what} {id} is still used by {table}");
             }
         }
-
-        public static IEnumerable<ValidationError> Missing(DbConnection connection, int ownerId, string table, IEnumerable<int> ids, string what) =>
-            ids.Distinct().Where(id => !Any(connection, $"SELECT COUNT(*) FROM {table} WHERE ID = @id", "@id", id))
-                .Select(id => Error(ownerId, ValidationErrorTypes.StaleUpdate, id.ToString(), $"{what} {id} not found")).ToList();
 
         public static string Text(WcfCustomText text) => text?.en ?? "";
     }
@@ -257,7 +250,7 @@ namespace ToolControlDatabase.UpdateManagers
             }
             if (mCheckDatabase)
             {
-                errors.AddRange(ToolUpdateErrors.Missing(logInfo.DbConnection, verification.Id, "MasterTools",
+                errors.AddRange(UpdateErrors.Missing(logInfo.DbConnection, verification.Id, "MasterTools",
                     (mUpdate.MasterToolIdsForIssue ?? new int[0]).Concat(mUpdate.MasterToolIdsForReturn ?? new int[0]), "master tool"));
             }
             return errors;
@@ -404,8 +397,8 @@ namespace ToolControlDatabase.UpdateManagers
             }
             if (mCheckDatabase)
             {
-                errors.AddRange(ToolUpdateErrors.Missing(logInfo.DbConnection, auditType.Id, "MaintenanceTypes", mUpdate.MaintenanceTypes ?? new int[0], "maintenance type"));
-                errors.AddRange(ToolUpdateErrors.Missing(logInfo.DbConnection, auditType.Id, "StatusTypes", mUpdate.StatusTypes ?? new int[0], "status type"));
+                errors.AddRange(UpdateErrors.Missing(logInfo.DbConnection, auditType.Id, "MaintenanceTypes", mUpdate.MaintenanceTypes ?? new int[0], "maintenance type"));
+                errors.AddRange(UpdateErrors.Missing(logInfo.DbConnection, auditType.Id, "StatusTypes", mUpdate.StatusTypes ?? new int[0], "status type"));
             }
             return errors;
         }
@@ -477,7 +470,7 @@ namespace ToolControlDatabase.UpdateManagers
                 yield return ToolUpdateErrors.Error(mUpdate.ID, ValidationErrorTypes.Required, null, "a user-defined field needs a title");
             }
             if (mCheckDatabase && mUpdate.TargetTable == UserDefinedFieldTargets.Tool
-                && ToolUpdateErrors.Any(logInfo.DbConnection, $"SELECT CASE WHEN COUNT(*) >= {MaxToolFields} THEN 1 ELSE 0 END FROM UserDefinedFields WHERE TargetTable = @target AND ID <> @id",
+                && UpdateErrors.Any(logInfo.DbConnection, $"SELECT CASE WHEN COUNT(*) >= {MaxToolFields} THEN 1 ELSE 0 END FROM UserDefinedFields WHERE TargetTable = @target AND ID <> @id",
                     "@target", UserDefinedFieldTargets.Tool, "@id", mUpdate.ID))
             {
                 yield return ToolUpdateErrors.Error(mUpdate.ID, ValidationErrorTypes.kMaxSize, MaxToolFields.ToString(), "tools have no room for another user-defined field");

@@ -74,7 +74,7 @@ namespace ToolControlDatabase.UpdateManagers
                 errors.Add(ToolUpdateErrors.Error(-1, ValidationErrorTypes.IdCardConflict, tag, "the tag belongs to a tool or location"));
             }
             var bag = new WcfTrackingBagGetter(dbConnection).GetByTag(tag);
-            if (bag != null && ToolUpdateErrors.Any(dbConnection, "SELECT COUNT(*) FROM ToolsInProcess WHERE TrackingID = @bag", "@bag", bag.Id))
+            if (bag != null && UpdateErrors.Any(dbConnection, "SELECT COUNT(*) FROM ToolsInProcess WHERE TrackingID = @bag", "@bag", bag.Id))
             {
                 errors.Add(ToolUpdateErrors.Error(bag.Id, ValidationErrorTypes.Conflict, tag, "the bag is in use"));
             }
@@ -107,8 +107,8 @@ namespace ToolControlDatabase.UpdateManagers
                     errors.Add(ToolUpdateErrors.Error(existing.Id, ValidationErrorTypes.Conflict, Describe(update), "the tool is in process already", FieldTypes.ToolID));
                 }
                 errors.AddRange(update.ToolID != null
-                    ? ToolUpdateErrors.Missing(connection, update.Id, "Tools", new[] { update.ToolID.Value }, "tool")
-                    : ToolUpdateErrors.Missing(connection, update.Id, "PersonalTools", new[] { update.PersonalToolID.Value }, "personal tool"));
+                    ? UpdateErrors.Missing(connection, update.Id, "Tools", new[] { update.ToolID.Value }, "tool")
+                    : UpdateErrors.Missing(connection, update.Id, "PersonalTools", new[] { update.PersonalToolID.Value }, "personal tool"));
             }
             if (mBagTag != null && !IsDeleting && new TagDb(connection).GetByTag(mBagTag) != null)
             {
@@ -276,7 +276,7 @@ namespace ToolControlDatabase.UpdateManagers
             {
                 return Enumerable.Empty<ValidationError>();
             }
-            var errors = ToolUpdateErrors.Missing(logInfo.DbConnection, mUpdate.Id, "Employees", new[] { mUpdate.OwnerId }, "owner").ToList();
+            var errors = UpdateErrors.Missing(logInfo.DbConnection, mUpdate.Id, "Employees", new[] { mUpdate.OwnerId }, "owner").ToList();
             if (mUpdate.Id > 0 && ReadStored(logInfo.DbConnection) == null)
             {
                 errors.Add(ToolUpdateErrors.Error(mUpdate.Id, ValidationErrorTypes.StaleUpdate, mUpdate.Id.ToString(), $"personal tool {mUpdate.Id} not found", FieldTypes.ToolID));

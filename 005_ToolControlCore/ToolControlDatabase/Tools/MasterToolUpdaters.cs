@@ -72,8 +72,8 @@ namespace ToolControlDatabase.UpdateManagers
                 }
                 if (mCheckDatabase)
                 {
-                    errors.AddRange(ToolUpdateErrors.Missing(logInfo.DbConnection, mUpdate.Id, "MasterTools", new[] { mUpdate.MasterIdDefault }, "master tool"));
-                    if (ToolUpdateErrors.Any(logInfo.DbConnection, "SELECT COUNT(*) FROM DefaultTools WHERE PartNumber = @part AND IssueBehavior = @behavior AND ID <> @id",
+                    errors.AddRange(UpdateErrors.Missing(logInfo.DbConnection, mUpdate.Id, "MasterTools", new[] { mUpdate.MasterIdDefault }, "master tool"));
+                    if (UpdateErrors.Any(logInfo.DbConnection, "SELECT COUNT(*) FROM DefaultTools WHERE PartNumber = @part AND IssueBehavior = @behavior AND ID <> @id",
                             "@part", mUpdate.PartNumber, "@behavior", mUpdate.IssueBehavior, "@id", mUpdate.Id))
                     {
                         errors.Add(ToolUpdateErrors.Error(mUpdate.Id, ValidationErrorTypes.Conflict, mUpdate.PartNumber, "a default tool of this part number and issue behavior exists"));
@@ -202,14 +202,14 @@ namespace ToolControlDatabase.UpdateManagers
                 var connection = logInfo.DbConnection;
                 if (tool != null)
                 {
-                    errors.AddRange(ToolUpdateErrors.Missing(connection, id, "Units", new[] { tool.IssueUnit }, "unit"));
-                    errors.AddRange(ToolUpdateErrors.Missing(connection, id, "Verifications", new[] { tool.IssueVerify, tool.ReturnVerify }.Where(v => v != null).Select(v => v.Value), "verification"));
+                    errors.AddRange(UpdateErrors.Missing(connection, id, "Units", new[] { tool.IssueUnit }, "unit"));
+                    errors.AddRange(UpdateErrors.Missing(connection, id, "Verifications", new[] { tool.IssueVerify, tool.ReturnVerify }.Where(v => v != null).Select(v => v.Value), "verification"));
                 }
                 if (id > 0 && ReadStored(connection) == null)
                 {
                     errors.Add(ToolUpdateErrors.Error(id, ValidationErrorTypes.StaleUpdate, id.ToString(), $"master tool {id} not found"));
                 }
-                errors.AddRange(ToolUpdateErrors.Missing(connection, id, "MasterTools", kit.Select(k => k.ChildId), "kit master tool"));
+                errors.AddRange(UpdateErrors.Missing(connection, id, "MasterTools", kit.Select(k => k.ChildId), "kit master tool"));
                 return errors;
             }
 

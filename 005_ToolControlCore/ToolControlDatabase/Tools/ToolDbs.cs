@@ -107,14 +107,14 @@ namespace ToolControlDatabase.Update
             }
         }
 
-        public void Add(WcfToolsParentChild child)
+        private void Add(WcfToolsParentChild child)
         {
             Remove(child.ChildId);
             DbRows.InsertAll(mDbConnection, "ToolsParentChild", child);
             DbRows.Execute(mDbConnection, "UPDATE Tools SET ParentToolID = @parent WHERE ID = @child", "@parent", child.ParentId, "@child", child.ChildId);
         }
 
-        public void Remove(int childId)
+        private void Remove(int childId)
         {
             DbRows.Delete(mDbConnection, "ToolsParentChild", "ChildID", childId);
             DbRows.Execute(mDbConnection, "UPDATE Tools SET ParentToolID = NULL WHERE ID = @child", "@child", childId);

@@ -78,7 +78,7 @@ namespace ToolControlDatabase.UpdateManagers
             foreach (var update in updates)
             {
                 int id = update.ToolID;
-                if (id > 0 && !ToolUpdateErrors.Any(connection, "SELECT COUNT(*) FROM Tools WHERE ID = @id", "@id", id))
+                if (id > 0 && !UpdateErrors.Any(connection, "SELECT COUNT(*) FROM Tools WHERE ID = @id", "@id", id))
                 {
                     errors.Add(ToolUpdateErrors.Error(id, ValidationErrorTypes.StaleUpdate, id.ToString(), $"tool {id} not found", FieldTypes.ToolID));
                 }
@@ -88,13 +88,13 @@ namespace ToolControlDatabase.UpdateManagers
                 }
                 if (update.Tool != null)
                 {
-                    errors.AddRange(ToolUpdateErrors.Missing(connection, id, "MasterTools", new[] { update.Tool.MasterToolID }, "master tool"));
-                    errors.AddRange(ToolUpdateErrors.Missing(connection, id, "Tools", update.Tool.ParentToolID == null ? new int[0] : new[] { update.Tool.ParentToolID.Value }, "kit tool"));
+                    errors.AddRange(UpdateErrors.Missing(connection, id, "MasterTools", new[] { update.Tool.MasterToolID }, "master tool"));
+                    errors.AddRange(UpdateErrors.Missing(connection, id, "Tools", update.Tool.ParentToolID == null ? new int[0] : new[] { update.Tool.ParentToolID.Value }, "kit tool"));
                 }
-                errors.AddRange(ToolUpdateErrors.Missing(connection, id, "StatusTypes", (update.ToolStatuses ?? new WcfToolStatus[0]).Select(s => s.StatusID), "status type"));
-                errors.AddRange(ToolUpdateErrors.Missing(connection, id, "MasterMaintenance",
+                errors.AddRange(UpdateErrors.Missing(connection, id, "StatusTypes", (update.ToolStatuses ?? new WcfToolStatus[0]).Select(s => s.StatusID), "status type"));
+                errors.AddRange(UpdateErrors.Missing(connection, id, "MasterMaintenance",
                     (update.ToolMaintenances ?? new WcfToolMaintenance[0]).Select(m => m.MasterMaintenanceId), "master maintenance"));
-                errors.AddRange(ToolUpdateErrors.Missing(connection, id, "Tools", (update.KitTools ?? new WcfToolsParentChild[0]).Select(k => k.ChildId), "kit content tool"));
+                errors.AddRange(UpdateErrors.Missing(connection, id, "Tools", (update.KitTools ?? new WcfToolsParentChild[0]).Select(k => k.ChildId), "kit content tool"));
             }
             return errors;
         }

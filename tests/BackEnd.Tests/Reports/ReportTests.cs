@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
@@ -7,6 +8,11 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml;
 using BackEnd.Tests.Database;
+using Microsoft.Practices.Composite.Events;
+using ToolControlService;
+using ToolControlSystem;
+using ToolControlSystem.Interfaces;
+using ToolControlSystem.Wcf.Reports;
 using ToolControlDatabase;
 using ToolControlReports;
 using ToolControlReports.Nodes;
@@ -25,6 +31,7 @@ namespace BackEnd.Tests.Reports
     {
         public readonly DbConnectionStringBuilder ConnectionString;
         public readonly int LocationA;
+        public readonly int Ada;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "ReportTests-" + Guid.NewGuid().ToString("N"));
 
         public ReportDatabase()
@@ -46,8 +53,8 @@ namespace BackEnd.Tests.Reports
                     return id;
                 }
                 int Employee(string number, string first, string last, bool deactivated) =>
-                    Add("INSERT INTO Employees (CustomerID, FirstName, LastName, Deactivated, HomeLocationID) VALUES (@c, @f, @l, @d, @h)",
-                        "@c", number, "@f", first, "@l", last, "@d", deactivated, "@h", LocationA);
+                    Add("INSERT INTO Employees (CustomerID, FirstName, LastName, Email, Deactivated, HomeLocationID) VALUES (@c, @f, @l, @m, @d, @h)",
+                        "@c", number, "@f", first, "@l", last, "@m", first.ToLowerInvariant() + "@example.com", "@d", deactivated, "@h", LocationA);
 
                 LocationA = Location("Crib A");
                 var b = Location("Bay B");
@@ -61,17 +68,17 @@ namespace BackEnd.Tests.Reports
                 var atB = Tool(wrench, b, false, "TAG-1");
                 var atOther = Tool(caliper, other, false, "TAG-2");
                 Tool(wrench, LocationA, true, "TAG-3");
-                var ada = Employee("E-001", "Ada", "Lovelace", false);
+                Ada = Employee("E-001", "Ada", "Lovelace", false);
                 Employee("E-002", "Old", "Timer", true);
                 foreach (var tool in new[] { atB, atOther })
                 {
                     DbRows.Execute(c, "INSERT INTO IssuedTools (ToolID, LoggingToolID, EmployeeID, IssuedTime, LocationID, WorkOrder) VALUES (@t, @t, @e, @time, @l, N'WO-7')",
-                        "@t", tool, "@e", ada, "@time", new DateTime(2024, 3, 1, 12, 0, 0), "@l", tool == atB ? b : other);
+                        "@t", tool, "@e", Ada, "@time", new DateTime(2024, 3, 1, 12, 0, 0), "@l", tool == atB ? b : other);
                 }
                 DbRows.Execute(c, "INSERT INTO EventLog (EventTime, ActionID, DataType, ToolID, EmployeeID, LocationSourceID, Data) VALUES (@time, @a, 0, @t, @e, @s, N'checked')",
-                    "@time", new DateTime(2024, 3, 1, 12, 30, 0), "@a", LogActions.StatusChanged, "@t", atB, "@e", ada, "@s", b);
+                    "@time", new DateTime(2024, 3, 1, 12, 30, 0), "@a", LogActions.StatusChanged, "@t", atB, "@e", Ada, "@s", b);
                 DbRows.Execute(c, "INSERT INTO EventLog (EventTime, ActionID, DataType, ToolID, EmployeeID, LocationSourceID, Data) VALUES (@time, @a, 0, @t, @e, @s, N'elsewhere')",
-                    "@time", new DateTime(2024, 3, 1, 13, 0, 0), "@a", LogActions.ShutDown, "@t", atOther, "@e", ada, "@s", other);
+                    "@time", new DateTime(2024, 3, 1, 13, 0, 0), "@a", LogActions.ShutDown, "@t", atOther, "@e", Ada, "@s", other);
             }
         }
 
@@ -81,8 +88,32 @@ namespace BackEnd.Tests.Reports
         public void Dispose() => Directory.Delete(Folder, true);
     }
 
+    /// <summary>
+    /// In the static-state collection: the scheduled report is written under the program data folder.
+    /// </summary>
+    [Collection("Static state")]
     public class ReportTests : IClassFixture<ReportDatabase>
     {
+        private class ServiceInfo : IServiceInfo, IEmailSupport
+        {
+            public readonly BlockingCollection<(string Subject, string Body, string[] To, string Path, bool Inline)> Sent =
+                new BlockingCollection<(string, string, string[], string, bool)>();
+
+            public DbConnectionStringBuilder DbConnectionString { get; set; }
+            public IEventAggregator ServiceEventAggregator { get; } = new EventAggregator();
+            public IEmailSupport EmailManager => this;
+            public IUserDefinedFieldCacheProvider UserDefinedFieldCache => null;
+
+            public void SendEmail(string subject, string body, string[] to) => Sent.Add((subject, body, to, null, false));
+
+            public void SendEmail(string subject, string body, string[] to, string path, bool deleteAttachment, bool inline) =>
+                Sent.Add((subject, body, to, path, inline));
+
+            public void Dispose()
+            {
+            }
+        }
+
         private readonly ReportDatabase mDb;
 
         public ReportTests(ReportDatabase db)
@@ -151,6 +182,41 @@ namespace BackEnd.Tests.Reports
             Assert.Contains("<title>Crib activity</title>", mht);
             Assert.Contains("<tr><th>Action</th><th>Tag</th><th>Note</th></tr>\r\n<tr><td>Status Changed</td><td>TAG-1</td><td>checked</td></tr>", mht);
             Assert.DoesNotContain("elsewhere", mht);
+        }
+
+        [Fact]
+        public void SavedScheduleFallingDueIsMailedToItsEmployeeWithTheReportAsTheMimeHtmlBody()
+        {
+            var zone = TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin");
+            int id;
+            using (var c = DalFactory.GetDbConnection(mDb.ConnectionString))
+            {
+                c.Open();
+                id = Convert.ToInt32(DbRows.Scalar(c, "INSERT INTO ScheduledReports (Description, ReportStandardId, LocationId, DestEmployeeId, AttachmentType, DateTimeFormat, Language, " +
+                    "TimeZoneId, FirstRunTime, Frequency, RepeatEvery) VALUES (N'Issued today', @type, @l, @e, @a, N'de-DE', 0, N'Europe/Berlin', @first, @daily, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    "@type", ReportTypes.IssuedTools, "@l", mDb.LocationA, "@e", mDb.Ada, "@a", ReportAttachmentTypes.MIMEHTML,
+                    "@first", TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow.AddSeconds(30), zone), "@daily", ReportScheduleFrequency.Daily));
+            }
+            var oldOverride = FileTypesLocator.ProgramDataFolderOverride;
+            FileTypesLocator.ProgramDataFolderOverride = mDb.Folder;
+            try
+            {
+                var info = new ServiceInfo { DbConnectionString = mDb.ConnectionString };
+                using (var queue = new ScheduledReportQueue(info))
+                {
+                    queue.OnScheduledReportUpdated(id);
+                    Assert.True(info.Sent.TryTake(out var mail, TimeSpan.FromSeconds(60)));
+                    Assert.Equal("Issued today", mail.Subject);
+                    Assert.Equal(new[] { "ada@example.com" }, mail.To);
+                    Assert.True(mail.Inline);
+                    Assert.EndsWith(".mht", mail.Path);
+                    Assert.Contains("\n  <tr><td>PN-100</td><td>Torque wrench</td><td>TAG-1</td><td>E-001</td><td>Lovelace</td><td>Ada</td><td>01.03.2024 13:00</td>", mail.Body);
+                }
+            }
+            finally
+            {
+                FileTypesLocator.ProgramDataFolderOverride = oldOverride;
+            }
         }
 
         [Theory]

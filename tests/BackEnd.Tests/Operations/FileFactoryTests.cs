@@ -6,7 +6,10 @@ using System.Linq;
 using System.Text;
 using ToolControlOperations.Attachments;
 using ToolControlService.FileManagement;
+using Newtonsoft.Json;
+using ToolControlDatabase.ChangeLogging;
 using ToolControlService.FileManagement.Attachments;
+using ToolControlService.UpdateManagers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
@@ -135,6 +138,20 @@ namespace BackEnd.Tests.Operations
             {
                 Assert.Equal("backup", reader.ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void ParametersBackedUpByADeviceAreServedBack()
+        {
+            var parameters = new List<WcfParameter> { new WcfParameter { Name = "Volume", Value = "7" }, new WcfParameter { Name = "Lang", Value = "de" } };
+            IServiceUpdateManager updater = new DeviceParametersServiceUpdater(parameters, "Z24AA001");
+
+            updater.ManageUpdate(new LogInfo(null, 5, DateTime.UtcNow));
+
+            var served = JsonConvert.DeserializeObject<List<WcfParameter>>(Encoding.UTF8.GetString(
+                Pull(new WcfFileTransferRequest { Type = FileTypes.kDevicePreferences, SerialNumber = "Z24AA001" })));
+            Assert.Equal(parameters.Select(p => p.LogInfo()), served.Select(p => p.LogInfo()));
+            Assert.ThrowsAny<IOException>(() => Pull(new WcfFileTransferRequest { Type = FileTypes.kDevicePreferences, SerialNumber = "Z24AA002" }));
         }
     }
 }

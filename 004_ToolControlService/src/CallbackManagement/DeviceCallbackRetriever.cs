@@ -7,7 +7,6 @@ using System.Threading;
 using ToolControlOperations;
 
 using ToolControlDatabase;
-using ToolControlDatabase.DbErrorHandling;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlDatabase.UpdateManagers;

@@ -10,7 +10,6 @@ using Common;
 using Common.Misc;
 using Common.Timers;
 using ToolControlDatabase;
-using ToolControlDatabase.Interfaces;
 using ToolControlDatabase.Update;
 using ToolControlOperations;
 using ToolControlOperations.EventLog.DbChange;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using Newtonsoft.Json;
 using ToolControlSystem.Wcf;
-using ToolControlDatabase.Interface;
 
 namespace ToolControlService.Web_Service.Models
 {

@@ -4,7 +4,6 @@ using System.Dynamic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using ToolControlSystem.Wcf;
-using ToolControlDatabase.Interface;
 
 namespace ToolControlService.Web_Service.Models
 {

@@ -29,7 +29,7 @@ namespace ToolControlService.Web_Service
         public delegate List<T> GetItemsDelegate<T>(DbConnection dbConnection, int offset, int limit, out int count) where T : IApiModel;
         public delegate object GetResultItemDelegate<T>(T post, int locationId, int requesterId);
 
-        public static HttpResponseMessage GetHelper<T>(HttpRequestMessage request, int offset, int limit, Permissions? permission, GetItemsDelegate<T> getItems, int locationId = 1, string includes = null) where T : IApiModel
+        public static HttpResponseMessage GetHelper<T>(HttpRequestMessage request, int offset, int limit, Permissions permission, GetItemsDelegate<T> getItems, int locationId = 1, string includes = null) where T : IApiModel
         {
             return GetHelper(request, offset, limit, ConvertPermissionToList(permission), getItems, locationId, includes);
         }
@@ -98,7 +98,7 @@ namespace ToolControlService.Web_Service
             }
         }
 
-        public static HttpResponseMessage GetHelper<T>(HttpRequestMessage request, Permissions? permission, GetItemDelegate<T> getItem, string includes = null) where T : IApiModel
+        public static HttpResponseMessage GetHelper<T>(HttpRequestMessage request, Permissions permission, GetItemDelegate<T> getItem, string includes = null) where T : IApiModel
         {
             var permissions = ConvertPermissionToList(permission);
             return GetHelper<T>(request, permissions, getItem, includes);
@@ -459,7 +459,7 @@ namespace ToolControlService.Web_Service
 
                         if (relationship != null)
                         {
-                            var apiRelList = GetApiRelationships(relationship);
+                            List<ApiRelationship> apiRelList = GetApiRelationships(relationship);
 
                             foreach (var apiRel in apiRelList)
                             {

@@ -18,7 +18,7 @@ namespace ToolControlService.Web_Service.Controllers
         public HttpResponseMessage GetForMasterMaintenance(int id)
         {
             // A null permission is passed, so no specific permission is required beyond the token.
-            return ApiControllerHelper.GetHelper<ApiToolMaintenancesForMasterMaintenance>(this.Request, (Permissions?) null, (ApiControllerHelper.GetItemDelegate<ApiToolMaintenancesForMasterMaintenance>) ((DbConnection dbConnection, out int locationId) => ToolMaintenancesForMasterMaintenanceController.GetItem(dbConnection, id, out locationId)), (string) null);
+            return ApiControllerHelper.GetHelper<ApiToolMaintenancesForMasterMaintenance>(this.Request, null, (ApiControllerHelper.GetItemDelegate<ApiToolMaintenancesForMasterMaintenance>) ((DbConnection dbConnection, out int locationId) => ToolMaintenancesForMasterMaintenanceController.GetItem(dbConnection, id, out locationId)), (string) null);
         }
 
         public static ApiToolMaintenancesForMasterMaintenance GetItem(

@@ -177,6 +177,10 @@ namespace ToolControlDatabase.UpdateManagers
                 var errors = new List<ValidationError>();
                 int id = mUpdate.MasterToolId;
                 var tool = mUpdate.MasterTool;
+                if (id <= 0 && tool == null)
+                {
+                    errors.Add(ToolUpdateErrors.Error(id, ValidationErrorTypes.Required, null, "a new master tool needs its master tool data"));
+                }
                 if (tool != null && string.IsNullOrWhiteSpace(tool.PartNumber))
                 {
                     errors.Add(ToolUpdateErrors.Error(id, ValidationErrorTypes.Required, null, "a master tool needs a part number"));

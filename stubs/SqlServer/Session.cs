@@ -383,12 +383,7 @@ namespace SqlServerStandIn
             foreach (var p in s.Parameters)
             {
                 var parameter = new NpgsqlParameter { Value = p.Value ?? DBNull.Value };
-                if (p.Value == null)
-                {
-                    // A NULL goes untyped, so PostgreSQL takes the type of the column it meets,
-                    // as SQL Server converts a NULL of any type.
-                }
-                else if (p.Type is { } type)
+                if (p.Type is { } type)
                 {
                     parameter.NpgsqlDbType = type;
                 }

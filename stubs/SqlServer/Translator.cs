@@ -518,6 +518,13 @@ namespace SqlServerStandIn
                         case T.Param:
                             var parameter = mParameters.FirstOrDefault(p => string.Equals(p.Name, k.Text, StringComparison.OrdinalIgnoreCase))
                                 ?? throw new TdsError(137, $"Must declare the scalar variable \"{k.Text}\".", 15);
+                            if (parameter.Value == null)
+                            {
+                                // A NULL is written in place: it then takes the type of whatever
+                                // it meets (a column, a comparison, IS NULL), as SQL Server's does.
+                                text.Append("NULL");
+                                break;
+                            }
                             int index = statement.Parameters.IndexOf(parameter);
                             if (index < 0)
                             {

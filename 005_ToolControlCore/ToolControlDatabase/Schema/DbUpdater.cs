@@ -8,9 +8,9 @@ namespace ToolControlDatabase
     /// </summary>
     public class DbUpdater
     {
-        private readonly string mDbConnectionString;
+        private readonly System.Data.Common.DbConnectionStringBuilder mDbConnectionString;
 
-        public DbUpdater(string dbConnectionString)
+        public DbUpdater(System.Data.Common.DbConnectionStringBuilder dbConnectionString)
         {
             mDbConnectionString = dbConnectionString;
         }

@@ -16,7 +16,7 @@ namespace BackEnd.Tests.Events
             return StandIn.Open(name);
         }
 
-        public static string ConnectionString(string name) =>
-            DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword).ConnectionString;
+        public static DbConnectionStringBuilder ConnectionString(string name) =>
+            DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword);
     }
 }

@@ -23,7 +23,7 @@ namespace BackEnd.Tests.Locations
         public static DbConnection Create(string name)
         {
             StandIn.NewDatabase(name);
-            new DbUpdater(DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword).ConnectionString).DbUpdate();
+            new DbUpdater(DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword)).DbUpdate();
             return StandIn.Open(name);
         }
 

@@ -28,7 +28,7 @@ namespace BackEnd.Tests.People
         private static DbConnection NewDatabase(string name)
         {
             var database = StandIn.NewDatabase(name);
-            new DbUpdater(DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, database, "sa", StandIn.SaPassword).ConnectionString).DbUpdate();
+            new DbUpdater(DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, database, "sa", StandIn.SaPassword)).DbUpdate();
             var connection = StandIn.Open(database);
             AddLocationsIfMissing(connection);
             return connection;
@@ -64,7 +64,7 @@ namespace BackEnd.Tests.People
         public void DbUpdateCreatesTheSchemaWithItsDefaultsAndASecondRunChangesNothing()
         {
             var database = StandIn.NewDatabase("PeopleSchema");
-            var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, database, "sa", StandIn.SaPassword).ConnectionString;
+            var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, database, "sa", StandIn.SaPassword);
             new DbUpdater(connectionString).DbUpdate();
             using (var connection = StandIn.Open(database))
             {

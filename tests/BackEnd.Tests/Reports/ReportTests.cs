@@ -37,7 +37,7 @@ namespace BackEnd.Tests.Reports
         public ReportDatabase()
         {
             ConnectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, StandIn.NewDatabase("ReportTests"), "sa", StandIn.SaPassword);
-            new DbUpdater(ConnectionString.ConnectionString).DbUpdate();
+            new DbUpdater(ConnectionString).DbUpdate();
             Directory.CreateDirectory(Folder);
             using (var c = DalFactory.GetDbConnection(ConnectionString))
             {

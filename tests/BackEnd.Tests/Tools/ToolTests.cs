@@ -28,10 +28,10 @@ namespace BackEnd.Tests.Tools
         public ToolDatabase(string name)
         {
             StandIn.NewDatabase(name);
-            var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword).ConnectionString;
+            var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword);
             new DbUpdater(connectionString).DbUpdate();
             Connection = StandIn.Open(name);
-            UdfCache = new UdfCacheManager(connectionString, true);
+            UdfCache = new UdfCacheManager(connectionString.ConnectionString, true);
             var unit = new WcfUnit { Id = -1, CustomText = new WcfCustomText { en = "Each" } };
             Run(new UnitServiceUpdater(unit));
             PartMaster = SaveMaster(new WcfMasterTool { Id = -1, PartNumber = "TW-50", Description = "Torque wrench", IssueUnit = unit.Id, Tag = "M-TW50" });

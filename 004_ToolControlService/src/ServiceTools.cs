@@ -11,7 +11,7 @@ namespace ToolControlService
         public static string GetClientIpAddress()
         {
             RemoteEndpointMessageProperty prop = (RemoteEndpointMessageProperty)OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name];
-            return prop.Address;
+            return prop?.Address ?? OperationContext.Current.Channel.RemoteAddress?.Uri.Host;
         }
     }
 }

@@ -11,6 +11,10 @@ namespace ToolControlSystem.Enums
         DisplayConnected = 3,
         DisplayDisconnected = 4,
         ShutDown = 5,
+        // Changes to stored data (ToolControlDatabase.ChangeLogging.ChangeActions); members so that WCF serializes them.
+        Added = 6,
+        Changed = 7,
+        Deleted = 8,
     }
 
     /// <summary>

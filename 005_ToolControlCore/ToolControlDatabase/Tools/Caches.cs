@@ -84,7 +84,7 @@ namespace ToolControlDatabase.UserDefinedFields
     {
         public static readonly TimeSpan MaxAge = TimeSpan.FromMinutes(5);
 
-        public UdfCacheManager(string dbConnectionString, bool noTimeout) : base(dbConnectionString, noTimeout ? (TimeSpan?)null : MaxAge)
+        public UdfCacheManager(DbConnectionStringBuilder dbConnectionString, bool noTimeout) : base(dbConnectionString.ConnectionString, noTimeout ? (TimeSpan?)null : MaxAge)
         {
         }
     }

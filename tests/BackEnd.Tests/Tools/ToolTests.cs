@@ -31,7 +31,7 @@ namespace BackEnd.Tests.Tools
             var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword);
             new DbUpdater(connectionString).DbUpdate();
             Connection = StandIn.Open(name);
-            UdfCache = new UdfCacheManager(connectionString.ConnectionString, true);
+            UdfCache = new UdfCacheManager(connectionString, true);
             var unit = new WcfUnit { Id = -1, CustomText = new WcfCustomText { en = "Each" } };
             Run(new UnitServiceUpdater(unit));
             PartMaster = SaveMaster(new WcfMasterTool { Id = -1, PartNumber = "TW-50", Description = "Torque wrench", IssueUnit = unit.Id, Tag = "M-TW50" });

@@ -38,7 +38,7 @@ namespace BackEnd.Tests.Admin
         public readonly string DatabaseName = StandIn.NewDatabase("AdminTests");
         public readonly ServicePreferences Preferences;
         public readonly Mediator Mediator;
-        public readonly IAdminClientService Admin;
+        public readonly IAdminClientService Admin, Checked;
         public readonly IDeviceService Device;
         public readonly Callbacks AdminHeard = new Callbacks(), DeviceHeard = new Callbacks();
         public readonly (AuthenticationResult Plain, AuthenticationResult Changed) FirstSignIn;
@@ -72,6 +72,7 @@ namespace BackEnd.Tests.Admin
             Admin = NewAdmin(AdminHeard);
             FirstSignIn = (Admin.AdminLogIn("superuser", "superuser", null), Admin.AdminLogIn("superuser", "superuser", Password));
             SuperuserId = Admin.AdminLogInCheck();
+            Checked = SignedIn();
 
             OfflineDevice = Join("T24CA001");
             ConnectedDevice = Join("T24CA002");
@@ -154,7 +155,7 @@ namespace BackEnd.Tests.Admin
 
         public void Dispose()
         {
-            foreach (var channel in new object[] { Admin, Device }.OfType<ICommunicationObject>())
+            foreach (var channel in new object[] { Admin, Checked, Device }.OfType<ICommunicationObject>())
                 channel.Abort();
             mHost.Abort();
             Mediator.Dispose();
@@ -201,14 +202,14 @@ namespace BackEnd.Tests.Admin
         public void OnDeviceDrawerSyncUpdated(WcfDeviceDrawerSyncInfo u) => Add(nameof(OnDeviceDrawerSyncUpdated), u);
         public void OnDeviceUpdated(WcfDeviceUpdate u) => Add(nameof(OnDeviceUpdated), u);
         public void OnEmployeeUpdated(WcfEmployeeUpdate u) => Add(nameof(OnEmployeeUpdated), u);
-        public void OnEventLogsUpdated(WcfEventLog[] u) => Add(nameof(OnEventLogsUpdated), u);
+        public void OnEventLogsUpdated(WcfEventLog[] u) => Add(nameof(OnEventLogsUpdated), (object)u);
         public void OnFileTransferComplete(WcfFileTransferRequest u) => Add(nameof(OnFileTransferComplete), u);
         public void OnGroupUpdated(WcfGroupUpdate u) => Add(nameof(OnGroupUpdated), u);
         public void OnLocalFileServerUpdated(WcfLocalFileServer u) => Add(nameof(OnLocalFileServerUpdated), u);
         public void OnLocationContactUpdated(WcfIdRelation u) => Add(nameof(OnLocationContactUpdated), u);
         public void OnLocationGenericUpdate(WcfLocationGeneric u) => Add(nameof(OnLocationGenericUpdate), u);
         public void OnLocationTemplateUpdated(WcfTemplateUpdate u) => Add(nameof(OnLocationTemplateUpdated), u);
-        public void OnLocationTreeUpdated(WcfLocationClosure[] u) => Add(nameof(OnLocationTreeUpdated), u);
+        public void OnLocationTreeUpdated(WcfLocationClosure[] u) => Add(nameof(OnLocationTreeUpdated), (object)u);
         public void OnLocationUpdated(WcfLocationUpdate u) => Add(nameof(OnLocationUpdated), u);
         public void OnMaintenanceTypeUpdated(WcfMaintenanceType u) => Add(nameof(OnMaintenanceTypeUpdated), u);
         public void OnMasterToolsUpdated(List<WcfMasterToolUpdate> u) => Add(nameof(OnMasterToolsUpdated), u);

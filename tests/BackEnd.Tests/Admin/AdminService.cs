@@ -106,12 +106,18 @@ namespace BackEnd.Tests.Admin
         /// client cannot take a fault reply (it reads it as a callback and the call times out), so
         /// faults are read on this one.
         /// </summary>
-        public IAdminClientService SignedIn(string password = Password)
+        public IAdminClientService Plain() => Open(new ChannelFactory<IAdminClientService>(new NetTcpBinding(SecurityMode.None), Address("admin")).CreateChannel());
+
+        public IAdminClientService SignedIn()
         {
-            var client = Open(new ChannelFactory<IAdminClientService>(new NetTcpBinding(SecurityMode.None), Address("admin")).CreateChannel());
-            Assert.Equal(AuthenticationResult.Success, client.AdminLogIn("superuser", password, null));
+            var client = Plain();
+            Assert.Equal(AuthenticationResult.Success, client.AdminLogIn("superuser", Password, null));
             return client;
         }
+
+        /// <summary>A tool of the device's master tool kept at the location.</summary>
+        public int AddTool(int location) => Convert.ToInt32(Scalar("INSERT INTO Tools (MasterToolID, DefaultToolID, HomeLocationID, DeviceLocationID, Quantity, Deactivated) " +
+            "SELECT TOP 1 MasterToolID, DefaultToolID, @l, @l, 1, 0 FROM Tools; SELECT CAST(SCOPE_IDENTITY() AS INT)", "@l", location));
 
         public IFileStreamService Files() => Open(new ChannelFactory<IFileStreamService>(FileBinding(), $"net.tcp://127.0.0.1:{mFilePort}/files").CreateChannel());
 
@@ -126,7 +132,8 @@ namespace BackEnd.Tests.Admin
             return communication;
         }
 
-        private int Join(string serialNumber)
+        /// <summary>A device joined under the organisation (offline); its inventory location.</summary>
+        public int Join(string serialNumber)
         {
             Mediator.ExecuteUpdater(new DeviceServiceUpdater(new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = serialNumber, SoftwareVersion = Version }, ParentLocationId = 1 },
                 Mediator.UserDefinedFieldCache), SuperuserId);

@@ -8,14 +8,21 @@ using Xunit;
 namespace BackEnd.Tests.Admin
 {
     [Collection("Static state")]
-    public partial class AdminTests : IClassFixture<AdminService>
+    public partial class AdminTests : IClassFixture<AdminService>, IDisposable
     {
         private readonly AdminService mService;
+        private readonly Callbacks mHeard = new Callbacks();
+        private readonly IAdminClientService mAdmin;
 
+        /// <summary>Each test runs as an admin client of its own, connected and signed in.</summary>
         public AdminTests(AdminService service)
         {
             mService = service;
+            mAdmin = service.NewAdmin(mHeard);
+            Assert.Equal(AuthenticationResult.Success, mAdmin.AdminLogIn("superuser", AdminService.Password, null));
         }
+
+        public void Dispose() => ((ICommunicationObject)mAdmin).Abort();
 
         private static CustomFault Fault(Action call) => Assert.Throws<FaultException<CustomFault>>(call).Detail;
 

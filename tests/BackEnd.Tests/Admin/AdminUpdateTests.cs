@@ -4,6 +4,8 @@ using System.Data.Common;
 using System.Linq;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
+using ToolControlDatabase.Update;
+using ToolControlService;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
@@ -14,8 +16,6 @@ namespace BackEnd.Tests.Admin
 {
     public partial class AdminTests
     {
-        private IAdminClientService Admin => mService.Admin;
-
         private static WcfCustomText Text(string en) => new WcfCustomText { en = en };
 
         private T Read<T>(Func<DbConnection, T> read)
@@ -30,11 +30,16 @@ namespace BackEnd.Tests.Admin
         /// </summary>
         private void Check<T>(string callback, Func<T, bool> match, string logged, PendingUpdateTypes? pending = null, int id = 0)
         {
-            mService.AdminHeard.Await(callback, match);
-            mService.AdminHeard.Await<WcfEventLog[]>("OnEventLogsUpdated", logs => logs.Any(l => l.Data?.Contains(logged) == true));
-            Assert.True(Convert.ToInt32(mService.Scalar("SELECT COUNT(*) FROM EventLog WHERE Data LIKE @d", "@d", "%" + logged + "%")) > 0, logged);
+            mHeard.Await(callback, match);
+            Logged(logged);
             if (pending.HasValue)
                 Assert.True(mService.Pending(pending.Value, id), $"{pending} {id} not queued");
+        }
+
+        private void Logged(string logged)
+        {
+            mHeard.Await<WcfEventLog[]>("OnEventLogsUpdated", logs => logs.Any(l => l.Data?.Contains(logged) == true));
+            Assert.True(Convert.ToInt32(mService.Scalar("SELECT COUNT(*) FROM EventLog WHERE Data LIKE @d", "@d", "%" + logged + "%")) > 0, logged);
         }
 
         /// <summary>The update is refused with the validation errors, through WCF.</summary>
@@ -48,26 +53,26 @@ namespace BackEnd.Tests.Admin
         [Fact]
         public void CatalogEntriesAreSavedCalledBackAndQueued()
         {
-            var unit = Admin.UnitUpdate(new WcfUnit { CustomText = Text("Newton metre"), AllowDecimals = true });
+            var unit = mAdmin.UnitUpdate(new WcfUnit { CustomText = Text("Newton metre"), AllowDecimals = true });
             Check<WcfUnit>("OnUnitUpdated", u => u.Id == unit.Id, "Newton metre", PendingUpdateTypes.kUnit, unit.Id);
             Assert.True(Read(c => new WcfUnitGetter(c).GetByPrimaryKey(unit.Id)).AllowDecimals);
 
-            var maintenance = Admin.MaintenanceTypeUpdate(new WcfMaintenanceType { CustomText = Text("Recalibrate") });
+            var maintenance = mAdmin.MaintenanceTypeUpdate(new WcfMaintenanceType { CustomText = Text("Recalibrate") });
             Check<WcfMaintenanceType>("OnMaintenanceTypeUpdated", m => m.Id == maintenance.Id, "Recalibrate", PendingUpdateTypes.MaintenanceType, maintenance.Id);
-            var status = Admin.StatusTypeUpdate(new WcfStatusType { NameText = Text("Quarantined"), AbbrevText = Text("QRT"), Background = "#FF0000" });
+            var status = mAdmin.StatusTypeUpdate(new WcfStatusType { NameText = Text("Quarantined"), AbbrevText = Text("QRT"), Background = "#FF0000" });
             Check<WcfStatusType>("OnStatusTypeUpdated", s => s.Id == status.Id, "Quarantined", PendingUpdateTypes.StatusType, status.Id);
             Assert.Equal("QRT", Read(c => new WcfStatusTypeGetter(c).GetByPrimaryKey(status.Id)).AbbrevText.en);
 
-            var audit = Admin.AuditTypeUpdate(new WcfAuditTypeUpdate
+            var audit = mAdmin.AuditTypeUpdate(new WcfAuditTypeUpdate
             {
                 AuditType = new WcfAuditType { Name = "Yearly audit" }, Locations = new[] { 1 }, MaintenanceTypes = new[] { maintenance.Id }, StatusTypes = new[] { status.Id },
             });
             Check<WcfAuditTypeUpdate>("OnAuditTypeUpdated", a => a.AuditType.Id == audit.AuditType.Id, "Yearly audit", PendingUpdateTypes.AuditType, audit.AuditType.Id);
             Assert.Equal("Yearly audit", Read(c => new WcfAuditTypeGetter(c).GetByPrimaryKey(audit.AuditType.Id)).Name);
 
-            var certification = Admin.CertificationUpdate(new WcfCertification { Name = "Torque licence" });
+            var certification = mAdmin.CertificationUpdate(new WcfCertification { Name = "Torque licence" });
             Check<WcfCertification>("OnCertificationUpdated", x => x.Id == certification.Id, "Torque licence", PendingUpdateTypes.Certification, certification.Id);
-            var shift = Admin.ShiftUpdate(new WcfShift { Name = "Night shift" });
+            var shift = mAdmin.ShiftUpdate(new WcfShift { Name = "Night shift" });
             Check<WcfShift>("OnShiftUpdated", x => x.Id == shift.Id, "Night shift", PendingUpdateTypes.Shift, shift.Id);
             Assert.Equal("Night shift", Read(c => new WcfShiftGetter(c).GetByPrimaryKey(shift.Id)).Name);
 
@@ -75,6 +80,107 @@ namespace BackEnd.Tests.Admin
             Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.ShiftUpdate(new WcfShift())));
             var builtIn = Convert.ToInt32(mService.Scalar("SELECT MIN(ID) FROM StatusTypes WHERE Protected = 1"));
             Assert.Equal(new[] { ValidationErrorTypes.NotApplicable }, Invalid(a => a.StatusTypeUpdate(new WcfStatusType { Id = builtIn, NameText = Text("Renamed") })));
+        }
+    
+        [Fact]
+        public void PeopleAreSavedCalledBackAndQueuedAndATokenIsIssued()
+        {
+            var profile = mAdmin.ProfileUpdate(new WcfProfile { Name = "Crib keeper", Permissions = new[] { new WcfPermission(Permissions.CreateCompleteToolSessions, true) } });
+            Check<WcfProfile>("OnProfileUpdated", p => p.Id == profile.Id, "Crib keeper", PendingUpdateTypes.Profile, profile.Id);
+            mAdmin.ProfilesGrantingUpdate(new WcfProfilesGrantingUpdate { ProfileId = profile.Id, ProfilesGranted = new WcfProfileGranted[] { new WcfProfileGranted { TargetProfileId = profile.Id } } });
+            Check<WcfProfilesGrantingUpdate>("OnProfilesGrantingUpdated", g => g.ProfileId == profile.Id, $"grants [{profile.Id}]", PendingUpdateTypes.ProfilesGranting, profile.Id);
+            Assert.Equal(profile.Id, Read(c => new ProfilesGrantingDb(c).GetProfilesGrantingForId(profile.Id)).Single().TargetProfileId);
+
+            var group = mAdmin.GroupUpdate(new WcfGroupUpdate
+            {
+                Group = new WcfGroup { Name = "Crib team", HomeLocationId = 1 }, LocationProfiles = new List<WcfProfileRelation> { new WcfProfileRelation { TargetID = 1, ProfileID = profile.Id } },
+            }).Group;
+            Check<WcfGroupUpdate>("OnGroupUpdated", g => g.Group.Id == group.Id, "Crib team", PendingUpdateTypes.kGroup, group.Id);
+            var ada = mAdmin.EmployeeUpdates(new List<WcfEmployeeUpdate>
+            {
+                new WcfEmployeeUpdate
+                {
+                    Employee = new WcfEmployee { FirstName = "Ada", LastName = "Lovelace", UserName = "ada", HomeLocationId = 1 },
+                    EmployeeAccess = new WcfEmployeeAccess { PwHash = "first-pw", ForcePwChange = true }, Groups = new List<int> { group.Id },
+                },
+            })[0].Employee;
+            Check<WcfEmployeeUpdate>("OnEmployeeUpdated", e => e.Employee.Id == ada.Id, "Ada Lovelace", PendingUpdateTypes.kEmployee, ada.Id);
+            Assert.Equal(new[] { ada.Id }, Read(c => new WcfGroupUpdateGetter(c).GetByPrimaryKey(group.Id)).Employees);
+            Assert.Equal(AuthenticationResult.SuccessRenewalPeriodExpired, mService.Plain().AdminLogIn("ada", "first-pw", null));
+
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            mAdmin.EmployeeTokenUpdate(new WcfEmployeeToken(ada.Id, now, now, now + 3600));
+            Logged($"API token of employee {ada.Id}");
+            var token = new JwtManager(mAdmin.GetEmployeeToken(new WcfEmployeeToken(ada.Id, 0, 0, 0)));
+            Assert.True(token.IsValid);
+            Assert.Equal((ada.Id, now + 3600), (token.EmployeeId.Value, token.WcfToken.Expires));
+
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.GroupUpdate(new WcfGroupUpdate { Group = new WcfGroup { Name = "", HomeLocationId = 1 } })));
+            Assert.NotEmpty(Invalid(a => a.EmployeeUpdates(new List<WcfEmployeeUpdate> { new WcfEmployeeUpdate { Employee = new WcfEmployee { LastName = "Nowhere", HomeLocationId = 999 } } })));
+            Assert.NotEmpty(Invalid(a => a.ProfileUpdate(new WcfProfile { Name = "Crib keeper" })));
+            Assert.Equal(new[] { ValidationErrorTypes.OutOfRange }, Invalid(a => a.EmployeeTokenUpdate(new WcfEmployeeToken(ada.Id, now, now + 7200, now + 3600))));
+        }
+
+        [Fact]
+        public void LocationsAreSavedCalledBackAndQueuedAndADeactivatedDeviceLeavesItsToolsForScrap()
+        {
+            var generic = mAdmin.LocationGenericUpdate(new WcfLocationGeneric(0, "Wing assembly", LocationGenericTypes.Process));
+            Check<WcfLocationGeneric>("OnLocationGenericUpdate", g => g.Id == generic.Id, "Wing assembly", PendingUpdateTypes.pupLocationConfig, generic.Id);
+            var template = mAdmin.TemplateUpdate(new WcfTemplateUpdate { Name = "Hangar bay", Generics = new[] { new WcfTemplateGenericJunction(generic.Id, true) } });
+            Check<WcfTemplateUpdate>("OnLocationTemplateUpdated", t => t.Id == template.Id, "Hangar bay", PendingUpdateTypes.LocationTemplate, template.Id);
+            var hangar = mAdmin.LocationUpdate(new WcfLocationUpdate { Location = new WcfLocation(LocationTypes.Area) { Name = "Hangar 7", TemplateId = template.Id }, ParentId = 1 }).Location;
+            Check<WcfLocationUpdate>("OnLocationUpdated", l => l.Location.Id == hangar.Id, "Hangar 7", PendingUpdateTypes.Location, hangar.Id);
+            Assert.Equal(template.Id, Read(c => new WcfLocationGetter(c).GetByPrimaryKey(hangar.Id)).TemplateId);
+            Assert.Equal(generic.Id, Read(c => new LocationTemplateDb(c, true).GetById(template.Id)).Generics.Single().GenericId);
+
+            var box = mService.Join("T24CA003");
+            var boxTool = mService.AddTool(box);
+            var location = Read(c => new WcfLocationGetter(c).GetByPrimaryKey(box));
+            location.Deactivated = true;
+            mAdmin.LocationUpdate(new WcfLocationUpdate { Location = location, ParentId = 1 });
+            Check<WcfLocationUpdate>("OnLocationUpdated", l => l.Location.Id == box && l.Location.Deactivated, "T24CA003");
+            Assert.Equal(1, Read(c => new WcfToolGetter(c).GetByPrimaryKey(boxTool)).DeviceLocationID);
+
+            var scrapped = mAdmin.ToolScrapAtOrgLoc(new List<int> { boxTool });
+            Assert.True(Assert.Single(scrapped).Tool.Deactivated);
+            Assert.True(Read(c => new WcfToolGetter(c).GetByPrimaryKey(boxTool)).Deactivated);
+            var connectedTool = Read(c => new WcfDeviceGetter(c).GetByInventoryLocationId(mService.ConnectedDevice)).ToolId.Value;
+            Assert.Equal(new[] { ValidationErrorTypes.ToolControlled }, Invalid(a => a.ToolScrapAtOrgLoc(new List<int> { connectedTool })));
+
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.LocationGenericUpdate(new WcfLocationGeneric(0, " ", LocationGenericTypes.Kit))));
+            Assert.Equal(new[] { ValidationErrorTypes.StaleUpdate }, Invalid(a => a.TemplateUpdate(new WcfTemplateUpdate { Name = "Ghost", Generics = new[] { new WcfTemplateGenericJunction(999, false) } })));
+            Assert.NotEmpty(Invalid(a => a.LocationUpdate(new WcfLocationUpdate { Location = new WcfLocation(LocationTypes.Area) { Name = "Orphan" } })));
+        }
+
+        [Fact]
+        public void ToolCatalogIsSavedCalledBackAndQueued()
+        {
+            var unit = mAdmin.UnitUpdate(new WcfUnit { CustomText = Text("Piece") });
+            var field = mAdmin.UserDefinedFieldUpdates(new List<WcfUserDefinedField> { new WcfUserDefinedField { Title = "Supplier", TargetTable = UserDefinedFieldTargets.MasterTool } })[0];
+            Check<WcfUserDefinedField>("OnUserDefinedFieldUpdated", f => f.ID == field.ID, "Supplier", PendingUpdateTypes.kUserDefinedField, field.ID);
+            var master = new WcfMasterTool { PartNumber = "PN-4711", Description = "Torque wrench", IssueBehavior = IssueBehavior.Durable, IssueUnit = unit.Id };
+            var saved = mAdmin.MasterToolsUpdate(new List<WcfMasterToolUpdate>
+            {
+                new WcfMasterToolUpdate(0) { MasterTool = master, UserDefinedFieldValues = new Dictionary<int, string> { { field.ID, "ACME" } } },
+            })[0];
+            Check<List<WcfMasterToolUpdate>>("OnMasterToolsUpdated", l => l[0].MasterToolId == saved.MasterToolId, "PN-4711");
+            Assert.Equal("Torque wrench", Read(c => new WcfMasterToolGetter(c, mService.Mediator.UserDefinedFieldCache).GetByPrimaryKey(saved.MasterToolId)).Description);
+            Assert.Equal("ACME", Read(c => new MasterToolDb(c, true, mService.Mediator.UserDefinedFieldCache).GetUserDefinedFieldValues(saved.MasterToolId))[field.ID]);
+
+            var defaultTool = mAdmin.DefaultToolsUpdate(new List<WcfDefaultTool> { new WcfDefaultTool(0, "PN-4711", "Torque wrench", saved.MasterToolId, IssueBehavior.Durable) })[0];
+            Check<List<WcfDefaultTool>>("OnDefaultToolsUpdated", l => l[0].Id == defaultTool.Id, "Default tool " + defaultTool.Id);
+            Assert.Equal(saved.MasterToolId, Read(c => new WcfDefaultToolGetter(c).GetByPrimaryKey(defaultTool.Id)).MasterIdDefault);
+            var verification = mAdmin.VerificationUpdate(new WcfVerificationUpdate
+            {
+                Verification = new WcfVerification { Name = "Check torque", CustomText = Text("Check the setting") }, MasterToolIdsForIssue = new[] { saved.MasterToolId },
+            }).Verification;
+            Check<WcfVerificationUpdate>("OnVerificationUpdated", v => v.Verification.Id == verification.Id, "Check torque", PendingUpdateTypes.kVerification, verification.Id);
+            Assert.Equal("Check torque", Read(c => new WcfVerificationGetter(c).GetByPrimaryKey(verification.Id)).Name);
+
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.MasterToolsUpdate(new List<WcfMasterToolUpdate> { new WcfMasterToolUpdate(0) })));
+            Assert.Equal(new[] { ValidationErrorTypes.Conflict }, Invalid(a => a.DefaultToolsUpdate(new List<WcfDefaultTool> { new WcfDefaultTool(0, "PN-4711", "Again", saved.MasterToolId, IssueBehavior.Durable) })));
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.UserDefinedFieldUpdates(new List<WcfUserDefinedField> { new WcfUserDefinedField { Title = "" } })));
+            Assert.NotEmpty(Invalid(a => a.VerificationUpdate(new WcfVerificationUpdate { Verification = new WcfVerification { Name = "Lost" }, MasterToolIdsForReturn = new[] { 999 } })));
         }
     }
 }

@@ -101,8 +101,13 @@ namespace ToolControlService
         {
             Log.Write($"SchdRpt: Update received {id}");
             // Refresh takes a lock and reads the database, so it runs on the thread pool rather
-            // than on the publishing thread.
-            ThreadPool.QueueUserWorkItem(Refresh);
+            // than on the publishing thread; a save publishes this inside its transaction, so the
+            // refresh waits for that to end and reads the saved schedule.
+            var transaction = System.Transactions.Transaction.Current;
+            if (transaction != null)
+                transaction.TransactionCompleted += (s, e) => ThreadPool.QueueUserWorkItem(Refresh);
+            else
+                ThreadPool.QueueUserWorkItem(Refresh);
         }
  
         #endregion

@@ -194,7 +194,14 @@ namespace ToolControlService
                     mSmtp.EnableSsl = smtpParams.UseSsl;
                     // The value is in milliseconds, so idle pooled connections close almost at
                     // once. The Timeout below is 300000 ms, which is 5 minutes per send.
-                    mSmtp.ServicePoint.MaxIdleTime = 2;
+                    try
+                    {
+                        mSmtp.ServicePoint.MaxIdleTime = 2;
+                    }
+                    catch(NotImplementedException)
+                    {
+                        // Mono's SmtpClient has no ServicePoint; it opens a connection per send.
+                    }
                     mSmtp.Timeout = 300000;
 
                     // Credentials are set only when SSL is on. Without SSL, mSmtp keeps whatever

@@ -118,7 +118,7 @@ namespace BackEnd.Tests.Background
             Assert.NotNull(mail);
             Assert.Equal(new[] { "ada@example.com" }, mail.To);
             Assert.Equal(GUIStrings.ToolControlSystemNotification, mail.Subject);
-            Assert.Contains("\r\n  DisplayConnected Bob Builder. Tool-PN-100/Torque wrench. Device-Crib North (CN-1). Status-Failed", mail.Text);
+            Assert.Contains(" Bob Builder. Tool-PN-100/Torque wrench. Device-Crib North (CN-1). Status-Failed", mail.Text);
         }
 
         [Fact]

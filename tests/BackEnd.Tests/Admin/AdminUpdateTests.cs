@@ -10,6 +10,8 @@ using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
+using BackEnd.Tests.Background;
+using ToolControlSystem.Wcf.Reports;
 using Xunit;
 
 namespace BackEnd.Tests.Admin
@@ -181,6 +183,66 @@ namespace BackEnd.Tests.Admin
             Assert.Equal(new[] { ValidationErrorTypes.Conflict }, Invalid(a => a.DefaultToolsUpdate(new List<WcfDefaultTool> { new WcfDefaultTool(0, "PN-4711", "Again", saved.MasterToolId, IssueBehavior.Durable) })));
             Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.UserDefinedFieldUpdates(new List<WcfUserDefinedField> { new WcfUserDefinedField { Title = "" } })));
             Assert.NotEmpty(Invalid(a => a.VerificationUpdate(new WcfVerificationUpdate { Verification = new WcfVerification { Name = "Lost" }, MasterToolIdsForReturn = new[] { 999 } })));
+        }
+    
+        [Fact]
+        public void SettingsReportsAndNotificationsAreSavedCalledBackAndQueued()
+        {
+            var customization = mAdmin.CustomizationUpdate(new WcfCustomizationUpdate { Customization = new WcfCustomization { Name = "Crib layout", Data = "<layout/>" } }).Customization;
+            Logged("Crib layout");
+            Assert.True(mService.Pending(PendingUpdateTypes.Customization, customization.ID));
+            Assert.Equal("<layout/>", Read(c => new WcfCustomizationGetter(c).GetByPrimaryKey(customization.ID)).Data);
+
+            var notification = mAdmin.NotificationUpdate(new WcfNotificationUpdate { LocationId = 1, StatusTypeId = 2, EmployeeId = mService.SuperuserId });
+            Check<WcfNotificationUpdate>("OnNotificationsUpdated", n => n.Id == notification.Id, $"Notification {notification.Id}:");
+            Assert.Equal(mService.SuperuserId, Read(c => new NotificationsDb(c, true).GetListOfAll()).Single(n => n.Id == notification.Id).EmployeeId);
+            var report = mAdmin.ReportUpdate(new WcfReport { ReportType = ReportTypes.Tools, Data = "<report name='Crib tools'/>" });
+            Check<WcfReport>("OnReportUpdated", r => r.Id == report.Id, $"Report {report.Id}:");
+            Assert.Equal(report.Data, Read(c => new WcfReportGetter(c).GetByPrimaryKey(report.Id)).Data);
+            var schedule = mAdmin.ScheduledReportUpdate(new WcfScheduledReport
+            {
+                Description = "Weekly crib tools", ReportCustomId = report.Id, LocationId = 1, DestEmployeeId = mService.SuperuserId, TimeZoneId = "UTC",
+                FirstRunTime = new DateTime(2100, 1, 1), Frequency = ReportScheduleFrequency.Weekly, RepeatEvery = 1, DateTimeFormat = "en-US",
+            });
+            Check<WcfScheduledReport>("OnScheduledReportsUpdated", r => r.Id == schedule.Id, "Weekly crib tools");
+            Assert.Equal(report.Id, Read(c => new WcfScheduledReportGetter(c).GetByPrimaryKey(schedule.Id)).ReportCustomId);
+            var server = mAdmin.LocalFileServerUpdate(new WcfLocalFileServer { ServerPath = "/srv/tool-files", Notes = "Hangar" });
+            Check<WcfLocalFileServer>("OnLocalFileServerUpdated", f => f.Id == server.Id, "/srv/tool-files", PendingUpdateTypes.pupLocalFileServer, server.Id);
+
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.CustomizationUpdate(new WcfCustomizationUpdate { Customization = new WcfCustomization() })));
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.NotificationUpdate(new WcfNotificationUpdate { LocationId = 1, StatusTypeId = 2 })));
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.ReportUpdate(new WcfReport())));
+            Assert.Equal(new[] { ValidationErrorTypes.InvalidFormat }, Invalid(a => a.ScheduledReportUpdate(new WcfScheduledReport
+            {
+                ReportStandardId = ReportTypes.Tools, LocationId = 1, DestEmployeeId = mService.SuperuserId, TimeZoneId = "Nowhere/Else", RepeatEvery = 1,
+            })));
+            Assert.Equal(new[] { ValidationErrorTypes.Required }, Invalid(a => a.LocalFileServerUpdate(new WcfLocalFileServer { Notes = "no path" })));
+        }
+
+        [Fact]
+        public void MailSettingsAreSavedAndAnAdminsMailGoesOutThroughThem()
+        {
+            using (var smtp = new SmtpSink())
+            {
+                var parameters = new WcfServiceParameters
+                {
+                    SmtpParams = new SmtpParameters { HostName = "127.0.0.1", HostPort = smtp.Port, FromAddress = "tools@example.com", FromName = "Tool service" },
+                    DeviceBanner = "Hangar 7",
+                };
+                mAdmin.ParametersUpdate(parameters, null);
+                Check<WcfServiceParameters>("OnParametersUpdated", p => p.DeviceBanner == "Hangar 7", "banner=Hangar 7", PendingUpdateTypes.ServiceParameters, 0);
+                var stored = Read(c => new ServiceParametersDb(c).GetServiceParameters());
+                Assert.Equal(("127.0.0.1", smtp.Port, "Hangar 7"), (stored.SmtpParams.HostName, stored.SmtpParams.HostPort, stored.DeviceBanner));
+
+                mAdmin.SendEmail("Crib report", "All tools are back.", new[] { "lead@example.com" });
+                var mail = smtp.WaitFor("lead@example.com", TimeSpan.FromSeconds(30));
+                Assert.Equal("Crib report", mail?.Subject);
+                Assert.Contains("All tools are back.", mail.Text);
+            }
+            Assert.Equal(new[] { ValidationErrorTypes.InvalidFormat }, Invalid(a => a.ParametersUpdate(new WcfServiceParameters
+            {
+                SmtpParams = new SmtpParameters { HostName = "127.0.0.1", FromAddress = "not an address" },
+            }, null)));
         }
     }
 }

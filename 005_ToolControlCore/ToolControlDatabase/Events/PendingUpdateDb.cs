@@ -101,10 +101,15 @@ namespace ToolControlDatabase.Update
         /// </summary>
         public void Delete(WcfPendingUpdate update)
         {
-            DbRows.Execute(mDbConnection,
+            using (var command = DbRows.Command(mDbConnection,
                 "DELETE FROM PendingUpdates WHERE UpdateType = @type AND UpdateId = @id AND LocationId = @loc AND ToolId = @tool AND SecondaryId = @sec AND TimeUpdated <= @time",
                 "@type", update.UpdateType, "@id", update.UpdateId, "@loc", update.LocationId, "@tool", update.ToolId, "@sec", update.SecondaryId,
-                "@time", update.TimeUpdated);
+                "@time", update.TimeUpdated))
+            {
+                // The time as read back (to the millisecond); as DATETIME it would be rounded to 1/300 s, possibly below the stored time.
+                command.Parameters["@time"].DbType = System.Data.DbType.DateTime2;
+                command.ExecuteNonQuery();
+            }
         }
 
         /// <summary>

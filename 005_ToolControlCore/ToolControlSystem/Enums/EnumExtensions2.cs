@@ -35,9 +35,7 @@ namespace ToolControlSystem.Enums
                 case PendingUpdateTypes.ServiceParameters:
                 case PendingUpdateTypes.LocalFileServer:
                 case PendingUpdateTypes.Customization:
-                case PendingUpdateTypes.pupDeviceParams:
-                case PendingUpdateTypes.pupLocalFileServer:
-                case PendingUpdateTypes.pupLocationConfig:
+                case PendingUpdateTypes.LocationGeneric:
                     return true;
                 default:
                     return false;

@@ -1,19 +1,21 @@
 namespace ToolControlSystem.Enums
 {
     /// <summary>
-    /// Kinds of change queued for a device as a pending update; stored by number.
+    /// Kinds of change queued for a device as a pending update; stored by number. The names the
+    /// service updaters queue under (k..., pup..., the issue and status changes) are other names of
+    /// the kinds the device callback retriever sends.
     /// </summary>
     public enum PendingUpdateTypes
     {
         AuditType = 0,
         Certification = 1,
-        ClearIssuedLocationId = 2,
+        ClearIssuedLocationId = ConfirmTool,
         ConfirmTool = 3,
         Customization = 4,
         DefaultTool = 5,
         Device = 6,
         Employee = 7,
-        EmployeeUpdate = 8,
+        EmployeeUpdate = Employee,
         Group = 9,
         IssueTool = 10,
         LocalFileServer = 11,
@@ -35,24 +37,24 @@ namespace ToolControlSystem.Enums
         Shift = 27,
         SignatureIssue = 28,
         SignatureReturn = 29,
-        StatusClear = 30,
+        StatusClear = SignatureReturn,
         StatusType = 31,
-        StatusUpdate = 32,
+        StatusUpdate = SignatureIssue,
         Template = 33,
         ToolQuantityMonitor = 34,
         Unit = 35,
-        UpdateIssuedLocationId = 36,
-        UpdateIssuedToEmployee = 37,
+        UpdateIssuedLocationId = IssueTool,
+        UpdateIssuedToEmployee = ReturnTool,
         UserDefinedField = 38,
         UserDefinedFieldTitles = 39,
         Verification = 40,
-        kEmployee = 41,
-        kGroup = 42,
-        kUnit = 43,
-        kUserDefinedField = 44,
-        kVerification = 45,
-        pupDeviceParams = 46,
-        pupLocalFileServer = 47,
-        pupLocationConfig = 48,
+        kEmployee = Employee,
+        kGroup = Group,
+        kUnit = Unit,
+        kUserDefinedField = UserDefinedField,
+        kVerification = Verification,
+        pupDeviceParams = Device,
+        pupLocalFileServer = LocalFileServer,
+        pupLocationConfig = LocationGeneric,
     }
 }

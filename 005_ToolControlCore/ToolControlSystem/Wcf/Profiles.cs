@@ -36,7 +36,9 @@ namespace ToolControlSystem.Wcf
             Allowed = allowed;
         }
 
-        [DataMember] public Permissions Task { get; set; }
+        public Permissions Task { get; set; }
+        // Sent as its number: the tool status permissions (ids from 1024) are no Permissions members, which WCF refuses.
+        [DataMember(Name = nameof(Task))] private int TaskId { get => (int)Task; set => Task = (Permissions)value; }
         [DataMember] public bool Allowed { get; set; }
     }
 
@@ -74,7 +76,9 @@ namespace ToolControlSystem.Wcf
     public class WcfProfilesGrantingUpdate
     {
         [DataMember] public int ProfileId { get; set; }
-        [DataMember] public WcfProfileGranted[] ProfilesGranted { get; set; }
+        private WcfProfileGranted[] mProfilesGranted;
+        // Copied into an array of this type: Mono's WCF cannot send an array of the derived type through it.
+        [DataMember] public WcfProfileGranted[] ProfilesGranted { get => mProfilesGranted; set => mProfilesGranted = value?.ToArray(); }
 
         /// <summary>
         /// Sets the granting profile once a new profile has been given its id.

@@ -35,7 +35,8 @@ namespace BackEnd.Tests.Admin
         public const string Version = "9.6.6.0508";
         public const string Password = "S3cret-admin";
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "AdminTests-" + Guid.NewGuid().ToString("N"));
-        public readonly string DatabaseName = StandIn.NewDatabase("AdminTests");
+        /// <summary>Named for this run: stand-ins on other ports share the PostgreSQL that holds it.</summary>
+        public readonly string DatabaseName = StandIn.NewDatabase("AdminTests" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public readonly ServicePreferences Preferences;
         public readonly Mediator Mediator;
         public readonly IAdminClientService Admin, Checked;
@@ -49,7 +50,8 @@ namespace BackEnd.Tests.Admin
 
         public AdminService()
         {
-            FileTypesLocator.ProgramDataFolderOverride = Folder; global::Common.Log.Initialize(Folder + "/log");
+            FileTypesLocator.ProgramDataFolderOverride = Folder;
+            global::Common.Log.Initialize("/tmp/admdbg/log-" + DatabaseName);
             new FileTypesLocator(FileTypes.RsaPrivate, true);
             ServiceKeyManager.MakeNewAsymmetricKeys();
             Preferences = new ServicePreferences
@@ -166,6 +168,8 @@ namespace BackEnd.Tests.Admin
                 channel.Abort();
             mHost.Abort();
             Mediator.Dispose();
+            using (var master = StandIn.Open("master"))
+                StandIn.Execute(master, $"DROP DATABASE [{DatabaseName}]");
             FileTypesLocator.ProgramDataFolderOverride = mOldOverride;
             //try { Directory.Delete(Folder, true); } catch (IOException) { }
         }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using System.ServiceModel;
+using System.Threading;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
@@ -87,8 +89,10 @@ namespace BackEnd.Tests.Admin
         [Fact]
         public void PeopleAreSavedCalledBackAndQueuedAndATokenIsIssued()
         {
-            var profile = mAdmin.ProfileUpdate(new WcfProfile { Name = "Crib keeper", Permissions = new[] { new WcfPermission(Permissions.CreateCompleteToolSessions, true) } });
-            Check<WcfProfile>("OnProfileUpdated", p => p.Id == profile.Id, "Crib keeper", PendingUpdateTypes.Profile, profile.Id);
+            var setStatus = (Permissions)ProfilePermissions.StatusSetBase;
+            var profile = mAdmin.ProfileUpdate(new WcfProfile { Name = "Crib keeper", Permissions = new[] { new WcfPermission(Permissions.CreateCompleteToolSessions, true), new WcfPermission(setStatus, true) } });
+            Check<WcfProfile>("OnProfileUpdated", p => p.Id == profile.Id && p.Permissions.Any(x => x.Task == setStatus), "Crib keeper", PendingUpdateTypes.Profile, profile.Id);
+            Assert.True(Read(c => new WcfProfileGetter(c).GetByPrimaryKey(profile.Id)).Permissions.Single(p => p.Task == setStatus).Allowed);
             mAdmin.ProfilesGrantingUpdate(new WcfProfilesGrantingUpdate { ProfileId = profile.Id, ProfilesGranted = new WcfProfileGranted[] { new WcfProfileGranted { TargetProfileId = profile.Id } } });
             Check<WcfProfilesGrantingUpdate>("OnProfilesGrantingUpdated", g => g.ProfileId == profile.Id, $"grants [{profile.Id}]", PendingUpdateTypes.ProfilesGranting, profile.Id);
             Assert.Equal(profile.Id, Read(c => new ProfilesGrantingDb(c).GetProfilesGrantingForId(profile.Id)).Single().TargetProfileId);
@@ -243,6 +247,61 @@ namespace BackEnd.Tests.Admin
             {
                 SmtpParams = new SmtpParameters { HostName = "127.0.0.1", FromAddress = "not an address" },
             }, null)));
+        }
+    
+        /// <summary>
+        /// Asks the connected device, as an admin must: again while the device's channel is busy
+        /// sending it pending updates (UnableToSendCallback), on the session without callbacks.
+        /// </summary>
+        private void AskDevice(Action<IAdminClientService> request)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    request(mService.Checked);
+                    return;
+                }
+                catch (FaultException<CustomFault> e) when (e.Detail.Condition.Condition == ConditionCodes.UnableToSendCallback && i < 240)
+                {
+                    Thread.Sleep(250);
+                }
+            }
+        }
+
+        [Fact]
+        public void ChangesAskedOfADeviceReachTheConnectedDevice()
+        {
+            var device = mService.ConnectedDevice;
+            var tool = mService.AddTool(device);
+            var heard = mService.DeviceHeard;
+            AskDevice(a => a.ToolChangeUpdate(new List<WcfToolChangeUpdate> { new WcfToolChangeUpdate(tool, new WcfTool(tool) { SerialNumber = "SN-9" }) }, device));
+            var change = heard.Await("OnToolChangeUpdate", a => ((List<WcfToolChangeUpdate>)a[0])[0].ToolChange.SerialNumber == "SN-9");
+            Assert.Equal((mService.SuperuserId, device), ((int)change[1], ((EventLogInfo)change[2]).DeviceLocationId));
+            AskDevice(a => Assert.True(a.ToolInstanceChangeMasterToolUpdate(tool, 1, device)));
+            heard.Await("OnToolInstanceMasterUpdate", a => (int)a[0] == tool && (int)a[1] == 1 && (int)a[2] == mService.SuperuserId);
+            AskDevice(a => a.ToolResponsibilityUpdate(new WcfToolResponsibilityUpdate { ToolId = tool, EmployeeId = mService.SuperuserId }, device));
+            heard.Await<WcfToolResponsibilityUpdate>("OnToolResponsibilityUpdate", u => u.ToolId == tool);
+            AskDevice(a => a.PocketChangeUpdate(new WcfPocket { ID = 5, DeviceLocationID = device, Drawer = 2 }, device));
+            heard.Await<WcfPocket>("OnPocketChangeUpdate", p => p.ID == 5 && p.Drawer == 2);
+
+            var offline = Fault(() => mService.Checked.ToolResponsibilityUpdate(new WcfToolResponsibilityUpdate { ToolId = tool }, mService.OfflineDevice));
+            Assert.Equal(ConditionCodes.EndPointDeviceNotConnected, offline.Condition.Condition);
+        }
+
+        [Fact]
+        public void TrackingBagsAndPersonalToolsAreSavedAndLogged()
+        {
+            var bag = mAdmin.TrackingBagUpdate("BAG-0042", false);
+            Assert.Equal("BAG-0042", Read(c => new WcfTrackingBagGetter(c).GetByPrimaryKey(bag)).Tag);
+            var personal = mAdmin.PersonalToolUpdate(new List<WcfPersonalTool> { new WcfPersonalTool { OwnerId = mService.SuperuserId, Description = "Own multimeter", Statuses = new ToolStatuses[0] } }, false)[0];
+            Logged("Own multimeter");
+            Assert.Equal("Own multimeter", mAdmin.GetPersonalTool(personal.Id).Description);
+            mAdmin.PersonalToolUpdate(new List<WcfPersonalTool> { personal }, true);
+            Assert.Null(Read(c => new WcfPersonalToolGetter(c).GetByPrimaryKey(personal.Id)));
+            mAdmin.TrackingBagUpdate("BAG-0042", true);
+            Assert.Null(Read(c => new WcfTrackingBagGetter(c).GetByTag("BAG-0042")));
+            Assert.NotEmpty(Invalid(a => a.TrackingBagUpdate("", false)));
         }
     }
 }

@@ -54,6 +54,11 @@ namespace ToolControlService.FileManagement
                 case FileTypes.kReportParameterFile:
                 case FileTypes.kEmployeeImage:
                 case FileTypes.EmployeeImage:
+                case FileTypes.ServiceFiles:
+                case FileTypes.Upgrades:
+                case FileTypes.ToolCribUpgrades:
+                case FileTypes.KioskUpgrades:
+                case FileTypes.PortalUpgrades:
                     // FileShare.Read lets other readers open the file at the same time but blocks
                     // writers while it is open.
                     return File.Open(filePaths.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read);

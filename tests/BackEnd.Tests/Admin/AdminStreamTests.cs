@@ -48,14 +48,14 @@ namespace BackEnd.Tests.Admin
             }, mService.SuperuserId);
             var roi = mAdmin.GetRoiInfo(synced[0].Roi.ID);
             Assert.Equal((10, 20, 30, 40), (roi.X, roi.Y, roi.Width, roi.Height));
-            Assert.Equal(ConditionCodes.EmployeeNotLoggedIn, Fault(() => mService.Plain().GetRoiInfo(roi.ID)).Condition.Condition);
+            Assert.Equal(ConditionCodes.EmployeeNotLoggedIn, Fault(() => Own(mService.Plain()).GetRoiInfo(roi.ID)).Condition.Condition);
         }
 
         [Fact]
         public void AttachmentsArePushedListedLinkedPulledAndDeleted()
         {
             var tool = mService.AddTool(1);
-            var files = mService.Files();
+            var files = Own(mService.Files());
             var push = new WcfAttachmentPushRequest
             {
                 ObjectType = WcfAttachmentInfoTransferRequest.ObjectTypes.ToolObjectType, TypeIndex = tool, FileName = "manual.pdf", DisplayName = "Manual", UploadedByEmployeeId = mService.SuperuserId,
@@ -89,7 +89,7 @@ namespace BackEnd.Tests.Admin
         {
             var unit = mAdmin.UnitUpdate(new WcfUnit { CustomText = Text("Litre") });
             var tool = mService.AddTool(mService.ConnectedDevice);
-            var files = mService.Files();
+            var files = Own(mService.Files());
             foreach (DbStreamDataTypes kind in Enum.GetValues(typeof(DbStreamDataTypes)))
             {
                 if (kind == DbStreamDataTypes.DatabaseFile)
@@ -128,7 +128,7 @@ namespace BackEnd.Tests.Admin
         [Fact]
         public void ReportDataAndUpdatesAreDownloaded()
         {
-            var files = mService.Files();
+            var files = Own(mService.Files());
             var rows = (List<string[]>)Deserialize(files.PullSectionReportData(new WcfReportRequestData(ReportTypes.Employees, null, "en-US", "UTC", 1, null, 0, false)));
             Assert.Contains(rows, r => r.Contains("Super") && r.Contains("User"));
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
@@ -22,7 +24,16 @@ namespace BackEnd.Tests.Admin
             Assert.Equal(AuthenticationResult.Success, mAdmin.AdminLogIn("superuser", AdminService.Password, null));
         }
 
-        public void Dispose() => ((ICommunicationObject)mAdmin).Abort();
+        private readonly List<ICommunicationObject> mOpened = new List<ICommunicationObject>();
+
+        /// <summary>A session of the test's own, aborted when the test ends.</summary>
+        private T Own<T>(T channel)
+        {
+            mOpened.Add((ICommunicationObject)channel);
+            return channel;
+        }
+
+        public void Dispose() => mOpened.Concat(new[] { (ICommunicationObject)mAdmin }).ToList().ForEach(c => c.Abort());
 
         private static CustomFault Fault(Action call) => Assert.Throws<FaultException<CustomFault>>(call).Detail;
 

@@ -112,7 +112,7 @@ namespace BackEnd.Tests.Admin
             })[0].Employee;
             Check<WcfEmployeeUpdate>("OnEmployeeUpdated", e => e.Employee.Id == ada.Id, "Ada Lovelace", PendingUpdateTypes.kEmployee, ada.Id);
             Assert.Equal(new[] { ada.Id }, Read(c => new WcfGroupUpdateGetter(c).GetByPrimaryKey(group.Id)).Employees);
-            Assert.Equal(AuthenticationResult.SuccessRenewalPeriodExpired, mService.Plain().AdminLogIn("ada", "first-pw", null));
+            Assert.Equal(AuthenticationResult.SuccessRenewalPeriodExpired, Own(mService.Plain()).AdminLogIn("ada", "first-pw", null));
 
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             mAdmin.EmployeeTokenUpdate(new WcfEmployeeToken(ada.Id, now, now, now + 3600));

@@ -64,6 +64,11 @@ namespace ToolControlService.UpdateManagers
                 case ToolControlSystem.Enums.LocationTypes.Customer:
                 case ToolControlSystem.Enums.LocationTypes.PartNumber:
                 case ToolControlSystem.Enums.LocationTypes.Shelf:
+                case ToolControlSystem.Enums.LocationTypes.ToolCrib:
+                case ToolControlSystem.Enums.LocationTypes.DropOff:
+                case ToolControlSystem.Enums.LocationTypes.FixtureStation:
+                case ToolControlSystem.Enums.LocationTypes.AttendantConsole:
+                case ToolControlSystem.Enums.LocationTypes.Kiosk:
                     return true;
 
                 case ToolControlSystem.Enums.LocationTypes.Area:

@@ -10,6 +10,7 @@ using ToolControlService.FileManagement;
 using ToolControlService.UpdateManagers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
 
@@ -82,6 +83,44 @@ namespace BackEnd.Tests.Device
                 Assert.Equal(ConditionCodes.Exception, Refusal(() => seat.SeatAttendantLogoutRequest()));
                 device.Service.HeartBeat();
                 Assert.DoesNotContain(device.Callbacks.Names(), n => n.StartsWith("OnSeat"));
+            }
+        }
+
+        /// <summary>
+        /// SyncSubLocations and JoinServiceMerge need a passed join (so a licence); their updates
+        /// are run here as they run them.
+        /// </summary>
+        [Fact]
+        public void JoinedToolCribSyncsItsSubLocationsAndMergingDeactivatesThemAndAbandonsItsTools()
+        {
+            var crib = mService.AddDevice("Z24AA002");
+            var udf = mService.Mediator.UserDefinedFieldCache;
+            WcfDeviceSubLocationSyncInfo SubLocations() => new WcfDeviceSubLocationSyncInfo { LocationId = crib, SubLocations = new List<WcfDeviceSubLocation> { new WcfDeviceSubLocation
+                { LocalLocationId = 1, LocationUpdate = new WcfLocationUpdate { Location = new WcfLocation(LocationTypes.Shelf) { Name = "Shelf A", Tag = "SH-A" }, ParentId = crib } } } };
+            var synced = SubLocations();
+            var tool = new WcfToolUpdate { ToolID = -1, Tool = new WcfTool(-1) { MasterToolID = MasterTool("SH-1"), HomeLocationID = crib, DeviceLocationID = crib, Quantity = 1 } };
+            mService.Mediator.ExecuteUpdater(new List<IServiceUpdateManager> { new DeviceSubLocationSyncServiceUpdater(synced, udf),
+                new ToolServiceUpdater(new List<WcfToolUpdate> { tool }, crib, udf) }, mService.EmployeeId);
+            var again = SubLocations();
+            mService.Mediator.ExecuteUpdater(new DeviceSubLocationSyncServiceUpdater(again, udf), mService.EmployeeId);
+            Assert.True(again.SubLocations[0].TagConflict);
+            var shelf = synced.SubLocations[0].LocationUpdate;
+            WcfLocation location;
+            using (var c = mService.Open())
+            {
+                location = new WcfLocationGetter(c).GetByPrimaryKey(crib);
+            }
+            location.Deactivated = true;
+
+            mService.Mediator.ExecuteUpdater(new List<IServiceUpdateManager> { new ToolAbandonServiceUpdater(crib, true, udf),
+                new LocationServiceUpdater(new WcfLocationUpdate { Location = location, OperateOnSubLocationsOnly = true }, udf) }, mService.EmployeeId);
+
+            using (var c = mService.Open())
+            {
+                var locations = new WcfLocationGetter(c);
+                Assert.Equal((true, false), (locations.GetByPrimaryKey(shelf.Location.Id).Deactivated, locations.GetByPrimaryKey(crib).Deactivated));
+                var abandoned = new WcfToolGetter(c).GetByPrimaryKey(tool.ToolID);
+                Assert.Equal((true, 1), (abandoned.Deactivated, abandoned.DeviceLocationID));
             }
         }
 

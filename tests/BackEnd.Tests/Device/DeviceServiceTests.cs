@@ -165,6 +165,8 @@ namespace BackEnd.Tests.Device
                 s.DeviceUpdate(new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = serial, InventoryLocationId = location, DetectionTolerance = 4, SoftwareVersion = Version } });
                 Assert.Equal(location, ((WcfDeviceUpdate)device.Callbacks.Wait("OnDeviceUpdated", a => ((WcfDeviceUpdate)a[0]).Device.DetectionTolerance == 4)[0]).Device.InventoryLocationId);
 
+                mService.WaitForPendingUpdates(location);
+                Assert.Equal(0, mService.Count("SELECT COUNT(*) FROM PendingUpdates WHERE LocationId = @l", "@l", location));
                 using (var c = mService.Open())
                 {
                     Assert.Equal(new[] { (1, pocket.Roi.ID), (2, pocket.Roi.ID) }, new WcfPocketGetter(c).FilterByDeviceLocation(location).Select(p => (p.Drawer, p.ROIID)));
@@ -175,7 +177,6 @@ namespace BackEnd.Tests.Device
                     Assert.Equal("7", new DeviceParametersFileMgr(c).GetAllForDevice(location).Single(p => p.Name == "Volume").Value);
                     Assert.Equal(4, new WcfDeviceGetter(c).GetByPrimaryKey(serial).DetectionTolerance);
                     Assert.True(added.Id > 0);
-                    Assert.Equal(0, mService.Count("SELECT COUNT(*) FROM PendingUpdates WHERE LocationID = @l", "@l", location));
                 }
             }
         }
@@ -250,6 +251,7 @@ namespace BackEnd.Tests.Device
                 var login = s.LogIn(0, DeviceServiceFixture.Badge, null);
                 Assert.Equal(emp, login.Employee.Id);
                 Assert.True(login.Permissions[(int)Permissions.CreateCompleteToolSessions]);
+                Assert.Equal(new[] { emp }, s.GetEmployeesWithIssuedTools().Select(e => e.Id));
                 Assert.Equal(new[] { personal.Id }, s.GetPersonalToolDropOffCandidatesList(emp).Select(p => p.Id));
                 Assert.True(s.ValidateAvailableTag("BAG-1"));
 

@@ -231,7 +231,7 @@ namespace ToolControlService.LegacyWebService
                         {
                             //We need to update this via a Master Tool update
                             var masterDb = new MasterToolDb(dbConnection, true, Mediator.UserDefinedFieldCache);
-                            var masterTool = new WcfMasterToolGetter(dbConnection).GetByPrimaryKey(tool.ToolId);
+                            var masterTool = new WcfMasterToolGetter(dbConnection).GetByPrimaryKey(wcfTool.MasterToolID);
 
                             masterTool.PartNumber = tool.PartNumber;
                             masterTool.Description = tool.ToolName;
@@ -642,6 +642,7 @@ namespace ToolControlService.LegacyWebService
                             MiddleInitial = employee.MiddleInitial,
                             LastName = employee.LastName,
                             Email = employee.Email,
+                            HomeLocationId = ToolControlOperations.EventLog.EventLog.ROOT_LOCATION_ID,
                             Deactivated = false
                         };
 

@@ -350,7 +350,7 @@ namespace ToolControlDatabase.ChangeLogging
             return updates.Select(u =>
             {
                 int id = u.ToolID ?? u.PersonalToolID.Value;
-                var log = ChangeLogBuilder.Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Changed, EventLogDataTypes.Tool, id, id,
+                var log = ChangeLogBuilder.Build(logInfo.LogTime, logInfo.EmployeeId, LogActions.Changed, EventLogDataTypes.Tool, id, id,
                     $"{ToolsInProcessUpdater.Describe(u)}: {step(u)}");
                 log.ToolId = u.ToolID;
                 log.AffectedEmployeeId = u.RespEmpId > 0 ? u.RespEmpId : (int?)null;

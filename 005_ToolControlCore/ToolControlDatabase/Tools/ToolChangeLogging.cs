@@ -38,7 +38,7 @@ namespace ToolControlDatabase.ChangeLogging
             if (change.ToolChange != null && before == null)
             {
                 var added = Changed(time, employee, toolId, home, parent, $"Added tool {toolId} of master tool {tool.MasterToolID}");
-                added.Action = ChangeActions.Added;
+                added.Action = LogActions.Added;
                 added.DataIDWas = null;
                 logs.Add(added);
             }
@@ -112,7 +112,7 @@ namespace ToolControlDatabase.ChangeLogging
         /// </summary>
         private static WcfEventLog Changed(DateTime time, int employeeId, int toolId, int homeLocationId, int logAdminId, string data)
         {
-            var log = ChangeLogBuilder.Build(time, employeeId, ChangeActions.Changed, EventLogDataTypes.Tool, toolId, toolId, data);
+            var log = ChangeLogBuilder.Build(time, employeeId, LogActions.Changed, EventLogDataTypes.Tool, toolId, toolId, data);
             log.ToolId = toolId;
             log.LocationSourceID = homeLocationId;
             log.ParentSourceID = logAdminId;

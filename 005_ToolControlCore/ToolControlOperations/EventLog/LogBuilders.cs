@@ -65,7 +65,7 @@ namespace ToolControlOperations.EventLog.DbChange
             return new WcfEventLog
             {
                 EventTime = eventTime,
-                Action = ChangeActions.Changed,
+                Action = LogActions.Changed,
                 DataType = EventLogDataTypes.Tool,
                 DataIDWas = toolId,
                 DataIDIs = toolId,
@@ -111,7 +111,7 @@ namespace ToolControlOperations.EventLog.Events
             return new WcfEventLog
             {
                 EventTime = eventTime,
-                Action = ChangeActions.Added,
+                Action = LogActions.Added,
                 DataType = EventLogDataTypes.Data,
                 DataIDIs = soundIndex,
                 Data = System.IO.Path.GetFileName(fileName),
@@ -140,7 +140,7 @@ namespace ToolControlOperations.EventLog.FileChange
             return new WcfEventLog
             {
                 EventTime = DateTime.UtcNow,
-                Action = isDeleting ? ChangeActions.Deleted : ChangeActions.Added,
+                Action = isDeleting ? LogActions.Deleted : LogActions.Added,
                 DataType = objectType,
                 DataIDWas = isDeleting ? objectId : null,
                 DataIDIs = isDeleting ? null : objectId,

@@ -11,6 +11,9 @@ namespace ToolControlSystem.Enums
         DisplayConnected = 3,
         DisplayDisconnected = 4,
         ShutDown = 5,
+        Added = 6,
+        Changed = 7,
+        Deleted = 8,
     }
 
     /// <summary>

@@ -124,11 +124,11 @@ namespace BackEnd.Tests.People
                     + " AffectedEmployeeID, GroupID, LocationDestID FROM EventLog");
 
                 var added = logs.Single(l => l.DataType == EventLogDataTypes.Employee);
-                Assert.Equal((ChangeActions.Added, (int?)null, (int?)id, (int?)id, (int?)5, logInfo.LogTime),
+                Assert.Equal((LogActions.Added, (int?)null, (int?)id, (int?)id, (int?)5, logInfo.LogTime),
                     (added.Action, added.DataIDWas, added.DataIDIs, added.AffectedEmployeeId, added.EmployeeId, added.EventTime));
                 Assert.Contains("password changed", added.Data);
                 Assert.DoesNotContain("secret1", added.Data);
-                Assert.Contains(logs, l => l.DataType == EventLogDataTypes.Personnel && l.Action == ChangeActions.Added && l.GroupID == group.Group.Id);
+                Assert.Contains(logs, l => l.DataType == EventLogDataTypes.Personnel && l.Action == LogActions.Added && l.GroupID == group.Group.Id);
                 Assert.Contains(logs, l => l.DataType == EventLogDataTypes.Profile && l.DataIDIs == profileId && l.LocationDestID == 1);
 
                 var read = new WcfEmployeeUpdateGetter(connection).GetByPrimaryKey(id);
@@ -151,7 +151,7 @@ namespace BackEnd.Tests.People
                 change.Employee.TemporaryBadge = null;
                 var changer = new EmployeeUpdater(change, true);
                 var changed = Apply(changer, logInfo).Single();
-                Assert.Equal((ChangeActions.Changed, (int?)id, (int?)id), (changed.Action, changed.DataIDWas, changed.DataIDIs));
+                Assert.Equal((LogActions.Changed, (int?)id, (int?)id), (changed.Action, changed.DataIDWas, changed.DataIDIs));
                 Assert.Contains("Jane Doe", changer.GetPreviousInfo());
                 Assert.Contains("Jane Roe", changed.Data);
                 Assert.Null(new EmployeeDb(connection).GetById(id));
@@ -210,7 +210,7 @@ namespace BackEnd.Tests.People
                 var token = new WcfEmployeeToken(employeeId, now - 10, now - 10, now + 3600);
                 var logInfo = new LogInfo(connection, employeeId, DateTime.UtcNow);
                 var issued = Apply(new EmployeeTokenUpdater(token), logInfo).Single();
-                Assert.Equal((ChangeActions.Added, (int?)employeeId), (issued.Action, issued.AffectedEmployeeId));
+                Assert.Equal((LogActions.Added, (int?)employeeId), (issued.Action, issued.AffectedEmployeeId));
 
                 var tokens = new EmployeeTokensDb(connection);
                 Assert.True(tokens.IsActiveToken(new WcfEmployeeToken(employeeId, now - 10, now - 10, now + 3600)));
@@ -218,7 +218,7 @@ namespace BackEnd.Tests.People
                 Assert.Equal(now + 3600, tokens.GetByEmployeeId(employeeId).Expires);
 
                 var revoked = Apply(new EmployeeTokenUpdater(new WcfEmployeeToken(employeeId, now, now, now)), logInfo).Single();
-                Assert.Equal(ChangeActions.Deleted, revoked.Action);
+                Assert.Equal(LogActions.Deleted, revoked.Action);
                 Assert.False(tokens.IsActiveToken(token));
                 Assert.Null(tokens.GetByEmployeeId(employeeId));
             }
@@ -236,7 +236,7 @@ namespace BackEnd.Tests.People
                     Permissions = new[] { new WcfPermission(Permissions.ReadTool, true), new WcfPermission(Permissions.Update, false),
                         new WcfPermission((Permissions)(ProfilePermissions.StatusSetBase + 1), true) },
                 };
-                Assert.Equal(ChangeActions.Added, Apply(new ProfileUpdater(profile, true), logInfo).Single().Action);
+                Assert.Equal(LogActions.Added, Apply(new ProfileUpdater(profile, true), logInfo).Single().Action);
                 var stored = new WcfProfileGetter(connection).GetByPrimaryKey(profile.Id);
                 Assert.Equal(new[] { (int)Permissions.ReadTool, ProfilePermissions.StatusSetBase + 1 },
                     stored.Permissions.Where(p => p.Allowed).Select(p => (int)p.Task).OrderBy(p => p));
@@ -245,7 +245,7 @@ namespace BackEnd.Tests.People
                 var toolUser = new WcfProfileGetter(connection).FilterByActive().Single(p => p.Name == ProfilesTableFiller.ToolUserName);
                 var granting = new WcfProfilesGrantingUpdate { ProfileId = profile.Id, ProfilesGranted = new WcfProfileGranted[] { new WcfProfileGranting { TargetProfileId = toolUser.Id } } };
                 var logs = Apply(new ProfilesGrantingUpdater(granting, true), logInfo);
-                Assert.Equal((ChangeActions.Changed, EventLogDataTypes.Profile, (int?)profile.Id), (logs.Single().Action, logs.Single().DataType, logs.Single().DataIDIs));
+                Assert.Equal((LogActions.Changed, EventLogDataTypes.Profile, (int?)profile.Id), (logs.Single().Action, logs.Single().DataType, logs.Single().DataIDIs));
                 Assert.Equal(new[] { toolUser.Id }, new ProfilesGrantingDb(connection).GetProfilesGrantingForId(profile.Id).Select(g => g.TargetProfileId));
                 Assert.Contains(new ProfilesGrantingDb(connection).GetProfilesGrantingList(), g => g.GrantingProfileId == profile.Id && g.TargetProfileId == toolUser.Id);
                 Assert.Equal(new[] { toolUser.Id }, new WcfProfileWithGrantablesGetter(connection).GetByPrimaryKey(profile.Id).GrantableProfiles.Select(g => g.TargetProfileId));
@@ -259,7 +259,7 @@ namespace BackEnd.Tests.People
 
                 Assert.NotEmpty(new ProfileUpdater(new WcfProfile { Id = administrator.Id, Name = "Renamed" }, true).Validate(logInfo));
                 var deleted = Apply(new ProfileUpdater(new WcfProfile { Id = profile.Id, Name = profile.Name, Delete = true }, true), logInfo).Single();
-                Assert.Equal((ChangeActions.Deleted, (int?)profile.Id, (int?)null), (deleted.Action, deleted.DataIDWas, deleted.DataIDIs));
+                Assert.Equal((LogActions.Deleted, (int?)profile.Id, (int?)null), (deleted.Action, deleted.DataIDWas, deleted.DataIDIs));
                 Assert.True(new WcfProfileGetter(connection).GetByPrimaryKey(profile.Id).Delete);
                 Assert.Empty(new ProfilesGrantingDb(connection).GetProfilesGrantingForId(profile.Id));
             }

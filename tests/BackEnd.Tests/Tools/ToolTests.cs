@@ -135,7 +135,7 @@ namespace BackEnd.Tests.Tools
 
                 var display = new WcfToolDisplayGetter(c, db.UdfCache).FilterByIssuedToEmployee(ToolDatabase.Employee).Single();
                 Assert.Equal(("KIT-1", LocationTypes.Organization, kit), (display.PartNumber, display.DeviceLocationType, display.IssuedTool.ToolId));
-                Assert.Equal(2, db.Count("SELECT COUNT(*) FROM EventLog WHERE DataType = @type AND ActionID = @added", "@type", EventLogDataTypes.MasterTool, "@added", ChangeActions.Added));
+                Assert.Equal(2, db.Count("SELECT COUNT(*) FROM EventLog WHERE DataType = @type AND ActionID = @added", "@type", EventLogDataTypes.MasterTool, "@added", LogActions.Added));
             }
         }
 
@@ -217,7 +217,7 @@ namespace BackEnd.Tests.Tools
                 var issued = new IssuedToolDb(c).GetById(tool);
                 Assert.Equal((receiver, (int?)null, false), (issued.EmployeeId.Value, issued.LocationId, issued.InTransit));
                 Assert.Equal(3, db.Count("SELECT COUNT(*) FROM EventLog WHERE ToolID = @tool AND DataType = @type AND ActionID = @changed",
-                    "@tool", tool, "@type", EventLogDataTypes.Tool, "@changed", ChangeActions.Changed));
+                    "@tool", tool, "@type", EventLogDataTypes.Tool, "@changed", LogActions.Changed));
             }
         }
 

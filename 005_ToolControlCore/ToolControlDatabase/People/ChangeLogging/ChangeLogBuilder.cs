@@ -7,30 +7,19 @@ using ToolControlSystem.Wcf;
 namespace ToolControlDatabase.ChangeLogging
 {
     /// <summary>
-    /// The event-log actions of changes made to the stored data. LogActions names only the tool
-    /// status and display events so far; these take the numbers after its last member.
-    /// </summary>
-    public static class ChangeActions
-    {
-        public const LogActions Added = (LogActions)6;
-        public const LogActions Changed = (LogActions)7;
-        public const LogActions Deleted = (LogActions)8;
-    }
-
-    /// <summary>
     /// Event-log entries for one stored object added, changed or deleted by an employee: the
     /// object's id is DataIDIs once added, DataIDWas once deleted, both when changed.
     /// </summary>
     public static class ChangeLogBuilder
     {
         public static WcfEventLog Added(LogInfo logInfo, EventLogDataTypes dataType, int id, string data) =>
-            Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Added, dataType, null, id, data);
+            Build(logInfo.LogTime, logInfo.EmployeeId, LogActions.Added, dataType, null, id, data);
 
         public static WcfEventLog Changed(LogInfo logInfo, EventLogDataTypes dataType, int id, string data) =>
-            Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Changed, dataType, id, id, data);
+            Build(logInfo.LogTime, logInfo.EmployeeId, LogActions.Changed, dataType, id, id, data);
 
         public static WcfEventLog Deleted(LogInfo logInfo, EventLogDataTypes dataType, int id, string data) =>
-            Build(logInfo.LogTime, logInfo.EmployeeId, ChangeActions.Deleted, dataType, id, null, data);
+            Build(logInfo.LogTime, logInfo.EmployeeId, LogActions.Deleted, dataType, id, null, data);
 
         /// <summary>
         /// A log for each item in now but not in was (added) and in was but not in now (removed).

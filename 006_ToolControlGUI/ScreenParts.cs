@@ -9,38 +9,6 @@ namespace ToolControlGUI
     public enum GuiTypes
     {
     }
-
-    /// <summary>
-    /// Stored client settings (layouts, filters) a screen applies, refreshed as the option says.
-    /// </summary>
-    public class CustomizationManager
-    {
-        public enum RefreshOptions
-        {
-            /// <summary>
-            /// Read from the database the screen is connected to.
-            /// </summary>
-            AutoModeDatabase,
-        }
-
-        private IDisplayManagerInfo mOwner;
-
-        public CustomizationManager(IDisplayManagerInfo owner, RefreshOptions refreshOption)
-        {
-            mOwner = owner;
-            RefreshOption = refreshOption;
-        }
-
-        public RefreshOptions RefreshOption { get; }
-
-        /// <summary>
-        /// Lets go of the screen.
-        /// </summary>
-        public void Dispose()
-        {
-            mOwner = null;
-        }
-    }
 }
 
 namespace ToolControlGUI.Employees
@@ -69,16 +37,6 @@ namespace ToolControlGUI.Tools
     /// The list of tools a screen shows.
     /// </summary>
     public abstract class AbstractToolDisplayListVM
-    {
-    }
-}
-
-namespace ToolControlGUI.UserDefinedFields
-{
-    /// <summary>
-    /// The titles and types of the user-defined fields a screen shows.
-    /// </summary>
-    public class UserDefinedFieldCacheManager
     {
     }
 }

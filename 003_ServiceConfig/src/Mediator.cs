@@ -1,3 +1,4 @@
+using Common;
 using ToolControlGUI;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem;

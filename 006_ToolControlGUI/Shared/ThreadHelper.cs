@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using System.Windows;
@@ -15,7 +16,16 @@ namespace ToolControlGUI.Shared
     /// </summary>
     public static class ThreadHelper
     {
-        private static Dispatcher UiDispatcher => Application.Current?.Dispatcher;
+        /// <summary>
+        /// Whether WPF's presentation assemblies are there (Mono has none: no application, no UI
+        /// thread).
+        /// </summary>
+        private static readonly bool sHasPresentation = Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
+
+        private static Dispatcher UiDispatcher => sHasPresentation ? ApplicationDispatcher() : null;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Dispatcher ApplicationDispatcher() => Application.Current?.Dispatcher;
 
         /// <summary>
         /// Runs <paramref name="action"/> in the background; an exception is shown on the screen.
@@ -107,7 +117,13 @@ namespace ToolControlGUI.Shared
         /// </summary>
         public static void RefreshCommandCanExecute()
         {
-            LaunchOnUIThreadNoExceptionHandlingAsync(CommandManager.InvalidateRequerySuggested);
+            if (UiDispatcher != null)
+            {
+                LaunchOnUIThreadNoExceptionHandlingAsync(InvalidateRequerySuggested);
+            }
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void InvalidateRequerySuggested() => CommandManager.InvalidateRequerySuggested();
     }
 }

@@ -1,4 +1,3 @@
-using System.Data.Common;
 using Microsoft.Practices.Composite.Events;
 using ToolControlGUI;
 using ToolControlSystem;
@@ -8,10 +7,9 @@ namespace Service_Config.UserControls
     /// <summary>
     /// What the pages and overlays of Service_Config read from its screen manager.
     /// </summary>
-    public interface IServiceConfigScreenManager : IDisplayManagerInfo
+    public interface IServiceConfigScreenManager : IDisplayManagerInfo, ToolControlDatabase.IDbConnectionStringProvider
     {
         ServicePreferences Preferences { get; }
-        DbConnectionStringBuilder DbConnectionString { get; }
         IEventAggregator EventManager { get; }
     }
 

@@ -17,7 +17,6 @@ using ToolControlDatabase.Getters;
 using ToolControlDatabase.UserDefinedFields;
 using ToolControlDatabase.Validators;
 using ToolControlGUI;
-using ToolControlGUI.Parameters;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.FileManagement;
 using ToolControlGUI.Shared.SelectorButtons;
@@ -253,7 +252,7 @@ namespace Service_Config.UserControls
                             conn.Open();
 
                             var logInfo = new ToolControlDatabase.ChangeLogging.LogInfo(
-                                conn, changedByEmployeeId: 1, timeOfAction: DateTime.UtcNow);
+                                conn, employeeId: 1, timestampUtc: DateTime.UtcNow);
 
                             ExecuteImporter((LegacyServiceData)state, logInfo);
                         }

@@ -12,7 +12,6 @@ using ToolControlDatabase;
 using ToolControlDatabase.Validators;
 using ToolControlGUI;
 using ToolControlGUI.Shared;
-using ToolControlGUI.UserDefinedFields;
 using ToolControlOperations.FileTransfer;
 using ToolControlSystem;
 using ToolControlSystem.Enums;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
@@ -9,12 +8,12 @@ using System.ServiceModel;
 using System.Threading;
 using BackEnd.Tests.Database;
 using BackEnd.Tests.Locations;
+using BackEnd.Tests.Service;
 using BackEnd.Tests.Tools;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
 using ToolControlDatabase.Update;
 using ToolControlDatabase.UpdateManagers;
-using ToolControlOperations;
 using ToolControlService;
 using ToolControlService.LegacyWebService;
 using ToolControlService.UpdateManagers;
@@ -33,17 +32,15 @@ namespace BackEnd.Tests.Legacy
     public sealed class LegacyService : IDisposable
     {
         private readonly string mOldOverride = FileTypesLocator.ProgramDataFolderOverride;
-        private readonly string mData = Path.Combine(Path.GetTempPath(), "Legacy_" + Guid.NewGuid().ToString("N"));
+        private readonly ServiceDataFolder mFolder = new ServiceDataFolder();
         private readonly Mediator mMediator;
 
         public LegacyService()
         {
             Db = new ToolDatabase("LegacyWebService");
-            FileTypesLocator.ProgramDataFolderOverride = mData;
-            new FileTypesLocator(FileTypes.RsaPrivate, true);
-            ServiceKeyManager.MakeNewAsymmetricKeys();
+            FileTypesLocator.ProgramDataFolderOverride = mFolder.Data;
             mMediator = new Mediator(new ServicePreferences { DatabaseServer = StandIn.Server, DatabaseName = "LegacyWebService", DatabaseUser = "sa",
-                DatabasePassword_V9_0_6_X = KeyManager.EncryptKey(StandIn.SaPassword) });
+                DatabasePassword_V9_0_6_X = mFolder.EncryptedPassword });
             Assert.True(SpinWait.SpinUntil(() => mMediator.Initialized, TimeSpan.FromMinutes(2)));
             SystemService.mMediator = ExternalCommunicationService.Mediator = mMediator;
             Service = new ExternalCommunicationService();
@@ -106,7 +103,7 @@ namespace BackEnd.Tests.Legacy
             SystemService.mMediator = ExternalCommunicationService.Mediator = null;
             FileTypesLocator.ProgramDataFolderOverride = mOldOverride;
             Db.Dispose();
-            Directory.Delete(mData, true);
+            mFolder.Dispose();
         }
     }
 

@@ -219,7 +219,7 @@ namespace ToolControlService.Web_Service.Controllers
                 // -1 is returned when there is no change.
                 newParentId = -1;
                 if (locationWithRelationships != null
-                    && locationData.RelationshipDictionary.ContainsKey("parent"))
+                    && locationData.RelationshipDictionary?.ContainsKey("parent") == true)
                 {
                     int? currentLocationId = locationWithRelationships.ParentId;
                     string parentInput = locationData.RelationshipDictionary["parent"]?.ToString();

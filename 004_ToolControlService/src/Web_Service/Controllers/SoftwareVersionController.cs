@@ -11,7 +11,7 @@ using ToolControlSystem;
 
 namespace ToolControlService.Web_Service.Controllers
 {
-    [Route("api/[SoftwareVersion]")]
+    [Route("api/softwareversion")]
     [TokenAuthorizer]
     public class SoftwareVersionController : ApiController
     {

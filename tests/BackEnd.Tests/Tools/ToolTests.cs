@@ -28,7 +28,7 @@ namespace BackEnd.Tests.Tools
         public ToolDatabase(string name)
         {
             StandIn.NewDatabase(name);
-            var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword).ConnectionString;
+            var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, name, "sa", StandIn.SaPassword);
             new DbUpdater(connectionString).DbUpdate();
             Connection = StandIn.Open(name);
             UdfCache = new UdfCacheManager(connectionString, true);

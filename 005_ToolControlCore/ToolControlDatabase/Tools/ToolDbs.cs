@@ -52,10 +52,10 @@ namespace ToolControlDatabase.Update
         public WcfIssuedTool GetById(int toolId) => DbRows.Query<WcfIssuedTool>(mDbConnection, "SELECT * FROM IssuedTools WHERE ToolID = @tool", "@tool", toolId).FirstOrDefault();
 
         /// <summary>
-        /// The issue of the tool, or else the first issue logged under it (a kit issued as a whole).
+        /// The issue of the tool and the issues logged under it (the tools of a kit issued as a whole).
         /// </summary>
-        public WcfIssuedTool GetByIdOrLoggingId(int toolId) => GetById(toolId)
-            ?? DbRows.Query<WcfIssuedTool>(mDbConnection, "SELECT * FROM IssuedTools WHERE LoggingToolID = @tool ORDER BY ToolID", "@tool", toolId).FirstOrDefault();
+        public List<WcfIssuedTool> GetByIdOrLoggingId(int toolId) =>
+            DbRows.Query<WcfIssuedTool>(mDbConnection, "SELECT * FROM IssuedTools WHERE ToolID = @tool OR LoggingToolID = @tool ORDER BY ToolID", "@tool", toolId);
 
         public List<WcfIssuedTool> GetListOfAll() => DbRows.Query<WcfIssuedTool>(mDbConnection, "SELECT * FROM IssuedTools ORDER BY ToolID");
 

@@ -5,7 +5,11 @@ namespace ToolControlSystem.Enums
     /// <summary>
     /// Profile permissions. The value indexes an employee's combined permission array, so every
     /// value stays below 1024: ids from 1024 to 1151 set a tool status (status id - 1 + 1024) and
-    /// ids from 1152 to 1279 clear one (status id - 1 + 1152).
+    /// ids from 1152 to 1279 clear one (status id - 1 + 1152). Callers combine permissions with |
+    /// and check the result as one: a permission's bits hold those of the permissions it implies
+    /// (ReadDevice in the tool permissions, StatusTypesRead in StatusTypesWrite, the ROI,
+    /// status type and profile view permissions in ProfilesWrite, PermissiveToolListRequester in
+    /// PermissiveToolListMemberMustBePublic).
     /// </summary>
     public enum Permissions
     {
@@ -24,27 +28,27 @@ namespace ToolControlSystem.Enums
         MODIFY_AUTHORIZED_GROUP_USERS = 12,
         DELETE_GROUP = 13,
         DeviceGet = 14,
-        ReadDevice = 15,
+        ReadDevice = 64,
         Communications = 16,
-        StatusTypesRead = 17,
-        StatusTypesWrite = 18,
+        StatusTypesRead = 129,
+        StatusTypesWrite = 131,
         VIEW_TOOL_ISSUING = 19,
         MODIFY_TOOL_ISSUING = 20,
-        ProfilesWrite = 21,
-        ROIsWrite = 22,
-        MfgProfilesView = 23,
-        MountProfilesView = 24,
-        RegradeProfilesView = 25,
-        ReprocessProfilesView = 26,
+        ProfilesWrite = 415,
+        ROIsWrite = 257,
+        MfgProfilesView = 258,
+        MountProfilesView = 260,
+        RegradeProfilesView = 264,
+        ReprocessProfilesView = 272,
         Notifications = 27,
-        ReadTool = 28,
+        ReadTool = 65,
         View_Tool = 29,
-        CreateUpdateTool = 30,
-        ReadToolMaintenance = 31,
-        CreateUpdateToolMaintenance = 32,
+        CreateUpdateTool = 66,
+        ReadToolMaintenance = 68,
+        CreateUpdateToolMaintenance = 72,
         CreateCompleteToolSessions = 33,
-        PermissiveToolListRequester = 34,
-        PermissiveToolListMemberMustBePublic = 35,
+        PermissiveToolListRequester = 512,
+        PermissiveToolListMemberMustBePublic = 513,
         VIEW_EVENT_LOG = 36,
     }
 

@@ -37,9 +37,9 @@ namespace BackEnd.Tests.Rest
         [Fact]
         public void EventLogsListWhatWasLoggedFilteredByAction()
         {
-            var added = Read($"api/eventlogs?actions={(int)ChangeActions.Added}&offset=0&limit=500");
+            var added = Read($"api/eventlogs?actions={(int)LogActions.Added}&offset=0&limit=500");
             Assert.Contains(added["data"], e => ((string)e["attributes"]["data"]).Contains("Hangar"));
-            Assert.All(added["data"], e => Assert.Equal((int)ChangeActions.Added, (int)e["relationships"]["action"]["data"]["id"]));
+            Assert.All(added["data"], e => Assert.Equal((int)LogActions.Added, (int)e["relationships"]["action"]["data"]["id"]));
             Expect(HttpStatusCode.Unauthorized, Get, "api/eventlogs", token: mApi.AdaToken);
             Assert.Contains("action IDs", (string)Expect(HttpStatusCode.InternalServerError, Get, "api/eventlogs?actions=x")["Message"]);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Input;
 using Common;
 
 namespace ToolControlGUI.Shared
@@ -17,7 +18,12 @@ namespace ToolControlGUI.Shared
         {
             mAcceptanceFile = acceptanceFile;
             mOnDeclined = onDeclined;
+            AcceptCommand = new OverlayCommand(info, x => Accept());
+            DeclineCommand = new OverlayCommand(info, x => Decline());
         }
+
+        public ICommand AcceptCommand { get; }
+        public ICommand DeclineCommand { get; }
 
         public void Accept()
         {

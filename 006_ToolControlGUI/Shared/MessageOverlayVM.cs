@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Input;
 
 namespace ToolControlGUI.Shared
 {
@@ -13,9 +14,11 @@ namespace ToolControlGUI.Shared
         {
             Message = message;
             mCallback = callback;
+            CloseCommand = new OverlayCommand(info, x => Close());
         }
 
         public string Message { get; }
+        public ICommand CloseCommand { get; }
 
         public void Close()
         {

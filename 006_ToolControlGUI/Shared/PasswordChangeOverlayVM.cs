@@ -1,5 +1,6 @@
 using System;
 using System.Security;
+using System.Windows.Input;
 using Common;
 
 namespace ToolControlGUI.Shared
@@ -26,7 +27,12 @@ namespace ToolControlGUI.Shared
             ConfirmPassword = confirmPassword;
             mCallback = callback;
             mAllowEmpty = allowEmpty;
+            SubmitCommand = new OverlayCommand(info, x => Submit(), () => CanSubmit);
+            CancelCommand = new OverlayCommand(info, x => Cancel());
         }
+
+        public ICommand SubmitCommand { get; }
+        public ICommand CancelCommand { get; }
 
         public string Prompt { get; }
         public bool RequestUserName { get; }

@@ -95,6 +95,13 @@ namespace ToolControlGUI.Shared
             {
                 return func();
             }
+            return InvokeOnDispatcher(dispatcher, func);
+        }
+
+        // Kept apart so that Mono, whose Dispatcher lacks Invoke(Action), never compiles the call.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static T InvokeOnDispatcher<T>(Dispatcher dispatcher, Func<T> func)
+        {
             T result = default(T);
             ExceptionDispatchInfo error = null;
             dispatcher.Invoke(() =>

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Input;
 using Microsoft.Win32;
 
 namespace ToolControlGUI.Shared.FileManagement
@@ -31,7 +32,14 @@ namespace ToolControlGUI.Shared.FileManagement
             mMustExist = mustExist;
             mCallback = callback;
             FileName = fileName;
+            BrowseCommand = new OverlayCommand(info, x => Browse());
+            SelectCommand = new OverlayCommand(info, x => Select(), () => IsValid);
+            CancelCommand = new OverlayCommand(info, x => Cancel());
         }
+
+        public ICommand BrowseCommand { get; }
+        public ICommand SelectCommand { get; }
+        public ICommand CancelCommand { get; }
 
         public string Title { get; }
         public FilePickerTypes PickerType { get; }

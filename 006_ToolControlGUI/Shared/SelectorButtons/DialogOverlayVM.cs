@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Input;
 using ToolControlSystem.LocalizedText;
 
 namespace ToolControlGUI.Shared.SelectorButtons
@@ -33,6 +34,7 @@ namespace ToolControlGUI.Shared.SelectorButtons
             FalseText = falseText;
             Options = options;
             CanCancel = canCancel;
+            AnswerCommand = new OverlayCommand(info, x => Answer((bool)x));
         }
 
         public string Message { get; }
@@ -40,6 +42,10 @@ namespace ToolControlGUI.Shared.SelectorButtons
         public string FalseText { get; }
         public DialogOverlayOptions Options { get; }
         public bool CanCancel { get; }
+        /// <summary>
+        /// Its parameter is the answer, a bool.
+        /// </summary>
+        public ICommand AnswerCommand { get; }
 
         public void Answer(bool answer)
         {

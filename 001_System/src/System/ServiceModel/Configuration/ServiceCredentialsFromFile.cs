@@ -65,7 +65,8 @@ namespace System.ServiceModel.Description
                 Common.Encryption.LegacyDesDecrypt(credential), 
                 X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet))
             {
-                return new X509Certificate2(temp.Export(X509ContentType.Pfx));
+                // An empty (not absent) password: Mono cannot import a PFX exported without one.
+                return new X509Certificate2(temp.Export(X509ContentType.Pfx, string.Empty), string.Empty);
             }
         }
         

@@ -45,8 +45,10 @@ catch (Exception e)
 }'
 
 # Mono resolves no quoted assembly name in a type name, has no netHttpBinding, no netTcpBinding
-# Message security (secure conversation) and no reliable sessions.
+# Message security (secure conversation) and no reliable sessions; it listens for "localhost" on
+# every interface, for 127.0.0.1 on that one.
 cd "$HOST_BIN"
+sed -i 's|net.tcp://localhost:|net.tcp://127.0.0.1:|' services.config
 sed -i "s/, 'ToolControlServiceHost'/, ToolControlServiceHost/" extensions.config
 sed -i -e '/<netHttpBinding>/,/<\/netHttpBinding>/d' -e '/<reliableSession /d' \
     -e '/<security mode="Message">/,/<\/security>/c\        <security mode="None" />' bindings.config

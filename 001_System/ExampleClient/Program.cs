@@ -33,14 +33,17 @@ namespace ExampleClient
 
                 WcfServiceInfo info = service.GetServiceInfo();
                 Console.WriteLine($"GetServiceInfo: {info.ServiceName} on {info.HostName}, port {info.ServicePort}, streaming port {info.StreamingPort}");
-                ((IClientChannel)service).Close();
                 return 0;
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine(e);
-                ((IClientChannel)service).Abort();
                 return 1;
+            }
+            finally
+            {
+                // Mono's net.tcp never completes the close of a duplex session; the service ends it when the connection drops.
+                ((IClientChannel)service).Abort();
             }
         }
 

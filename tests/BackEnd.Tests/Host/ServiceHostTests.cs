@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+using BackEnd.Tests.Database;
+using ToolControlService;
+using ToolControlSystem.Interfaces;
+using Xunit;
+
+namespace BackEnd.Tests.Host
+{
+    /// <summary>
+    /// The service host started as README "Service host" says: a copy of the built host, a program
+    /// data folder prepared by 001_System/setup-this-machine.sh (database "HostStart" through the
+    /// stand-in), mono-service, and the example client calling over net.tcp on 127.0.0.1.
+    /// </summary>
+    public class ServiceHostTests : IDisposable
+    {
+        private static readonly string[] sConfigFiles = { "extensions.config", "services.config", "bindings.config", "behaviors.config" };
+        private readonly string mRoot;
+        private readonly string mFolder = Path.Combine(Path.GetTempPath(), "HostStart_" + Guid.NewGuid().ToString("N"));
+        private readonly string mHost;
+        private readonly string mData;
+        private readonly int mPort;
+
+        public ServiceHostTests()
+        {
+            mRoot = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(mRoot, "BackEnd.sln")))
+            {
+                mRoot = Path.GetDirectoryName(mRoot);
+            }
+            mHost = Path.Combine(mFolder, "host");
+            mData = Path.Combine(mFolder, "data");
+            string built = Path.Combine(mRoot, "001_System", "bin", "Debug");
+            foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(mHost, file.Substring(built.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            mPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var setup = Run("bash", $"\"{mRoot}/001_System/setup-this-machine.sh\" \"{mData}\" {mPort} {StandIn.NewDatabase("HostStart")}",
+                out string output, ("HOST_BIN", mHost), ("SQLSERVER_STANDIN", StandIn.Server), ("SQLSERVER_STANDIN_SA_PASSWORD", StandIn.SaPassword));
+            setup.WaitForExit();
+            Assert.True(setup.ExitCode == 0, output);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(mFolder, true);
+        }
+
+        private static Process Run(string program, string arguments, out string output, params (string Name, string Value)[] environment)
+        {
+            var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var variable in environment)
+            {
+                start.EnvironmentVariables[variable.Name] = variable.Value;
+            }
+            var process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            output = process.StandardOutput.ReadToEnd() + error.Result;
+            return process;
+        }
+
+        private Process StartService()
+        {
+            var start = new ProcessStartInfo("mono-service", $"--no-daemon -l:\"{mFolder}/host.lock\" \"{mHost}/ToolControlServiceHost.exe\"") { UseShellExecute = false };
+            start.EnvironmentVariables["ProgramDataFolderOverride"] = mData;
+            return Process.Start(start);
+        }
+
+        private string Log() => string.Join("", Directory.GetFiles(Path.Combine(mData, "Logs"), "Log_*.txt").Select(File.ReadAllText));
+
+        [Fact]
+        public void FirstStartWritesTheConfigFilesTheProgramConfigNamesAndExitsForRestart()
+        {
+            string preferences = Path.Combine(mData, "ServicePreferences.xml");
+            File.WriteAllText(preferences, File.ReadAllText(preferences).Replace(
+                "<IsServiceModelOverriddenByConfigFiles>true<", "<IsServiceModelOverriddenByConfigFiles>false<"));
+            foreach (string file in sConfigFiles)
+            {
+                File.Delete(Path.Combine(mHost, file));
+            }
+
+            using (var host = StartService())
+            {
+                Assert.True(host.WaitForExit(90000), "the first start did not exit");
+            }
+
+            Assert.Contains("Config File was updated", Log());
+            var program = XDocument.Load(Path.Combine(mHost, "ToolControlServiceHost.exe.config")).Root.Element("system.serviceModel");
+            Assert.Equal(sConfigFiles, program.Elements().Select(e => (string)e.Attribute("configSource")));
+            var config = sConfigFiles.ToDictionary(f => f, f => XDocument.Load(Path.Combine(mHost, f)).Root);
+            var service = config["services.config"].Element("service");
+            Assert.Equal(typeof(SystemService).FullName, (string)service.Attribute("name"));
+            var endpoints = service.Elements("endpoint").ToDictionary(e => (string)e.Attribute("contract"));
+            Assert.Equal($"net.tcp://localhost:{mPort}", (string)endpoints[typeof(IDeviceService).FullName].Attribute("address"));
+            Assert.Equal($"net.tcp://localhost:{mPort + 1}", (string)endpoints[typeof(IFileStreamService).FullName].Attribute("address"));
+            var bindings = config["bindings.config"].Descendants("binding").Select(b => (string)b.Attribute("name"));
+            Assert.All(endpoints.Values, e => Assert.Contains((string)e.Attribute("bindingConfiguration"), bindings));
+            var behavior = config["behaviors.config"].Descendants("behavior").Single(b => (string)b.Attribute("name") == (string)service.Attribute("behaviorConfiguration"));
+            var extension = config["extensions.config"].Descendants("add").Single();
+            Assert.NotNull(behavior.Element((string)extension.Attribute("name")));
+            Assert.StartsWith("System.ServiceModel.Configuration.ServiceCredentialsFromFileElement, ", (string)extension.Attribute("type"));
+        }
+
+        [Fact]
+        public void SecondStartOpensTheServiceHostAndTheExampleClientIsAnswered()
+        {
+            string output = null;
+            using (var host = StartService())
+            {
+                try
+                {
+                    var client = Path.Combine(mRoot, "001_System", "ExampleClient", "bin", "Debug", "ExampleClient.exe");
+                    for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3) && !host.HasExited; Thread.Sleep(2000))
+                    {
+                        var call = Run("mono", $"\"{client}\" net.tcp://127.0.0.1:{mPort}", out output);
+                        call.WaitForExit();
+                        if (call.ExitCode == 0)
+                        {
+                            break;
+                        }
+                    }
+                }
+                finally
+                {
+                    if (!host.HasExited)
+                    {
+                        host.Kill();
+                    }
+                    host.WaitForExit();
+                }
+            }
+
+            Assert.Contains("AdminLogIn superuser: SuccessRenewalPeriodExpired", output);
+            Assert.Contains($"GetServiceInfo: ToolControlService on localhost, port {mPort}, streaming port {mPort + 1}", output);
+            Assert.Contains("Service Host Opened", Log());
+        }
+    }
+}

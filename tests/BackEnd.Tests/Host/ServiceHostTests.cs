@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -27,6 +26,7 @@ namespace BackEnd.Tests.Host
         private readonly string mHost;
         private readonly string mData;
         private readonly int mPort;
+        private Process mService;
 
         public ServiceHostTests()
         {
@@ -56,6 +56,11 @@ namespace BackEnd.Tests.Host
 
         public void Dispose()
         {
+            if (mService != null && !mService.HasExited)
+            {
+                mService.Kill();
+                mService.WaitForExit();
+            }
             Directory.Delete(mFolder, true);
         }
 
@@ -72,11 +77,11 @@ namespace BackEnd.Tests.Host
             return process;
         }
 
-        private Process StartService()
+        private void StartService()
         {
             var start = new ProcessStartInfo("mono-service", $"--no-daemon -l:\"{mFolder}/host.lock\" \"{mHost}/ToolControlServiceHost.exe\"") { UseShellExecute = false };
             start.EnvironmentVariables["ProgramDataFolderOverride"] = mData;
-            return Process.Start(start);
+            mService = Process.Start(start);
         }
 
         private string Log() => string.Join("", Directory.GetFiles(Path.Combine(mData, "Logs"), "Log_*.txt").Select(File.ReadAllText));
@@ -92,10 +97,8 @@ namespace BackEnd.Tests.Host
                 File.Delete(Path.Combine(mHost, file));
             }
 
-            using (var host = StartService())
-            {
-                Assert.True(host.WaitForExit(90000), "the first start did not exit");
-            }
+            StartService();
+            Assert.True(mService.WaitForExit(90000), "the first start did not exit");
 
             Assert.Contains("Config File was updated", Log());
             var program = XDocument.Load(Path.Combine(mHost, "ToolControlServiceHost.exe.config")).Root.Element("system.serviceModel");
@@ -118,28 +121,15 @@ namespace BackEnd.Tests.Host
         public void SecondStartOpensTheServiceHostAndTheExampleClientIsAnswered()
         {
             string output = null;
-            using (var host = StartService())
+            StartService();
+            var client = Path.Combine(mRoot, "001_System", "ExampleClient", "bin", "Debug", "ExampleClient.exe");
+            for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3) && !mService.HasExited; Thread.Sleep(2000))
             {
-                try
+                var call = Run("mono", $"\"{client}\" net.tcp://127.0.0.1:{mPort}", out output);
+                call.WaitForExit();
+                if (call.ExitCode == 0)
                 {
-                    var client = Path.Combine(mRoot, "001_System", "ExampleClient", "bin", "Debug", "ExampleClient.exe");
-                    for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3) && !host.HasExited; Thread.Sleep(2000))
-                    {
-                        var call = Run("mono", $"\"{client}\" net.tcp://127.0.0.1:{mPort}", out output);
-                        call.WaitForExit();
-                        if (call.ExitCode == 0)
-                        {
-                            break;
-                        }
-                    }
-                }
-                finally
-                {
-                    if (!host.HasExited)
-                    {
-                        host.Kill();
-                    }
-                    host.WaitForExit();
+                    break;
                 }
             }
 

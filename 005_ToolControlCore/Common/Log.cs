@@ -203,10 +203,7 @@ namespace Common
                 }
                 sWriter.WriteLine(line);
                 sFileBytes += sWriter.Encoding.GetByteCount(line) + sWriter.NewLine.Length;
-                if (logType != Type.Info && logType != Type.kVerbose && logType != Type.DebugSql)
-                {
-                    sWriter.Flush();
-                }
+                sWriter.Flush();
             }
             if (rolledOver)
             {

@@ -21,7 +21,7 @@ rm "$DATA/AtcCert.key" "$DATA/AtcCert.crt"
 credential=$(printf %s "$CERT_PASSWORD" | openssl enc -des-cbc -provider legacy -provider default \
     -K 4b00450059003100 -iv 4900560030003100 | base64 -w0)
 
-ProgramDataFolderOverride="$DATA" csharp -r:"$HOST_BIN/ToolControlCore.dll" -r:"$HOST_BIN/ToolControlService.dll" \
+ProgramDataFolderOverride="$DATA" csharp -r:"$HOST_BIN/System.Web.Http.dll" -r:"$HOST_BIN/ToolControlCore.dll" -r:"$HOST_BIN/ToolControlService.dll" \
     -r:"$HOST_BIN/ToolControlServiceHost.exe" -e '
 try
 {

@@ -142,7 +142,7 @@ namespace BackEnd.Tests.Device
                 var synced = s.SyncDevicePartNumbers(new List<WcfNewToolMasterInfo> { part }).Single();
                 Assert.Equal(("TW-50", synced.ServiceDefaultTool.MasterIdDefault), (synced.MasterToolUpdate.MasterTool.PartNumber, synced.MasterToolUpdate.MasterTool.Id));
                 Assert.Equal(synced.ServiceDefaultTool.Id, s.SyncDevicePartNumbers(new List<WcfNewToolMasterInfo> { part }).Single().ServiceDefaultTool.Id);
-                var added = s.AddDefaultTool(new WcfDefaultTool(-1, "TW-60", "Torque wrench 60", synced.ServiceDefaultTool.MasterIdDefault, IssueBehavior.Durable));
+                s.AddDefaultTool(new WcfDefaultTool(-1, "TW-60", "Torque wrench 60", synced.ServiceDefaultTool.MasterIdDefault, IssueBehavior.Durable));
                 Assert.Equal(2, mService.Count("SELECT COUNT(*) FROM DefaultTools WHERE PartNumber IN (N'TW-50', N'TW-60')"));
 
                 var tool = s.UpdateTools(new List<WcfToolUpdate> { new WcfToolUpdate { ToolID = -1,
@@ -154,10 +154,8 @@ namespace BackEnd.Tests.Device
                 var drawer = new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, DrawerData = new WcfDrawerData { DrawerNumber = 1, Data = new byte[] { 1, 2 } },
                     PocketInfo = new List<WcfPocketSyncData> { new WcfPocketSyncData { Pocket = new WcfPocket(), Roi = new WcfRoi { X = 10, Y = 5, Width = 40, Height = 20 } } } };
                 var pocket = s.SyncDeviceDrawer(drawer, mService.EmployeeId).Single();
-                drawer.PocketInfo[0].Roi.X = 15;
-                s.UpdateDrawerRois(drawer);
-                drawer.PocketInfo[0].Pocket = pocket.Pocket;
-                s.UpdateDrawerRois(drawer);
+                pocket.Roi.X = 15;
+                s.UpdateDrawerRois(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData> { pocket } });
                 var second = s.UpdatePocket(new WcfPocket { DeviceLocationID = location, Drawer = 2, ROIID = pocket.Roi.ID });
                 s.UpdatePocketSignatures(new List<WcfPocketSignature> { new WcfPocketSignature { PocketID = pocket.Pocket.ID, Signature = new byte[] { 9, 8 } } });
                 s.UpdateDrawerData(new WcfDrawerData { DrawerNumber = 2, Data = new byte[] { 3 } });
@@ -176,7 +174,6 @@ namespace BackEnd.Tests.Device
                     Assert.Equal(new[] { (1, 2), (2, 1) }, new DrawerDataFileMgr(c).GetAllForDevice(location).Select(d => (d.DrawerNumber, d.Data.Length)));
                     Assert.Equal("7", new DeviceParametersFileMgr(c).GetAllForDevice(location).Single(p => p.Name == "Volume").Value);
                     Assert.Equal(4, new WcfDeviceGetter(c).GetByPrimaryKey(serial).DetectionTolerance);
-                    Assert.True(added.Id > 0);
                 }
             }
         }

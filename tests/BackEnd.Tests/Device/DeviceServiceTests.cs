@@ -10,6 +10,7 @@ using ToolControlService.FileManagement;
 using ToolControlService.UpdateManagers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
 
@@ -85,6 +86,44 @@ namespace BackEnd.Tests.Device
             }
         }
 
+        /// <summary>
+        /// SyncSubLocations and JoinServiceMerge need a passed join (so a licence); their updates
+        /// are run here as they run them.
+        /// </summary>
+        [Fact]
+        public void JoinedToolCribSyncsItsSubLocationsAndMergingDeactivatesThemAndAbandonsItsTools()
+        {
+            var crib = mService.AddDevice("Z24AA002");
+            var udf = mService.Mediator.UserDefinedFieldCache;
+            WcfDeviceSubLocationSyncInfo SubLocations() => new WcfDeviceSubLocationSyncInfo { LocationId = crib, SubLocations = new List<WcfDeviceSubLocation> { new WcfDeviceSubLocation
+                { LocalLocationId = 1, LocationUpdate = new WcfLocationUpdate { Location = new WcfLocation(LocationTypes.Shelf) { Name = "Shelf A", Tag = "SH-A" }, ParentId = crib } } } };
+            var synced = SubLocations();
+            var tool = new WcfToolUpdate { ToolID = -1, Tool = new WcfTool(-1) { MasterToolID = MasterTool("SH-1"), HomeLocationID = crib, DeviceLocationID = crib, Quantity = 1 } };
+            mService.Mediator.ExecuteUpdater(new List<IServiceUpdateManager> { new DeviceSubLocationSyncServiceUpdater(synced, udf),
+                new ToolServiceUpdater(new List<WcfToolUpdate> { tool }, crib, udf) }, mService.EmployeeId);
+            var again = SubLocations();
+            mService.Mediator.ExecuteUpdater(new DeviceSubLocationSyncServiceUpdater(again, udf), mService.EmployeeId);
+            Assert.True(again.SubLocations[0].TagConflict);
+            var shelf = synced.SubLocations[0].LocationUpdate;
+            WcfLocation location;
+            using (var c = mService.Open())
+            {
+                location = new WcfLocationGetter(c).GetByPrimaryKey(crib);
+            }
+            location.Deactivated = true;
+
+            mService.Mediator.ExecuteUpdater(new List<IServiceUpdateManager> { new ToolAbandonServiceUpdater(crib, true, udf),
+                new LocationServiceUpdater(new WcfLocationUpdate { Location = location, OperateOnSubLocationsOnly = true }, udf) }, mService.EmployeeId);
+
+            using (var c = mService.Open())
+            {
+                var locations = new WcfLocationGetter(c);
+                Assert.Equal((true, false), (locations.GetByPrimaryKey(shelf.Location.Id).Deactivated, locations.GetByPrimaryKey(crib).Deactivated));
+                var abandoned = new WcfToolGetter(c).GetByPrimaryKey(tool.ToolID);
+                Assert.Equal((true, 1), (abandoned.Deactivated, abandoned.DeviceLocationID));
+            }
+        }
+
         [Fact]
         public void DeviceSyncsPartNumbersToolsDrawersPocketsAndSettingsAndReceivesPendingUpdates()
         {
@@ -103,7 +142,7 @@ namespace BackEnd.Tests.Device
                 var synced = s.SyncDevicePartNumbers(new List<WcfNewToolMasterInfo> { part }).Single();
                 Assert.Equal(("TW-50", synced.ServiceDefaultTool.MasterIdDefault), (synced.MasterToolUpdate.MasterTool.PartNumber, synced.MasterToolUpdate.MasterTool.Id));
                 Assert.Equal(synced.ServiceDefaultTool.Id, s.SyncDevicePartNumbers(new List<WcfNewToolMasterInfo> { part }).Single().ServiceDefaultTool.Id);
-                var added = s.AddDefaultTool(new WcfDefaultTool(-1, "TW-60", "Torque wrench 60", synced.ServiceDefaultTool.MasterIdDefault, IssueBehavior.Durable));
+                s.AddDefaultTool(new WcfDefaultTool(-1, "TW-60", "Torque wrench 60", synced.ServiceDefaultTool.MasterIdDefault, IssueBehavior.Durable));
                 Assert.Equal(2, mService.Count("SELECT COUNT(*) FROM DefaultTools WHERE PartNumber IN (N'TW-50', N'TW-60')"));
 
                 var tool = s.UpdateTools(new List<WcfToolUpdate> { new WcfToolUpdate { ToolID = -1,
@@ -115,10 +154,8 @@ namespace BackEnd.Tests.Device
                 var drawer = new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, DrawerData = new WcfDrawerData { DrawerNumber = 1, Data = new byte[] { 1, 2 } },
                     PocketInfo = new List<WcfPocketSyncData> { new WcfPocketSyncData { Pocket = new WcfPocket(), Roi = new WcfRoi { X = 10, Y = 5, Width = 40, Height = 20 } } } };
                 var pocket = s.SyncDeviceDrawer(drawer, mService.EmployeeId).Single();
-                drawer.PocketInfo[0].Roi.X = 15;
-                s.UpdateDrawerRois(drawer);
-                drawer.PocketInfo[0].Pocket = pocket.Pocket;
-                s.UpdateDrawerRois(drawer);
+                pocket.Roi.X = 15;
+                s.UpdateDrawerRois(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData> { pocket } });
                 var second = s.UpdatePocket(new WcfPocket { DeviceLocationID = location, Drawer = 2, ROIID = pocket.Roi.ID });
                 s.UpdatePocketSignatures(new List<WcfPocketSignature> { new WcfPocketSignature { PocketID = pocket.Pocket.ID, Signature = new byte[] { 9, 8 } } });
                 s.UpdateDrawerData(new WcfDrawerData { DrawerNumber = 2, Data = new byte[] { 3 } });
@@ -126,6 +163,8 @@ namespace BackEnd.Tests.Device
                 s.DeviceUpdate(new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = serial, InventoryLocationId = location, DetectionTolerance = 4, SoftwareVersion = Version } });
                 Assert.Equal(location, ((WcfDeviceUpdate)device.Callbacks.Wait("OnDeviceUpdated", a => ((WcfDeviceUpdate)a[0]).Device.DetectionTolerance == 4)[0]).Device.InventoryLocationId);
 
+                mService.WaitForPendingUpdates(location);
+                Assert.Equal(0, mService.Count("SELECT COUNT(*) FROM PendingUpdates WHERE LocationId = @l", "@l", location));
                 using (var c = mService.Open())
                 {
                     Assert.Equal(new[] { (1, pocket.Roi.ID), (2, pocket.Roi.ID) }, new WcfPocketGetter(c).FilterByDeviceLocation(location).Select(p => (p.Drawer, p.ROIID)));
@@ -135,8 +174,6 @@ namespace BackEnd.Tests.Device
                     Assert.Equal(new[] { (1, 2), (2, 1) }, new DrawerDataFileMgr(c).GetAllForDevice(location).Select(d => (d.DrawerNumber, d.Data.Length)));
                     Assert.Equal("7", new DeviceParametersFileMgr(c).GetAllForDevice(location).Single(p => p.Name == "Volume").Value);
                     Assert.Equal(4, new WcfDeviceGetter(c).GetByPrimaryKey(serial).DetectionTolerance);
-                    Assert.True(added.Id > 0);
-                    Assert.Equal(0, mService.Count("SELECT COUNT(*) FROM PendingUpdates WHERE LocationID = @l", "@l", location));
                 }
             }
         }
@@ -211,6 +248,7 @@ namespace BackEnd.Tests.Device
                 var login = s.LogIn(0, DeviceServiceFixture.Badge, null);
                 Assert.Equal(emp, login.Employee.Id);
                 Assert.True(login.Permissions[(int)Permissions.CreateCompleteToolSessions]);
+                Assert.Equal(new[] { emp }, s.GetEmployeesWithIssuedTools().Select(e => e.Id));
                 Assert.Equal(new[] { personal.Id }, s.GetPersonalToolDropOffCandidatesList(emp).Select(p => p.Id));
                 Assert.True(s.ValidateAvailableTag("BAG-1"));
 

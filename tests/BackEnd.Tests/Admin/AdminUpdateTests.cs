@@ -43,6 +43,9 @@ public partial class AdminTests
 
         Refused(Required, a => a.UnitUpdate(new WcfUnit { CustomText = Text(" ") }));
         Refused(Required, a => a.ShiftUpdate(new WcfShift()));
+        Refused(Required, a => a.CertificationUpdate(new WcfCertification()));
+        Refused(Required, a => a.MaintenanceTypeUpdate(new WcfMaintenanceType()));
+        Refused(NotApplicable, a => a.AuditTypeUpdate(new WcfAuditTypeUpdate { AuditType = new WcfAuditType { Name = "Lost" }, StatusTypes = new[] { 999 } }));
         var builtIn = Convert.ToInt32(mService.Scalar("SELECT MIN(ID) FROM StatusTypes WHERE Protected = 1"));
         Refused(NotApplicable, a => a.StatusTypeUpdate(new WcfStatusType { Id = builtIn, NameText = Text("Renamed") }));
     }
@@ -76,6 +79,7 @@ public partial class AdminTests
         Refused(Required, a => a.GroupUpdate(new WcfGroupUpdate { Group = new WcfGroup { Name = "", HomeLocationId = 1 } }));
         Refused(NotApplicable, a => a.EmployeeUpdates(new List<WcfEmployeeUpdate> { new WcfEmployeeUpdate { Employee = new WcfEmployee { LastName = "Nowhere", HomeLocationId = 999 } } }));
         Refused(Conflict, a => a.ProfileUpdate(new WcfProfile { Name = "Crib keeper" }));
+        Refused(Required, a => a.ProfilesGrantingUpdate(new WcfProfilesGrantingUpdate { ProfilesGranted = new WcfProfileGranted[0] }));
         Refused(OutOfRange, a => a.EmployeeTokenUpdate(new WcfEmployeeToken(ada.Id, now, now + 7200, now + 3600)));
     }
 
@@ -239,5 +243,6 @@ public partial class AdminTests
         mAdmin.TrackingBagUpdate("BAG-0042", true);
         Assert.Null(Read(c => new WcfTrackingBagGetter(c).GetByTag("BAG-0042")));
         Refused(Required, a => a.TrackingBagUpdate("", false));
+        Refused(NotApplicable, a => a.PersonalToolUpdate(new List<WcfPersonalTool> { new WcfPersonalTool { OwnerId = 999, Description = "Orphan" } }, false));
     }
 }

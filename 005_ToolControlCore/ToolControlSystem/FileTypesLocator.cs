@@ -34,7 +34,6 @@ namespace ToolControlSystem
             { FileTypes.RsaPublic, new[] { "Keys", "Public.xml" } },
             { FileTypes.kPlatformKey, new[] { "Keys", "Platform.key" } },
             { FileTypes.Log, new[] { "Logs", null } },
-            { FileTypes.WcfSessionLog, new[] { "Logs", null } },
             { FileTypes.ScheduledReports, new[] { "Reports", null } },
         };
 

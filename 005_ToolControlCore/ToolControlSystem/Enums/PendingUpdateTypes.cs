@@ -23,7 +23,7 @@ namespace ToolControlSystem.Enums
         LocationContact = 13,
         LocationFavorites = 14,
         LocationGeneric = 15,
-        LocationTemplate = 16,
+        LocationTemplate = Template,
         LocationTree = 17,
         MaintenanceType = 18,
         MasterTool = 19,

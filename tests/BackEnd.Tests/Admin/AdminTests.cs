@@ -100,8 +100,11 @@ public partial class AdminTests : IClassFixture<AdminService>, IDisposable
         Assert.Equal((preferences.ServicePort, preferences.ServiceStreamingPort), (service.ServicePort, service.StreamingPort));
 
         mService.Device.ReportSession(new WcfSession { SessionID = 7, SerialNumber = "T24CA002" });
+        Assert.Empty(mAdmin.GetSessionInfo(mService.ConnectedDevice, 7).FilesAvailable);
+        var log = new ToolControlSystem.FileTypesLocator(new WcfFileTransferRequest { Type = FileTypes.WcfSessionLog, TypeIndex = 7, SerialNumber = "T24CA002" }, true);
+        global::System.IO.File.WriteAllText(log.FullPath, "session 7");
         var session = mAdmin.GetSessionInfo(mService.ConnectedDevice, 7);
-        Assert.Equal((7, "T24CA002", 0), (session.SessionID, session.SerialNumber, session.FilesAvailable.Length));
+        Assert.Equal((7, "T24CA002", FileTypes.WcfSessionLog), (session.SessionID, session.SerialNumber, session.FilesAvailable.Single()));
         var synced = mService.Device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo
         {
             DeviceLocationID = mService.ConnectedDevice, Drawer = 3,

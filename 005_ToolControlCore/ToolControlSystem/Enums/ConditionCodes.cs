@@ -2,6 +2,8 @@ namespace ToolControlSystem.Enums
 {
     /// <summary>
     /// Outcome codes carried by <see cref="ConditionInfo"/>; the number is shown to users and kept in logs.
+    /// MulticastCallback_Exception, which the device channel list retries, is the busy device
+    /// channel's UnableToSendCallback.
     /// </summary>
     public enum ConditionCodes
     {
@@ -53,7 +55,7 @@ namespace ToolControlSystem.Enums
         License_Invalid = 45,
         LocationIdMustBeSet = 46,
         MissingRequiredProperty = 47,
-        MulticastCallback_Exception = 48,
+        MulticastCallback_Exception = UnableToSendCallback,
         NoData = 49,
         NoLicenseFileFound = 50,
         NoLicensesForSoftwareType = 51,

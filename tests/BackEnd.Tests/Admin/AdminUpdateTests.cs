@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
-using System.Threading;
 using BackEnd.Tests.Background;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
@@ -192,40 +191,20 @@ public partial class AdminTests
         Refused(InvalidFormat, a => a.ParametersUpdate(new WcfServiceParameters { SmtpParams = new SmtpParameters { HostName = "127.0.0.1", FromAddress = "not an address" } }, null));
     }
 
-    /// <summary>
-    /// Asks the connected device as an admin must: again while the device's channel is busy
-    /// (UnableToSendCallback), on a session without callbacks.
-    /// </summary>
-    private void AskDevice(Action<IAdminClientService> request)
-    {
-        for (int i = 0; ; i++)
-        {
-            try
-            {
-                request(mService.Checked);
-                return;
-            }
-            catch (FaultException<CustomFault> e) when (e.Detail.Condition.Condition == ConditionCodes.UnableToSendCallback && i < 240)
-            {
-                Thread.Sleep(250);
-            }
-        }
-    }
-
     [Fact]
     public void ChangesAskedOfADeviceReachTheConnectedDevice()
     {
         var device = mService.ConnectedDevice;
         var tool = mService.AddTool(device);
         var heard = mService.DeviceHeard;
-        AskDevice(a => a.ToolChangeUpdate(new List<WcfToolChangeUpdate> { new WcfToolChangeUpdate(tool, new WcfTool(tool) { SerialNumber = "SN-9" }) }, device));
+        mService.Checked.ToolChangeUpdate(new List<WcfToolChangeUpdate> { new WcfToolChangeUpdate(tool, new WcfTool(tool) { SerialNumber = "SN-9" }) }, device);
         var change = heard.Await("OnToolChangeUpdate", a => ((List<WcfToolChangeUpdate>)a[0])[0].ToolChange.SerialNumber == "SN-9");
         Assert.Equal((mService.SuperuserId, device), ((int)change[1], ((EventLogInfo)change[2]).DeviceLocationId));
-        AskDevice(a => Assert.True(a.ToolInstanceChangeMasterToolUpdate(tool, 1, device)));
+        Assert.True(mService.Checked.ToolInstanceChangeMasterToolUpdate(tool, 1, device));
         heard.Await("OnToolInstanceMasterUpdate", a => (int)a[0] == tool && (int)a[1] == 1 && (int)a[2] == mService.SuperuserId);
-        AskDevice(a => a.ToolResponsibilityUpdate(new WcfToolResponsibilityUpdate { ToolId = tool, EmployeeId = mService.SuperuserId }, device));
+        mService.Checked.ToolResponsibilityUpdate(new WcfToolResponsibilityUpdate { ToolId = tool, EmployeeId = mService.SuperuserId }, device);
         heard.Await<WcfToolResponsibilityUpdate>(u => u.ToolId == tool);
-        AskDevice(a => a.PocketChangeUpdate(new WcfPocket { ID = 5, DeviceLocationID = device, Drawer = 2 }, device));
+        mService.Checked.PocketChangeUpdate(new WcfPocket { ID = 5, DeviceLocationID = device, Drawer = 2 }, device);
         heard.Await("OnPocketChangeUpdate", a => ((WcfPocket)a[0]).ID == 5 && (int)a[1] == mService.SuperuserId);
         Assert.Equal(ConditionCodes.EndPointDeviceNotConnected, Fault(() => mService.Checked.ToolResponsibilityUpdate(new WcfToolResponsibilityUpdate { ToolId = tool }, mService.OfflineDevice)));
     }

@@ -6,6 +6,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using BackEnd.Tests.Database;
 using BackEnd.Tests.Locations;
 using BackEnd.Tests.Service;
@@ -76,6 +77,8 @@ namespace BackEnd.Tests.Legacy
         public class Device : RealProxy, IRemotingTypeInfo
         {
             public readonly List<WcfToolChangeUpdate> ToolChanges = new List<WcfToolChangeUpdate>();
+            /// <summary>Reset, the device holds a tool change until it is set again.</summary>
+            public readonly ManualResetEventSlim Free = new ManualResetEventSlim(true);
 
             public Device() : base(typeof(IDeviceServiceCallback))
             {
@@ -90,6 +93,7 @@ namespace BackEnd.Tests.Legacy
                 var call = (IMethodCallMessage)message;
                 if (call.MethodName == nameof(IDeviceServiceCallback.OnToolChangeUpdate))
                 {
+                    Free.Wait();
                     ToolChanges.AddRange((List<WcfToolChangeUpdate>)call.Args[0]);
                 }
                 var result = call.MethodName == "get_State" ? (object)CommunicationState.Opened : null;
@@ -169,6 +173,21 @@ namespace BackEnd.Tests.Legacy
             Assert.True(mLegacy.AnonymousUpdateTool(tool));
             Assert.Equal("KIT-2", mLegacy.GetTool(id, "T21LA003").PartNumber);
             Assert.Equal((id, "Cal lab"), (device.ToolChanges.Single().ToolID, device.ToolChanges.Single().ToolChange.User01));
+        }
+
+        [Fact]
+        public void ToolUpdateWaitsWhileTheBoxIsBusyWithAnother()
+        {
+            var box = mService.Box("T21LA005");
+            var tools = new[] { "L-BUSY-1", "L-BUSY-2" }.Select(tag => mLegacy.GetTool(mService.Db.SaveTool(mService.Db.KitMaster, tag, box), "T21LA005")).ToList();
+            var device = mService.Connect("T21LA005");
+            device.Free.Reset();
+            var updates = tools.Select(tool => Task.Run(() => mLegacy.AnonymousUpdateTool(tool))).ToArray();
+            Thread.Sleep(2000);
+            device.Free.Set();
+
+            Assert.Equal(new[] { true, true }, updates.Select(u => u.Result));
+            Assert.Equal(2, device.ToolChanges.Count);
         }
 
         [Fact]

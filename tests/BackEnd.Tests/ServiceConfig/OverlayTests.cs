@@ -14,7 +14,8 @@ namespace BackEnd.Tests.ServiceConfig
 {
     public class OverlayTests
     {
-        private class Screen : IDisplayManagerInfo
+        /// <summary>A screen with an error handler factory and an overlay manager of its own.</summary>
+        internal class Screen : IDisplayManagerInfo
         {
             public Screen()
             {

@@ -6,24 +6,12 @@ using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorButtons;
 using ToolControlSystem;
 using Xunit;
+using Screen = BackEnd.Tests.ServiceConfig.OverlayTests.Screen;
 
 namespace BackEnd.Tests.Views
 {
     public class OverlayButtonTests
     {
-        private class Screen : IDisplayManagerInfo
-        {
-            public Screen()
-            {
-                ErrorHandlerFactory = new ErrorHandlerFactory(this, HandlerType.Auto);
-                Overlay = new OverlayManager(this);
-            }
-
-            public IErrorHandlerFactory ErrorHandlerFactory { get; }
-            public OverlayManager Overlay { get; }
-            public string SystemIdentifier => "test";
-        }
-
         private static SecureString Secure(string text)
         {
             var s = new SecureString();

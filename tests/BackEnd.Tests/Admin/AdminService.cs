@@ -63,7 +63,7 @@ public class AdminService : IDisposable
             Thread.Sleep(100);
         Assert.True(Mediator.Initialized);
 
-        mHost = new ServiceHost(typeof(SystemService));
+        mHost = BackEnd.Tests.Device.DeviceServiceFixture.NewHost();
         var tcp = new NetTcpBinding(SecurityMode.None);
         mHost.AddServiceEndpoint(typeof(IAdminClientService), tcp, Address("admin"));
         mHost.AddServiceEndpoint(typeof(IDeviceService), tcp, Address("device"));

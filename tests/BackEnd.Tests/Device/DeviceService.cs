@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Threading;
 using BackEnd.Tests.Database;
 using ToolControlDatabase;
@@ -73,7 +74,7 @@ namespace BackEnd.Tests.Device
             listener.Start();
             Address = $"net.tcp://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/ToolControlService";
             listener.Stop();
-            mHost = new ServiceHost(typeof(SystemService));
+            mHost = NewHost();
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(), Address);
             mHost.Open();
             EndLeftTransaction();
@@ -90,6 +91,18 @@ namespace BackEnd.Tests.Device
         /// work on that thread would join and never commit.
         /// </summary>
         public static void EndLeftTransaction() => global::System.Transactions.Transaction.Current = null;
+
+        /// <summary>
+        /// A host of SystemService. Mono's dispatcher stops accepting sessions while 10 are open (its
+        /// default throttle) and does not always see an aborted client's session end, so the tests'
+        /// many short sessions are allowed as many as .NET allows.
+        /// </summary>
+        public static ServiceHost NewHost()
+        {
+            var host = new ServiceHost(typeof(SystemService));
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentCalls = 16 * Environment.ProcessorCount, MaxConcurrentSessions = 100 * Environment.ProcessorCount });
+            return host;
+        }
 
         public static NetTcpBinding Binding() => new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 2097152 };
 

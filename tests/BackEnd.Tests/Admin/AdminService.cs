@@ -9,9 +9,10 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Threading;
-using System.Transactions;
 using BackEnd.Tests.Database;
+using BackEnd.Tests.Device;
 using ToolControlDatabase;
 using ToolControlOperations;
 using ToolControlService;
@@ -63,8 +64,8 @@ public class AdminService : IDisposable
             Thread.Sleep(100);
         Assert.True(Mediator.Initialized);
 
-        mHost = BackEnd.Tests.Device.DeviceServiceFixture.NewHost();
-        var tcp = new NetTcpBinding(SecurityMode.None);
+        mHost = DeviceServiceFixture.NewHost();
+        var tcp = DeviceServiceFixture.Binding();
         mHost.AddServiceEndpoint(typeof(IAdminClientService), tcp, Address("admin"));
         mHost.AddServiceEndpoint(typeof(IDeviceService), tcp, Address("device"));
         mHost.AddServiceEndpoint(typeof(IFileStreamService), FileBinding(), $"net.tcp://127.0.0.1:{mFilePort}/files");
@@ -83,7 +84,7 @@ public class AdminService : IDisposable
 
     private string Address(string path) => $"net.tcp://127.0.0.1:{mPort}/{path}";
 
-    private static NetTcpBinding FileBinding() => new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 67108864 };
+    private static Binding FileBinding() => DeviceServiceFixture.Binding(67108864);
 
     private static int FreePort()
     {
@@ -94,21 +95,16 @@ public class AdminService : IDisposable
         return port;
     }
 
-    /// <summary>
-    /// Opens a host or channel. Mono's WCF leaves an ambient transaction of its own on the thread
-    /// that opens one; cleared, so that this thread's database work is not held in it.
-    /// </summary>
     private static T Open<T>(T communication)
     {
-        ((ICommunicationObject)communication).Open();
-        Transaction.Current = null;
+        DeviceServiceFixture.Open((ICommunicationObject)communication);
         return communication;
     }
 
     /// <summary>An admin client that connected, so it is sent the admin callbacks.</summary>
     public IAdminClientService NewAdmin(Callbacks heard)
     {
-        var client = Open(new DuplexChannelFactory<IAdminClientService>(new InstanceContext(heard.Instance), new NetTcpBinding(SecurityMode.None), Address("admin")).CreateChannel());
+        var client = Open(new DuplexChannelFactory<IAdminClientService>(new InstanceContext(heard.Instance), DeviceServiceFixture.Binding(), Address("admin")).CreateChannel());
         client.AdminConnect("admin-test", Version);
         return client;
     }
@@ -118,7 +114,7 @@ public class AdminService : IDisposable
     /// take a fault reply (it reads it as a callback and the call times out), so faults are read
     /// on sessions like this one.
     /// </summary>
-    public IAdminClientService Plain() => Open(new ChannelFactory<IAdminClientService>(new NetTcpBinding(SecurityMode.None), Address("admin")).CreateChannel());
+    public IAdminClientService Plain() => Open(new ChannelFactory<IAdminClientService>(DeviceServiceFixture.Binding(), Address("admin")).CreateChannel());
 
     public IAdminClientService SignedIn()
     {

@@ -7,8 +7,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.Threading;
+using System.Xml;
 using BackEnd.Tests.Database;
 using ToolControlDatabase;
 using ToolControlDatabase.Getters;
@@ -93,18 +95,57 @@ namespace BackEnd.Tests.Device
         public static void EndLeftTransaction() => global::System.Transactions.Transaction.Current = null;
 
         /// <summary>
-        /// A host of SystemService. Mono's dispatcher stops accepting sessions while 10 are open (its
-        /// default throttle) and does not always see an aborted client's session end, so the tests'
-        /// many short sessions are allowed as many as .NET allows.
+        /// A host of SystemService. Mono's dispatcher stops accepting sessions while as many are open
+        /// as the smaller of its call and session throttles (10 by default), and a session whose
+        /// client went away before it opened stays counted, so the tests' many short sessions are
+        /// allowed as many as .NET allows sessions.
         /// </summary>
         public static ServiceHost NewHost()
         {
             var host = new ServiceHost(typeof(SystemService));
-            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentCalls = 16 * Environment.ProcessorCount, MaxConcurrentSessions = 100 * Environment.ProcessorCount });
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentCalls = 100 * Environment.ProcessorCount, MaxConcurrentSessions = 100 * Environment.ProcessorCount });
             return host;
         }
 
-        public static NetTcpBinding Binding() => new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 2097152 };
+        /// <summary>
+        /// net.tcp without security, as the tests' hosts and clients use it, with text encoding: the
+        /// binary encoder of Mono's listener keeps one dictionary session for all its channels, so
+        /// two sessions sent to at once can garble each other's messages (a reply is then lost).
+        /// </summary>
+        public static Binding Binding(long maxReceivedMessageSize = 2097152)
+        {
+            var text = new TextMessageEncodingBindingElement();
+            XmlDictionaryReaderQuotas.Max.CopyTo(text.ReaderQuotas);
+            return new CustomBinding(text, new TcpTransportBindingElement { MaxReceivedMessageSize = maxReceivedMessageSize });
+        }
+
+        /// <summary>
+        /// Opens a host, or a client channel. Mono's net.tcp listener can miss a connection that
+        /// comes while it starts to wait for one (it looks at its queue before it asks to be woken),
+        /// and the client's open then waits, without a timeout of its own, until the listener's
+        /// wait ends (the receive timeout, 10 minutes); the next connection wakes it. So while a
+        /// client's open takes more than 5 s, a bare connection is made to the port every 5 s.
+        /// </summary>
+        public static void Open(ICommunicationObject communication)
+        {
+            var address = (communication as IClientChannel)?.RemoteAddress.Uri;
+            using (address == null ? null : new Timer(_ => Nudge(address), null, 5000, 5000))
+            {
+                communication.Open();
+            }
+            EndLeftTransaction();
+        }
+
+        private static void Nudge(Uri address)
+        {
+            try
+            {
+                new TcpClient(address.Host, address.Port).Close();
+            }
+            catch (SocketException)
+            {
+            }
+        }
 
         public DbConnection Open()
         {
@@ -171,8 +212,7 @@ namespace BackEnd.Tests.Device
             mFactory = callbacks ? new DuplexChannelFactory<IDeviceService>(new InstanceContext(Callbacks), DeviceServiceFixture.Binding(), service.Address)
                 : new ChannelFactory<IDeviceService>(DeviceServiceFixture.Binding(), service.Address);
             Service = mFactory.CreateChannel();
-            ((ICommunicationObject)Service).Open();
-            DeviceServiceFixture.EndLeftTransaction();
+            DeviceServiceFixture.Open((ICommunicationObject)Service);
         }
 
         public IDeviceService Service { get; }

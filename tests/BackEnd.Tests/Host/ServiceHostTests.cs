@@ -49,8 +49,7 @@ namespace BackEnd.Tests.Host
             mPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var setup = Run("bash", $"\"{mRoot}/001_System/setup-this-machine.sh\" \"{mData}\" {mPort} {StandIn.NewDatabase("HostStart")}",
-                out string output, ("HOST_BIN", mHost), ("SQLSERVER_STANDIN", StandIn.Server), ("SQLSERVER_STANDIN_SA_PASSWORD", StandIn.SaPassword));
-            setup.WaitForExit();
+                out string output, TimeSpan.FromMinutes(5), ("HOST_BIN", mHost), ("SQLSERVER_STANDIN", StandIn.Server), ("SQLSERVER_STANDIN_SA_PASSWORD", StandIn.SaPassword));
             Assert.True(setup.ExitCode == 0, output);
         }
 
@@ -64,7 +63,8 @@ namespace BackEnd.Tests.Host
             Directory.Delete(mFolder, true);
         }
 
-        private static Process Run(string program, string arguments, out string output, params (string Name, string Value)[] environment)
+        /// <summary>Runs a program to its end, or kills it once it has run for the limit.</summary>
+        private static Process Run(string program, string arguments, out string output, TimeSpan limit, params (string Name, string Value)[] environment)
         {
             var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var variable in environment)
@@ -73,7 +73,13 @@ namespace BackEnd.Tests.Host
             }
             var process = Process.Start(start);
             var error = process.StandardError.ReadToEndAsync();
-            output = process.StandardOutput.ReadToEnd() + error.Result;
+            var read = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit((int)limit.TotalMilliseconds))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            output = read.Result + error.Result;
             return process;
         }
 
@@ -125,8 +131,9 @@ namespace BackEnd.Tests.Host
             var client = Path.Combine(mRoot, "001_System", "ExampleClient", "bin", "Debug", "ExampleClient.exe");
             for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3) && !mService.HasExited; Thread.Sleep(2000))
             {
-                var call = Run("mono", $"\"{client}\" net.tcp://127.0.0.1:{mPort}", out output);
-                call.WaitForExit();
+                // Mono's listener can miss a connection (see DeviceServiceFixture.Open): a client
+                // that waits for long is ended, and the next one's connection wakes the listener.
+                var call = Run("mono", $"\"{client}\" net.tcp://127.0.0.1:{mPort}", out output, TimeSpan.FromSeconds(60));
                 if (call.ExitCode == 0)
                 {
                     break;

@@ -69,7 +69,8 @@ public class AdminService : IDisposable
         mHost.AddServiceEndpoint(typeof(IAdminClientService), tcp, Address("admin"));
         mHost.AddServiceEndpoint(typeof(IDeviceService), tcp, Address("device"));
         mHost.AddServiceEndpoint(typeof(IFileStreamService), FileBinding(), $"net.tcp://127.0.0.1:{mFilePort}/files");
-        Open(mHost);
+        mHost.Open();
+        DeviceServiceFixture.EndLeftTransaction();
 
         var first = NewAdmin(new Callbacks());
         FirstSignIn = (first.AdminLogIn("superuser", "superuser", null), first.AdminLogIn("superuser", "superuser", Password));
@@ -78,7 +79,7 @@ public class AdminService : IDisposable
         Checked = SignedIn();
         OfflineDevice = Join("T24CA001");
         ConnectedDevice = Join("T24CA002");
-        Device = Open(new DuplexChannelFactory<IDeviceService>(new InstanceContext(DeviceHeard.Instance), tcp, Address("device")).CreateChannel());
+        Device = DeviceServiceFixture.Connect(() => new DuplexChannelFactory<IDeviceService>(new InstanceContext(DeviceHeard.Instance), tcp, Address("device")).CreateChannel());
         Device.Connect("T24CA002", Version);
     }
 
@@ -95,16 +96,10 @@ public class AdminService : IDisposable
         return port;
     }
 
-    private static T Open<T>(T communication)
-    {
-        DeviceServiceFixture.Open((ICommunicationObject)communication);
-        return communication;
-    }
-
     /// <summary>An admin client that connected, so it is sent the admin callbacks.</summary>
     public IAdminClientService NewAdmin(Callbacks heard)
     {
-        var client = Open(new DuplexChannelFactory<IAdminClientService>(new InstanceContext(heard.Instance), DeviceServiceFixture.Binding(), Address("admin")).CreateChannel());
+        var client = DeviceServiceFixture.Connect(() => new DuplexChannelFactory<IAdminClientService>(new InstanceContext(heard.Instance), DeviceServiceFixture.Binding(), Address("admin")).CreateChannel());
         client.AdminConnect("admin-test", Version);
         return client;
     }
@@ -114,7 +109,7 @@ public class AdminService : IDisposable
     /// take a fault reply (it reads it as a callback and the call times out), so faults are read
     /// on sessions like this one.
     /// </summary>
-    public IAdminClientService Plain() => Open(new ChannelFactory<IAdminClientService>(DeviceServiceFixture.Binding(), Address("admin")).CreateChannel());
+    public IAdminClientService Plain() => DeviceServiceFixture.Connect(() => new ChannelFactory<IAdminClientService>(DeviceServiceFixture.Binding(), Address("admin")).CreateChannel());
 
     public IAdminClientService SignedIn()
     {
@@ -123,7 +118,7 @@ public class AdminService : IDisposable
         return client;
     }
 
-    public IFileStreamService Files() => Open(new ChannelFactory<IFileStreamService>(FileBinding(), $"net.tcp://127.0.0.1:{mFilePort}/files").CreateChannel());
+    public IFileStreamService Files() => DeviceServiceFixture.Connect(() => new ChannelFactory<IFileStreamService>(FileBinding(), $"net.tcp://127.0.0.1:{mFilePort}/files").CreateChannel());
 
     /// <summary>A device joined under the organisation; its inventory location.</summary>
     public int Join(string serialNumber)

@@ -120,30 +120,32 @@ namespace BackEnd.Tests.Device
         }
 
         /// <summary>
-        /// Opens a host, or a client channel. Mono's net.tcp listener can miss a connection that
-        /// comes while it starts to wait for one (it looks at its queue before it asks to be woken),
-        /// and the client's open then waits, without a timeout of its own, until the listener's
-        /// wait ends (the receive timeout, 10 minutes); the next connection wakes it. So while a
-        /// client's open takes more than 5 s, a bare connection is made to the port every 5 s.
+        /// A client channel that create makes, opened. Mono's net.tcp listener now and then loses a
+        /// connection it has accepted, and the client's open, which has no timeout of its own under
+        /// Mono, then waits for good; so an open that takes over 20 s is aborted and made again.
         /// </summary>
-        public static void Open(ICommunicationObject communication)
+        public static T Connect<T>(Func<T> create)
         {
-            var address = (communication as IClientChannel)?.RemoteAddress.Uri;
-            using (address == null ? null : new Timer(_ => Nudge(address), null, 5000, 5000))
+            for (int attempt = 1; ; attempt++)
             {
-                communication.Open();
-            }
-            EndLeftTransaction();
-        }
-
-        private static void Nudge(Uri address)
-        {
-            try
-            {
-                new TcpClient(address.Host, address.Port).Close();
-            }
-            catch (SocketException)
-            {
+                var channel = (ICommunicationObject)create();
+                int state = 0;
+                using (new Timer(_ => { if (Interlocked.CompareExchange(ref state, 2, 0) == 0) channel.Abort(); }, null, 20000, Timeout.Infinite))
+                {
+                    try
+                    {
+                        channel.Open();
+                    }
+                    catch (Exception) when (Volatile.Read(ref state) == 2)
+                    {
+                    }
+                }
+                EndLeftTransaction();
+                if (Interlocked.CompareExchange(ref state, 1, 0) == 0)
+                {
+                    return (T)channel;
+                }
+                Assert.True(attempt < 5, "five opens in a row were lost");
             }
         }
 
@@ -205,14 +207,17 @@ namespace BackEnd.Tests.Device
     /// </summary>
     public sealed class DeviceClient : IDisposable
     {
-        private readonly ChannelFactory<IDeviceService> mFactory;
+        private ChannelFactory<IDeviceService> mFactory;
 
+        /// <summary>A channel aborted in its open takes its factory with it, so each open has a factory.</summary>
         public DeviceClient(DeviceServiceFixture service, bool callbacks = true)
         {
-            mFactory = callbacks ? new DuplexChannelFactory<IDeviceService>(new InstanceContext(Callbacks), DeviceServiceFixture.Binding(), service.Address)
-                : new ChannelFactory<IDeviceService>(DeviceServiceFixture.Binding(), service.Address);
-            Service = mFactory.CreateChannel();
-            DeviceServiceFixture.Open((ICommunicationObject)Service);
+            Service = DeviceServiceFixture.Connect(() =>
+            {
+                mFactory = callbacks ? new DuplexChannelFactory<IDeviceService>(new InstanceContext(Callbacks), DeviceServiceFixture.Binding(), service.Address)
+                    : new ChannelFactory<IDeviceService>(DeviceServiceFixture.Binding(), service.Address);
+                return mFactory.CreateChannel();
+            });
         }
 
         public IDeviceService Service { get; }

@@ -131,8 +131,8 @@ namespace BackEnd.Tests.Host
             var client = Path.Combine(mRoot, "001_System", "ExampleClient", "bin", "Debug", "ExampleClient.exe");
             for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3) && !mService.HasExited; Thread.Sleep(2000))
             {
-                // Mono's listener can miss a connection (see DeviceServiceFixture.Open): a client
-                // that waits for long is ended, and the next one's connection wakes the listener.
+                // Mono's listener can lose a connection (see DeviceServiceFixture.Connect): a client
+                // that waits for long is ended, and the next one is started.
                 var call = Run("mono", $"\"{client}\" net.tcp://127.0.0.1:{mPort}", out output, TimeSpan.FromSeconds(60));
                 if (call.ExitCode == 0)
                 {

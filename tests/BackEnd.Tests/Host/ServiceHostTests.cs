@@ -44,10 +44,24 @@ namespace BackEnd.Tests.Host
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            mPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            // The service listens on the port and the next one (streaming): both must be free.
+            for (bool free = false; !free;)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                mPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+                var next = new TcpListener(IPAddress.Loopback, mPort + 1);
+                try
+                {
+                    next.Start();
+                    next.Stop();
+                    free = true;
+                }
+                catch (SocketException)
+                {
+                }
+                listener.Stop();
+            }
             var setup = Run("bash", $"\"{mRoot}/001_System/setup-this-machine.sh\" \"{mData}\" {mPort} {StandIn.NewDatabase("HostStart")}",
                 out string output, TimeSpan.FromMinutes(5), ("HOST_BIN", mHost), ("SQLSERVER_STANDIN", StandIn.Server), ("SQLSERVER_STANDIN_SA_PASSWORD", StandIn.SaPassword));
             Assert.True(setup.ExitCode == 0, output);

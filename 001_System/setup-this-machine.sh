@@ -9,7 +9,7 @@ set -euo pipefail
 export DATA=$(realpath -m "$1") PORT=${2:-8000} DATABASE=${3:-ToolControl}
 export SERVER=${SQLSERVER_STANDIN:-127.0.0.1,14330} SA_PASSWORD=${SQLSERVER_STANDIN_SA_PASSWORD:-StandIn#2024}
 export HOST_BIN=$(realpath "${HOST_BIN:-$(dirname "$0")/bin/Debug}")
-mkdir -p "$DATA/Keys"
+mkdir -p "$DATA"
 
 # The certificate, its password encrypted as Common.Encryption.LegacyDesDecrypt reads it (DES-CBC,
 # key "KEY1" and IV "IV01" in UTF-16).

@@ -162,6 +162,11 @@ namespace ToolControlSystem
             {
                 folder = Path.Combine(ProgramDataFolder, fixedFile[0]);
                 FileName = request.FileName ?? fixedFile[1];
+                if (fixedFile[0] == "Keys")
+                {
+                    // The service's keys are made at the first start, where nothing has made their folder.
+                    System.IO.Directory.CreateDirectory(folder);
+                }
             }
             else
             {

@@ -16,7 +16,7 @@ namespace ToolControlGUI.Diagnostics
 
     /// <summary>
     /// One named check of the diagnostics page. The check runs in the background and passes
-    /// when it reports no error.
+    /// when it reports no error or success.
     /// </summary>
     public class DiagnosticTest : NotifyPropertyChangedBase
     {
@@ -71,7 +71,7 @@ namespace ToolControlGUI.Diagnostics
             {
                 var condition = await Task.Run(mTest);
                 Result = condition.ShortDisplay;
-                CurrentState = condition.Condition == ConditionCodes.NoError ? DiagnosticsTestStateValues.TestPassed : DiagnosticsTestStateValues.TestFailed;
+                CurrentState = condition.Condition == ConditionCodes.NoError || condition.Condition == ConditionCodes.Success ? DiagnosticsTestStateValues.TestPassed : DiagnosticsTestStateValues.TestFailed;
             }
             catch (Exception e)
             {

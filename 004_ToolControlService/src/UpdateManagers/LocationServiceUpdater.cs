@@ -73,6 +73,11 @@ namespace ToolControlService.UpdateManagers
 
                 case ToolControlSystem.Enums.LocationTypes.Area:
                 case ToolControlSystem.Enums.LocationTypes.Organization:
+                case ToolControlSystem.Enums.LocationTypes.Company:
+                case ToolControlSystem.Enums.LocationTypes.Department:
+                case ToolControlSystem.Enums.LocationTypes.Section:
+                case ToolControlSystem.Enums.LocationTypes.Easyid:
+                case ToolControlSystem.Enums.LocationTypes.Wip:
                 case ToolControlSystem.Enums.LocationTypes.Device:
                 case ToolControlSystem.Enums.LocationTypes.Nest:
                 case ToolControlSystem.Enums.LocationTypes.Node:

@@ -52,7 +52,6 @@ public class AdminService : IDisposable
     public AdminService()
     {
         FileTypesLocator.ProgramDataFolderOverride = mFolder;
-        new FileTypesLocator(FileTypes.RsaPrivate, true);
         ServiceKeyManager.MakeNewAsymmetricKeys();
         Preferences = new ServicePreferences
         {

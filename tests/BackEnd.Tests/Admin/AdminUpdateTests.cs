@@ -76,7 +76,10 @@ public partial class AdminTests
         Assert.Equal((true, ada.Id, now + 3600), (token.IsValid, token.EmployeeId.Value, token.WcfToken.Expires));
 
         Refused(Required, a => a.GroupUpdate(new WcfGroupUpdate { Group = new WcfGroup { Name = "", HomeLocationId = 1 } }));
-        Refused(NotApplicable, a => a.EmployeeUpdates(new List<WcfEmployeeUpdate> { new WcfEmployeeUpdate { Employee = new WcfEmployee { LastName = "Nowhere", HomeLocationId = 999 } } }));
+        // A refused update undoes the ones before it in the same list.
+        Refused(NotApplicable, a => a.EmployeeUpdates(new List<WcfEmployeeUpdate> { new WcfEmployeeUpdate { Employee = new WcfEmployee { LastName = "Undone", HomeLocationId = 1 } },
+            new WcfEmployeeUpdate { Employee = new WcfEmployee { LastName = "Nowhere", HomeLocationId = 999 } } }));
+        Assert.Equal(0, Convert.ToInt32(mService.Scalar("SELECT COUNT(*) FROM Employees WHERE LastName = 'Undone'")));
         Refused(Conflict, a => a.ProfileUpdate(new WcfProfile { Name = "Crib keeper" }));
         Refused(Required, a => a.ProfilesGrantingUpdate(new WcfProfilesGrantingUpdate { ProfilesGranted = new WcfProfileGranted[0] }));
         Refused(OutOfRange, a => a.EmployeeTokenUpdate(new WcfEmployeeToken(ada.Id, now, now + 7200, now + 3600)));
@@ -103,6 +106,11 @@ public partial class AdminTests
         Assert.Equal(1, Read(c => new WcfToolGetter(c).GetByPrimaryKey(boxTool)).DeviceLocationID);
         Assert.True(Assert.Single(mAdmin.ToolScrapAtOrgLoc(new List<int> { boxTool })).Tool.Deactivated);
         Assert.True(Read(c => new WcfToolGetter(c).GetByPrimaryKey(boxTool)).Deactivated);
+        var department = mAdmin.LocationUpdate(new WcfLocationUpdate { Location = new WcfLocation(LocationTypes.Department) { Name = "Paint shop" }, ParentId = 1 }).Location;
+        department.Deactivated = true;
+        mAdmin.LocationUpdate(new WcfLocationUpdate { Location = department, ParentId = 1 });
+        Check<WcfLocationUpdate>(l => l.Location.Id == department.Id && l.Location.Deactivated, "Paint shop");
+        Assert.True(Read(c => new WcfLocationGetter(c).GetByPrimaryKey(department.Id)).Deactivated);
 
         var connectedTool = Read(c => new WcfDeviceGetter(c).GetByInventoryLocationId(mService.ConnectedDevice)).ToolId.Value;
         Refused(ToolControlled, a => a.ToolScrapAtOrgLoc(new List<int> { connectedTool }));

@@ -42,7 +42,6 @@ namespace BackEnd.Tests.Background
         public StartedService()
         {
             FileTypesLocator.ProgramDataFolderOverride = mFolder;
-            new FileTypesLocator(FileTypes.RsaPrivate, true);
             ServiceKeyManager.MakeNewAsymmetricKeys();
             var database = StandIn.NewDatabase("BackgroundService");
             var connectionString = DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, database, "sa", StandIn.SaPassword);

@@ -42,7 +42,6 @@ namespace BackEnd.Tests.Device
         {
             FileTypesLocator.ProgramDataFolderOverride = mFolder;
             global::Common.Log.Initialize(Path.Combine(mFolder, "Logs"));
-            new FileTypesLocator(FileTypes.RsaPrivate, true);
             ServiceKeyManager.MakeNewAsymmetricKeys();
             var preferences = new ServicePreferences
             {

@@ -22,7 +22,6 @@ namespace BackEnd.Tests.Operations
         {
             var oldOverride = FileTypesLocator.ProgramDataFolderOverride;
             FileTypesLocator.ProgramDataFolderOverride = Data;
-            new FileTypesLocator(FileTypes.RsaPrivate, true);
             ServiceKeyManager.MakeNewAsymmetricKeys();
             FileTypesLocator.ProgramDataFolderOverride = oldOverride;
         }

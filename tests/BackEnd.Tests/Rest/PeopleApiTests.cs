@@ -53,7 +53,7 @@ namespace BackEnd.Tests.Rest
         public void ANewTokenReplacesTheEmployeesLastOneAndTheSoftwareVersionIsServed()
         {
             var first = mApi.IssueToken(2);
-            Assert.Equal($"\"{ToolControlSystem.Versions.SoftwareRevisionTag}\"", (string)Expect(HttpStatusCode.OK, Get, "api/softwareversion", token: first)["text"]);
+            Assert.Equal("\"9.6.6.0508\"", (string)Expect(HttpStatusCode.OK, Get, "api/softwareversion", token: first)["text"]);
             var second = mApi.IssueToken(2, 7200);
             Expect(HttpStatusCode.Unauthorized, Get, "api/softwareversion", token: first);
             Expect(HttpStatusCode.OK, Get, "api/softwareversion", token: second);

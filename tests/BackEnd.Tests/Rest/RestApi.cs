@@ -47,7 +47,6 @@ namespace BackEnd.Tests.Rest
             FileTypesLocator.ProgramDataFolderOverride = Folder;
             try
             {
-                new FileTypesLocator(FileTypes.RsaPrivate, true);
                 ServiceKeyManager.MakeNewAsymmetricKeys();
                 var database = StandIn.NewDatabase("RestApi");
                 new DbUpdater(DalFactory.CreateSqlDatabaseConnectionString(StandIn.Server, database, "sa", StandIn.SaPassword)).DbUpdate();

@@ -35,7 +35,6 @@ namespace BackEnd.Tests.Service
         {
             var oldOverride = FileTypesLocator.ProgramDataFolderOverride;
             FileTypesLocator.ProgramDataFolderOverride = Data;
-            new FileTypesLocator(FileTypes.RsaPrivate, true);
             ServiceKeyManager.MakeNewAsymmetricKeys();
             EncryptedPassword = KeyManager.EncryptKey(StandIn.SaPassword);
             FileTypesLocator.ProgramDataFolderOverride = oldOverride;

@@ -17,6 +17,7 @@ using Service_Config.UserControls;
 using ToolControlDatabase;
 using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.Update;
+using ToolControlGUI.Diagnostics;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorButtons;
 using ToolControlOperations;
@@ -134,6 +135,19 @@ namespace BackEnd.Tests.ServiceConfig
             Assert.True(vm.IsLicenseError && vm.ImportFailed && vm.RefreshLicenseCommand.CanExecute(null));
         }
 
+        /// <summary>The licence check hands on Success for a valid licence, the other checks NoError.</summary>
+        [Fact]
+        public void DiagnosticCheck_PassesOnNoErrorOrSuccess_FailsOnAnyOtherCondition()
+        {
+            foreach (var (code, state) in new[] { (ConditionCodes.NoError, DiagnosticsTestStateValues.TestPassed),
+                (ConditionCodes.Success, DiagnosticsTestStateValues.TestPassed), (ConditionCodes.License_Invalid, DiagnosticsTestStateValues.TestFailed) })
+            {
+                var check = new DiagnosticTest("check", () => new ConditionInfo(code, ConditionLocations.DiagnosticTestVM_DbConnectTest));
+                check.RunTest().Wait();
+                Assert.Equal(state, check.CurrentState);
+            }
+        }
+
         [Fact]
         public void EventLogPurge_ShowsCountAndDeletesOnlyEventsBeforeCutOff()
         {
@@ -156,6 +170,10 @@ namespace BackEnd.Tests.ServiceConfig
                 Assert.Equal(new[] { new DateTime(2024, 1, 3), new DateTime(2024, 6, 1) },
                     DbRows.Values<DateTime>(c, "SELECT EventTime FROM EventLog ORDER BY EventTime"));
             }
+            // A database without the tables answers the count with a statement error.
+            var bare = new Screen(StandIn.NewDatabase("ConfigRetentionBare"));
+            new DataRetentionVM(bare).EventLogPurge.Execute(null);
+            Assert.StartsWith(nameof(ConditionCodes.DatabaseError), Assert.IsType<MessageOverlayVM>(bare.Overlay.CurrentOverlay).Message);
         }
 
         [Fact]

@@ -105,7 +105,7 @@ namespace ToolControlService
                     return (new LocationsContactsDb(dbConnection)).GetListOfAll();
                 case DbStreamDataTypes.LocationCustomization:
                     if (request.DataKey.HasValue)
-                        return new WcfCustomizationRelation_Location_Getter(dbConnection).FilterByOwnerId(EventLog.ROOT_LOCATION_ID);
+                        return new WcfCustomizationRelation_Location_Getter(dbConnection).FilterByOwnerId(request.DataKey.Value);
                     return (new WcfCustomizationRelation_Location_Getter(dbConnection)).GetAll();
                 case DbStreamDataTypes.LocationsFavorites:
                     return (new WcfLocationsFavoritesGetter(dbConnection)).GetAll();

@@ -282,6 +282,7 @@ namespace ToolControlService
 					}
 
 					mSeatEventInfo = null;
+					mSeatSessionEmpId = -1;
 				});
 		}
 
@@ -692,7 +693,7 @@ namespace ToolControlService
 			return ClientOperationWrapper.TryClientRequest(ConditionLocations.SystemService_EmployeeUpdates,
 				() =>
 				{
-					ExecuteUpdater(updates.Select(u => new PersonalToolServiceUpdater(u, isDeleting)).ToList<IServiceUpdateManager>());
+					ExecuteUpdater(updates.Select(u => new PersonalToolServiceUpdater(u, isDeleting)).ToList<IServiceUpdateManager>(), deviceLoggedInEmployeeIdOverride);
 
 					return updates;
 				});
@@ -726,7 +727,7 @@ namespace ToolControlService
 				() =>
 				{
 					if (mLoggedInEmployeeId == -1)
-						throw new ToolControlException(new ConditionInfo(ConditionCodes.EmployeeNotLoggedIn, ConditionLocations.SystemService_DeleteAttachmentRequest));
+						throw new ToolControlException(new ConditionInfo(ConditionCodes.EmployeeNotLoggedIn, ConditionLocations.SystemService_AddAttachmentLink));
 
 					if (attachmentInfo.FileLink == null)
 						throw new ToolControlException(new ConditionInfo(ConditionCodes.OperationNotSupported, ConditionLocations.SystemService_AddAttachmentLink, "Attachment must be link"));
@@ -766,7 +767,6 @@ namespace ToolControlService
 								throw new ToolControlException(new ConditionInfo(ConditionCodes.InvalidSerialNumber, ConditionLocations.SystemService_Connect));
 							}
 
-							mLocationId = wcfDevice.InventoryLocationId;
 							wcfLocation = new WcfLocationGetter(dbConnection).GetByPrimaryKey(wcfDevice.InventoryLocationId);
 
 							// don't accept connections from attendant consoles that have been deactivated
@@ -776,6 +776,7 @@ namespace ToolControlService
 								throw new ToolControlException(new ConditionInfo(ConditionCodes.DeviceHasBeenDeactivated, ConditionLocations.SystemService_Connect));
 							}
 
+							mLocationId = wcfDevice.InventoryLocationId;
 							mDeviceName = wcfLocation.Name;
 
 							// update existing device fields
@@ -1037,7 +1038,8 @@ namespace ToolControlService
 								var wcfDevices = wcfDeviceGetter.GetAll();
 								string snPrefix = SerialNumberValidator.GetSerialNumberPrefix(deviceType, DateTime.UtcNow);
 
-								int snCount = wcfDevices.Count(tc => tc.SerialNumber.StartsWith(snPrefix));
+								int snCount = wcfDevices.Where(tc => tc.SerialNumber.StartsWith(snPrefix))
+									.Select(tc => int.TryParse(tc.SerialNumber.Substring(snPrefix.Length), out int sn) ? sn : 0).DefaultIfEmpty(0).Max();
 
 								serialNumber = snPrefix + (snCount + 1).ToString("D3");
 								Log.Write("Created new serial number: " + serialNumber);

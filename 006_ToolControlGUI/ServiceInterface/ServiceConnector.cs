@@ -12,8 +12,8 @@ namespace ToolControlGUI.ServiceInterface
     /// Opens channels to the service's endpoints with the bindings the service host writes to its
     /// config: over TCP the session endpoint at net.tcp://host:port (message security, client
     /// certificate, reliable session) and the streaming endpoint at net.tcp://host:streamingPort
-    /// (no security); over HTTPS both on the HTTPS port at /IDeviceService and /IFileStreamService
-    /// (transport security, client certificate).
+    /// (transport security, client certificate); over HTTPS both on the HTTPS port at
+    /// /IDeviceService and /IFileStreamService (transport security, client certificate).
     /// </summary>
     public static class ServiceConnector
     {
@@ -65,12 +65,18 @@ namespace ToolControlGUI.ServiceInterface
         {
             if (!useHttps)
             {
-                var tcp = new NetTcpBinding(SecurityMode.None)
+                var tcp = new NetTcpBinding(SecurityMode.Transport)
                 {
                     MaxReceivedMessageSize = MAX_STREAM_SIZE, TransferMode = TransferMode.Streamed, ReceiveTimeout = StreamTimeout, SendTimeout = StreamTimeout,
                 };
                 tcp.ReaderQuotas.MaxStringContentLength = MAX_STRING_CONTENT_LENGTH;
-                return Open(new ChannelFactory<IFileStreamService>(tcp, new EndpointAddress($"net.tcp://{hostName}:{streamingPort}")));
+                tcp.Security.Transport.ClientCredentialType = TcpClientCredentialType.Certificate;
+                var certificate = LoadCertificate();
+                var tcpFactory = new ChannelFactory<IFileStreamService>(tcp,
+                    new EndpointAddress(new Uri($"net.tcp://{hostName}:{streamingPort}"), EndpointIdentity.CreateX509CertificateIdentity(certificate)));
+                tcpFactory.Credentials.ClientCertificate.Certificate = certificate;
+                tcpFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.None;
+                return Open(tcpFactory);
             }
             var https = new NetHttpBinding(BasicHttpSecurityMode.Transport)
             {

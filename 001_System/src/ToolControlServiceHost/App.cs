@@ -146,7 +146,7 @@ namespace ToolControlServiceHost
                     "    </binding>\r\n" +
                     "    <binding name=\"TcpLargeFileBinding\" maxReceivedMessageSize=\"67108864\" transferMode=\"Streamed\" receiveTimeout=\"00:05:00\" sendTimeout=\"00:05:00\">\r\n" +
                     "        <readerQuotas maxStringContentLength=\"1048576\" />\r\n" +
-                    "        <security mode=\"None\">\r\n" +
+                    "        <security mode=\"Transport\">\r\n" +
                     "            <transport clientCredentialType=\"Certificate\" />\r\n" +
                     "        </security>\r\n" +
                     "    </binding>\r\n" +
@@ -158,7 +158,7 @@ namespace ToolControlServiceHost
                     "                <transport clientCredentialType=\"Certificate\" />\r\n" +
                     "            </security>\r\n" +
                     "        <!-- Note: inactivity timeout must match value used for device and admin service connections -->\r\n" +
-                    "            <reliableSession enabled=\"true\" inactivityTimeout=\"00.01:00\" />\r\n" +
+                    "            <reliableSession enabled=\"true\" inactivityTimeout=\"00:01:00\" />\r\n" +
                     "                <!--<serviceThrottling maxConcurrentSessions=\"200\" />-->\r\n" +
                     "        </binding>\r\n\r\n" +
                     "        <!--DORTATRO INTERNAL API-Streaming-->\r\n" +

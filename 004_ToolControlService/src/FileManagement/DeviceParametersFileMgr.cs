@@ -39,11 +39,11 @@ namespace ToolControlService.FileManagement
         }
 
         /// <summary>
-        /// Always kDevicePreferences with no TypeIndex; every id maps to the same file.
+        /// Always kDeviceParameters with no TypeIndex; every id maps to the same file.
         /// </summary>
         protected override WcfFileTransferRequest GetFileTransferRequest(int id, string deviceSerialNumber)
         {
-            return new WcfFileTransferRequest {Type = FileTypes.kDevicePreferences, SerialNumber = deviceSerialNumber};
+            return new WcfFileTransferRequest {Type = FileTypes.kDeviceParameters, SerialNumber = deviceSerialNumber};
         }
     }
 }

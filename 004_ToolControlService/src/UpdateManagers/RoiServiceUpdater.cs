@@ -46,6 +46,7 @@ namespace ToolControlService.UpdateManagers
                         // replaced by the ROI id that is stored on the pocket.
                         WcfRoi roiWithCorrectId = info.Roi;
                         roiWithCorrectId.ID = existingPocket.ROIID;
+                        updater = null;
                         try
                         {
                             updater = new RoiUpdater(roiWithCorrectId, true, mDeviceLocationId);
@@ -53,8 +54,7 @@ namespace ToolControlService.UpdateManagers
                         }
                         catch (Exception)
                         {
-                            // updater keeps its value from earlier pockets, so on a failure this
-                            // may describe the last one that was built.
+                            // updater is null when this pocket's updater could not be built.
                             if (updater != null)
                             {
                                 // Keeps the earlier and the attempted state so GetPreviousInfo can

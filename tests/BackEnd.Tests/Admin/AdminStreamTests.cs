@@ -37,12 +37,20 @@ public partial class AdminTests
             ObjectType = WcfAttachmentInfoTransferRequest.ObjectTypes.ToolObjectType, TypeIndex = tool, FileName = "manual.pdf", DisplayName = "Manual", UploadedByEmployeeId = mService.SuperuserId,
         };
         var content = Encoding.UTF8.GetBytes("%PDF torque wrench manual");
-        using (new OperationContextScope((IContextChannel)files))
+        void Push(WcfAttachmentPushRequest request)
         {
-            GenericContext<WcfFileTransferRequest>.Current = new GenericContext<WcfFileTransferRequest>(push);
-            files.PushFile(new MemoryStream(content));
+            using (new OperationContextScope((IContextChannel)files))
+            {
+                GenericContext<WcfFileTransferRequest>.Current = new GenericContext<WcfFileTransferRequest>(request);
+                files.PushFile(new MemoryStream(content));
+            }
         }
+        Push(push);
         Logged("manual.pdf");
+        Push(new WcfAttachmentPushRequest { ObjectType = WcfAttachmentInfoTransferRequest.ObjectTypes.EmployeeObjectType, TypeIndex = mService.SuperuserId,
+            FileName = "badge-form.pdf", DisplayName = "Badge form", UploadedByEmployeeId = mService.SuperuserId });
+        Logged("badge-form.pdf");
+        Assert.Equal(mService.SuperuserId, Convert.ToInt32(mService.Scalar("SELECT AffectedEmployeeID FROM EventLog WHERE Data = N'badge-form.pdf'")));
         var type = WcfAttachmentInfoTransferRequest.ObjectTypes.ToolObjectType;
         var file = Assert.Single(mAdmin.GetAttachmentInfo(type, tool));
         Assert.Equal(("manual.pdf", "Manual"), (file.FileName, file.DisplayName));
@@ -76,6 +84,9 @@ public partial class AdminTests
             Assert.True(failure == null, $"{kind}: {failure}");
         }
         Assert.Equal("Hello world", Deserialize(files.DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.Init })));
+        mService.Scalar("INSERT INTO CustomizationsLocations (LocationID, CustomizationID) VALUES (@l, 7)", "@l", mService.ConnectedDevice);
+        Assert.Equal(new[] { 7 }, ((IEnumerable<WcfIdRelation>)Deserialize(files.DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.LocationCustomization,
+            DataKey = mService.ConnectedDevice }))).Select(r => r.Id2));
         Assert.Contains(((IEnumerable<WcfUnit>)Deserialize(files.DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.Units }))), u => u.Id == unit.Id && u.CustomText.en == "Litre");
         Assert.Equal(tool, ((WcfToolDisplay)Deserialize(files.DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.ToolDisplay, DataKey = tool }))).Tool.ID);
         Assert.Contains(((IEnumerable<WcfTool>)Deserialize(files.DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.Tools, DataKey = mService.ConnectedDevice }))), t => t.ID == tool);

@@ -69,6 +69,21 @@ namespace BackEnd.Tests.Device
         }
 
         [Fact]
+        public void DeactivatedDeviceIsRefusedAndItsSessionHasNoLocation()
+        {
+            var location = mService.AddDevice("T24CA009");
+            using (var c = mService.Open())
+            {
+                DbRows.Execute(c, "UPDATE Locations SET Deactivated = 1 WHERE ID = @l", "@l", location);
+            }
+            using (var device = new DeviceClient(mService, false))
+            {
+                Assert.Equal(ConditionCodes.DeviceHasBeenDeactivated, Refusal(() => device.Service.Connect("T24CA009", Version)));
+                Assert.Equal(ConditionCodes.LocationIdMustBeSet, Refusal(() => device.Service.LogIn(0, DeviceServiceFixture.Badge, null)));
+            }
+        }
+
+        [Fact]
         public void ToolCribSeatIsRefusedWithoutALicenceAndNoSessionReachesTheDevice()
         {
             var crib = mService.AddDevice("Z24AA001");
@@ -280,6 +295,8 @@ namespace BackEnd.Tests.Device
                 s.ConfirmTools(again.Select(d => d.Id).ToList(), null, null);
                 s.CompleteToolProcesses(new List<int> { tool }, null, true);
                 s.LogOut();
+                var saw = new WcfPersonalTool { Id = -1, OwnerId = emp, Description = "Own saw", Statuses = new ToolStatuses[0] };
+                Assert.True(s.PersonalToolUpdate(new List<WcfPersonalTool> { saw }, false, emp).Single().Id > 0);
                 using (var c = mService.Open())
                 {
                     Assert.Null(new WcfToolInProcessGetter(c).GetByToolId(tool));

@@ -4,6 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceModel.Description;
 using System.Threading;
 using System.Xml.Linq;
 using BackEnd.Tests.Database;
@@ -135,6 +139,25 @@ namespace BackEnd.Tests.Host
             var extension = config["extensions.config"].Descendants("add").Single();
             Assert.NotNull(behavior.Element((string)extension.Attribute("name")));
             Assert.StartsWith("System.ServiceModel.Configuration.ServiceCredentialsFromFileElement, ", (string)extension.Attribute("type"));
+        }
+
+        [Fact]
+        public void ClientCertificateCheckAcceptsTheServiceCertificateOnly()
+        {
+            var host = Assembly.LoadFrom(Path.Combine(mHost, "ToolControlServiceHost.exe"));
+            var behavior = XDocument.Load(Path.Combine(mHost, "behaviors.config")).Descendants("ServiceCredentialsFromFile").Single();
+            var credentials = (ServiceCredentials)Activator.CreateInstance(host.GetType("System.ServiceModel.Description.ServiceCredentialsFromFile"),
+                (string)behavior.Attribute("location"), (string)behavior.Attribute("credential"));
+            var validator = credentials.ClientCertificate.Authentication.CustomCertificateValidator;
+            var service = credentials.ServiceCertificate.Certificate;
+            validator.Validate(new X509Certificate2(service.RawData));
+
+            // Another key's certificate with the service certificate's issuer and serial number.
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -set_serial 0x{service.SerialNumber} -keyout \"{mFolder}/other.key\" " +
+                $"-outform DER -out \"{mFolder}/other.cer\"", out _, TimeSpan.FromMinutes(1));
+            var other = new X509Certificate2(Path.Combine(mFolder, "other.cer"));
+            Assert.Equal((service.Issuer, service.SerialNumber), (other.Issuer, other.SerialNumber));
+            Assert.Throws<SecurityException>(() => validator.Validate(other));
         }
 
         [Fact]

@@ -149,9 +149,10 @@ namespace BackEnd.Tests.Operations
             updater.ManageUpdate(new LogInfo(null, 5, DateTime.UtcNow));
 
             var served = JsonConvert.DeserializeObject<List<WcfParameter>>(Encoding.UTF8.GetString(
-                Pull(new WcfFileTransferRequest { Type = FileTypes.kDevicePreferences, SerialNumber = "Z24AA001" })));
+                Pull(new WcfFileTransferRequest { Type = FileTypes.kDeviceParameters, SerialNumber = "Z24AA001" })));
             Assert.Equal(parameters.Select(p => p.LogInfo()), served.Select(p => p.LogInfo()));
-            Assert.ThrowsAny<IOException>(() => Pull(new WcfFileTransferRequest { Type = FileTypes.kDevicePreferences, SerialNumber = "Z24AA002" }));
+            Assert.ThrowsAny<IOException>(() => Pull(new WcfFileTransferRequest { Type = FileTypes.kDeviceParameters, SerialNumber = "Z24AA002" }));
+            Assert.ThrowsAny<IOException>(() => Pull(new WcfFileTransferRequest { Type = FileTypes.kDevicePreferences, SerialNumber = "Z24AA001" }));
         }
     }
 }

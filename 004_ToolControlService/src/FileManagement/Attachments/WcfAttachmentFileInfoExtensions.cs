@@ -53,11 +53,11 @@ namespace ToolControlService.FileManagement.Attachments
                     requesterId: requesterId,
                     assetId: null,
                     toolId: null,
-                    employeeId: null,
+                    employeeId: objectId,
                     objectType: default(ToolControlSystem.Enums.EventLogDataTypes),
                     whomId: null,
                     file: name,
-                    eventlogSlnId: objectId),
+                    eventlogSlnId: null),
                 WcfAttachmentInfoTransferRequest.ObjectTypes.TransactionObjectType => ToolControlOperations.EventLog.FileChange.AttachmentLogBuilder.CreateAttachmentLog(
                     isDeleting: isDeleting,
                     requesterId: requesterId,

@@ -27,7 +27,7 @@ namespace ToolControlService.FileManagement.Attachments
 
             // Both the id and the file name must match an entry, so a stale id paired with another
             // name is refused.
-            if (attachmentInfo.Attachments.FirstOrDefault(a => a.Id == request.AttachmentId && a.FileName.Equals(request.FileName)) == null)
+            if (attachmentInfo.Attachments.FirstOrDefault(a => a.Id == request.AttachmentId && a.FileName?.Equals(request.FileName) == true) == null)
             {
                 throw new ToolControlException(new ConditionInfo(ConditionCodes.FileNotFoundOnTe, ToolControlSystem.Enums.ConditionLocations.LocationWcfAttachmentPullRequestExtensionsGetStream, null), null);
             }

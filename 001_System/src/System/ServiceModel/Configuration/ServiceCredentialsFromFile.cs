@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IdentityModel.Selectors;
+using System.Linq;
 using System.Net.Security;
 using System.ServiceModel.Description;
 using System.Security.Cryptography.X509Certificates;
@@ -89,8 +90,9 @@ namespace System.ServiceModel.Description
         {
             if (certificate == null) throw new ArgumentNullException("certificate");
 
-            // Check that the certificate matches our expected certificate
-            if (!certificate.Equals(ValidCertificate))
+            // Check that the certificate is our expected certificate, byte for byte (Equals compares
+            // only the issuer and the serial number)
+            if (!certificate.RawData.SequenceEqual(ValidCertificate.RawData))
                 throw new System.Security.SecurityException("The provided certificate does not match!");
         }
     }

@@ -71,13 +71,12 @@ namespace MigrationLegacyService.LegacyDb
         }
 
         /// <summary>
-        /// Columns that were found missing give null. Columns that exist are converted without
-        /// DBNull checks, so NULLs in them become 0 or false.
+        /// Columns that were found missing, or that hold NULL, give null.
         /// </summary>
         private static Box ExtractFromDataReader(DbDataReader dr, bool includeInactivityTimeoutColumn, bool includeDrawerOpenTimeoutColumn)
         {
             // Only the fields wrapped in IsDBNull checks stay null for NULL values. Convert turns
-            // DBNull into 0, false or "" for every other field.
+            // DBNull into "" for the text fields and throws for the others.
             var obj = new Box
             {
                 BoxId = Convert.ToString(dr["BoxId"]),
@@ -103,11 +102,11 @@ namespace MigrationLegacyService.LegacyDb
                     : (int?) Convert.ToInt32(dr["LocalFileServerId"]),
                 ZoneId = Convert.IsDBNull(dr["ZoneId"]) ? null : (int?) Convert.ToInt32(dr["ZoneId"]),
                 InactivityTimeout =
-                    !includeInactivityTimeoutColumn ? null : (int?) Convert.ToInt32(dr["InactivityTimeout"]),
+                    !includeInactivityTimeoutColumn || Convert.IsDBNull(dr["InactivityTimeout"]) ? null : (int?) Convert.ToInt32(dr["InactivityTimeout"]),
                 DrawerOpenTimeout =
-                    !includeDrawerOpenTimeoutColumn ? null : (int?)Convert.ToInt32(dr["DrawerOpenTimeout"]),
+                    !includeDrawerOpenTimeoutColumn || Convert.IsDBNull(dr["DrawerOpenTimeout"]) ? null : (int?)Convert.ToInt32(dr["DrawerOpenTimeout"]),
                 DrawerOpenLegacy =
-                    !includeDrawerOpenTimeoutColumn ? null : (bool?)Convert.ToBoolean(dr["DrawerOpenLegacy"]),
+                    !includeDrawerOpenTimeoutColumn || Convert.IsDBNull(dr["DrawerOpenLegacy"]) ? null : (bool?)Convert.ToBoolean(dr["DrawerOpenLegacy"]),
                 ComputerName = Convert.ToString(dr["ComputerName"]),
                 EmployeeId = Convert.IsDBNull(dr["EmployeeId"]) ? null : (int?)Convert.ToInt32(dr["EmployeeId"]),
                 HardwareConfig = Convert.ToInt32(dr["HardwareConfig"]),

@@ -106,9 +106,9 @@ namespace MigrationLegacyService.LegacyDb
                 LocalFileServerId = Convert.IsDBNull(dr["LocalFileServerId"]) ? (int?)null : Convert.ToInt32(dr["LocalFileServerId"]),
                 OptionsEnabled = Convert.ToBoolean(dr["OptionsEnabled"]),
                 ZoneId = Convert.IsDBNull(dr["ZoneId"]) ? (int?)null : Convert.ToInt32(dr["ZoneId"]),
-                InactivityTimeout = includeInactivityTimeoutColumn ? Convert.ToInt32(dr["InactivityTimeout"]) : (int?)null,
-                DrawerOpenTimeout = includeDrawerOpenTimeoutColumn ? Convert.ToInt32(dr["DrawerOpenTimeout"]) : (int?)null,
-                DrawerOpenLegacy = includeDrawerOpenTimeoutColumn ? Convert.ToBoolean(dr["DrawerOpenLegacy"]) : (bool?)null,
+                InactivityTimeout = includeInactivityTimeoutColumn && !Convert.IsDBNull(dr["InactivityTimeout"]) ? Convert.ToInt32(dr["InactivityTimeout"]) : (int?)null,
+                DrawerOpenTimeout = includeDrawerOpenTimeoutColumn && !Convert.IsDBNull(dr["DrawerOpenTimeout"]) ? Convert.ToInt32(dr["DrawerOpenTimeout"]) : (int?)null,
+                DrawerOpenLegacy = includeDrawerOpenTimeoutColumn && !Convert.IsDBNull(dr["DrawerOpenLegacy"]) ? Convert.ToBoolean(dr["DrawerOpenLegacy"]) : (bool?)null,
             };
         }
     }

@@ -121,7 +121,7 @@ public class InfoVM : Common.NotifyPropertyChangedBase, IServiceConfigDetailsVM
     /// </summary>
     public static ServiceControllerStatus RefreshServiceStatus()
     {
-        var sc = new System.ServiceProcess.ServiceController(SERVICE_DISPLAY_NAME);
+        using var sc = new System.ServiceProcess.ServiceController(SERVICE_DISPLAY_NAME);
         var result = sc.Status;
         Common.Log.Write("Tool Control System Service ServiceStatus: " + result.ToString());
         return result;
@@ -129,7 +129,7 @@ public class InfoVM : Common.NotifyPropertyChangedBase, IServiceConfigDetailsVM
 
     public static bool IsToolControlServiceRunning()
     {
-        var sc = new System.ServiceProcess.ServiceController(SERVICE_DISPLAY_NAME);
+        using var sc = new System.ServiceProcess.ServiceController(SERVICE_DISPLAY_NAME);
         return sc.Status == ServiceControllerStatus.Running;
     }
 
@@ -142,7 +142,7 @@ public class InfoVM : Common.NotifyPropertyChangedBase, IServiceConfigDetailsVM
         Common.Log.Write("User input: " + (isStart ? "start" : "stop") + " " + serviceName);
         try
         {
-            var sc = new System.ServiceProcess.ServiceController(serviceName);
+            using var sc = new System.ServiceProcess.ServiceController(serviceName);
 
             ServiceControllerStatus desiredStatus;
             if (isStart)

@@ -245,7 +245,7 @@ namespace Service_Config.UserControls
                         }
                     }
 
-                    using (var scope = new TransactionScope())
+                    using (var scope = new TransactionScope(TransactionScopeOption.Required, TransactionManager.MaximumTimeout))
                     {
                         using (DbConnection conn = DalFactory.GetDbConnection(mManager.DbConnectionString))
                         {
@@ -258,6 +258,7 @@ namespace Service_Config.UserControls
                         }
                         scope.Complete();
                     }
+                    FinishProcessWithServiceRestart(success: true);
                 }, ConditionLocations.ExecuteLegacyImporter);
             },
                 () => { FinishProcessWithServiceRestart(success: false); });
@@ -306,8 +307,6 @@ namespace Service_Config.UserControls
                 ImportEmployeeImages(Path.Combine(mImportDirectoryPath, "EmployeeImages"));
             }
             Serializer.SerializeEmployeeMappingData(mLegacyEmployeeMapping, mImportDirectoryPath);
-
-            FinishProcessWithServiceRestart(success: true);
         }
 
         private void ResetImportCount(string objectName, int totalItems, int refreshInterval = 10)
@@ -404,9 +403,9 @@ namespace Service_Config.UserControls
                     };
                     if (mImportOptions.ImportZones)
                     {
-                        if (legacyEmployee.ZoneId != null)
+                        if (legacyEmployee.ZoneId != null && mLegacyZoneMapping.TryGetValue((int)legacyEmployee.ZoneId, out int zoneLocationId))
                         {
-                            wcfEmployee.Employee.HomeLocationId = mLegacyZoneMapping[(int)legacyEmployee.ZoneId];
+                            wcfEmployee.Employee.HomeLocationId = zoneLocationId;
                         }
                     }
 
@@ -527,9 +526,9 @@ namespace Service_Config.UserControls
             }
             if (mImportOptions.ImportZones)
             {
-                if (group.ZoneId != null)
+                if (group.ZoneId != null && mLegacyZoneMapping.TryGetValue((int)group.ZoneId, out int zoneLocationId))
                 {
-                    wcfGroup.Group.HomeLocationId = mLegacyZoneMapping[(int)group.ZoneId];
+                    wcfGroup.Group.HomeLocationId = zoneLocationId;
                 }
             }
 
@@ -557,9 +556,9 @@ namespace Service_Config.UserControls
                 };
                 if (mImportOptions.ImportZones)
                 {
-                    if (legacyParentLocation.ZoneId != null)
+                    if (legacyParentLocation.ZoneId != null && mLegacyZoneMapping.TryGetValue((int)legacyParentLocation.ZoneId, out int zoneLocationId))
                     {
-                        wcfLocation.ParentId = mLegacyZoneMapping[(int)legacyParentLocation.ZoneId];
+                        wcfLocation.ParentId = zoneLocationId;
                     }
                 }
 

@@ -90,6 +90,15 @@ namespace BackEnd.Tests.Migration
 
             Assert.Equal(0, exit);
             Assert.Equal(Fields(new[] { box }), Fields(Serializer.ReadFromFiles(folder).BoxList));
+
+            // The columns exist but hold NULL.
+            var group = new Group { GroupId = 9, Name = "Line 1" };
+            (exit, _, folder) = Run("MigrationNullTimeouts", "", NoImages, ("Boxes", box), ("Groups", group));
+
+            Assert.Equal(0, exit);
+            var data = Serializer.ReadFromFiles(folder);
+            Assert.Equal(Fields(new[] { box }), Fields(data.BoxList));
+            Assert.Equal(Fields(new[] { group }), Fields(data.GroupList));
         }
 
         [Fact]

@@ -21,6 +21,7 @@ using ToolControlGUI.Diagnostics;
 using ToolControlGUI.Shared;
 using ToolControlGUI.Shared.SelectorButtons;
 using ToolControlOperations;
+using ToolControlOperations.EventLog;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
@@ -187,12 +188,14 @@ namespace BackEnd.Tests.ServiceConfig
             var data = new LegacyServiceData
             {
                 ServiceName = "Legacy site",
-                ZoneList = new List<Zone> { new Zone { Id = 4, Name = "North", Description = "north hall" } },
+                // Zone 5 has no name, so it is skipped; what names it stays at the root.
+                ZoneList = new List<Zone> { new Zone { Id = 4, Name = "North", Description = "north hall" }, new Zone { Id = 5, Name = "" } },
                 EmployeeList = new List<Employee>
                 {
                     new Employee { EmployeeId = 1, EmployeeNumber = "E-1", FirstName = "Ann", LastName = "Lee", BadgeNumber = "B1", ZoneId = 4, ImageUpdated = new DateTime(2021, 2, 3) },
                     new Employee { EmployeeId = 2, EmployeeNumber = "E-2", FirstName = "Gone", LastName = "Away", Deactivated = true },
                     new Employee { EmployeeId = 3, EmployeeNumber = "Superuser", FirstName = "Legacy", LastName = "Admin" },
+                    new Employee { EmployeeId = 4, EmployeeNumber = "E-4", FirstName = "Bo", LastName = "Kim", ZoneId = 5 },
                 },
                 GroupList = new List<Group> { new Group { GroupId = 9, Name = "Line 1", ZoneId = 4 } },
                 Employee_GroupList = new List<Employee_Group> { new Employee_Group { EmployeeId = 1, GroupId = 9, ProfileId = 1 } },
@@ -224,12 +227,14 @@ namespace BackEnd.Tests.ServiceConfig
                     typeof(LegacyImporter).GetMethod("ExecuteImporter", hidden).Invoke(importer, new object[] { Serializer.ReadFromFiles(folder), new LogInfo(conn, 1, DateTime.UtcNow) });
                     scope.Complete();
                 }
+                typeof(LegacyImporter).GetMethod("FinishProcessWithServiceRestart", hidden).Invoke(importer, new object[] { true });
 
                 Assert.True(importer.Success);
                 var zoneId = DbRows.Scalar(c, "SELECT ID FROM Locations WHERE Name = 'North'");
                 var ann = DbRows.Query(c, "SELECT e.ID, e.LastName, b.Badge, e.HomeLocationId FROM Employees e JOIN Badges b ON b.EmployeeId = e.ID WHERE e.CustomerId = 'E-1'",
                     r => (Id: r.GetInt32(0), Name: r.GetString(1), Badge: r.GetString(2), Home: r.GetValue(3))).Single();
                 Assert.Equal(("Lee", "B1", zoneId), (ann.Name, ann.Badge, ann.Home));
+                Assert.Equal(EventLog.ROOT_LOCATION_ID, DbRows.Scalar(c, "SELECT HomeLocationId FROM Employees WHERE CustomerId = 'E-4'"));
                 Assert.Equal(0, Convert.ToInt32(DbRows.Scalar(c, "SELECT COUNT(*) FROM Employees WHERE FirstName IN ('Gone', 'Legacy')")));
                 Assert.Equal(ann.Id, DbRows.Scalar(c, "SELECT eg.EmployeeId FROM EmployeesGroups eg JOIN Groups g ON g.ID = eg.GroupId WHERE g.Name = 'Line 1'"));
                 Assert.Equal("Bay Template", DbRows.Scalar(c, "SELECT t.Name FROM Locations l JOIN LocationTemplates t ON t.ID = l.TemplateId WHERE l.Name = 'Bay'"));

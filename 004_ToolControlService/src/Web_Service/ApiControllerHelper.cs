@@ -63,7 +63,7 @@ namespace ToolControlService.Web_Service
                 VerifyPermissions(dbConnection, employeeId, permissions, locationId);
                 int itemCount;
                 var items = getItems(dbConnection, offset, limit, out itemCount);
-                List<IApiModel> includeData = GetIncludeData(dbConnection, items, GetIncludeList(includes));
+                List<IApiModel> includeData = GetIncludeData(dbConnection, employeeId, items, GetIncludeList(includes));
                 var json = JsonHelpers.CreateRootNode(request.RequestUri, offset, limit, itemCount, items, includeData);
                 return request.CreateResponse(HttpStatusCode.OK, json);
             };
@@ -110,7 +110,7 @@ namespace ToolControlService.Web_Service
             {
                 int locationId;
                 var item = GetItemAndVerifyPermissions(dbConnection, employeeId, (x) => permissions, getItem, out locationId);
-                List<IApiModel> includeData = GetIncludeData(dbConnection, new List<T> { item }, GetIncludeList(includes));
+                List<IApiModel> includeData = GetIncludeData(dbConnection, employeeId, new List<T> { item }, GetIncludeList(includes));
                 return request.CreateResponse(HttpStatusCode.OK, JsonHelpers.CreateItemNode(item, includeData));
             };
             return RequestHelper(request, GetResponse);
@@ -426,7 +426,7 @@ namespace ToolControlService.Web_Service
             return errResponse;
         }
 
-        private static List<IApiModel> GetIncludeData<T>(DbConnection dbConnection, List<T> items, List<string> includes) where T : IApiModel
+        private static List<IApiModel> GetIncludeData<T>(DbConnection dbConnection, int employeeId, List<T> items, List<string> includes) where T : IApiModel
         {
             // Returning null instead of an empty list means the root node receives no include data
             // when nothing was requested or nothing was found.
@@ -479,6 +479,9 @@ namespace ToolControlService.Web_Service
             var includeRelationships = apiRelationships.OrderBy(x => x.Type).ThenBy(x => x.Id).ToList();
 
             var includeData = new List<IApiModel>();
+            // Each included record needs the read permission that its own controller's GET asks
+            // for, at that record's location.
+            int includeLocationId;
             foreach (var includeRelationship in includeRelationships)
             {
                 // The relationship type strings must match these cases exactly. A type that passed
@@ -492,17 +495,20 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "employees":
-                        var employee = EmployeesController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var employee = EmployeesController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, EmployeesController.mEmployeeGetPermissions, includeLocationId);
                         includeData.Add(employee);
                         break;
 
                     case "tools":
-                        var tool = ToolsController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var tool = ToolsController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, Permissions.ReadDevice | Permissions.ReadTool, includeLocationId);
                         includeData.Add(tool);
                         break;
 
                     case "locations":
-                        var location = LocationsController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var location = LocationsController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, Permissions.View, includeLocationId);
                         includeData.Add(location);
                         break;
 
@@ -512,7 +518,8 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "groups":
-                        var group = GroupsController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var group = GroupsController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, Permissions.VIEW_AUTHORIZED_GROUP_USERS, includeLocationId);
                         includeData.Add(group);
                         break;
 
@@ -527,17 +534,20 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "issuedtools":
-                        var issuedtool = IssuedToolsController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var issuedtool = IssuedToolsController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, Permissions.VIEW_TOOL_ISSUING, includeLocationId);
                         includeData.Add(issuedtool);
                         break;
 
                     case "toolstatuses":
-                        var toolstatus = ToolStatusesController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var toolstatus = ToolStatusesController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, Permissions.View_Tool, includeLocationId);
                         includeData.Add(toolstatus);
                         break;
 
                     case "toolmaintenancesfortool":
-                        var toolmaintfortool = ToolMaintenancesForToolController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var toolmaintfortool = ToolMaintenancesForToolController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, Permissions.ReadDevice | Permissions.ReadToolMaintenance, includeLocationId);
                         includeData.Add(toolmaintfortool);
                         break;
 
@@ -554,7 +564,8 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "temporarybadges":
-                        var temporarybadge = TemporaryBadgesController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var temporarybadge = TemporaryBadgesController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, new Permissions(), includeLocationId);
                         includeData.Add(temporarybadge);
                         break;
 
@@ -574,7 +585,8 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "devices":
-                        var device = DevicesController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        var device = DevicesController.GetItem(dbConnection, includeRelationship.Id, out includeLocationId);
+                        VerifyPermissions(dbConnection, employeeId, Permissions.DeviceGet, includeLocationId);
                         includeData.Add(device);
                         break;
 

@@ -51,20 +51,23 @@ namespace ToolControlService.Web_Service
             // Each link starts from a fresh copy of the request Uri, so the query edits for one
             // link never carry over to another.
             var first = new Uri(uri.ToString()).SetQueryVal(QueryEnum.offset, 0).SetQueryVal(QueryEnum.limit, limit);
-            // Built only while offset + limit stays within count; with offset 10, limit 10 and
-            // count 25 it carries offset 20, otherwise it serializes as null.
-            var prev = offset + limit <= count ? new Uri(uri.ToString()).SetQueryVal(QueryEnum.offset, offset + limit).SetQueryVal(QueryEnum.limit, limit) : null;
+            // Built only past the first page; it carries offset - limit, never below 0 (offset 5
+            // and limit 10 give 0), otherwise it serializes as null.
+            var prev = offset > 0 ? new Uri(uri.ToString()).SetQueryVal(QueryEnum.offset, Math.Max(offset - limit, 0)).SetQueryVal(QueryEnum.limit, limit) : null;
             // Offset of the final page. With limit 10, count 25 gives 20 (25 / 10 * 10), and count
-            // 30 gives 20 (30 - 10), so an exact multiple does not point past the data. Limit must
-            // be nonzero or the modulo throws.
-            var last = count % limit == 0 ? count - limit : (count / limit) * limit;
-            var next = new Uri(uri.ToString()).SetQueryVal(QueryEnum.offset, last).SetQueryVal(QueryEnum.limit, limit);
+            // 30 gives 20 (30 - 10), so an exact multiple does not point past the data; count 0
+            // gives 0. Limit must be nonzero or the modulo throws.
+            var last = count % limit == 0 ? Math.Max(count - limit, 0) : (count / limit) * limit;
+            // Built only while items follow this page; with offset 10, limit 10 and count 25 it
+            // carries offset 20, otherwise it serializes as null.
+            var next = offset + limit < count ? new Uri(uri.ToString()).SetQueryVal(QueryEnum.offset, offset + limit).SetQueryVal(QueryEnum.limit, limit) : null;
 
             return new
             {
                 first,
                 prev,
                 next,
+                last = new Uri(uri.ToString()).SetQueryVal(QueryEnum.offset, last).SetQueryVal(QueryEnum.limit, limit),
             };
         }
 

@@ -141,6 +141,10 @@ namespace BackEnd.Tests.Rest
             var read = Read($"api/profiles/{id}")["data"];
             Assert.Equal("Chief auditor", (string)read["attributes"]["name"]);
             Assert.Equal(new[] { 0 }, read["relationships"]["allowedpermissions"]["data"].Select(p => (int)p["id"]));
+            var unnumbered = Item("profiles", "", new { name = "Visitor", editable = true },
+                new { allowedpermissions = new { data = new[] { new { type = "permissions", id = 8 } } }, grantableprofiles = new { data = new object[0] } });
+            int visitor = (int)Expect(HttpStatusCode.OK, Post, "api/profiles", unnumbered)["data"]["id"];
+            Assert.Equal(new[] { 8 }, Read($"api/profiles/{visitor}")["data"]["relationships"]["allowedpermissions"]["data"].Select(p => (int)p["id"]));
             Expect(HttpStatusCode.NoContent, Delete, $"api/profiles/{id}");
             Expect(HttpStatusCode.NotFound, Get, $"api/profiles/{id}");
             Assert.Contains("protected", (string)Expect(HttpStatusCode.InternalServerError, Delete, "api/profiles/1")["Message"]);

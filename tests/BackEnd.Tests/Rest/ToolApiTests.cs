@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using System.Net;
+using Newtonsoft.Json.Linq;
+using ToolControlDatabase;
+using ToolControlDatabase.Update;
 using ToolControlSystem.Enums;
 using Xunit;
 
@@ -39,6 +42,39 @@ namespace BackEnd.Tests.Rest
         }
 
         [Fact]
+        public void PageLinksLeadToTheNeighbouringPages()
+        {
+            string Offset(JToken link) => ((string)link)?.Split('?')[1].Split('&')[0];
+            var middle = Read("api/permissions?offset=10&limit=5");
+            Assert.Equal(("offset=0", "offset=5", "offset=15"), (Offset(middle["links"]["first"]), Offset(middle["links"]["prev"]), Offset(middle["links"]["next"])));
+            int count = (int)middle["meta"]["count"];
+            var end = Read($"api/permissions?offset={count - 1}&limit=5")["links"];
+            Assert.Equal(($"offset={count - 6}", (string)null), (Offset(end["prev"]), Offset(end["next"])));
+            Assert.Null(Offset(Read("api/permissions?offset=0&limit=5")["links"]["prev"]));
+        }
+
+        [Fact]
+        public void ToolUserFieldTitledLikeAnAttributeKeepsItsDefaultName()
+        {
+            void Titles(string first, string second) => mApi.Query(c =>
+                DbRows.Execute(c, "UPDATE Parameters SET ValueText = @title WHERE Name = 'ToolUserDefined1LabelService'", "@title", first) +
+                DbRows.Execute(c, "UPDATE Parameters SET ValueText = @title WHERE Name = 'ToolUserDefined2LabelService'", "@title", second));
+            var old = mApi.Query(c => new ServiceParametersDb(c).GetUserDefinedFieldTitles());
+            mApi.Query(c => DbRows.Execute(c, "UPDATE Tools SET User01 = N'Bay 4', User02 = N'Shelf 2' WHERE ID = @id", "@id", mApi.Tool));
+            try
+            {
+                Titles("user01", "tag");
+                var tool = Read($"api/tools/{mApi.Tool}")["data"]["attributes"];
+                Assert.Equal(("Bay 4", "Shelf 2", "T-1"), ((string)tool["user01"], (string)tool["user02"], (string)tool["tag"]));
+            }
+            finally
+            {
+                Titles(old[0], old[1]);
+                mApi.Query(c => DbRows.Execute(c, "UPDATE Tools SET User01 = NULL, User02 = NULL WHERE ID = @id", "@id", mApi.Tool));
+            }
+        }
+
+        [Fact]
         public void ToolIsListedByTagAndItsPatchGoesToItsDevice()
         {
             var tool = Read("api/tools?tag=T-1")["data"].Single();
@@ -46,6 +82,9 @@ namespace BackEnd.Tests.Rest
             Assert.Equal(mApi.MasterTool, (int)tool["relationships"]["mastertool"]["data"]["id"]);
             var read = Read($"api/tools/{mApi.Tool}?includes=mastertool");
             Assert.Equal("TW-50", (string)read["included"].Single()["attributes"]["partnumber"]);
+            Expect(HttpStatusCode.OK, Get, $"api/tools/{mApi.Tool}?includes=mastertool,toolstatus", token: mApi.AdaToken);
+            Expect(HttpStatusCode.Unauthorized, Get, $"api/tools/{mApi.Tool}?includes=issuedtool", token: mApi.AdaToken);
+            Expect(HttpStatusCode.Unauthorized, Get, "api/tools?tag=T-1&includes=issuedtool", token: mApi.AdaToken);
 
             var patch = Item("tools", mApi.Tool, new { customerid = "C-77", quantity = 2 });
             Assert.Contains("EndPointDeviceNotConnected", (string)Expect(HttpStatusCode.InternalServerError, Patch, $"api/tools/{mApi.Tool}", patch)["Message"]);

@@ -192,6 +192,6 @@ namespace ToolControlService.Web_Service.Controllers
         /// <summary>
         /// Reading employees is allowed with either Read or Notifications permission.
         /// </summary>
-        private readonly List<Permissions> mEmployeeGetPermissions = new List<Permissions> { Permissions.Read, Permissions.Notifications };
+        internal static readonly List<Permissions> mEmployeeGetPermissions = new List<Permissions> { Permissions.Read, Permissions.Notifications };
     }
 }

@@ -139,9 +139,10 @@ namespace ToolControlService.Web_Service.Controllers
             }
             else
             {
-                // This goes straight to the database with no enum fallback, unlike the list
-                // endpoint. A status with no row would leave NameText unreachable here.
-                WcfCustomText statusText = new WcfStatusTypeGetter(dbConnection).GetByPrimaryKey(status).NameText;
+                // As in the list endpoint, the database name is preferred and a status with no row
+                // falls back to the localized enum string.
+                WcfCustomText statusText = new WcfStatusTypeGetter(dbConnection).GetByPrimaryKey(status)?.NameText ??
+                    new WcfCustomText(LocalizedEnums.EnumStrings.ResourceManager, $"{typeof(ToolStatuses).Name}_{(ToolStatuses)status}");
                 List<WcfCustomText> customTexts = new List<WcfCustomText>() { header, header2, statusText };
                 headerCustom = WcfCustomText.CreateWcfCustomText(id, statusFormat, customTexts);
             }

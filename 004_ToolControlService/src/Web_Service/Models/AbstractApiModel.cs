@@ -316,7 +316,10 @@ namespace ToolControlService.Web_Service.Models
                             throw new ToolControlException(new ConditionInfo(ConditionCodes.ConfigurationError, ConditionLocations.Attribute_Permission, $"No permission was associated with property: {relationship.Key}"), null);
                         }
 
-                        permissions.Add(definition.PatchPermission.Value);
+                        if (!permissions.Contains(definition.PatchPermission.Value))
+                        {
+                            permissions.Add(definition.PatchPermission.Value);
+                        }
                     }
                 }
             }

@@ -7,10 +7,10 @@ namespace ToolControlService.Web_Service.Models
     ///The permissions controller provides a localized/translated list of all available permissions in the system.
     ///Each Permission controls a specific activity that, when granted using a profile, an Employee can perform.
     ///</summary>
-    public class ApiPermission : AbstractApiEnumModel<IssueBehavior>
+    public class ApiPermission : AbstractApiEnumModel<Permissions>
     {
         /// <summary>
-        /// The base class takes IssueBehavior as its enum type argument, and the permission list is
+        /// The base class takes Permissions as its enum type argument, and the permission list is
         /// built from custom text whose ids come from item.Id.
         /// </summary>
         public const string typeName = "permissions";

@@ -37,16 +37,15 @@ namespace ToolControlService.Web_Service.Models {
             UpdateObject = new ToolControlSystem.Wcf.WcfProfileWithGrantables() {
                 Profile = new ToolControlSystem.Wcf.WcfProfile()
             };
-            // A non-numeric or absent id leaves Profile.Id at its default and Permissions unset,
-            // so the allowedpermissions setter then has no array to walk.
+            // A non-numeric or absent id leaves Profile.Id at its default.
             if (int.TryParse(Id, out int newId)) {
                 UpdateObject.Profile.Id = newId;
-
-                // Every Permissions enum value starts out disallowed, so a posted list acts as the
-                // complete allowed set; any task not listed stays false.
-                UpdateObject.Profile.Permissions = System.Enum.GetValues(typeof(Permissions)).Cast<Permissions>().Select(p =>
-                                                   new ToolControlSystem.Wcf.WcfPermission(p, false)).ToArray();
             }
+
+            // Every Permissions enum value starts out disallowed, so a posted list acts as the
+            // complete allowed set; any task not listed stays false.
+            UpdateObject.Profile.Permissions = System.Enum.GetValues(typeof(Permissions)).Cast<Permissions>().Select(p =>
+                                               new ToolControlSystem.Wcf.WcfPermission(p, false)).ToArray();
         }
 
         protected override ConditionLocations AttributeErrorCondition => ConditionLocations.ApiProfileAttribute;

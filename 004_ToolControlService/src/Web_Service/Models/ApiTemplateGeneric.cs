@@ -18,6 +18,7 @@ namespace ToolControlService.Web_Service.Models
 		public ApiTemplateGeneric(WcfTemplateGenericJunction item) : base(item, AttributeDefinitions, RelationshipDefinitions)
 		{
 			this.UpdateObject = item;
+			this.Type = typeName;
 			// The junction row supplies no identifier of its own, so every instance reports "-1"
 			// as its id.
 			this.Id = "-1";

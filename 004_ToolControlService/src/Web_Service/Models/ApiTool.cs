@@ -34,9 +34,8 @@ namespace ToolControlService.Web_Service.Models
 		}
 
 		/// <summary>
-		/// Add runs before Remove, so a label equal to a key already present, such as another
-		/// attribute name or the default name itself, collides with an entry that is still in the
-		/// dictionary. A null label leaves the entry under its default name, "user01" or "user02".
+		/// A null label, or one equal to a key already present, such as another attribute name or
+		/// the default name itself, leaves the entry under its default name, "user01" or "user02".
 		/// </summary>
 		public ApiTool( ToolWithRelationshipInfo toolPlus, string user01Label, string user02Label ) : base( toolPlus , AttributeDefinitions, RelationshipDefinitions )
 		{
@@ -48,13 +47,13 @@ namespace ToolControlService.Web_Service.Models
 			// Renaming happens only when both a label is configured and the base constructor
 			// produced the default key. For example, a label "Calibration" turns the key "user01"
 			// into "Calibration" with the same value.
-			if( ( user01Label != null ) && AttributeDictionary.TryGetValue( user01Default, out object user01Value ) )
+			if( ( user01Label != null ) && !AttributeDictionary.ContainsKey( user01Label ) && AttributeDictionary.TryGetValue( user01Default, out object user01Value ) )
 			{
 				AttributeDictionary.Add( user01Label, user01Value );
 				AttributeDictionary.Remove( user01Default );
 			}
 
-			if( ( user02Label != null ) && AttributeDictionary.TryGetValue( user02Default, out object user02Value ) )
+			if( ( user02Label != null ) && !AttributeDictionary.ContainsKey( user02Label ) && AttributeDictionary.TryGetValue( user02Default, out object user02Value ) )
 			{
 				AttributeDictionary.Add( user02Label, user02Value );
 				AttributeDictionary.Remove( user02Default );

@@ -224,11 +224,14 @@ namespace ToolControlService
                         foreach(DeviceOnlineEvent eventLog in expiredOnline)
                         {
                             WcfDevice device = devGetter.GetByPrimaryKey(eventLog.SerialNumber);
-                            // A device or location the getters cannot find makes the whole batch
-                            // fail in the catch. The entries were already removed from the
-                            // dictionaries, so those events are not reported.
-                            Int32 parentLocationId = locGetter.GetByChildLocationId(device.InventoryLocationId).Id;
-                            logs.Add(ToolStatusLogBuilder.Deleted(null, null, (Int32)device.ToolId, device.InventoryLocationId, parentLocationId,
+                            // An entry whose device, tool or parent location cannot be found is
+                            // skipped, so the rest of the batch is still reported.
+                            Int32? parentLocationId = device?.ToolId == null ? null : locGetter.GetByChildLocationId(device.InventoryLocationId)?.Id;
+                            if(parentLocationId == null)
+                            {
+                                continue;
+                            }
+                            logs.Add(ToolStatusLogBuilder.Deleted(null, null, (Int32)device.ToolId, device.InventoryLocationId, parentLocationId.Value,
                                                                   (Int32)WcfEventLog.EventType.RetrievedAtEdge,
                                                                   new EventLogInfo { DeviceLocationId = device.InventoryLocationId },
                                                                   eventLog.EventTime));
@@ -240,8 +243,12 @@ namespace ToolControlService
                         foreach(DeviceOnlineEvent eventLog in expiredOffline)
                         {
                             WcfDevice device = devGetter.GetByPrimaryKey(eventLog.SerialNumber);
-                            Int32 parentLocationId = locGetter.GetByChildLocationId(device.InventoryLocationId).Id;
-                            logs.Add(ToolStatusLogBuilder.Added(null, null, (Int32)device.ToolId, device.InventoryLocationId, parentLocationId,
+                            Int32? parentLocationId = device?.ToolId == null ? null : locGetter.GetByChildLocationId(device.InventoryLocationId)?.Id;
+                            if(parentLocationId == null)
+                            {
+                                continue;
+                            }
+                            logs.Add(ToolStatusLogBuilder.Added(null, null, (Int32)device.ToolId, device.InventoryLocationId, parentLocationId.Value,
                                                                 (Int32)WcfEventLog.EventType.RetrievedAtEdge,
                                                                 new EventLogInfo { DeviceLocationId = device.InventoryLocationId },
                                                                 eventLog.EventTime));

@@ -204,9 +204,9 @@ namespace ToolControlService
                     }
                     mSmtp.Timeout = 300000;
 
-                    // Credentials are set only when SSL is on. Without SSL, mSmtp keeps whatever
-                    // Credentials it had before.
-                    if(smtpParams.UseSsl)
+                    // Credentials are set whenever a user name is configured, with or without
+                    // SSL; without one, earlier Credentials are cleared.
+                    if(!string.IsNullOrEmpty(smtpParams.UserName))
                     {
                         var decryptedSmtpPassword = string.Empty;
 
@@ -224,6 +224,10 @@ namespace ToolControlService
                         // use username and password for SMTP authentication
                         mSmtp.UseDefaultCredentials = false;
                         mSmtp.Credentials = new NetworkCredential(smtpParams.UserName, decryptedSmtpPassword);
+                    }
+                    else
+                    {
+                        mSmtp.Credentials = null;
                     }
                 }
             }

@@ -78,15 +78,13 @@ namespace ToolControlService
                 {
                     if (deviceIdsOnline.Any(d => d == device.Key))
                     {
-                        // Adds the whole incoming list, not only this device's grouping, and does
-                        // so once per online device in the loop, so events can be queued more than
-                        // once.
-                        mPendingStatusRequestEventsFromOnlineDevice.AddRange(events);
+                        // Only this device's status requests wait for its reverse event.
+                        mPendingStatusRequestEventsFromOnlineDevice.AddRange(device);
                     }
                     else
                     {
                         // send notifications right away
-                        GroupByNotification(events);
+                        GroupByNotification(device.ToList());
                     }
                 }
             }

@@ -112,8 +112,12 @@ namespace ToolControlService.CallbackManagement
                     }
                     catch (ToolControlException)
                     {
-                        // A failed send stops the worker, but mCallbackBusy stays true and items
-                        // remain queued, so later AddCallback calls start no new worker.
+                        // A failed send stops the worker. The busy flag is cleared under the lock,
+                        // so the next AddCallback starts a new worker for what is still queued.
+                        lock (mQueueLock)
+                        {
+                            mCallbackBusy = false;
+                        }
                         endLoop = true;
                         continue;
                     }

@@ -67,8 +67,10 @@ namespace ToolControlService.CallbackManagement
 
         public bool Contains(ChannelManager channel)
         {
-            // This read does not take listLock, unlike the other list operations.
-            return mChannelList.Contains(channel);
+            lock (listLock)
+            {
+                return mChannelList.Contains(channel);
+            }
         }
         #endregion
     }

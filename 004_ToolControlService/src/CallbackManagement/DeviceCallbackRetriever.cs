@@ -219,13 +219,22 @@ namespace ToolControlService.CallbackManagement
                             }
                             catch (ToolControlException ex)
                             {
-                                // Only UnableToConnectToService stops the loop and starts a retry.
-                                // On any other ToolControlException the queued callback has
-                                // already been dequeued, and it is dropped without being resent.
+                                // Only UnableToConnectToService stops the loop and starts a retry;
+                                // the callback goes back to the head of the queue, so the retry
+                                // sends it first. On any other ToolControlException the queued
+                                // callback has already been dequeued, and it is dropped without
+                                // being resent.
                                 moreCallbacksToProcess = (ConditionCodes.UnableToConnectToService != ex.Condition.Condition);
 
                                 if (!moreCallbacksToProcess)
                                 {
+                                    lock (mUpdateLock)
+                                    {
+                                        var waiting = mCallbackQueue.ToArray();
+                                        mCallbackQueue.Clear();
+                                        mCallbackQueue.Enqueue(callback);
+                                        Array.ForEach(waiting, mCallbackQueue.Enqueue);
+                                    }
                                     giveUpAndTryAgainLater();
                                 }
                             }
@@ -237,7 +246,8 @@ namespace ToolControlService.CallbackManagement
 
                         // The lookup runs under the lock so that "no stored update" and clearing
                         // the busy flag happen together. An AddCallback that is waiting on the
-                        // lock will then see the worker as idle and start a new one.
+                        // lock will then see the worker as idle and start a new one; a callback
+                        // queued since the queue was found empty keeps this worker going.
                         lock (mUpdateLock)
                         {
                             try
@@ -250,6 +260,10 @@ namespace ToolControlService.CallbackManagement
 
                                 if (priorityUpdate == null)
                                 {
+                                    if (mCallbackQueue.Count > 0)
+                                    {
+                                        continue;
+                                    }
                                     mCallbackBusy = false;
                                 }
                             }

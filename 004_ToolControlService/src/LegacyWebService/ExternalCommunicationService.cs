@@ -676,7 +676,7 @@ namespace ToolControlService.LegacyWebService
             {
                 Log.Write(Log.Type.ERROR, "WS: Failed to Add new employees to the system. {0}", e);
             }
-            return employees;
+            return null;
         }
 
         public bool UpdateEmployeeBoxProfile(UpdateAtcEmployeeBoxProfileData[] data, int atcEmployeeId)

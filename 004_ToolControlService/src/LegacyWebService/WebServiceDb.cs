@@ -74,8 +74,8 @@ namespace ToolControlService.LegacyWebService
             if (string.IsNullOrWhiteSpace(serialNumber)) return null;
 
             // The two left joins can produce many rows per device: one for each contact and each
-            // maintenance record. Ordering by DueDate means the first row read carries the
-            // earliest due date, with NULL dates sorting first in SQL Server.
+            // maintenance record. Ordering by DueDate, with NULL dates after the real ones, means
+            // the first row read carries the earliest due date.
             using (var command = DalFactory.GetDbCommand(@"  SELECT d.SerialNumber,
                 l.CustomerID,
                 l.Name,
@@ -91,7 +91,7 @@ namespace ToolControlService.LegacyWebService
             LEFT JOIN ToolMaintenance AS tm ON tm.ToolID = d.ToolID
             
             WHERE d.SerialNumber = @serialNumber
-            ORDER BY tm.DueDate
+            ORDER BY CASE WHEN tm.DueDate IS NULL THEN 1 ELSE 0 END, tm.DueDate
             ", mDbConnection))
             {
                 command.Parameters.Add(DalFactory.GetDbParameter("@serialNumber", SqlDbType.NVarChar, serialNumber));
@@ -219,7 +219,7 @@ namespace ToolControlService.LegacyWebService
             LEFT JOIN ToolMaintenance AS tm ON tm.ToolID = d.ToolID
             
             WHERE l.CustomerID = @customerId
-            ORDER BY tm.DueDate
+            ORDER BY CASE WHEN tm.DueDate IS NULL THEN 1 ELSE 0 END, tm.DueDate
             ", mDbConnection))
             {
                 command.Parameters.Add(DalFactory.GetDbParameter("@customerId", SqlDbType.NVarChar, customerId));
@@ -258,14 +258,14 @@ namespace ToolControlService.LegacyWebService
 
         /// <summary>
         /// Reads the two maintenance-type IDs stored in Parameters. Each stays -1 when its row is
-        /// absent. The first row returned is assigned to calibration and the second to inspection.
+        /// absent. Each row is assigned by its name, calibration or inspection.
         /// </summary>
         public void GetMaintenaceTypes(out int calTypeId, out int inspectTypeId)
         {
             calTypeId = -1;
             inspectTypeId = -1;
 
-            using (var command = DalFactory.GetDbCommand(@"SELECT ValueLong FROM Parameters AS p
+            using (var command = DalFactory.GetDbCommand(@"SELECT p.NAME, ValueLong FROM Parameters AS p
                 WHERE p.NAME = @calType OR p.NAME = @inpsectType", mDbConnection))
             {
                 command.Parameters.Add(DalFactory.GetDbParameter("@calType", SqlDbType.NVarChar, ParameterNamesService.MaintenanceTypeDueDateID.ToString()));
@@ -273,14 +273,16 @@ namespace ToolControlService.LegacyWebService
 
                 using (var dr = command.ExecuteReader())
                 {
-                    if (dr.Read())
+                    while (dr.Read())
                     {
-                        calTypeId = Convert.ToInt32(dr["ValueLong"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        inspectTypeId = Convert.ToInt32(dr["ValueLong"]);
+                        if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.MaintenanceTypeDueDateID.ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            calTypeId = Convert.ToInt32(dr["ValueLong"]);
+                        }
+                        else
+                        {
+                            inspectTypeId = Convert.ToInt32(dr["ValueLong"]);
+                        }
                     }
                 }
             }
@@ -300,7 +302,7 @@ namespace ToolControlService.LegacyWebService
 
             // Two result sets in one batch: first the user-defined field labels, then the tool
             // rows. The reader walks them in that order.
-            var sqlCommand = @"SELECT ValueText FROM Parameters AS p
+            var sqlCommand = @"SELECT p.NAME, ValueText FROM Parameters AS p
                 WHERE p.NAME = @user01 OR p.NAME = @user02;";
 
             sqlCommand += @"  SELECT t.ID,
@@ -362,15 +364,18 @@ namespace ToolControlService.LegacyWebService
 
                 using (var dr = command.ExecuteReader())
                 {
-                    // labels for user defined fields
-                    if (dr.Read())
+                    // labels for user defined fields, each by its parameter name
+                    while (dr.Read())
                     {
-                        user01Label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        user02Label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
+                        var label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
+                        if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.ToolUserDefined1LabelService.ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            user01Label = label;
+                        }
+                        else
+                        {
+                            user02Label = label;
+                        }
                     }
 
                     // Moves to the tool rows. It is called unconditionally, since the batch always
@@ -444,7 +449,8 @@ namespace ToolControlService.LegacyWebService
                             };
                         }
 
-                        if (!Convert.IsDBNull(dr["StatusID"]))
+                        // The tag and issued joins repeat each status, so each is kept once.
+                        if (!Convert.IsDBNull(dr["StatusID"]) && !tempStatusIds.Contains(Convert.ToInt32(dr["StatusID"])))
                         {
                             tempStatusIds.Add(Convert.ToInt32(dr["StatusID"]));
                         }
@@ -471,7 +477,7 @@ namespace ToolControlService.LegacyWebService
         {
             GetMaintenaceTypes(out var calTypeId, out var inspectTypeId);
 
-            var sqlCommand = @"SELECT ValueText FROM Parameters AS p
+            var sqlCommand = @"SELECT p.NAME, ValueText FROM Parameters AS p
                 WHERE p.NAME = @user01 OR p.NAME = @user02;";
 
             // No ORDER BY is needed here: every row belongs to the same tool, and rows differ only
@@ -526,15 +532,18 @@ namespace ToolControlService.LegacyWebService
 
                 using (var dr = command.ExecuteReader())
                 {
-                    // labels for user defined fields
-                    if (dr.Read())
+                    // labels for user defined fields, each by its parameter name
+                    while (dr.Read())
                     {
-                        user01Label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        user02Label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
+                        var label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
+                        if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.ToolUserDefined1LabelService.ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            user01Label = label;
+                        }
+                        else
+                        {
+                            user02Label = label;
+                        }
                     }
 
                     dr.NextResult();
@@ -588,7 +597,8 @@ namespace ToolControlService.LegacyWebService
                             };
                         }
 
-                        if (!Convert.IsDBNull(dr["StatusID"]))
+                        // The tag and issued joins repeat each status, so each is kept once.
+                        if (!Convert.IsDBNull(dr["StatusID"]) && !statusIds.Contains(Convert.ToInt32(dr["StatusID"])))
                         {
                             statusIds.Add(Convert.ToInt32(dr["StatusID"]));
                         }
@@ -617,7 +627,7 @@ namespace ToolControlService.LegacyWebService
 
             GetMaintenaceTypes(out var calTypeId, out var inspectTypeId);
 
-            var sqlCommand = @"SELECT ValueText FROM Parameters AS p
+            var sqlCommand = @"SELECT p.NAME, ValueText FROM Parameters AS p
                 WHERE p.NAME = @user01 OR p.NAME = @user02;";
 
             sqlCommand += @"  SELECT t.ID,
@@ -677,15 +687,18 @@ namespace ToolControlService.LegacyWebService
 
                 using (var dr = command.ExecuteReader())
                 {
-                    // labels for user defined fields
-                    if (dr.Read())
+                    // labels for user defined fields, each by its parameter name
+                    while (dr.Read())
                     {
-                        user01Label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        user02Label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
+                        var label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
+                        if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.ToolUserDefined1LabelService.ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            user01Label = label;
+                        }
+                        else
+                        {
+                            user02Label = label;
+                        }
                     }
 
                     dr.NextResult();
@@ -753,7 +766,8 @@ namespace ToolControlService.LegacyWebService
                             };
                         }
 
-                        if (!Convert.IsDBNull(dr["StatusID"]))
+                        // The tag and issued joins repeat each status, so each is kept once.
+                        if (!Convert.IsDBNull(dr["StatusID"]) && !tempStatusIds.Contains(Convert.ToInt32(dr["StatusID"])))
                         {
                             tempStatusIds.Add(Convert.ToInt32(dr["StatusID"]));
                         }

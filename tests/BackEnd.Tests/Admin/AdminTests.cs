@@ -1,8 +1,16 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
+using System.Threading;
+using ToolControlService.CallbackManagement;
+using ToolControlService.CallbackUpdates;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
@@ -113,5 +121,46 @@ public partial class AdminTests : IClassFixture<AdminService>, IDisposable
         var roi = mAdmin.GetRoiInfo(synced[0].Roi.ID);
         Assert.Equal((10, 20, 30, 40), (roi.X, roi.Y, roi.Width, roi.Height));
         Assert.Equal(ConditionCodes.EmployeeNotLoggedIn, Fault(() => Own(mService.Plain()).GetRoiInfo(roi.ID)));
+    }
+
+    [Fact]
+    public void AnAdminChannelWhoseSendFailedTakesTheNextCallbacks()
+    {
+        var channel = new AdminChannel();
+        var retriever = new AdminCallbackRetriever();
+        var manager = new ChannelManager((ICommunicationObject)channel.GetTransparentProxy(), new AdminChannelList(), retriever, false);
+        // Sent before the channel is open, the callback fails with CallbackChannelNotOpen.
+        manager.AddCallback(new UnitUpdateCallback(new WcfUnit { Id = 1 }));
+        var busy = typeof(AdminCallbackRetriever).GetField("mCallbackBusy", BindingFlags.NonPublic | BindingFlags.Instance);
+        Assert.True(SpinWait.SpinUntil(() => !(bool)busy.GetValue(retriever), TimeSpan.FromSeconds(10)), "the failed worker stays busy");
+
+        channel.Open = true;
+        manager.AddCallback(new UnitUpdateCallback(new WcfUnit { Id = 2 }));
+        Assert.True(channel.Units.TryTake(out var unit, TimeSpan.FromSeconds(10)));
+        Assert.Equal(2, unit.Id);
+    }
+
+    /// <summary>An admin's callback channel, taking unit updates once it is open.</summary>
+    private class AdminChannel : RealProxy, IRemotingTypeInfo
+    {
+        public volatile bool Open;
+        public readonly BlockingCollection<WcfUnit> Units = new BlockingCollection<WcfUnit>();
+
+        public AdminChannel() : base(typeof(ICommunicationObject))
+        {
+        }
+
+        public string TypeName { get; set; }
+
+        public bool CanCastTo(Type type, object o) => type.IsInterface;
+
+        public override IMessage Invoke(IMessage message)
+        {
+            var call = (IMethodCallMessage)message;
+            if (call.MethodName == nameof(IAdminClientServiceCallback.OnUnitUpdated))
+                Units.Add((WcfUnit)call.Args[0]);
+            var result = call.MethodName == "get_State" ? (object)(Open ? CommunicationState.Opened : CommunicationState.Created) : null;
+            return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+        }
     }
 }

@@ -7,6 +7,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BackEnd.Tests.Database;
 using Common.Timers;
@@ -35,7 +36,7 @@ namespace BackEnd.Tests.Background
         public const string Serial = "BG-0001";
         public readonly SmtpSink Sink = new SmtpSink();
         public readonly Mediator Mediator;
-        public readonly int Crib, Wrench, DeviceTool, Ada, Bob;
+        public readonly int Crib, Wrench, DeviceTool, Ada, Bob, Cy;
         private readonly string mFolder = Path.Combine(Path.GetTempPath(), "Background_" + Guid.NewGuid().ToString("N"));
         private readonly string mOldOverride = FileTypesLocator.ProgramDataFolderOverride;
 
@@ -65,6 +66,7 @@ namespace BackEnd.Tests.Background
                 DbRows.Execute(c, "INSERT INTO Devices (SerialNumber, InventoryLocationID, ToolID) VALUES (@s, @l, @t)", "@s", Serial, "@l", Crib, "@t", DeviceTool);
                 Ada = Employee("Ada", "Lovelace");
                 Bob = Employee("Bob", "Builder");
+                Cy = Employee("Cy", "Young");
                 DbRows.Execute(c, "INSERT INTO IssuedTools (ToolID, LoggingToolID, EmployeeID, IssuedTime, LocationID) VALUES (@t, @t, @e, @time, @l)",
                     "@t", Wrench, "@e", Ada, "@time", new DateTime(2024, 3, 1, 12, 0, 0), "@l", Crib);
                 var parameters = new ServiceParametersDb(c);
@@ -118,6 +120,44 @@ namespace BackEnd.Tests.Background
             Assert.Equal(new[] { "ada@example.com" }, mail.To);
             Assert.Equal(GUIStrings.ToolControlSystemNotification, mail.Subject);
             Assert.Contains(" Bob Builder. Tool-PN-100/Torque wrench. Device-Crib North (CN-1). Status-Failed", mail.Text);
+        }
+
+        [Fact]
+        public void StatusRequestsWaitOnlyForTheirOwnOnlineDeviceAndAreMailedOncePerOfflineDevice()
+        {
+            mService.Mediator.ExecuteUpdater(new NotificationServiceUpdater(new WcfNotificationUpdate { LocationId = 1, StatusTypeId = (int)ToolStatuses.Missing, EmployeeId = mService.Cy }),
+                mService.Ada);
+            WcfEventLog Request(int device, int employee) => new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.StatusRequestByID, DataType = EventLogDataTypes.Status,
+                DataIDIs = (int)ToolStatuses.Missing, ToolId = mService.Wrench, EmployeeId = employee, LocationSourceID = mService.Crib, DeviceID = device };
+            var manager = new NotificationsManager(mService.Mediator);
+
+            // Devices 901 and 902 are on line, 903 and 904 are not.
+            manager.FilterStatusChangeRequests(new List<WcfEventLog> { Request(901, mService.Ada), Request(902, mService.Ada), Request(903, mService.Bob), Request(904, mService.Bob) },
+                new[] { 901, 902 });
+
+            Assert.Equal(new[] { 901, 902 }, ((List<WcfEventLog>)Field(manager, "mPendingStatusRequestEventsFromOnlineDevice")).Select(e => (int)e.DeviceID));
+            for (int i = 0; i < 2; i++)
+            {
+                var text = mService.Sink.WaitFor("cy@example.com", Wait)?.Text;
+                Assert.Single(Regex.Matches(text ?? "", "Status-"));
+                Assert.Contains(" Bob Builder. Tool-PN-100/Torque wrench.", text);
+            }
+        }
+
+        [Fact]
+        public void MailSettingsWithAUserNameSignInWithoutSslAndWithoutOneDoNot()
+        {
+            void Save(string user, string password) => mService.Mediator.ExecuteUpdater(new ServiceParameterServiceUpdater(new WcfServiceParameters { SmtpParams = new SmtpParameters
+                { HostName = "127.0.0.1", HostPort = mService.Sink.Port, FromAddress = "service@example.com", FromName = "Tool service", UserName = user } }, password), mService.Ada);
+
+            Save("tools", KeyManager.EncryptKey("mail-pw"));
+            mService.Mediator.EmailManager.SendEmail("Signed in", "With a user name", new[] { "smtp@example.com" });
+            Assert.Equal("tools mail-pw", mService.Sink.WaitFor("smtp@example.com", Wait)?.Auth);
+
+            Save(null, null);
+            mService.Mediator.EmailManager.SendEmail("Plain", "Without one", new[] { "smtp@example.com" });
+            var mail = mService.Sink.WaitFor("smtp@example.com", Wait);
+            Assert.Equal(("Plain", null), (mail?.Subject, mail?.Auth));
         }
 
         [Fact]
@@ -179,6 +219,8 @@ namespace BackEnd.Tests.Background
                 lock (Field(manager, "mLockObject"))
                 {
                     pending[StartedService.Serial] = pending[StartedService.Serial].AddMinutes(-3);
+                    // A serial number whose device is gone does not keep the others from being logged.
+                    pending["BG-GONE"] = pending[StartedService.Serial];
                 }
                 ((OneShotTimer)Field(manager, "mDevicesOnlineOfflineTimer")).Start(0);
 

@@ -18,6 +18,8 @@ namespace BackEnd.Tests.Background
     {
         public string[] To;
         public string Data;
+        /// <summary>The user name and password the client signed in with (AUTH PLAIN), or null.</summary>
+        public string Auth;
 
         public string Subject => Regex.Match(Data, "^Subject: (.*)$", RegexOptions.Multiline).Groups[1].Value.TrimEnd('\r');
 
@@ -27,7 +29,7 @@ namespace BackEnd.Tests.Background
     }
 
     /// <summary>
-    /// A small SMTP server on 127.0.0.1 that accepts every message and keeps it.
+    /// A small SMTP server on 127.0.0.1 that offers AUTH PLAIN, accepts every message and keeps it.
     /// </summary>
     public sealed class SmtpSink : IDisposable
     {
@@ -85,6 +87,7 @@ namespace BackEnd.Tests.Background
                 var reader = new StreamReader(stream, Encoding.ASCII);
                 var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
                 var to = new List<string>();
+                string auth = null;
                 writer.WriteLine("220 127.0.0.1");
                 string line;
                 while ((line = reader.ReadLine()) != null)
@@ -94,6 +97,18 @@ namespace BackEnd.Tests.Background
                     {
                         writer.WriteLine("221 bye");
                         return;
+                    }
+                    if (verb == "EHLO")
+                    {
+                        writer.WriteLine("250-127.0.0.1");
+                        writer.WriteLine("250 AUTH PLAIN");
+                        continue;
+                    }
+                    if (verb == "AUTH")
+                    {
+                        auth = Encoding.UTF8.GetString(Convert.FromBase64String(line.Split(' ')[2])).Replace('\0', ' ').Trim();
+                        writer.WriteLine("235 ok");
+                        continue;
                     }
                     if (verb == "RCPT")
                     {
@@ -107,7 +122,7 @@ namespace BackEnd.Tests.Background
                         {
                             data.Append(line.StartsWith(".") ? line.Substring(1) : line).Append("\r\n");
                         }
-                        mReceived.Add(new Mail { To = to.ToArray(), Data = data.ToString() });
+                        mReceived.Add(new Mail { To = to.ToArray(), Data = data.ToString(), Auth = auth });
                         to.Clear();
                     }
                     writer.WriteLine("250 ok");

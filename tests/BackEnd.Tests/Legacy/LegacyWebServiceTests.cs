@@ -176,6 +176,27 @@ namespace BackEnd.Tests.Legacy
         }
 
         [Fact]
+        public void ToolDueDatesKeepToTheirOwnMaintenanceTypeWhenTheCalibrationTypeIsNotSet()
+        {
+            var db = mService.Db;
+            int id = db.SaveTool(db.PartMaster, "L-DUE", mService.Box("T21LA006"));
+            var due = new DateTime(2030, 1, 2);
+            DbRows.Execute(db.Connection, "INSERT INTO ToolMaintenance (ToolID, MasterMaintenanceID, DueDate) VALUES (@t, 2, @d)", "@t", id, "@d", due);
+            const string rename = "UPDATE Parameters SET Name = @to WHERE Name = @from";
+            var calibration = ParameterNamesService.MaintenanceTypeDueDateID.ToString();
+            DbRows.Execute(db.Connection, rename, "@to", "Unset", "@from", calibration);
+            try
+            {
+                var tool = mLegacy.GetTool(id, "T21LA006");
+                Assert.Equal(((DateTime?)null, (DateTime?)due), (tool.CalibrationDueDate, tool.InspectionDueDate));
+            }
+            finally
+            {
+                DbRows.Execute(db.Connection, rename, "@to", calibration, "@from", "Unset");
+            }
+        }
+
+        [Fact]
         public void ToolUpdateWaitsWhileTheBoxIsBusyWithAnother()
         {
             var box = mService.Box("T21LA005");
@@ -213,6 +234,8 @@ namespace BackEnd.Tests.Legacy
             var read = mLegacy.GetEmployeeByEmployeeNumber("L-100");
             Assert.Equal(("Lee", "Legacy", "B-L100", true), (read.FirstName, read.LastName, read.BadgeNumber, read.ForcePasswordChange));
             Assert.Null(mLegacy.GetEmployeeByEmployeeNumber("L-101"));
+            // An employee number already in use fails the add, and the call says so.
+            Assert.Null(mLegacy.AnonymousAddEmployees(new[] { new AtcEmployee { EmployeeNumber = "L-100", LastName = "Twice" } }));
 
             read.Email = "lee@example.com";
             read.Title = "Inspector";

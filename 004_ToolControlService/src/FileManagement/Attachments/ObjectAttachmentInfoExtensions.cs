@@ -178,7 +178,7 @@ public static class ObjectAttachmentInfoExtensions
         var isLink = attachmentInfo.FileLink != null;
 
         var attachment = isLink ? attachmentInfoFile?.Attachments.FirstOrDefault(a => a.Id == attachmentInfo.Id && attachmentInfo.FileLink.OriginalString.Equals(a.FileLink.OriginalString)) :
-                 attachmentInfoFile?.Attachments.FirstOrDefault(a => a.Id == attachmentInfo.Id && a.FileName.Equals(attachmentInfo.FileName));
+                 attachmentInfoFile?.Attachments.FirstOrDefault(a => a.Id == attachmentInfo.Id && a.FileName?.Equals(attachmentInfo.FileName) == true);
 
         if (attachment == null)
         {

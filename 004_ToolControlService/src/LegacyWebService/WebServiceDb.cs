@@ -365,18 +365,7 @@ namespace ToolControlService.LegacyWebService
                 using (var dr = command.ExecuteReader())
                 {
                     // labels for user defined fields, each by its parameter name
-                    while (dr.Read())
-                    {
-                        var label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
-                        if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.ToolUserDefined1LabelService.ToString(), StringComparison.OrdinalIgnoreCase))
-                        {
-                            user01Label = label;
-                        }
-                        else
-                        {
-                            user02Label = label;
-                        }
-                    }
+                    ReadUserFieldLabels(dr, ref user01Label, ref user02Label);
 
                     // Moves to the tool rows. It is called unconditionally, since the batch always
                     // has a second result set.
@@ -533,18 +522,7 @@ namespace ToolControlService.LegacyWebService
                 using (var dr = command.ExecuteReader())
                 {
                     // labels for user defined fields, each by its parameter name
-                    while (dr.Read())
-                    {
-                        var label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
-                        if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.ToolUserDefined1LabelService.ToString(), StringComparison.OrdinalIgnoreCase))
-                        {
-                            user01Label = label;
-                        }
-                        else
-                        {
-                            user02Label = label;
-                        }
-                    }
+                    ReadUserFieldLabels(dr, ref user01Label, ref user02Label);
 
                     dr.NextResult();
 
@@ -688,18 +666,7 @@ namespace ToolControlService.LegacyWebService
                 using (var dr = command.ExecuteReader())
                 {
                     // labels for user defined fields, each by its parameter name
-                    while (dr.Read())
-                    {
-                        var label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
-                        if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.ToolUserDefined1LabelService.ToString(), StringComparison.OrdinalIgnoreCase))
-                        {
-                            user01Label = label;
-                        }
-                        else
-                        {
-                            user02Label = label;
-                        }
-                    }
+                    ReadUserFieldLabels(dr, ref user01Label, ref user02Label);
 
                     dr.NextResult();
 
@@ -870,6 +837,22 @@ namespace ToolControlService.LegacyWebService
         }
 
         // can parse issued tool but throws an exception if no data is present
+        private static void ReadUserFieldLabels(DbDataReader dr, ref string user01Label, ref string user02Label)
+        {
+            while (dr.Read())
+            {
+                var label = Convert.IsDBNull(dr["ValueText"]) ? null : Convert.ToString(dr["ValueText"]);
+                if (string.Equals(Convert.ToString(dr["NAME"]), ParameterNamesService.ToolUserDefined1LabelService.ToString(), StringComparison.OrdinalIgnoreCase))
+                {
+                    user01Label = label;
+                }
+                else
+                {
+                    user02Label = label;
+                }
+            }
+        }
+
         private static AtcIssuedTool ParseIssuedTool(DbDataReader dr, int toolId, string serialNumber)
         {
             return new AtcIssuedTool

@@ -284,8 +284,8 @@ namespace ToolControlServiceHost
 
                 Log.Write("Mediator initialized");
 
-                ServiceHost mServiceHost = new ServiceHost(typeof(ToolControlService.SystemService));
-                mServiceHost.Open();
+                ServiceHost serviceHost = new ServiceHost(typeof(ToolControlService.SystemService));
+                serviceHost.Open();
 
                 Log.Write("Service Host Opened");
 

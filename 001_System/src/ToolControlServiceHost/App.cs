@@ -303,7 +303,7 @@ namespace ToolControlServiceHost
                             Log.Write("Starting the API HTTP");
 
                             // WebService opens itself in the constructor at present
-                            WebService mApiHttp = new ToolControlService.WebService(preferences.ApiHttpPort, false);
+                            new ToolControlService.WebService(preferences.ApiHttpPort, false);
 
                             Log.Write("API HTTP Opened");
                         }
@@ -320,7 +320,7 @@ namespace ToolControlServiceHost
                             Log.Write("Starting the API HTTPS");
 
                             // WebService opens itself in the constructor at present
-                            WebService mApiHttps = new ToolControlService.WebService(preferences.ApiHttpsPort, true);
+                            new ToolControlService.WebService(preferences.ApiHttpsPort, true);
 
                             Log.Write("API HTTPS Opened");
                         }

@@ -353,7 +353,6 @@ namespace ToolControlServiceHost
             try
             {
                 delayedExitTimer.Dispose();
-                delayedExitTimer = null;
             }
             catch(Exception ex)
             {

@@ -23,8 +23,8 @@ namespace MigrationLegacyService.LegacyDb
         {
             // The two schema checks run before the reader is opened, because only one open reader
             // is allowed per connection unless MARS is enabled.
-            var boxListContainsInactivityTimout = DoesInactivityTimeoutColumnExist();
-            var boxListContainsDrawerOpenTimeout = DoesDrawerOpenTimeoutColumnExist();
+            var includeInactivityTimeoutColumn = DoesInactivityTimeoutColumnExist();
+            var includeDrawerOpenTimeoutColumn = DoesDrawerOpenTimeoutColumnExist();
 
             const string commandText = "SELECT * FROM Boxes";
             using (var cmd = new SqlCommand(commandText, this.mDbConnection))
@@ -34,8 +34,8 @@ namespace MigrationLegacyService.LegacyDb
                     var objList = new List<Box>();
                     while (dr.Read())
                     {
-                        objList.Add(ExtractFromDataReader(dr, boxListContainsInactivityTimout,
-                            boxListContainsDrawerOpenTimeout));
+                        objList.Add(ExtractFromDataReader(dr, includeInactivityTimeoutColumn,
+                            includeDrawerOpenTimeoutColumn));
                     }
                     return objList;
                 }

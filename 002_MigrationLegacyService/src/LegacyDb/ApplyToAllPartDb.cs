@@ -38,7 +38,7 @@ namespace MigrationLegacyService.LegacyDb
         /// </summary>
         private static ApplyToAllPart ExtractFromDataReader(DbDataReader dr)
         {
-            var obj = new ApplyToAllPart
+            return new ApplyToAllPart
             {
                 PartNumber = Convert.ToString(dr["PartNumber"]),
                 ToolName = Convert.ToString(dr["ToolName"]),
@@ -46,7 +46,6 @@ namespace MigrationLegacyService.LegacyDb
                 Id = Convert.ToInt32(dr["Id"]),
                 ImageUpdated = Convert.IsDBNull(dr["ImageUpdated"]) ? null : (DateTime?) Convert.ToDateTime(dr["ImageUpdated"])
             };
-            return obj;
         }
     }
 }

@@ -77,7 +77,7 @@ namespace MigrationLegacyService.LegacyDb
         {
             // Only the fields wrapped in IsDBNull checks stay null for NULL values. Convert turns
             // DBNull into "" for the text fields and throws for the others.
-            var obj = new Box
+            return new Box
             {
                 BoxId = Convert.ToString(dr["BoxId"]),
                 BoxName = Convert.ToString(dr["BoxName"]),
@@ -116,7 +116,6 @@ namespace MigrationLegacyService.LegacyDb
                 Port = Convert.ToInt32(dr["Port"]),
                 InheritedOptions = Convert.IsDBNull(dr["InheritedOptions"])? null: (int?) Convert.ToInt32(dr["InheritedOptions"]),
             };
-            return obj;
         }
     }
 }

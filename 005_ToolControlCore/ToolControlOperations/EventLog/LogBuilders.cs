@@ -99,8 +99,6 @@ namespace ToolControlOperations.EventLog.DbChange
 
 namespace ToolControlOperations.EventLog.Events
 {
-    using ToolControlDatabase.ChangeLogging;
-
     public static class SystemLogBuilder
     {
         /// <summary>
@@ -124,8 +122,6 @@ namespace ToolControlOperations.EventLog.Events
 
 namespace ToolControlOperations.EventLog.FileChange
 {
-    using ToolControlDatabase.ChangeLogging;
-
     public static class AttachmentLogBuilder
     {
         /// <summary>

@@ -126,7 +126,7 @@ namespace Service_Config.UserControls
                 }
             }, ConditionLocations.DataRetentionVM_EventLogPurge_GetCount);
 
-            var mDialog = new DialogOverlayVM
+            var dialog = new DialogOverlayVM
             (
                 GUIStrings.Delete + ": " + GUIStrings.History + " < " + EventLogPurgeMaxDate.ToShortDateString() + $"{Environment.NewLine}({GUIStrings.Count} = {numToDelete})" + Environment.NewLine + GUIStrings.AreYouSure, Manager,
                 (ans) =>
@@ -174,7 +174,7 @@ namespace Service_Config.UserControls
                     });
                 }
             );
-            mDialog.Launch();
+            dialog.Launch();
         }
         private bool ImagePurgeCanExecute() => !IsProcessing;
         private void ImagePurgeExecute()
@@ -189,7 +189,7 @@ namespace Service_Config.UserControls
             if (filesToDelete == null)
                 return;
 
-            var mDialog = new DialogOverlayVM(GUIStrings.Delete + ": " + GUIStrings.ArchiveImage + " < " + ImagePurgeMaxDate.ToShortDateString() + $"{Environment.NewLine}({GUIStrings.Count} = {filesToDelete.Count})" + Environment.NewLine +
+            var dialog = new DialogOverlayVM(GUIStrings.Delete + ": " + GUIStrings.ArchiveImage + " < " + ImagePurgeMaxDate.ToShortDateString() + $"{Environment.NewLine}({GUIStrings.Count} = {filesToDelete.Count})" + Environment.NewLine +
                 GUIStrings.AreYouSure, Manager,
                 (ans) =>
                 {
@@ -207,7 +207,7 @@ namespace Service_Config.UserControls
                     });
                 }
             );
-            mDialog.Launch();
+            dialog.Launch();
 
         }
 

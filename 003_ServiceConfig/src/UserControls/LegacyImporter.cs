@@ -237,7 +237,7 @@ namespace Service_Config.UserControls
                     if (mInitialServiceStatus == ServiceControllerStatus.Running)
                     {
                         AddStatusMessage(GUIStrings.StoppingService);
-                        InfoVM.SetServiceState("Tool Control System Service", isStart: false, mManager);
+                        InfoVM.SetServiceState(InfoVM.SERVICE_DISPLAY_NAME, isStart: false, mManager);
                         if (InfoVM.RefreshServiceStatus() != ServiceControllerStatus.Stopped)
                         {
                             EndProcess(GUIStrings.Failed + ": " + GUIStrings.StoppingService, false);
@@ -269,7 +269,7 @@ namespace Service_Config.UserControls
             if (mInitialServiceStatus == ServiceControllerStatus.Running)
             {
                 AddStatusMessage(GUIStrings.StartingService);
-                InfoVM.SetServiceState("Tool Control System Service", isStart: true, mManager);
+                InfoVM.SetServiceState(InfoVM.SERVICE_DISPLAY_NAME, isStart: true, mManager);
                 if (InfoVM.RefreshServiceStatus() != ServiceControllerStatus.Running)
                 {
                     AddStatusMessage(GUIStrings.Failed + ": " + GUIStrings.StartingService);

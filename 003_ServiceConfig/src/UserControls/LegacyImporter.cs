@@ -420,7 +420,7 @@ namespace Service_Config.UserControls
                             using (CryptoStream cStream = new CryptoStream(mStream, transform, CryptoStreamMode.Read))
                             using (StreamReader reader = new StreamReader(cStream))
                             {
-                                password = SaltedHasher.GetHash(reader.ReadToEnd(), "<password-salt>");
+                                password = SaltedHasher.GetHash(reader.ReadToEnd(), SaltedHasher.PasswordSalt);
                             }
                             wcfEmployee.EmployeeAccess = new WcfEmployeeAccess
                             {

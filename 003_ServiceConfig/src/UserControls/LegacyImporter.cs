@@ -363,11 +363,9 @@ namespace Service_Config.UserControls
             int activeCount = legacyEmployees
                 .Count(e => e.Deactivated == false);
             ResetImportCount(GUIStrings.Employee, activeCount);
-            var rng = new UnicodeEncoding();
+            var unicode = new UnicodeEncoding();
             var provider = new DESCryptoServiceProvider();
-            var temp = rng.GetBytes("KEY1");
-            var temp2 = rng.GetBytes("IV01");
-            using (var transform = provider.CreateDecryptor(temp, temp2))
+            using (var transform = provider.CreateDecryptor(unicode.GetBytes("KEY1"), unicode.GetBytes("IV01")))
             {
                 mLegacyEmployeeMapping = new Dictionary<int, int>(activeCount);
                 foreach (Employee legacyEmployee in legacyEmployees.Where(e => e.Deactivated == false))
@@ -416,9 +414,9 @@ namespace Service_Config.UserControls
                         try
                         {
                             string password;
-                            using (MemoryStream mStream = new MemoryStream(Convert.FromBase64String(legacyEmployee.Password)))
-                            using (CryptoStream cStream = new CryptoStream(mStream, transform, CryptoStreamMode.Read))
-                            using (StreamReader reader = new StreamReader(cStream))
+                            using (MemoryStream memoryStream = new MemoryStream(Convert.FromBase64String(legacyEmployee.Password)))
+                            using (CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Read))
+                            using (StreamReader reader = new StreamReader(cryptoStream))
                             {
                                 password = SaltedHasher.GetHash(reader.ReadToEnd(), SaltedHasher.PasswordSalt);
                             }

@@ -692,7 +692,7 @@ namespace Service_Config.UserControls
                 if (statusType.Protected == false)
                 {
                     statusType.Behavior = TranslateLegacyStatusTypeToBehavior(legacyStatusType);
-                    if (statusType.Id != 4)
+                    if (statusType.Id != (int)ToolStatuses.ReadyForPickup)
                     {
                         var nameText = new WcfCustomText
                         {

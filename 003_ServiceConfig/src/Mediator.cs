@@ -25,9 +25,9 @@ namespace Service_Config {
             FileTypesLocator.ConfigForServiceOrServiceConfig(preferences, false, "Service");
             new FileTypesLocator(Enums.FileTypes.PrimaryLog, false).Directory.InitializeLog();
 
-            var useInProgramDataOverride = FileTypesLocator.ProgramDataFolderOverride;
-            if(useInProgramDataOverride != null) {
-                Common.Log.Write($"Program data folder override is {useInProgramDataOverride}");
+            var programDataFolderOverride = FileTypesLocator.ProgramDataFolderOverride;
+            if(programDataFolderOverride != null) {
+                Common.Log.Write($"Program data folder override is {programDataFolderOverride}");
             }
             else {
                 Common.Log.Write($"Using standard program data folder path");

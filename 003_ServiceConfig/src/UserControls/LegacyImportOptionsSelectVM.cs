@@ -43,9 +43,9 @@ namespace Service_Config.UserControls
         /// The command parameter must be a bool; true hands the selected options to the callback,
         /// false hands it null so the caller can tell a cancel from a choice.
         /// </summary>
-        private void OnUserSelection(bool x)
+        private void OnUserSelection(bool confirmed)
         {
-            if (x)
+            if (confirmed)
             {
                 SelectedOptions.LogInfo();
                 mCallback?.Invoke(SelectedOptions);

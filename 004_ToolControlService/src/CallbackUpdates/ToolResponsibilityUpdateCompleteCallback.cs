@@ -37,9 +37,7 @@ namespace ToolControlService.CallbackUpdates
         /// </summary>
         public Action<IDeviceServiceCallback> GetDeviceUpdate()
         {
-            // The device channel is cast to the admin callback contract, so the call throws unless
-            // the channel object also implements IAdminClientServiceCallback.
-            return callback => ((IAdminClientServiceCallback)callback).OnToolResponsibilityUpdateComplete(mToolId, mDeviceLocationId);
+            return callback => callback.OnToolResponsibilityUpdateComplete(mToolId, mDeviceLocationId);
         }
 
         /// <summary>

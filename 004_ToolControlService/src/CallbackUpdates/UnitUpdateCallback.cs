@@ -30,9 +30,7 @@ namespace ToolControlService.CallbackUpdates
         /// </summary>
         public Action<IDeviceServiceCallback> GetDeviceUpdate()
         {
-            // The device channel is cast to the admin contract, so it must also implement
-            // IAdminClientServiceCallback or the cast throws.
-            return callback => ((IAdminClientServiceCallback)callback).OnUnitUpdated(mUpdate);
+            return callback => callback.OnUnitUpdated(mUpdate);
         }
 
         /// <summary>

@@ -30,9 +30,7 @@ namespace ToolControlService.CallbackUpdates
         /// </summary>
         public Action<IDeviceServiceCallback> GetDeviceUpdate()
         {
-            // The cast to the admin contract requires the device channel to implement
-            // IAdminClientServiceCallback as well.
-            return callback => ((IAdminClientServiceCallback)callback).OnUserDefinedFieldUpdated(mUpdate);
+            return callback => callback.OnUserDefinedFieldUpdated(mUpdate);
         }
 
         /// <summary>

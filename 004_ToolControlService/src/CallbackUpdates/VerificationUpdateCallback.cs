@@ -31,9 +31,7 @@ namespace ToolControlService.CallbackUpdates
         /// </summary>
         public Action<IDeviceServiceCallback> GetDeviceUpdate()
         {
-            // The cast to the admin contract requires the device channel to implement
-            // IAdminClientServiceCallback as well.
-            return callback => ((IAdminClientServiceCallback)callback).OnVerificationUpdated(mUpdate);
+            return callback => callback.OnVerificationUpdated(mUpdate);
         }
 
         /// <summary>

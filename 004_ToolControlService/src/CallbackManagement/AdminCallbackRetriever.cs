@@ -90,8 +90,7 @@ namespace ToolControlService.CallbackManagement
                     return null;
                 }
 
-                ICallbackUpdate callback = mCallbackQueue.Dequeue();
-                return callback;
+                return mCallbackQueue.Dequeue();
             }
         }
 

@@ -490,7 +490,7 @@ namespace ToolControlService.CallbackManagement
                         return null;
                     }
 
-                    return new GroupUpdateCallback(@group);
+                    return new GroupUpdateCallback(group);
                 }
 
                 case PendingUpdateTypes.LocalFileServer:
@@ -602,14 +602,14 @@ namespace ToolControlService.CallbackManagement
                 case PendingUpdateTypes.MaintenanceType:
                 {
                     var getter = new WcfMaintenanceTypeGetter(dbConnection);
-                    WcfMaintenanceType mainType = getter.GetByPrimaryKey(pendingUpdate.UpdateId);
+                    WcfMaintenanceType maintenanceType = getter.GetByPrimaryKey(pendingUpdate.UpdateId);
 
-                    if (mainType == null)
+                    if (maintenanceType == null)
                     {
-                        mainType = new WcfMaintenanceType {Id = pendingUpdate.UpdateId, Delete = true};
+                        maintenanceType = new WcfMaintenanceType {Id = pendingUpdate.UpdateId, Delete = true};
                     }
 
-                    return new MaintenanceTypeCallback(mainType);
+                    return new MaintenanceTypeCallback(maintenanceType);
                 }
 
                 // Batched the same way as DefaultTool, with MASTER_TOOL_PENDING_UPDATE_BATCH_SIZE.
@@ -795,11 +795,11 @@ namespace ToolControlService.CallbackManagement
                     var getter = new WcfVerificationGetter(dbConnection);
                     WcfVerification verification = getter.GetByPrimaryKey(pendingUpdate.UpdateId);
 
-                    WcfVerificationUpdate callback;
+                    WcfVerificationUpdate verificationUpdate;
 
                     if (verification == null)
                     {
-                        callback = new WcfVerificationUpdate()
+                        verificationUpdate = new WcfVerificationUpdate()
                                    {
                                        Delete = true,
                                        Verification = new WcfVerification() {Id = pendingUpdate.UpdateId}
@@ -811,7 +811,7 @@ namespace ToolControlService.CallbackManagement
                         // return.
                         var masterToolDb = new MasterToolDb(dbConnection, true, mUdfCache);
 
-                        callback = new WcfVerificationUpdate()
+                        verificationUpdate = new WcfVerificationUpdate()
                                    {
                                        Verification = verification,
                                        Delete = false,
@@ -820,7 +820,7 @@ namespace ToolControlService.CallbackManagement
                                    };
                     }
 
-                    return new VerificationUpdateCallback(callback);
+                    return new VerificationUpdateCallback(verificationUpdate);
                 }
 
                 case PendingUpdateTypes.Device:

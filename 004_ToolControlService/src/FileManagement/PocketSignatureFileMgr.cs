@@ -28,8 +28,8 @@ namespace ToolControlService.FileManagement
         /// </summary>
         protected override List<WcfFileTransferRequest> GetListOfFiles(int deviceLocationId, string deviceSerialNumber)
         {
-            var logHelper = new WcfPocketGetter(mDbConnection);
-            return logHelper.FilterByDeviceLocation(deviceLocationId).Select(p => GetFileTransferRequest(p.ID, deviceSerialNumber)).ToList();
+            var pocketGetter = new WcfPocketGetter(mDbConnection);
+            return pocketGetter.FilterByDeviceLocation(deviceLocationId).Select(p => GetFileTransferRequest(p.ID, deviceSerialNumber)).ToList();
         }
 
         protected override WcfFileTransferRequest GetFileTransferRequest(WcfPocketSignature item, string deviceSerialNumber)

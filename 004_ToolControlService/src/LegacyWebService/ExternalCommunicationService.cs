@@ -264,7 +264,7 @@ namespace ToolControlService.LegacyWebService
 
                         if (oldTool.CalibrationDueDate != tool.CalibrationDueDate || oldTool.InspectionDueDate != tool.InspectionDueDate)
                         {
-                            var maintenaceUpdates = new List<WcfToolMaintenance>();
+                            var maintenanceUpdates = new List<WcfToolMaintenance>();
 
                             //calibration
                             if (tool.CalibrationDueDate.HasValue)
@@ -275,7 +275,7 @@ namespace ToolControlService.LegacyWebService
                                     MasterMaintenanceId = mCalibrationMaintenanceId,
                                     DueDate = tool.CalibrationDueDate
                                 };
-                                maintenaceUpdates.Add(maintenance);
+                                maintenanceUpdates.Add(maintenance);
                             }
 
                             if (tool.InspectionDueDate.HasValue)
@@ -286,10 +286,10 @@ namespace ToolControlService.LegacyWebService
                                     MasterMaintenanceId = mInspectionMaintenanceId,
                                     DueDate = tool.InspectionDueDate
                                 };
-                                maintenaceUpdates.Add(maintenance);
+                                maintenanceUpdates.Add(maintenance);
                             }
 
-                            toolChangeUpdate.ToolMaintenanceChanges = maintenaceUpdates.ToArray();
+                            toolChangeUpdate.ToolMaintenanceChanges = maintenanceUpdates.ToArray();
                         }
 
                         var systemService = new SystemService(atcEmployeeId);

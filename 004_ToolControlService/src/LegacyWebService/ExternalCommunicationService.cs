@@ -801,8 +801,6 @@ namespace ToolControlService.LegacyWebService
 
         public AtcLogEvent[] BaseGetLogEventsByDate(DateTime fromDate, DateTime toDate, bool convertToUtc, int[] filter)
         {
-            AtcLogEvent[] logEvents = null;
-
             try
             {
 
@@ -830,7 +828,7 @@ namespace ToolControlService.LegacyWebService
                 Log.Write("WS: GetLogEvents failed to get log events. {0} ", e);
             }
 
-            return logEvents;
+            return null;
         }
 
         public WebServiceDb GetServiceDataAdapterLibrary()

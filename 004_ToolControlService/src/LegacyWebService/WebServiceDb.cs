@@ -836,7 +836,6 @@ namespace ToolControlService.LegacyWebService
             }
         }
 
-        // can parse issued tool but throws an exception if no data is present
         private static void ReadUserFieldLabels(DbDataReader dr, ref string user01Label, ref string user02Label)
         {
             while (dr.Read())
@@ -853,6 +852,7 @@ namespace ToolControlService.LegacyWebService
             }
         }
 
+        // can parse issued tool but throws an exception if no data is present
         private static AtcIssuedTool ParseIssuedTool(DbDataReader dr, int toolId, string serialNumber)
         {
             return new AtcIssuedTool

@@ -1038,10 +1038,10 @@ namespace ToolControlService
 								var wcfDevices = wcfDeviceGetter.GetAll();
 								string snPrefix = SerialNumberValidator.GetSerialNumberPrefix(deviceType, DateTime.UtcNow);
 
-								int snCount = wcfDevices.Where(tc => tc.SerialNumber.StartsWith(snPrefix))
+								int highestSn = wcfDevices.Where(tc => tc.SerialNumber.StartsWith(snPrefix))
 									.Select(tc => int.TryParse(tc.SerialNumber.Substring(snPrefix.Length), out int sn) ? sn : 0).DefaultIfEmpty(0).Max();
 
-								serialNumber = snPrefix + (snCount + 1).ToString("D3");
+								serialNumber = snPrefix + (highestSn + 1).ToString("D3");
 								Log.Write("Created new serial number: " + serialNumber);
 							}
 
@@ -1103,15 +1103,15 @@ namespace ToolControlService
 						}
 
 						// setup the inventory to be sent to the device
-						PendingUpdateDb releaseDbs = new PendingUpdateDb(dbConnection);
-						releaseDbs.UpdateForDevice(new WcfPendingUpdate
+						PendingUpdateDb pendingUpdateDb = new PendingUpdateDb(dbConnection);
+						pendingUpdateDb.UpdateForDevice(new WcfPendingUpdate
 						{
 							LocationId = wcfDevice.InventoryLocationId,
 							TimeUpdated = DateTime.UtcNow,
 							UpdateType = PendingUpdateTypes.EmployeeUpdate,
 							UpdateId = joinInfo.JoiningEmployeeId
 						});
-						releaseDbs.UpdateForDevice(new WcfPendingUpdate
+						pendingUpdateDb.UpdateForDevice(new WcfPendingUpdate
 						{
 							LocationId = wcfDevice.InventoryLocationId,
 							TimeUpdated = DateTime.UtcNow,
@@ -1692,7 +1692,7 @@ namespace ToolControlService
 
 				updates = CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_DeliveringTools,
 														   toolId => CreateToolInProcess(toolId: toolId),
-														   pTooldId => CreateToolInProcess(personalToolId: pTooldId),
+														   personalToolId => CreateToolInProcess(personalToolId: personalToolId),
 														   (tip, dbConnection) =>
 														   {
 															   tip.Compartment = null;

@@ -900,7 +900,7 @@ namespace ToolControlService
 		{
 			WcfEmployee employee = null;
 
-			if (credentialType == 0)
+			if (credentialType == (int)CredentialTypes.Badge)
 			{
 				employee = new EmployeeDb(dbConnection).GetByBadge(credential1);
 			}

@@ -176,7 +176,7 @@ namespace ToolControlService
 		{
 			return DbGetter(dbConnection =>
 			{
-				WcfSession session = new ToolControlDatabase.Update.SessionDb(dbConnection).GetFromIndex(locationID, sessionID);
+				WcfSession session = new SessionDb(dbConnection).GetFromIndex(locationID, sessionID);
 				session?.LoadAvailableFiles();
 				return session;
 			}, ConditionLocations.SystemService_GetSessionInfo);
@@ -1618,7 +1618,7 @@ namespace ToolControlService
 			List<WcfToolInProcess> updates = null;
 			ToolsInProcessUpdate(() =>
 			{
-				updates = toolIds.Select<int, WcfToolInProcess>(id => CreateToolInProcess(toolId: id))
+				updates = toolIds.Select(id => CreateToolInProcess(toolId: id))
 								 .Concat(personalToolIds.Select(id => CreateToolInProcess(personalToolId: id))).ToList();
 				return ToolInProcessUpdate.GetUpdates(updates);
 			}, statusUpdates, ToolStatuses.ReadyForPickup, bagTag, ToolsInProcessChangeLogger.LogChanges_DroppedOff,
@@ -1755,9 +1755,7 @@ namespace ToolControlService
 		{
 			ToolsInProcessUpdate(() =>
 			{
-				var updates = CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_ReceiveTools, null, null, null);
-
-				return updates;
+				return CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_ReceiveTools, null, null, null);
 			}, null, null, null,
 				ToolsInProcessChangeLogger.LogChanges_Received, mLoggedInEmployeeId, mLocationId, true, true, ConditionLocations.SystemService_ReceiveTools, DateTime.UtcNow);
 		}
@@ -1766,9 +1764,7 @@ namespace ToolControlService
 		{
 			ToolsInProcessUpdate(() =>
 			{
-				var updates = CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_CompleteToolProcesses, null, null, null);
-
-				return updates;
+				return CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_CompleteToolProcesses, null, null, null);
 			}, null, null, null,
 				ToolsInProcessChangeLogger.LogChanges_Completed, null, null, false, true, ConditionLocations.SystemService_CompleteToolProcesses, DateTime.UtcNow, isFromDevice);
 		}
@@ -1967,8 +1963,7 @@ namespace ToolControlService
 					request.DbConnectionString = mMediator.DbConnectionString;
 					try
 					{
-						List<string[]> data;
-						data = ReportFactory.GetReportData(request);
+						List<string[]> data = ReportFactory.GetReportData(request);
 						Log.Write("Got data for report from DB.");
 
 						MemoryStream stream = new MemoryStream();

@@ -420,7 +420,7 @@ namespace ToolControlService
 				// The wrapper may run this lambda more than once, so the log, the callback list
 				// and the pending-update flag are reset at the start of each pass; otherwise a
 				// retried pass would send duplicate admin callbacks and log entries.
-				ToolControlDatabase.SqlErrorCatcher.SqlToToolControlWrapper(() =>
+				SqlErrorCatcher.SqlToToolControlWrapper(() =>
 				{
 					updateListLog.Clear();
 					adminCallbacks.Clear();
@@ -549,7 +549,6 @@ namespace ToolControlService
 				using (DbConnection dbCon = DalFactory.GetDbConnection(DbConnectionString))
 				{
 					dbCon.Open();
-					var log = new LogInfo(dbCon, loggedInEmployeeId, DateTime.UtcNow);
 					var device = new WcfDeviceGetter(dbCon).GetByInventoryLocationId(deviceLocationId);
 					if (device == null)
 					{

@@ -51,7 +51,7 @@ namespace ToolControlService
         private String           mSmtpEncryptedPassword;
         private OneShotTimer     mSMTPFailureTimer;
         private SmtpClient       mSmtp = new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.Network, UseDefaultCredentials = false };
-        private (SmtpParameters StmpParams, String SmtpEncryptedPassword) mSmtpParamsUpdate;
+        private (SmtpParameters SmtpParams, String SmtpEncryptedPassword) mSmtpParamsUpdate;
         /// <summary>
         /// The flag is set under the queue lock by the subscriber and read by the flusher thread.
         /// The flusher then applies mSmtpParamsUpdate between sends, never in the middle of one.
@@ -161,7 +161,7 @@ namespace ToolControlService
                 queueCount = mEmailQueue.Count;
             }
 
-            Log.Write($"\r\n{nameof(EmailSupport)} Status:\r\n\r\n{nameof(SmtpParameters)}:\r\n{mSmtpParamsUpdate.StmpParams?.LogInfo()}\r\n\r\n{nameof(EmailStats)}:\r\n{mStats.LogInfo()}\r\n\r\nCurrent Queue Count = {queueCount}\r\n");
+            Log.Write($"\r\n{nameof(EmailSupport)} Status:\r\n\r\n{nameof(SmtpParameters)}:\r\n{mSmtpParamsUpdate.SmtpParams?.LogInfo()}\r\n\r\n{nameof(EmailStats)}:\r\n{mStats.LogInfo()}\r\n\r\nCurrent Queue Count = {queueCount}\r\n");
         }
 
         #region Smtp Params
@@ -169,13 +169,13 @@ namespace ToolControlService
         {
             try
             {
-                Log.Write("Loading smtp params: " + mSmtpParamsUpdate.StmpParams.LogInfo());
+                Log.Write("Loading smtp params: " + mSmtpParamsUpdate.SmtpParams.LogInfo());
 
                 // The flag is cleared first, so an update that arrives while loading sets it again
                 // and is picked up on the next pass.
                 mReloadSmtpParams = false;
 
-                var smtpParams     = mSmtpParamsUpdate.StmpParams;
+                var smtpParams     = mSmtpParamsUpdate.SmtpParams;
                 var smtpEncryptedPw = mSmtpParamsUpdate.SmtpEncryptedPassword;
 
                 // Set the smtp password if it has been specified (null means stay with the same password)

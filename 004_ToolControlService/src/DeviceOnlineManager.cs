@@ -207,7 +207,7 @@ namespace ToolControlService
                     }
                 }
 
-                List<ToolControlSystem.Wcf.WcfEventLog> logs = new List<ToolControlSystem.Wcf.WcfEventLog>();
+                List<WcfEventLog> logs = new List<WcfEventLog>();
 
                 // Handle online/offline status events
                 using(var conn = DalFactory.GetDbConnection(mInfo.DbConnectionString))

@@ -177,8 +177,8 @@ namespace ToolControlService
                     return (new WcfToolsParentChildGetter(dbConnection)).GetAll();
                 case DbStreamDataTypes.ToolQuantityMonitors:
                 {
-                    var request2 = (WcfDbToolQuantityMonitorStreamRequest)request;
-                    return (new ToolQuantityMonitorsDb(dbConnection)).GetListOfAllForLocation(request2.LocationId, request2.MasterToolId);
+                    var quantityMonitorRequest = (WcfDbToolQuantityMonitorStreamRequest)request;
+                    return (new ToolQuantityMonitorsDb(dbConnection)).GetListOfAllForLocation(quantityMonitorRequest.LocationId, quantityMonitorRequest.MasterToolId);
                 }
                 case DbStreamDataTypes.ToolStatus:
                     if (request.DataKey.HasValue)
@@ -193,28 +193,28 @@ namespace ToolControlService
                 case DbStreamDataTypes.Verifications:
                     return (new WcfVerificationGetter(dbConnection)).GetAll();
                 case DbStreamDataTypes.PersonalTools:
-                    return GetStreamResponseForDataKey<WcfPersonalTool>(new WcfPersonalToolGetter(dbConnection), request);
+                    return GetStreamResponseForDataKey(new WcfPersonalToolGetter(dbConnection), request);
                 case DbStreamDataTypes.ToolDisplay:
                 {
                     var wcfToolDisplayGetter = new WcfToolDisplayGetter(dbConnection, udfCache);
                     switch (request)
                     {
-                        case WcfToolDisplay_IssuedToolLockOut_StreamRequest req1:
-                            return WcfToolDisplay_IssuedToolLockOut_StreamRequest.FilterByToolboxTools(wcfToolDisplayGetter.FilterByIssuedToEmployee(req1.FilterByEmployeeId));
-                        case WcfToolDisplay_DropOffCandidate_StreamRequest req1:
-                            if (req1.FilterByEmployeeId == req1.RequestingEmployeeId)
-                                return wcfToolDisplayGetter.FilterByIssuedToEmployeeAndDropOffCandidate(req1.FilterByEmployeeId);
+                        case WcfToolDisplay_IssuedToolLockOut_StreamRequest lockOutRequest:
+                            return WcfToolDisplay_IssuedToolLockOut_StreamRequest.FilterByToolboxTools(wcfToolDisplayGetter.FilterByIssuedToEmployee(lockOutRequest.FilterByEmployeeId));
+                        case WcfToolDisplay_DropOffCandidate_StreamRequest dropOffRequest:
+                            if (dropOffRequest.FilterByEmployeeId == dropOffRequest.RequestingEmployeeId)
+                                return wcfToolDisplayGetter.FilterByIssuedToEmployeeAndDropOffCandidate(dropOffRequest.FilterByEmployeeId);
                             else
-                                return wcfToolDisplayGetter.FilterByIssuedToEmployeeAndDropOffCandidateAndPermission(req1.FilterByEmployeeId, req1.RequestingEmployeeId, Permissions.PermissiveToolListMemberMustBePublic | Permissions.PermissiveToolListRequester);
+                                return wcfToolDisplayGetter.FilterByIssuedToEmployeeAndDropOffCandidateAndPermission(dropOffRequest.FilterByEmployeeId, dropOffRequest.RequestingEmployeeId, Permissions.PermissiveToolListMemberMustBePublic | Permissions.PermissiveToolListRequester);
                         default:
                             if (request.DataKey == null)
                                 throw new NotSupportedException("Potentially long GetAll prohibited");
 
-                            return GetStreamResponseForDataKey<WcfToolDisplay>(new WcfToolDisplayGetter(dbConnection, udfCache), request);
+                            return GetStreamResponseForDataKey(new WcfToolDisplayGetter(dbConnection, udfCache), request);
                     }
                 }
                 case DbStreamDataTypes.ToolProcessHistory:
-                    return GetStreamResponseForDataKey<WcfToolProcessHistory>(new WcfToolProcessHistoryGetter(dbConnection), request);
+                    return GetStreamResponseForDataKey(new WcfToolProcessHistoryGetter(dbConnection), request);
                 default:
                     throw new NotImplementedException($"{nameof(request.DataType)} type {request.DataType} not implemented");
             }

@@ -45,7 +45,6 @@ namespace ToolControlService.UpdateManagers
             IEventAggregator eventAggregator = null)
         {
             var toolGetter = new WcfToolGetter(logInfo.DbConnection);
-            var pocketsDb = new ToolsParentChildDb(logInfo.DbConnection);
             var deviceGetter = new WcfDeviceGetter(logInfo.DbConnection);
             var locDb = new LocationTreeDb(logInfo.DbConnection);
 
@@ -117,10 +116,10 @@ namespace ToolControlService.UpdateManagers
             new ToolUpdater(updates, mUdfCache, true).ManageUpdate(logInfo);
             ExecutedUpdates = updates.Select(u => u.Update).ToList();
             
-            var eventLogFakeDb = new EventLogDb(logInfo.DbConnection, true);
+            var eventLogDb = new EventLogDb(logInfo.DbConnection, true);
             foreach (var eventLog in logEvents)
             {
-                eventLogFakeDb.AddEventLog(eventLog);
+                eventLogDb.AddEventLog(eventLog);
             }
             // No callback is added when every ID was already deactivated.
             if (logEvents.Count > 0)

@@ -36,8 +36,8 @@ namespace ToolControlService.UpdateManagers
             //do NOT add any sub locations.
             var existingLocations = new WcfLocationGetter( logInfo.DbConnection ).FilterByAncestorLocationIdOrderedByDescDepth( mUpdate.LocationId, false );
             Common.Log.Write( string.Format( "Found {0} active sub locations for location Id {1}",
-                                             ( object ) existingLocations.Count,
-                                             ( object ) mUpdate.LocationId ) );
+                                             existingLocations.Count,
+                                             mUpdate.LocationId ) );
             bool tagConflictFound = false;
             var tagDb = new TagDb( logInfo.DbConnection );
 

@@ -21,7 +21,7 @@ namespace ToolControlService.UpdateManagers
         /// <summary>
         /// Creates the updater.
         /// </summary>
-        protected AbstractServiceUpdater( ToolControlSystem.Interfaces.IDbUpdateManager updater )
+        protected AbstractServiceUpdater( IDbUpdateManager updater )
         {
             mUpdater = updater;
         }

@@ -40,7 +40,7 @@ namespace ToolControlService.UpdateManagers
             return null;
         }
 
-        protected override void PerformSpecialTasks(Microsoft.Practices.Composite.Events.IEventAggregator eventAggregator,
+        protected override void PerformSpecialTasks(IEventAggregator eventAggregator,
             LogInfo info)
         {
             var connection = info.DbConnection;

@@ -176,7 +176,7 @@ namespace ToolControlService
 		{
 			return DbGetter(dbConnection =>
 			{
-				WcfSession session = new ToolControlDatabase.Update.SessionDb(dbConnection).GetFromIndex(locationID, sessionID);
+				WcfSession session = new SessionDb(dbConnection).GetFromIndex(locationID, sessionID);
 				session?.LoadAvailableFiles();
 				return session;
 			}, ConditionLocations.SystemService_GetSessionInfo);
@@ -900,7 +900,7 @@ namespace ToolControlService
 		{
 			WcfEmployee employee = null;
 
-			if (credentialType == 0)
+			if (credentialType == (int)CredentialTypes.Badge)
 			{
 				employee = new EmployeeDb(dbConnection).GetByBadge(credential1);
 			}
@@ -1038,10 +1038,10 @@ namespace ToolControlService
 								var wcfDevices = wcfDeviceGetter.GetAll();
 								string snPrefix = SerialNumberValidator.GetSerialNumberPrefix(deviceType, DateTime.UtcNow);
 
-								int snCount = wcfDevices.Where(tc => tc.SerialNumber.StartsWith(snPrefix))
+								int highestSn = wcfDevices.Where(tc => tc.SerialNumber.StartsWith(snPrefix))
 									.Select(tc => int.TryParse(tc.SerialNumber.Substring(snPrefix.Length), out int sn) ? sn : 0).DefaultIfEmpty(0).Max();
 
-								serialNumber = snPrefix + (snCount + 1).ToString("D3");
+								serialNumber = snPrefix + (highestSn + 1).ToString("D3");
 								Log.Write("Created new serial number: " + serialNumber);
 							}
 
@@ -1103,15 +1103,15 @@ namespace ToolControlService
 						}
 
 						// setup the inventory to be sent to the device
-						PendingUpdateDb releaseDbs = new PendingUpdateDb(dbConnection);
-						releaseDbs.UpdateForDevice(new WcfPendingUpdate
+						PendingUpdateDb pendingUpdateDb = new PendingUpdateDb(dbConnection);
+						pendingUpdateDb.UpdateForDevice(new WcfPendingUpdate
 						{
 							LocationId = wcfDevice.InventoryLocationId,
 							TimeUpdated = DateTime.UtcNow,
 							UpdateType = PendingUpdateTypes.EmployeeUpdate,
 							UpdateId = joinInfo.JoiningEmployeeId
 						});
-						releaseDbs.UpdateForDevice(new WcfPendingUpdate
+						pendingUpdateDb.UpdateForDevice(new WcfPendingUpdate
 						{
 							LocationId = wcfDevice.InventoryLocationId,
 							TimeUpdated = DateTime.UtcNow,
@@ -1618,7 +1618,7 @@ namespace ToolControlService
 			List<WcfToolInProcess> updates = null;
 			ToolsInProcessUpdate(() =>
 			{
-				updates = toolIds.Select<int, WcfToolInProcess>(id => CreateToolInProcess(toolId: id))
+				updates = toolIds.Select(id => CreateToolInProcess(toolId: id))
 								 .Concat(personalToolIds.Select(id => CreateToolInProcess(personalToolId: id))).ToList();
 				return ToolInProcessUpdate.GetUpdates(updates);
 			}, statusUpdates, ToolStatuses.ReadyForPickup, bagTag, ToolsInProcessChangeLogger.LogChanges_DroppedOff,
@@ -1692,7 +1692,7 @@ namespace ToolControlService
 
 				updates = CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_DeliveringTools,
 														   toolId => CreateToolInProcess(toolId: toolId),
-														   pTooldId => CreateToolInProcess(personalToolId: pTooldId),
+														   personalToolId => CreateToolInProcess(personalToolId: personalToolId),
 														   (tip, dbConnection) =>
 														   {
 															   tip.Compartment = null;
@@ -1755,9 +1755,7 @@ namespace ToolControlService
 		{
 			ToolsInProcessUpdate(() =>
 			{
-				var updates = CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_ReceiveTools, null, null, null);
-
-				return updates;
+				return CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_ReceiveTools, null, null, null);
 			}, null, null, null,
 				ToolsInProcessChangeLogger.LogChanges_Received, mLoggedInEmployeeId, mLocationId, true, true, ConditionLocations.SystemService_ReceiveTools, DateTime.UtcNow);
 		}
@@ -1766,9 +1764,7 @@ namespace ToolControlService
 		{
 			ToolsInProcessUpdate(() =>
 			{
-				var updates = CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_CompleteToolProcesses, null, null, null);
-
-				return updates;
+				return CreateUpdatesFromExisting_ToolId(toolIds, personalToolIds, ConditionLocations.SystemService_CompleteToolProcesses, null, null, null);
 			}, null, null, null,
 				ToolsInProcessChangeLogger.LogChanges_Completed, null, null, false, true, ConditionLocations.SystemService_CompleteToolProcesses, DateTime.UtcNow, isFromDevice);
 		}
@@ -1967,8 +1963,7 @@ namespace ToolControlService
 					request.DbConnectionString = mMediator.DbConnectionString;
 					try
 					{
-						List<string[]> data;
-						data = ReportFactory.GetReportData(request);
+						List<string[]> data = ReportFactory.GetReportData(request);
 						Log.Write("Got data for report from DB.");
 
 						MemoryStream stream = new MemoryStream();

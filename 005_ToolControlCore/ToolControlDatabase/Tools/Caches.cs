@@ -106,7 +106,7 @@ namespace ToolControlDatabase.DisplayClasses
             var storedTitles = parameters.GetUserDefinedFieldTitles();
             UserDefinedFieldTitle01 = titles.Length > 0 ? titles[0] : storedTitles[0];
             UserDefinedFieldTitle02 = titles.Length > 1 ? titles[1] : storedTitles[1];
-            IssuedToolsPastDueTimeMinutes = (int)(parameters.Get(ServiceParametersDb.IssuedToolsPastDueTimeLength)?.ValueLong ?? 0);
+            IssuedToolsPastDueTimeMinutes = parameters.Get(ServiceParametersDb.IssuedToolsPastDueTimeLength)?.ValueLong ?? 0;
         }
 
         public List<WcfStatusType> StatusTypes { get; }

@@ -154,9 +154,8 @@ namespace ToolControlDatabase.UpdateManagers
             string hash = null, salt = null;
             if (mPassword == null)
             {
-                var stored = DbRows.Query(connection, "SELECT PwHash, PwSalt FROM EmployeeAccess WHERE EmployeeID = @id",
+                (hash, salt) = DbRows.Query(connection, "SELECT PwHash, PwSalt FROM EmployeeAccess WHERE EmployeeID = @id",
                     r => (r["PwHash"] as string, r["PwSalt"] as string), "@id", id).FirstOrDefault();
-                (hash, salt) = stored;
             }
             else if (mPassword.Length > 0)
             {

@@ -24,9 +24,5 @@ namespace ToolControlDatabase
             new Table("CustomizationsEmployees", "EmployeeID INT NOT NULL", "CustomizationID INT NOT NULL"),
             new Table("CustomizationsLocations", "LocationID INT NOT NULL", "CustomizationID INT NOT NULL"),
         };
-
-        private static readonly string[] EventDefaults =
-        {
-        };
     }
 }

@@ -62,7 +62,7 @@ namespace ToolControlDatabase
         /// </summary>
         public void DefaultTableInitialization(bool newDatabase)
         {
-            foreach (var statement in PeopleDefaults.Concat(LocationDefaults).Concat(ToolDefaults).Concat(EventDefaults))
+            foreach (var statement in PeopleDefaults.Concat(LocationDefaults).Concat(ToolDefaults))
             {
                 DbRows.Execute(mDbConnection, statement);
             }

@@ -489,9 +489,9 @@ namespace ToolControlService.Web_Service
                 switch (includeRelationship.Type)
                 {
                     case "logactions":
-                        var wcfAction = GetLocalizedStringFromEnum<LogActions>(includeRelationship.Id, (ct) =>
+                        var logAction = GetLocalizedStringFromEnum<LogActions>(includeRelationship.Id, (ct) =>
                             { return new ApiLogAction(ct); });
-                        includeData.Add((IApiModel)wcfAction);
+                        includeData.Add((IApiModel)logAction);
                         break;
 
                     case "employees":
@@ -558,9 +558,9 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "languages":
-                        var lngugageById = GetLocalizedStringFromEnum<Languages>(includeRelationship.Id, (ct) =>
+                        var languageById = GetLocalizedStringFromEnum<Languages>(includeRelationship.Id, (ct) =>
                             { return new ApiLanguage(ct); });
-                        includeData.Add((IApiModel)lngugageById);
+                        includeData.Add((IApiModel)languageById);
                         break;
 
                     case "temporarybadges":
@@ -596,8 +596,8 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "toolmaintenancesformastermaintance":
-                        var toolmaintenacesformastermaintenance = ToolMaintenancesForMasterMaintenanceController.GetItem(dbConnection, includeRelationship.Id, out _);
-                        includeData.Add(toolmaintenacesformastermaintenance);
+                        var toolmaintenancesformastermaintenance = ToolMaintenancesForMasterMaintenanceController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        includeData.Add(toolmaintenancesformastermaintenance);
                         break;
 
                     case "mastermaintenances":

@@ -491,7 +491,7 @@ namespace ToolControlService.Web_Service
                     case "logactions":
                         var logAction = GetLocalizedStringFromEnum<LogActions>(includeRelationship.Id, (ct) =>
                             { return new ApiLogAction(ct); });
-                        includeData.Add((IApiModel)logAction);
+                        includeData.Add(logAction);
                         break;
 
                     case "employees":
@@ -554,13 +554,13 @@ namespace ToolControlService.Web_Service
                     case "issuebehaviors":
                         var issueBehavior = GetLocalizedStringFromEnum<IssueBehavior>(includeRelationship.Id, (ct) =>
                             { return new ApiIssueBehavior(ct); });
-                        includeData.Add((IApiModel)issueBehavior);
+                        includeData.Add(issueBehavior);
                         break;
 
                     case "languages":
                         var languageById = GetLocalizedStringFromEnum<Languages>(includeRelationship.Id, (ct) =>
                             { return new ApiLanguage(ct); });
-                        includeData.Add((IApiModel)languageById);
+                        includeData.Add(languageById);
                         break;
 
                     case "temporarybadges":
@@ -581,7 +581,7 @@ namespace ToolControlService.Web_Service
                     case "locationtypes":
                         var locationtype = GetLocalizedStringFromEnum<LocationTypes>(includeRelationship.Id, (ct) =>
                             { return new ApiLocationType(ct); });
-                        includeData.Add((IApiModel)locationtype);
+                        includeData.Add(locationtype);
                         break;
 
                     case "devices":

@@ -242,8 +242,8 @@ namespace ToolControlService.Web_Service
                 }
 
                 int locationId;
-                var tool = GetItemAndVerifyPermissions(dbConnection, employeeId, getPermissions, getupdate, out locationId);
-                var returnData = getResult(tool, locationId, employeeId);
+                var item = GetItemAndVerifyPermissions(dbConnection, employeeId, getPermissions, getupdate, out locationId);
+                var returnData = getResult(item, locationId, employeeId);
                 // A null result from getResult means the action has no body to return, such as a
                 // delete, so the reply is 204 instead of 200.
                 if (returnData != null)

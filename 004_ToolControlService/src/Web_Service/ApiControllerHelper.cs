@@ -639,25 +639,25 @@ namespace ToolControlService.Web_Service
         {
             // The relationship data is either a single dictionary for a to-one link or a sequence
             // of dictionaries for a to-many link. Any other shape is rejected.
-            object obj = relationship.data;
-            List<IDictionary<string, object>> x;
-            IDictionary<string, object> singleObject = obj as IDictionary<string, object>;
+            object data = relationship.data;
+            List<IDictionary<string, object>> dataObjects;
+            IDictionary<string, object> singleObject = data as IDictionary<string, object>;
             if (singleObject != null)
             {
-                x = new List<IDictionary<string, object>> { singleObject };
+                dataObjects = new List<IDictionary<string, object>> { singleObject };
             }
             else
             {
-                var multipleObjects = obj as IEnumerable<IDictionary<string, object>>;
+                var multipleObjects = data as IEnumerable<IDictionary<string, object>>;
                 if (multipleObjects == null)
                 {
                     throw new InvalidOperationException("Relationship data has an unexpected format.");
                 }
-                x = multipleObjects.ToList();
+                dataObjects = multipleObjects.ToList();
             }
             // Ids can arrive as strings or as boxed ints. For example, "42" is parsed to 42, while
             // a boxed 42 is unboxed directly; a non-numeric string throws FormatException.
-            return x.Select(r => new ApiRelationship()
+            return dataObjects.Select(r => new ApiRelationship()
             {
                 Id = r["id"] as string != null ? int.Parse((string)r["id"]) : (int)r["id"],
                 Type = (string)r["type"],

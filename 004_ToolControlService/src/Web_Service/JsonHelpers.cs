@@ -101,7 +101,7 @@ namespace ToolControlService.Web_Service
                 }
                 // A collection becomes a list of entries while a single item becomes one entry,
                 // which keeps the JSON:API to-one and to-many shapes distinct.
-                link.data = items.Cast<object>().Select<object, ExpandoObject>(i => { return CreateRelationshipData(i, typeName); }).ToList();
+                link.data = items.Cast<object>().Select(i => { return CreateRelationshipData(i, typeName); }).ToList();
             }
             else
             {

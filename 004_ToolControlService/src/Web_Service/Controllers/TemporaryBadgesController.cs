@@ -27,7 +27,7 @@ namespace ToolControlService.Web_Service.Controllers
       {
         // List requests are checked against an empty permission set and against the root location
         // rather than a single location.
-        return ApiControllerHelper.GetHelper<ApiTemporaryBadge>(this.Request, offset, limit, new Permissions(), (ApiControllerHelper.GetItemsDelegate<ApiTemporaryBadge>) ((DbConnection dbConnection, int off, int lim, out int count) => TemporaryBadgesController.GetItems(dbConnection, off, lim, out count)), EventLog.ROOT_LOCATION_ID, includes);
+        return ApiControllerHelper.GetHelper(this.Request, offset, limit, new Permissions(), (DbConnection dbConnection, int off, int lim, out int count) => GetItems(dbConnection, off, lim, out count), EventLog.ROOT_LOCATION_ID, includes);
       }
 
       /// <summary>
@@ -40,14 +40,14 @@ namespace ToolControlService.Web_Service.Controllers
         int lim,
         out int count)
       {
-        return new WcfTemporaryBadgeGetter(dbConnection, (string) null, (string) null).GetAll(off, lim, out count).Select<WcfTemporaryBadge, ApiTemporaryBadge>((Func<WcfTemporaryBadge, ApiTemporaryBadge>) (e => new ApiTemporaryBadge(e))).ToList<ApiTemporaryBadge>();
+        return new WcfTemporaryBadgeGetter(dbConnection).GetAll(off, lim, out count).Select(e => new ApiTemporaryBadge(e)).ToList();
       }
 
       [Route("api/temporarybadges/{id}")]
       [HttpGet]
       public HttpResponseMessage Get(int id, string includes = null)
       {
-        return ApiControllerHelper.GetHelper<ApiTemporaryBadge>(this.Request, new Permissions(), (ApiControllerHelper.GetItemDelegate<ApiTemporaryBadge>) ((DbConnection dbConnection, out int locationId) => TemporaryBadgesController.GetItem(dbConnection, id, out locationId)), includes);
+        return ApiControllerHelper.GetHelper(this.Request, new Permissions(), (DbConnection dbConnection, out int locationId) => GetItem(dbConnection, id, out locationId), includes);
       }
 
       /// <summary>
@@ -62,13 +62,13 @@ namespace ToolControlService.Web_Service.Controllers
         // A location of -1 is returned together with null, both when the employee is missing and
         // when they have no badge.
         locationId = -1;
-        WcfEmployee byPrimaryKey = new WcfEmployeeGetter(dbConnection, (string) null, (string) null).GetByPrimaryKey(id);
-        if (byPrimaryKey == null)
-          return (ApiTemporaryBadge) null;
+        WcfEmployee employee = new WcfEmployeeGetter(dbConnection).GetByPrimaryKey(id);
+        if (employee == null)
+          return null;
         // The employee's home location is the location the caller's access is checked against.
-        locationId = byPrimaryKey.HomeLocationId;
-        WcfTemporaryBadge temporaryBadge = byPrimaryKey.TemporaryBadge;
-        return temporaryBadge != null ? new ApiTemporaryBadge(temporaryBadge) : (ApiTemporaryBadge) null;
+        locationId = employee.HomeLocationId;
+        WcfTemporaryBadge temporaryBadge = employee.TemporaryBadge;
+        return temporaryBadge != null ? new ApiTemporaryBadge(temporaryBadge) : null;
       }
 
       [Route("api/temporarybadges/{id}")]
@@ -77,37 +77,37 @@ namespace ToolControlService.Web_Service.Controllers
       {
         // Revoking the badge needs the same permission as creating or updating an employee, since
         // the change is saved as an employee update.
-        return ApiControllerHelper.DeleteHelper<WcfEmployeeUpdate>(this.Request, Permissions.CreateUpdateEmployee, (ApiControllerHelper.GetItemDelegate<WcfEmployeeUpdate>) ((DbConnection dbConnection, out int locationId) =>
+        return ApiControllerHelper.DeleteHelper(this.Request, Permissions.CreateUpdateEmployee, (DbConnection dbConnection, out int locationId) =>
         {
-          WcfEmployee byPrimaryKey = new WcfEmployeeGetter(dbConnection, (string) null, (string) null).GetByPrimaryKey(id);
+          WcfEmployee employee = new WcfEmployeeGetter(dbConnection).GetByPrimaryKey(id);
           // A missing employee and an employee without a badge both yield null with location -1,
           // so both are handled as not found.
-          if (byPrimaryKey == null || byPrimaryKey.TemporaryBadge == null)
+          if (employee == null || employee.TemporaryBadge == null)
           {
             locationId = -1;
-            return (WcfEmployeeUpdate) null;
+            return null;
           }
-          locationId = byPrimaryKey.HomeLocationId;
+          locationId = employee.HomeLocationId;
           // Clearing the badge on the loaded employee and sending the whole employee is how the
           // badge is removed.
-          byPrimaryKey.TemporaryBadge = (WcfTemporaryBadge) null;
+          employee.TemporaryBadge = null;
           WcfEmployeeUpdate employeeUpdate = new WcfEmployeeUpdate();
-          employeeUpdate.Employee = byPrimaryKey;
+          employeeUpdate.Employee = employee;
           return employeeUpdate;
-        }), (ApiControllerHelper.GetResultItemDelegate<WcfEmployeeUpdate>) ((update, locationId, requesterId) =>
+        }, (update, locationId, requesterId) =>
         {
           // The mediator applies the update with the requester's id attached, and the delete
           // returns no body.
           SystemService.mMediator.ExecuteUpdater(new EmployeeServiceUpdater(update), requesterId);
-          return (object) null;
-        }));
+          return null;
+        });
       }
 
       [Route("api/temporaryBadges")]
       [HttpPost]
       public HttpResponseMessage Post(ModelWrapper<ApiTemporaryBadge> tempBadge)
       {
-        return ApiControllerHelper.PostHelper<WcfEmployeeUpdate, ApiTemporaryBadge>(tempBadge, this.Request, Permissions.CreateUpdateEmployee, (ApiControllerHelper.GetItemDelegate<WcfEmployeeUpdate>) ((DbConnection dbConnection, out int locationId) =>
+        return ApiControllerHelper.PostHelper(tempBadge, this.Request, Permissions.CreateUpdateEmployee, (DbConnection dbConnection, out int locationId) =>
         {
           // Only EmployeeId from the posted badge is checked here; the rest of the badge is stored
           // as sent.
@@ -116,7 +116,7 @@ namespace ToolControlService.Web_Service.Controllers
           if (updateObject.EmployeeId < 1)
             throw new ToolControlException(new ConditionInfo(ConditionCodes.InvalidParameter, ConditionLocations.TemporaryBadgesPost, "Invalid employee ID"));
           WcfEmployeeUpdate wcfEmployeeUpdate = new WcfEmployeeUpdate();
-          wcfEmployeeUpdate.Employee = new WcfEmployeeGetter(dbConnection, (string) null, (string) null).GetByPrimaryKey(updateObject.EmployeeId);
+          wcfEmployeeUpdate.Employee = new WcfEmployeeGetter(dbConnection).GetByPrimaryKey(updateObject.EmployeeId);
           if (wcfEmployeeUpdate.Employee == null)
             throw new ToolControlException(new ConditionInfo(ConditionCodes.InvalidParameter, ConditionLocations.TemporaryBadgesPost, "Invalid employee ID"));
           // Posting replaces any badge the employee already has, so a second post overwrites the
@@ -124,11 +124,11 @@ namespace ToolControlService.Web_Service.Controllers
           wcfEmployeeUpdate.Employee.TemporaryBadge = updateObject;
           locationId = wcfEmployeeUpdate.Employee.HomeLocationId;
           return wcfEmployeeUpdate;
-        }), (ApiControllerHelper.GetResultItemDelegate<WcfEmployeeUpdate>) ((update, locationId, requesterId) =>
+        }, (update, locationId, requesterId) =>
         {
           SystemService.mMediator.ExecuteUpdater(new EmployeeServiceUpdater(update), requesterId);
-          return (object) new ApiTemporaryBadge(update.Employee.TemporaryBadge);
-        }));
+          return new ApiTemporaryBadge(update.Employee.TemporaryBadge);
+        });
       }
 
       [Route("api/temporarybadges/{id}")]
@@ -137,8 +137,8 @@ namespace ToolControlService.Web_Service.Controllers
       {
         // Declared outside the lambdas so that the second lambda can reuse the employee update
         // that the first one loaded.
-        WcfEmployeeUpdate employeeUpdate = (WcfEmployeeUpdate) null;
-        return ApiControllerHelper.PatchHelper<WcfTemporaryBadge, ApiTemporaryBadgePatch>(id, tempBadge, this.Request, Permissions.CreateUpdateEmployee, (ApiControllerHelper.GetItemDelegate<WcfTemporaryBadge>) ((DbConnection dbConnection, out int locationId) =>
+        WcfEmployeeUpdate employeeUpdate = null;
+        return ApiControllerHelper.PatchHelper(id, tempBadge, this.Request, Permissions.CreateUpdateEmployee, (DbConnection dbConnection, out int locationId) =>
         {
           // This code assumes the getter never returns null; only a null Employee on the result is
           // checked.
@@ -151,14 +151,14 @@ namespace ToolControlService.Web_Service.Controllers
           // have already been rejected above.
           locationId = employeeUpdate?.Employee.HomeLocationId ?? EventLog.ROOT_LOCATION_ID;
           return employeeUpdate.Employee?.TemporaryBadge;
-        }), (ApiControllerHelper.GetResultItemDelegate<WcfTemporaryBadge>) ((update, locationId, requesterId) =>
+        }, (update, locationId, requesterId) =>
         {
           // The patched badge is put back on the employee that was loaded, and the whole employee
           // update is sent.
           employeeUpdate.Employee.TemporaryBadge = update;
           SystemService.mMediator.ExecuteUpdater(new EmployeeServiceUpdater(employeeUpdate), requesterId);
-          return (object) new ApiTemporaryBadge(employeeUpdate.Employee.TemporaryBadge);
-        }));
+          return new ApiTemporaryBadge(employeeUpdate.Employee.TemporaryBadge);
+        });
       }
 
       public static string GetDocumentation() => ApiTemporaryBadge.GetDocumentation();

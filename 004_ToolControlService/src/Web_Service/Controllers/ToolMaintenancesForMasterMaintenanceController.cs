@@ -18,7 +18,7 @@ namespace ToolControlService.Web_Service.Controllers
         public HttpResponseMessage GetForMasterMaintenance(int id)
         {
             // A null permission is passed, so no specific permission is required beyond the token.
-            return ApiControllerHelper.GetHelper<ApiToolMaintenancesForMasterMaintenance>(this.Request, null, (ApiControllerHelper.GetItemDelegate<ApiToolMaintenancesForMasterMaintenance>) ((DbConnection dbConnection, out int locationId) => ToolMaintenancesForMasterMaintenanceController.GetItem(dbConnection, id, out locationId)), (string) null);
+            return ApiControllerHelper.GetHelper(this.Request, null, (DbConnection dbConnection, out int locationId) => GetItem(dbConnection, id, out locationId));
         }
 
         public static ApiToolMaintenancesForMasterMaintenance GetItem(
@@ -31,7 +31,7 @@ namespace ToolControlService.Web_Service.Controllers
             locationId = -1;
             // An unknown master maintenance id gives null, while a known id with no tools gives an
             // empty list.
-            return new MasterMaintenanceDb(dbConnection, true).GetById(id) == null ? (ApiToolMaintenancesForMasterMaintenance) null : new ApiToolMaintenancesForMasterMaintenance(new WcfToolMaintenanceGetter(dbConnection, (string) null, (string) null).FilterByMasterMaintenanceId(id), id);
+            return new MasterMaintenanceDb(dbConnection, true).GetById(id) == null ? null : new ApiToolMaintenancesForMasterMaintenance(new WcfToolMaintenanceGetter(dbConnection, null, null).FilterByMasterMaintenanceId(id), id);
         }
 
         public static string GetDocumentation() => ApiToolMaintenancesForMasterMaintenance.GetDocumentation() + "<hr>" + ApiToolMaintenanceInstance.GetDocumentation();

@@ -20,7 +20,7 @@ namespace ToolControlService.Web_Service.Controllers
         public HttpResponseMessage Get(int id)
         {
             // Reading needs both device-read and maintenance-read permission, combined as flags.
-            return ApiControllerHelper.GetHelper<ApiToolMaintenancesForTool>(this.Request, Permissions.ReadDevice | Permissions.ReadToolMaintenance, (ApiControllerHelper.GetItemDelegate<ApiToolMaintenancesForTool>) ((DbConnection dbConnection, out int locationId) => ToolMaintenancesForToolController.GetItem(dbConnection, id, out locationId)), (string) null);
+            return ApiControllerHelper.GetHelper(this.Request, Permissions.ReadDevice | Permissions.ReadToolMaintenance, (DbConnection dbConnection, out int locationId) => GetItem(dbConnection, id, out locationId));
         }
 
         public static ApiToolMaintenancesForTool GetItem(
@@ -30,15 +30,15 @@ namespace ToolControlService.Web_Service.Controllers
         {
             // Without the tool lookup, an unknown tool id would return an empty list instead of
             // not found.
-            WcfTool byPrimaryKey = new WcfToolGetter(dbConnection, (string) null, (string) null).GetByPrimaryKey(id);
-            if (byPrimaryKey == null)
+            WcfTool tool = new WcfToolGetter(dbConnection, null, null).GetByPrimaryKey(id);
+            if (tool == null)
             {
                 locationId = -1;
-                return (ApiToolMaintenancesForTool) null;
+                return null;
             }
-            List<WcfToolMaintenance> wcfToolMaintenanceList = new WcfToolMaintenanceGetter(dbConnection, (string) null, (string) null).FilterByToolId(id);
+            List<WcfToolMaintenance> wcfToolMaintenanceList = new WcfToolMaintenanceGetter(dbConnection, null, null).FilterByToolId(id);
             // The tool's home location is used for the access check on a read.
-            locationId = byPrimaryKey.HomeLocationID;
+            locationId = tool.HomeLocationID;
             return new ApiToolMaintenancesForTool(wcfToolMaintenanceList, id);
         }
 
@@ -49,21 +49,21 @@ namespace ToolControlService.Web_Service.Controllers
             int id2,
             ModelWrapper<ApiToolMaintenanceInstance> toolMaint)
         {
-            return ApiControllerHelper.PatchHelper<WcfToolMaintenance, ApiToolMaintenanceInstance>(id, toolMaint, this.Request, Permissions.ReadDevice | Permissions.CreateUpdateToolMaintenance, (ApiControllerHelper.GetItemDelegate<WcfToolMaintenance>) ((DbConnection dbConnection, out int locationId) =>
+            return ApiControllerHelper.PatchHelper(id, toolMaint, this.Request, Permissions.ReadDevice | Permissions.CreateUpdateToolMaintenance, (DbConnection dbConnection, out int locationId) =>
             {
                 // id is the tool id and id2 is the master maintenance id; a null result here
                 // throws before the tool lookup.
-                WcfToolMaintenance maintenanceByIdsAndUpdateTime = new WcfToolMaintenanceGetter(dbConnection, (string) null, (string) null).GetByToolIdAndMasterMaintenanceId(id, id2);
-                WcfTool byPrimaryKey = new WcfToolGetter(dbConnection, (string) null, (string) null).GetByPrimaryKey(maintenanceByIdsAndUpdateTime.ToolId);
+                WcfToolMaintenance maintenance = new WcfToolMaintenanceGetter(dbConnection, null, null).GetByToolIdAndMasterMaintenanceId(id, id2);
+                WcfTool tool = new WcfToolGetter(dbConnection, null, null).GetByPrimaryKey(maintenance.ToolId);
                 // A patch is located by where the tool's device is, falling back to root, while a
                 // read uses the home location.
-                locationId = byPrimaryKey?.DeviceLocationID ?? EventLog.ROOT_LOCATION_ID;
-                return maintenanceByIdsAndUpdateTime;
-            }), (ApiControllerHelper.GetResultItemDelegate<WcfToolMaintenance>) ((maintenance, locationId, requesterId) =>
+                locationId = tool?.DeviceLocationID ?? EventLog.ROOT_LOCATION_ID;
+                return maintenance;
+            }, (maintenance, locationId, requesterId) =>
             {
                 // Only the maintenance-change slot of the change update is filled; every other
                 // part is passed as null.
-                WcfToolChangeUpdate wcfToolChangeUpdate = new WcfToolChangeUpdate(id, (WcfTool) null, (WcfIssuedToolUpdate) null, (WcfToolStatusUpdate[]) null, (WcfToolMaintenance[]) null, (WcfNewToolMasterInfo) null, (WcfEventLog[]) null, (WcfToolsParentChild[]) null)
+                WcfToolChangeUpdate wcfToolChangeUpdate = new WcfToolChangeUpdate(id, null)
                 {
                     ToolMaintenanceChanges = new WcfToolMaintenance[1]
                     {
@@ -74,17 +74,16 @@ namespace ToolControlService.Web_Service.Controllers
                 {
                     wcfToolChangeUpdate
                 };
-                int targetDeviceLocationId = locationId;
                 ToolChangeUpdateCallback toolChangeUpdateCallback = new ToolChangeUpdateCallback(updates, requesterId, new EventLogInfo()
                 {
-                    DeviceLocationId = targetDeviceLocationId
+                    DeviceLocationId = locationId
                 });
                 // The callback is queued on the admin mediator for the same location that was used
                 // for the permission check.
                 SystemService.Mediator_AdminInterface.RequestDeviceUpdater(toolChangeUpdateCallback, requesterId, locationId);
                 // The response returns the same maintenance object that was sent in the update.
-                return (object) wcfToolChangeUpdate.ToolMaintenanceChanges[0];
-            }));
+                return wcfToolChangeUpdate.ToolMaintenanceChanges[0];
+            });
         }
 
         public static string GetDocumentation() => ApiToolMaintenancesForTool.GetDocumentation() + "<hr>" + ApiToolMaintenanceInstance.GetDocumentation();

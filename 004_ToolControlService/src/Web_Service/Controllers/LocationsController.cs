@@ -22,8 +22,8 @@ namespace ToolControlService.Web_Service.Controllers
     public class LocationsController : ApiController
     {
         [HttpGet, Route("api/locations")]
-        public HttpResponseMessage Get(int offset = 0, int limit = 50, string includes = null, bool? deactivated = new bool?(),
-            string customerId = null, int? templateId = new int?(), int? locationType = new int?(), int? locationId = new int?())
+        public HttpResponseMessage Get(int offset = 0, int limit = 50, string includes = null, bool? deactivated = null,
+            string customerId = null, int? templateId = null, int? locationType = null, int? locationId = null)
         {
             // The filters are captured from the query string, while offset, limit and count are
             // supplied by the helper so paging stays in one place.

@@ -48,17 +48,17 @@ namespace ToolControlService.Web_Service.Models
                     // The relationships object is an ExpandoObject, so it is cast to its
                     // dictionary view to delete a member by name; this runs only for records whose
                     // tool id already matched.
-                    IDictionary<string, object> ts2 = (IDictionary<string, object>)relationships;
-                    ts2.Remove("issuedreturnableconsumable");
+                    IDictionary<string, object> relationshipDictionary = (IDictionary<string, object>)relationships;
+                    relationshipDictionary.Remove("issuedreturnableconsumable");
                 }
             });
         }
-        protected override List<AbstractApiModel<List<WcfToolStatus>>.DynamicPropertyDefinition> GetAttributeDefinitions()
+        protected override List<DynamicPropertyDefinition> GetAttributeDefinitions()
         {
             return AttributeDefinitions;
         }
 
-        protected override List<AbstractApiModel<List<WcfToolStatus>>.DynamicPropertyDefinition> GetRelationshipDefinitions()
+        protected override List<DynamicPropertyDefinition> GetRelationshipDefinitions()
         {
             return RelationshipDefinitions;
         }

@@ -112,10 +112,10 @@ namespace ToolControlService.Web_Service.Models {
                     // The posted list replaces any existing grantings instead of merging with
                     // them, and an empty list clears them.
                     var result = new List<ToolControlSystem.Wcf.WcfProfileGranting>();
-                    foreach(var permission in x.Item2.data) {
+                    foreach(var grantableProfile in x.Item2.data) {
                         result.Add(new ToolControlSystem.Wcf.WcfProfileGranting {
                             GrantingProfileId = x.Item1.Profile.Id,
-                            TargetProfileId = (int)permission.id
+                            TargetProfileId = (int)grantableProfile.id
                         });
                     }
                     x.Item1.GrantableProfiles = result; },

@@ -6,6 +6,7 @@ using System.Web.Http;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem.Wcf;
 using ToolControlDatabase.Getters;
+using ToolControlDatabase.Update;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using System.Data.Common;
@@ -97,13 +98,13 @@ namespace ToolControlService.Web_Service.Controllers
                 // Set permission id is the status id shifted into the block starting at 1024, so
                 // status 1 maps to 1024 and status 5 to 1028. GetHeaders reverses this with id -
                 // 1024 + 1.
-                WcfCustomText customText = WcfCustomText.CreateWcfCustomText(toolStatusId + 1024 - 1, statusFormat, header);
+                WcfCustomText customText = WcfCustomText.CreateWcfCustomText(toolStatusId + ProfilePermissions.StatusSetBase - 1, statusFormat, header);
                 customTexts.Add(customText);
 
                 header = new List<WcfCustomText>() { statusHeader, wcfCustomTextClear, statusText, };
                 // Clear permission id uses the block starting at 1152, so status 1 maps to 1152.
                 // Both blocks hold 128 ids, which GetHeaders checks as 1024..1151 and 1152..1279.
-                customText = WcfCustomText.CreateWcfCustomText(toolStatusId + 1152 - 1, statusFormat, header);
+                customText = WcfCustomText.CreateWcfCustomText(toolStatusId + ProfilePermissions.StatusClearBase - 1, statusFormat, header);
                 customTexts.Add(customText);
             }
         }
@@ -181,17 +182,17 @@ namespace ToolControlService.Web_Service.Controllers
             {
                 header = new WcfCustomText(LocalizedText.GUIStrings.ResourceManager, "Status");
             }
-            else if (id >= 1024 && id < 1152)
+            else if (id >= ProfilePermissions.StatusSetBase && id < ProfilePermissions.StatusClearBase)
             {
                 header = new WcfCustomText(LocalizedText.GUIStrings.ResourceManager, "Status");
                 header2 = new WcfCustomText(LocalizedText.GUIStrings.ResourceManager, "Set");
-                toolStatusId = id - 1024 + 1;
+                toolStatusId = id - ProfilePermissions.StatusSetBase + 1;
             }
-            else if (id >= 1152 && id < 1280)
+            else if (id >= ProfilePermissions.StatusClearBase && id < 1280)
             {
                 header = new WcfCustomText(LocalizedText.GUIStrings.ResourceManager, "Status");
                 header2 = new WcfCustomText(LocalizedText.GUIStrings.ResourceManager, "Clear");
-                toolStatusId = id - 1152 + 1;
+                toolStatusId = id - ProfilePermissions.StatusClearBase + 1;
             }
             else if (PermissionsGroupings.SystemGroupPermissions.Contains((Permissions)id))
             {

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Web.Http;
 using ToolControlDatabase.ChangeLogging;
 using ToolControlDatabase.Getters;
+using ToolControlDatabase.Update;
 using ToolControlService.CallbackUpdates;
 using ToolControlService.Web_Service.Models;
 using ToolControlSystem;
@@ -55,7 +56,7 @@ namespace ToolControlService.Web_Service.Controllers
             var relationsValues = new { toolId, statusId, deviceLocationId = -1 };
             // The delete permission is offset from 1152 by the status ID, so status 1 needs
             // permission 1152 and status 3 needs 1154.
-            return ApiControllerHelper.DeleteHelper<WcfToolStatusUpdate>( Request, (Enums.Permissions) 1152 + relationsValues.statusId - 1,
+            return ApiControllerHelper.DeleteHelper<WcfToolStatusUpdate>( Request, (Enums.Permissions) ProfilePermissions.StatusClearBase + relationsValues.statusId - 1,
                 ( DbConnection dbConnection, out int locationId ) =>
                 {
                     var item = new WcfToolStatusGetter( dbConnection ).GetByToolIdAndStatusId( relationsValues.toolId, relationsValues.statusId );
@@ -107,7 +108,7 @@ namespace ToolControlService.Web_Service.Controllers
             {
                 // The permission is 1024 plus the status type ID minus one, so status type 1 needs
                 // 1024 and type 5 needs 1028.
-                requiredPermission = (Enums.Permissions) 1024 + (int)((dynamic)toolStatus.Data.RelationshipDictionary[ "statustype" ]).data.id - 1;
+                requiredPermission = (Enums.Permissions) ProfilePermissions.StatusSetBase + (int)((dynamic)toolStatus.Data.RelationshipDictionary[ "statustype" ]).data.id - 1;
             }
             catch
             {
@@ -156,7 +157,7 @@ namespace ToolControlService.Web_Service.Controllers
             var relationsValues = new { toolId, statusId, deviceLocationId = -1 };
 
             // Uses the same 1024-based offset as Post, but keyed on the status ID from the route.
-            var requiredPermission = (Enums.Permissions) 1024 + statusId - 1;
+            var requiredPermission = (Enums.Permissions) ProfilePermissions.StatusSetBase + statusId - 1;
             return ApiControllerHelper.PatchHelper<WcfToolStatus, ApiToolStatusInstancePatch>( -1, toolStatus, Request, requiredPermission,
                 ( DbConnection dbConnection, out int locationId ) =>
                 {

@@ -42,7 +42,7 @@ namespace ToolControlService.Web_Service.Controllers
                     // the lambda, so any adjustment GetHelper makes to them is not applied here.
                     // Count is taken before paging so it reports the full total.
                     return allPermissions.OrderBy(x => x.Id).Skip(offset).Take(limit).Select(ct => new ApiPermission(ct)).ToList();
-                }, 1);
+                }, EventLog.ROOT_LOCATION_ID);
         }
 
         private List<WcfCustomText> GetCustomTextsForPermissions(DbConnection dbConnection)

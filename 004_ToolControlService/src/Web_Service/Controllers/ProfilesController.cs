@@ -44,7 +44,7 @@ namespace ToolControlService.Web_Service.Controllers
                         .Select(pwg => new ApiProfile(pwg))
                         .ToList();
                 },
-                1,
+                EventLog.ROOT_LOCATION_ID,
                 includes
             );
 

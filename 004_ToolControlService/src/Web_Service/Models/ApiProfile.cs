@@ -12,7 +12,7 @@ namespace ToolControlService.Web_Service.Models {
     public class ApiProfile
         : AbstractApiModel<ToolControlSystem.Wcf.WcfProfileWithGrantables> {
 
-        public new const string typeName = "profiles";
+        public const string typeName = "profiles";
 
         public ApiProfile(ToolControlSystem.Wcf.WcfProfileWithGrantables profileWithGrantables) :
             base(profileWithGrantables, AttributeDefinitions, RelationshipDefinitions) {

@@ -9,7 +9,7 @@ namespace ToolControlService.Web_Service.Models {
     public class ApiRoi
         : AbstractApiModel<ToolControlSystem.Wcf.WcfRoi> {
 
-        public new const string typeName = "roi";
+        public const string typeName = "roi";
 
         public ApiRoi(ToolControlSystem.Wcf.WcfRoi item) :
             base(item, AttributeDefinitions, RelationshipDefinitions) {

@@ -242,8 +242,8 @@ namespace ToolControlService.Web_Service
                 }
 
                 int locationId;
-                var tool = GetItemAndVerifyPermissions(dbConnection, employeeId, getPermissions, getupdate, out locationId);
-                var returnData = getResult(tool, locationId, employeeId);
+                var item = GetItemAndVerifyPermissions(dbConnection, employeeId, getPermissions, getupdate, out locationId);
+                var returnData = getResult(item, locationId, employeeId);
                 // A null result from getResult means the action has no body to return, such as a
                 // delete, so the reply is 204 instead of 200.
                 if (returnData != null)
@@ -489,9 +489,9 @@ namespace ToolControlService.Web_Service
                 switch (includeRelationship.Type)
                 {
                     case "logactions":
-                        var wcfAction = GetLocalizedStringFromEnum<LogActions>(includeRelationship.Id, (ct) =>
+                        var logAction = GetLocalizedStringFromEnum<LogActions>(includeRelationship.Id, (ct) =>
                             { return new ApiLogAction(ct); });
-                        includeData.Add((IApiModel)wcfAction);
+                        includeData.Add(logAction);
                         break;
 
                     case "employees":
@@ -554,13 +554,13 @@ namespace ToolControlService.Web_Service
                     case "issuebehaviors":
                         var issueBehavior = GetLocalizedStringFromEnum<IssueBehavior>(includeRelationship.Id, (ct) =>
                             { return new ApiIssueBehavior(ct); });
-                        includeData.Add((IApiModel)issueBehavior);
+                        includeData.Add(issueBehavior);
                         break;
 
                     case "languages":
-                        var lngugageById = GetLocalizedStringFromEnum<Languages>(includeRelationship.Id, (ct) =>
+                        var languageById = GetLocalizedStringFromEnum<Languages>(includeRelationship.Id, (ct) =>
                             { return new ApiLanguage(ct); });
-                        includeData.Add((IApiModel)lngugageById);
+                        includeData.Add(languageById);
                         break;
 
                     case "temporarybadges":
@@ -581,7 +581,7 @@ namespace ToolControlService.Web_Service
                     case "locationtypes":
                         var locationtype = GetLocalizedStringFromEnum<LocationTypes>(includeRelationship.Id, (ct) =>
                             { return new ApiLocationType(ct); });
-                        includeData.Add((IApiModel)locationtype);
+                        includeData.Add(locationtype);
                         break;
 
                     case "devices":
@@ -596,8 +596,8 @@ namespace ToolControlService.Web_Service
                         break;
 
                     case "toolmaintenancesformastermaintance":
-                        var toolmaintenacesformastermaintenance = ToolMaintenancesForMasterMaintenanceController.GetItem(dbConnection, includeRelationship.Id, out _);
-                        includeData.Add(toolmaintenacesformastermaintenance);
+                        var toolmaintenancesformastermaintenance = ToolMaintenancesForMasterMaintenanceController.GetItem(dbConnection, includeRelationship.Id, out _);
+                        includeData.Add(toolmaintenancesformastermaintenance);
                         break;
 
                     case "mastermaintenances":
@@ -639,25 +639,25 @@ namespace ToolControlService.Web_Service
         {
             // The relationship data is either a single dictionary for a to-one link or a sequence
             // of dictionaries for a to-many link. Any other shape is rejected.
-            object obj = relationship.data;
-            List<IDictionary<string, object>> x;
-            IDictionary<string, object> singleObject = obj as IDictionary<string, object>;
+            object data = relationship.data;
+            List<IDictionary<string, object>> dataObjects;
+            IDictionary<string, object> singleObject = data as IDictionary<string, object>;
             if (singleObject != null)
             {
-                x = new List<IDictionary<string, object>> { singleObject };
+                dataObjects = new List<IDictionary<string, object>> { singleObject };
             }
             else
             {
-                var multipleObjects = obj as IEnumerable<IDictionary<string, object>>;
+                var multipleObjects = data as IEnumerable<IDictionary<string, object>>;
                 if (multipleObjects == null)
                 {
                     throw new InvalidOperationException("Relationship data has an unexpected format.");
                 }
-                x = multipleObjects.ToList();
+                dataObjects = multipleObjects.ToList();
             }
             // Ids can arrive as strings or as boxed ints. For example, "42" is parsed to 42, while
             // a boxed 42 is unboxed directly; a non-numeric string throws FormatException.
-            return x.Select(r => new ApiRelationship()
+            return dataObjects.Select(r => new ApiRelationship()
             {
                 Id = r["id"] as string != null ? int.Parse((string)r["id"]) : (int)r["id"],
                 Type = (string)r["type"],

@@ -19,7 +19,7 @@ namespace BackEnd.Tests.Host
 {
     /// <summary>
     /// The service host started as README "Service host" says: a copy of the built host, a program
-    /// data folder prepared by 001_System/setup-this-machine.sh (database "HostStart" through the
+    /// data folder prepared by ToolControlServiceHost/setup-this-machine.sh (database "HostStart" through the
     /// stand-in), mono-service, and the example client calling over net.tcp on 127.0.0.1.
     /// </summary>
     public class ServiceHostTests : IDisposable
@@ -41,7 +41,7 @@ namespace BackEnd.Tests.Host
             }
             mHost = Path.Combine(mFolder, "host");
             mData = Path.Combine(mFolder, "data");
-            string built = Path.Combine(mRoot, "001_System", "bin", "Debug");
+            string built = Path.Combine(mRoot, "ToolControlServiceHost", "bin", "Debug");
             foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
             {
                 string copy = Path.Combine(mHost, file.Substring(built.Length + 1));
@@ -66,7 +66,7 @@ namespace BackEnd.Tests.Host
                 }
                 listener.Stop();
             }
-            var setup = Run("bash", $"\"{mRoot}/001_System/setup-this-machine.sh\" \"{mData}\" {mPort} {StandIn.NewDatabase("HostStart")}",
+            var setup = Run("bash", $"\"{mRoot}/ToolControlServiceHost/setup-this-machine.sh\" \"{mData}\" {mPort} {StandIn.NewDatabase("HostStart")}",
                 out string output, TimeSpan.FromMinutes(5), ("HOST_BIN", mHost), ("SQLSERVER_STANDIN", StandIn.Server), ("SQLSERVER_STANDIN_SA_PASSWORD", StandIn.SaPassword));
             Assert.True(setup.ExitCode == 0, output);
         }
@@ -165,7 +165,7 @@ namespace BackEnd.Tests.Host
         {
             string output = null;
             StartService();
-            var client = Path.Combine(mRoot, "001_System", "ExampleClient", "bin", "Debug", "ExampleClient.exe");
+            var client = Path.Combine(mRoot, "ToolControlServiceHost", "ExampleClient", "bin", "Debug", "ExampleClient.exe");
             for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3) && !mService.HasExited; Thread.Sleep(2000))
             {
                 // Mono's listener can lose a connection (see DeviceServiceFixture.Connect): a client

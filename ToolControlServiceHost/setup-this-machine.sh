@@ -4,7 +4,7 @@
 # sa login); beside ToolControlServiceHost.exe this machine's WCF config files, which the preference
 # IsServiceModelOverriddenByConfigFiles keeps: the generated ones less what Mono's WCF lacks.
 # Usage: setup-this-machine.sh <data folder> [<service port> [<database name>]]
-#        (HOST_BIN: the host's folder, default 001_System/bin/Debug)
+#        (HOST_BIN: the host's folder, default ToolControlServiceHost/bin/Debug)
 set -euo pipefail
 export DATA=$(realpath -m "$1") PORT=${2:-8000} DATABASE=${3:-ToolControl}
 export SERVER=${SQLSERVER_STANDIN:-127.0.0.1,14330} SA_PASSWORD=${SQLSERVER_STANDIN_SA_PASSWORD:-StandIn#2024}
